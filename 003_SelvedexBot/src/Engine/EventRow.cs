@@ -1,0 +1,11 @@
+using System.Text.Json.Serialization;
+
+namespace Selvedex.Bot.Engine;
+
+/// <summary>
+/// One row of the event log.
+/// </summary>
+public sealed record EventRow(
+    [property: JsonPropertyName("time")]    string Time,
+    [property: JsonPropertyName("level")]   string Level,
+    [property: JsonPropertyName("message")] string Message);
