@@ -400,16 +400,16 @@ public sealed class EtoroBroker : IBroker, IAsyncDisposable
         // The portfolio's own unrealized total, when present, wins over the sum over positions.
         var profit = double.IsNaN(unrealized) ? pnlSum : unrealized;
         // Worked example: credit 1000, bonus 0, amounts 200 and 300 and pnl 25 give Balance 1500,
-        // Equity 1525, FreeMargin 1000, Margin 500 and Profit 25.
+        // Equity 1525, Available 1000, UsedMargin 500 and UnrealizedPnl 25.
         var equity = credit + bonus + margin + profit;
         // The currency is fixed to USD, and the time is the moment of parsing, not a time taken
         // from the reply.
         var account = new AccountSnapshot(DateTime.UtcNow, "USD",
                                           Balance: credit + bonus + margin,
                                           Equity: equity,
-                                          FreeMargin: credit + bonus,
-                                          Margin: margin,
-                                          Profit: profit);
+                                          Available: credit + bonus,
+                                          UsedMargin: margin,
+                                          UnrealizedPnl: profit);
         var snapshot = new PortfolioSnapshot(account, positions);
         // The time is taken after parsing, so the one-second window starts when the snapshot is
         // ready.
@@ -512,8 +512,7 @@ public sealed class EtoroBroker : IBroker, IAsyncDisposable
             {
                 // Keeps the requested units, and falls back to the id from the submit reply when
                 // the lookup carries none.
-                partial = found with { RequestedUnits = request.Units };
-                partial.OrderId = found.OrderId > 0 ? found.OrderId : orderId;
+                partial = found with { RequestedUnits = request.Units, OrderId = found.OrderId > 0 ? found.OrderId : orderId };
                 // A pending result is remembered and the loop goes on; the portfolio check runs
                 // only in rounds where the lookup finds nothing.
                 if (!found.Pending)
@@ -534,8 +533,7 @@ public sealed class EtoroBroker : IBroker, IAsyncDisposable
 
         // On timeout the last known status, from the submit reply or from a pending lookup, is
         // returned with this explanatory error text.
-        partial.Error = string.Create(CultureInfo.InvariantCulture, $"esito non noto dopo {_options.FillTimeoutSeconds} s (ultimo stato {partial.Status}): resta nel registro degli ordini");
-        return partial;
+        return partial with { Error = string.Create(CultureInfo.InvariantCulture, $"esito non noto dopo {_options.FillTimeoutSeconds} s (ultimo stato {partial.Status}): resta nel registro degli ordini") };
     }
 
     // Riconosce l'esecuzione da una posizione comparsa dopo l'invio: stesso strumento e verso, assente nel consulto precedente,

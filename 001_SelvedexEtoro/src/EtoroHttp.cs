@@ -168,7 +168,7 @@ public sealed class EtoroHttp : IDisposable
                 cts.CancelAfter(TimeSpan.FromSeconds(_options.RequestTimeoutSeconds));
                 using var res = await _client.SendAsync(req, cts.Token).ConfigureAwait(false);
                 // Latency is measured up to the arrival of the headers, before the body is read.
-                _latency.Record(System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds);
+                _latency.Add(System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds);
                 string body = await res.Content.ReadAsStringAsync(cts.Token).ConfigureAwait(false);
                 // La data del server fornisce la stima dello scarto fra i due orologi.
                 if (res.Headers.Date is { } d)

@@ -10,7 +10,6 @@
  */
 using System.Globalization;
 using System.Runtime.CompilerServices;
-using Selvedex.Core.Shared;
 
 namespace Selvedex.Core.Baskets;
 
@@ -512,19 +511,19 @@ public sealed class BasketDecider
         var cost = CostGate.Evaluate(
             spreadPipsA: e.SpreadPipsA,
             spreadPipsB: e.SpreadPipsB,
-            pipValueUsdA: ctx.PipValueUsdA,
-            pipValueUsdB: ctx.PipValueUsdB,
+            pipValueA: ctx.PipValueUsdA,
+            pipValueB: ctx.PipValueUsdB,
             markupPipsA: ctx.MarkupPipsA,
             markupPipsB: ctx.MarkupPipsB,
             commissionPipsA: ctx.CommissionPipsA,
-            overnightPipsPerDay: overnight,
-            tradeHoldingDays: _cfg.MaxHoldingBars / 96.0,
+            overnightPipsPerDayPerLeg: overnight,
+            maxHoldingDays: _cfg.MaxHoldingBars / 96.0,
             tpPips: TpPips(e),
-            stopLossPipsA: stopLossPips,
+            stopDistancePips: stopLossPips,
             costMultiple: _cfg.CostMultiple,
-            spreadMedian24hPipsA: ctx.A.SpreadMedianPips24h(),
-            spreadMedian24hPipsB: ctx.B.SpreadMedianPips24h(),
-            spreadMedianMultiple: _cfg.SpreadMedianMultiple);
+            medianSpreadPipsA: ctx.A.SpreadMedianPips24h(),
+            medianSpreadPipsB: ctx.B.SpreadMedianPips24h(),
+            medianMultiple: _cfg.SpreadMedianMultiple);
 
         // The cost gate is added last, so in the explanation it always follows the other reasons.
         if (!cost.Passed)
@@ -550,25 +549,25 @@ public sealed class BasketDecider
         // cost is scaled by that estimate in the second pass.
         double costPipsPerUnit = cost.CostPips * ctx.PipValueUsdA;
         var sz = VolParitySizing.Compute(
-            equityUsd: ctx.Equity,
+            equity: ctx.Equity,
             riskPerBasketPct: _preset.RiskPerBasketPct,
-            z: e.Z,
+            entryZ: e.Z,
             zStop: _preset.ZStop,
             sigmaX: e.SigmaX,
             atrPipsA: e.AtrPipsA,
             atrPipsB: e.AtrPipsB,
-            pipValueUsdA: ctx.PipValueUsdA,
-            pipValueUsdB: ctx.PipValueUsdB,
+            pipValueUsdPerUnitA: ctx.PipValueUsdA,
+            pipValueUsdPerUnitB: ctx.PipValueUsdB,
             priceA: e.PriceA,
             priceB: e.PriceB,
             usdPerQuoteA: ctx.UsdPerQuoteA,
             usdPerQuoteB: ctx.UsdPerQuoteB,
-            costPipsPerUnit: 0d,
-            minExposure: ctx.A.Instrument.MinExposure,
+            costUsd: 0d,
+            minExposureUsd: ctx.A.Instrument.MinExposure,
             maxUnitsA: ctx.A.Instrument.MaxUnitsPerOrder,
             maxUnitsB: ctx.B.Instrument.MaxUnitsPerOrder,
             maxEffectiveLeverage: _cfg.MaxEffectiveLeverage,
-            sizeMultiplier: ctx.SameCrossOpen && _cfg.SameCrossPolicy == SameCrossPolicy.Half
+            scale: ctx.SameCrossOpen && _cfg.SameCrossPolicy == SameCrossPolicy.Half
                 ? sizeMult * 0.5
                 : sizeMult,
             // Tetto di margine: mai oltre il margine residuo utilizzabile
@@ -582,25 +581,25 @@ public sealed class BasketDecider
             // Seconda passata: il costo entra in proporzione alle unità della prima stima.
             costPipsPerUnit *= sz.UnitsA;
             sz = VolParitySizing.Compute(
-                equityUsd: ctx.Equity,
+                equity: ctx.Equity,
                 riskPerBasketPct: _preset.RiskPerBasketPct,
-                z: e.Z,
+                entryZ: e.Z,
                 zStop: _preset.ZStop,
                 sigmaX: e.SigmaX,
                 atrPipsA: e.AtrPipsA,
                 atrPipsB: e.AtrPipsB,
-                pipValueUsdA: ctx.PipValueUsdA,
-                pipValueUsdB: ctx.PipValueUsdB,
+                pipValueUsdPerUnitA: ctx.PipValueUsdA,
+                pipValueUsdPerUnitB: ctx.PipValueUsdB,
                 priceA: e.PriceA,
                 priceB: e.PriceB,
                 usdPerQuoteA: ctx.UsdPerQuoteA,
                 usdPerQuoteB: ctx.UsdPerQuoteB,
-                costPipsPerUnit: costPipsPerUnit,
-                minExposure: ctx.A.Instrument.MinExposure,
+                costUsd: costPipsPerUnit,
+                minExposureUsd: ctx.A.Instrument.MinExposure,
                 maxUnitsA: ctx.A.Instrument.MaxUnitsPerOrder,
                 maxUnitsB: ctx.B.Instrument.MaxUnitsPerOrder,
                 maxEffectiveLeverage: _cfg.MaxEffectiveLeverage,
-                sizeMultiplier: ctx.SameCrossOpen && _cfg.SameCrossPolicy == SameCrossPolicy.Half
+                scale: ctx.SameCrossOpen && _cfg.SameCrossPolicy == SameCrossPolicy.Half
                     ? sizeMult * 0.5
                     : sizeMult,
                 maxMarginUsd: room,

@@ -111,6 +111,50 @@ public static class BasketMath
     }
 
     /// <summary>
+    /// ATR di Wilder in unità di prezzo (mid): media semplice dei primi <paramref name="period"/> true range,
+    /// poi smussatura (ATR·(n−1) + TR)/n. NaN con meno di period + 1 barre.
+    /// </summary>
+    public static double AtrSmoothed(ReadOnlySpan<BidAskBar> bars, int period)
+    {
+        if (period < 1 || bars.Length < period + 1) return double.NaN;
+        double atr = 0;
+        for (int i = 1; i <= period; i++) atr += TrueRange(in bars[i], in bars[i - 1]);
+        atr /= period;
+        for (int i = period + 1; i < bars.Length; i++)
+            atr = (atr * (period - 1) + TrueRange(in bars[i], in bars[i - 1])) / period;
+        return atr;
+    }
+
+    /// <summary>
+    /// Forza del trend tipo ADX di Wilder (0-100) sulle mid: +DM/−DM e true range smussati su
+    /// <paramref name="period"/>, DX = 100·|DI+ − DI−|/(DI+ + DI−), ADX = media di Wilder dei DX.
+    /// NaN con meno di 2·period + 1 barre.
+    /// </summary>
+    public static double TrendStrength(BidAskBar[] bars, int period)
+    {
+        if (period < 1 || bars.Length < 2 * period + 1) return double.NaN;
+        double tr = 0, plus = 0, minus = 0, adx = 0;
+        for (int i = 1; i < bars.Length; i++)
+        {
+            double up = bars[i].MidHigh - bars[i - 1].MidHigh;
+            double down = bars[i - 1].MidLow - bars[i].MidLow;
+            double pdm = up > down && up > 0 ? up : 0;
+            double mdm = down > up && down > 0 ? down : 0;
+            double t = TrueRange(in bars[i], in bars[i - 1]);
+            // The first period moves seed the sums; later ones use Wilder's S − S/n + x.
+            if (i <= period) { tr += t; plus += pdm; minus += mdm; }
+            else { tr += t - tr / period; plus += pdm - plus / period; minus += mdm - minus / period; }
+            if (i < period) continue;
+            double diPlus = tr > 0 ? 100 * plus / tr : 0, diMinus = tr > 0 ? 100 * minus / tr : 0;
+            double dx = diPlus + diMinus > 0 ? 100 * Math.Abs(diPlus - diMinus) / (diPlus + diMinus) : 0;
+            // DX values from bar period to 2·period − 1 seed the ADX as their mean, then it is smoothed.
+            if (i < 2 * period) adx += dx / period;
+            else adx = (adx * (period - 1) + dx) / period;
+        }
+        return adx;
+    }
+
+    /// <summary>
     /// Media esponenziale mobile della volatilità di log-rendimento (span).
     /// </summary>
     public static double EwmaVolatility(ReadOnlySpan<double> returns, int span)

@@ -24,6 +24,13 @@ public sealed class FlattenProcedure
     private readonly OrderTracker _tracker;
     private readonly Action<string> _log;
 
+    public FlattenProcedure(IBroker broker, OrderTracker tracker, Action<string> log)
+    {
+        _broker = broker;
+        _tracker = tracker;
+        _log = log;
+    }
+
     /// <summary>Quanto si attende, dopo aver richiesto l'annullamento, perché ogni ordine risulti
     /// annullato oppure eseguito.</summary>
     public TimeSpan CancelWait { get; init; }

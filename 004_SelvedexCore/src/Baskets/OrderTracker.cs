@@ -270,13 +270,13 @@ public sealed class OrderTracker
             if (hit is not null)
             {
                 claimed.Add(hit.PositionId);
-                // Rebuilds a filled outcome from the position. The Detail text shows signed whole
+                // Rebuilds a filled outcome from the position. The Error text shows signed whole
                 // seconds: opened 4.4 s after sending gives "+4", and 2.6 s before gives "-3".
                 var outcomeFromPosition = new OrderOutcome(
-                    Accepted: true, Inevasa: false, ClientOrderId: order.OrderId,
-                    PositionId: hit.PositionId, ExecutionRate: hit.OpenRate, Units: hit.Units,
-                    ExecutionUtc: hit.OpenedUtc, Fees: hit.Fees, Status: "Filled",
-                    Detail: string.Create(CultureInfo.InvariantCulture, $"esito ricostruito dalla posizione {hit.PositionId} aperta {(hit.OpenedUtc - order.SentUtc).TotalSeconds:+0;-0} s dopo l'invio"))
+                    Filled: true, Rejected: false, OrderId: order.OrderId,
+                    PositionId: hit.PositionId, FillRate: hit.OpenRate, Units: hit.Units,
+                    TimeUtc: hit.OpenedUtc, Fees: hit.Fees, Status: "Filled",
+                    Error: string.Create(CultureInfo.InvariantCulture, $"esito ricostruito dalla posizione {hit.PositionId} aperta {(hit.OpenedUtc - order.SentUtc).TotalSeconds:+0;-0} s dopo l'invio"))
                 { RequestedUnits = order.RequestedUnits, StatusId = 3, Source = "positions" };
                 Apply(order, outcomeFromPosition, now);
                 settled.Add((order, order.ToOutcome()));
@@ -469,20 +469,20 @@ public sealed class OrderTracker
             OrderId = ReadNumber<long>(e, "orderId"),
             Symbol = ReadString(e, "symbol"),
             InstrumentId = ReadNumber<long>(e, "instrumentId"),
+            // A non-boolean value makes GetBoolean throw InvalidOperationException, which Load's
+            // filter catches, setting the whole file aside.
+            IsBuy = e.TryGetProperty("isBuy", out var ib) && ib.GetBoolean(),
+            RequestedUnits = ReadNumber<double>(e, "requestedUnits"),
+            RequestedPrice = ReadNumber<double>(e, "requestedPrice"),
+            Basket = ReadString(e, "basket"),
+            BasketId = ReadString(e, "basketId"),
+            Leg = Enum.TryParse<OrderLeg>(ReadString(e, "leg"), out var leg) ? leg : default,
+            // A missing send time becomes the load moment, so the order looks freshly sent to IsDue
+            // and Match.
+            SentUtc = Time(e, "sentUtc") ?? DateTime.UtcNow,
+            Mode = ReadString(e, "mode"),
+            Motivazione = ReadString(e, "motivazione"),
         };
-        // A non-boolean value makes GetBoolean throw InvalidOperationException, which Load's
-        // filter catches, setting the whole file aside.
-        o.IsBuy = e.TryGetProperty("isBuy", out var ib) && ib.GetBoolean();
-        o.RequestedUnits = ReadNumber<double>(e, "requestedUnits");
-        o.RequestedPrice = ReadNumber<double>(e, "requestedPrice");
-        o.Basket = ReadString(e, "basket");
-        o.BasketId = ReadString(e, "basketId");
-        o.Leg = Enum.TryParse<OrderLeg>(ReadString(e, "leg"), out var leg) ? leg : default;
-        // A missing send time becomes the load moment, so the order looks freshly sent to IsDue
-        // and Match.
-        o.SentUtc = Time(e, "sentUtc") ?? DateTime.UtcNow;
-        o.Mode = ReadString(e, "mode");
-        o.Motivazione = ReadString(e, "motivazione");
         o.ExecutedUnits = ReadNumber<double>(e, "executedUnits");
         o.FillRate = ReadNumber<double>(e, "fillRate");
         o.Fees = ReadNumber<double>(e, "fees");

@@ -128,8 +128,7 @@ public static class PositionClassifier
                 // Invariant culture keeps the time and the numbers in the reason identical under
                 // every machine locale.
                 string why = string.Create(CultureInfo.InvariantCulture,
-                    $"firma del bot: {best.Source} di {best.Basket} alle {best.TimeUtc:HH:mm:ss} UTC ({bestDistance:0} s), " +
-                    (unitsMatch ? "unità coerenti" : $"unità {p.Units:0.##} contro {best.Units:0.##} richieste"));
+                    $"firma del bot: {best.Source} di {best.Basket} alle {best.TimeUtc:HH:mm:ss} UTC ({bestDistance:0} s), {(unitsMatch ? "unità coerenti" : $"unità {p.Units:0.##} contro {best.Units:0.##} richieste")}");
                 result.Add(new ClassifiedPosition(p, PositionOrigin.OrphanBot, best.Basket, why));
                 continue;
             }

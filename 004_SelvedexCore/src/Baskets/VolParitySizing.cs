@@ -241,12 +241,12 @@ public static class VolParitySizing
         marginUsd = Margin(notionalA, notionalB);
 
         return new SizingResult(
-            IsAccepted: true,
+            Ok: true,
             UnitsA: unitsA,
             UnitsB: unitsB,
             NotionalUsdA: notionalA,
             NotionalUsdB: notionalB,
-            MaxLossUsd: grossPairPnlAtStop,
+            LossAtStopUsd: grossPairPnlAtStop,
             EffectiveLeverage: effectiveLeverage,
             Reason: string.Create(CultureInfo.InvariantCulture,
                 $"rischio {riskBudget:F2} USD ({riskPerBasketPct:0.##} % × scala {scale:0.00}), Δz {deltaZ:0.00} × σ_X {sigmaX:0.0000} = {deviationUsd:0.0000}; A {unitsA:0.##} unità ({notionalA:F0} USD), B {unitsB:0.##} unità ({notionalB:F0} USD), leva effettiva {effectiveLeverage:0.0}, margine {marginUsd:F0} USD, vincolo {bound}"))

@@ -7,7 +7,6 @@
  * PositionClosedByStop after the lock is released. Opens, closes, stop edits and overnight charges
  * rewrite the state file, and the constructor reloads it.
  */
-using Selvedex.Core.Trading;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
@@ -299,7 +298,7 @@ public sealed class PaperBroker : IBroker, IAsyncDisposable
             // Inclusive on close time; the copy is made under the lock, so later closes do not
             // change the returned list.
             list.AddRange(_closed.Where(c => c.ClosedUtc >= fromUtc));
-            return Task.FromResult<IReadOnlyList<ClosedTrade>>(new ReadOnlyView<ClosedTrade>(list));
+            return Task.FromResult<IReadOnlyList<ClosedTrade>>(list.AsReadOnly());
         }
     }
     private CloseOutcome? CloseInternal(long positionId, string reason)

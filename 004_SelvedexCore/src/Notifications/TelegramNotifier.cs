@@ -521,7 +521,7 @@ public sealed class TelegramNotifier : INotifier, IAsyncDisposable
 		{
 			NotificationKind.Alert => "⚠️ ",
 			NotificationKind.Hourly => "🕐 ",
-			NotificationKind.Daily => "📅 ",
+			NotificationKind.Daily or NotificationKind.DailySummary => "📅 ",
 			_ => string.Empty
 		};
 		// Only the title is escaped; text is passed through as HTML the caller supplies. An empty

@@ -211,22 +211,22 @@ public sealed class RiskEngine
             return RiskVerdict.Reject(RiskReject.AlreadyInPosition, $"already holding {r.ExistingQuantity:0.####}");
 
         if (r.Price < _limits.MinPrice || r.Price > _limits.MaxPrice)
-            return RiskVerdict.Reject(RiskReject.PriceOutOfRange, $"price {r.Price:F2} outside [{_limits.MinPrice:F2}, {_limits.MaxPrice:F2}]");
+            return RiskVerdict.Reject(RiskReject.PriceOutOfBand, $"price {r.Price:F2} outside [{_limits.MinPrice:F2}, {_limits.MaxPrice:F2}]");
 
         if (_limits.MaxRelativeSpread > 0 && r.RelativeSpread > _limits.MaxRelativeSpread)
             return RiskVerdict.Reject(RiskReject.SpreadTooWide, $"spread {r.RelativeSpread:P3} > {_limits.MaxRelativeSpread:P3}");
 
         if (_limits.MaxOpenPositions > 0 && r.OpenPositions >= _limits.MaxOpenPositions)
-            return RiskVerdict.Reject(RiskReject.TooManyOpenPositions, $"{r.OpenPositions} positions already open");
+            return RiskVerdict.Reject(RiskReject.MaxOpenPositions, $"{r.OpenPositions} positions already open");
 
         if (_limits.MaxTradesPerDay > 0 && _tradesToday >= _limits.MaxTradesPerDay)
-            return RiskVerdict.Reject(RiskReject.DailyTradeLimit, $"{_tradesToday} trades today");
+            return RiskVerdict.Reject(RiskReject.MaxDailyTrades, $"{_tradesToday} trades today");
 
         // A symbol with no counter has never been entered today and passes both the per-symbol cap
         // and the cooldown.
         if (_counters.TryGetValue(r.Symbol, out var c)
             && _limits.MaxTradesPerSymbolPerDay > 0 && c.Trades >= _limits.MaxTradesPerSymbolPerDay)
-            return RiskVerdict.Reject(RiskReject.SymbolTradeLimit, $"{c.Trades} trades today on {r.Symbol}");
+            return RiskVerdict.Reject(RiskReject.MaxSymbolTrades, $"{c.Trades} trades today on {r.Symbol}");
 
         if (_counters.TryGetValue(r.Symbol, out var c2) && c2.LastEntryUtc != default)
         {
@@ -278,7 +278,7 @@ public sealed class RiskEngine
         // Example: equity 100,000 at a 1.00 multiple with 80,000 held leaves 20,000 of headroom.
         var exposureHeadroom = r.Equity * _limits.MaxGrossExposurePct - r.GrossExposure;
         if (exposureHeadroom <= 0)
-            return RiskVerdict.Reject(RiskReject.GrossExposure, $"gross exposure {r.GrossExposure:F0} already at the {_limits.MaxGrossExposurePct:P0} cap");
+            return RiskVerdict.Reject(RiskReject.ExposureLimit, $"gross exposure {r.GrossExposure:F0} already at the {_limits.MaxGrossExposurePct:P0} cap");
         quantity = CapByNotional(quantity, r.Price, exposureHeadroom);
 
         if (_limits.MaxOrderNotional > 0)

@@ -22,5 +22,7 @@ public enum RiskReject : byte
     SizeTooSmall,
     InsufficientBuyingPower,
     ExposureLimit,
-    InvalidRequest
+    InvalidRequest,
+    StopTooWide,
+    BelowMinNotional
 }

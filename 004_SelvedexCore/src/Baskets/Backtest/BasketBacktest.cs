@@ -31,7 +31,7 @@ public static class BasketBacktest
         ArgumentNullException.ThrowIfNull(config);
         ArgumentNullException.ThrowIfNull(settings);
         var wall = Stopwatch.StartNew();
-        List<string> wanted = config.Symbols();
+        List<string> wanted = config.Symbols(false);
 
         Dictionary<string, Instrument> catalogue = new(StringComparer.OrdinalIgnoreCase);
         // Ids start at 1 and follow the configured symbol order; quote snapshots refer to
@@ -39,7 +39,7 @@ public static class BasketBacktest
         long id = 1;
         foreach (string symbol in wanted)
             catalogue[symbol] = new Instrument(id++, symbol, symbol, "Forex", PipMath.Pip(symbol), PipMath.Digits(symbol),
-                0.01, 2_000_000, 1000, [1, 2, 5, 10, 20], LongAllowed: true, ShortAllowed: true, CommissionPerMillionUsd: 0, StopLevelPips: 50, Source: "replay");
+                0.01, 2_000_000, 1000, [1, 2, 5, 10, 20], AllowOpen: true, AllowShort: true, MinStopLossPct: 0, MaxStopLossPct: 0, Notes: "replay");
 
         var broker = new BacktestBroker(catalogue.Values, settings.StartingBalance, settings.SlippagePips, settings.OvernightPipsPerDay);
         Dictionary<string, SymbolSeries> series = new(StringComparer.OrdinalIgnoreCase);
@@ -48,7 +48,7 @@ public static class BasketBacktest
         {
             // Each series keeps at most 2,000 bars of 15 minutes, so indicators see a rolling
             // window of about three weeks.
-            series[symbol] = new SymbolSeries(catalogue[symbol], TimeSpan.FromMinutes(15), maxBars: 2_000);
+            series[symbol] = new SymbolSeries(catalogue[symbol], TimeSpan.FromMinutes(15), capacity: 2_000);
             cursor[symbol] = 0;
         }
 
@@ -99,7 +99,7 @@ public static class BasketBacktest
                 {
                     // Example: with a pip of 0.0001 and floor plus markup of 1 pip, bid 1.10000
                     // and ask 1.10006 become 1.09998 and 1.10008 around the mid of 1.10003.
-                    BidAskBar floored = Floor(in bars[index], settings, catalogue[symbol]);
+                    BidAskBar floored = Floor(bars[index], settings, catalogue[symbol]);
                     fresh[symbol] = floored;
                     cursor[symbol] = index + 1;
                     open.Add(new QuoteSnapshot(catalogue[symbol].Id, stamp, floored.BidOpen, floored.AskOpen, true));
@@ -197,7 +197,7 @@ public static class BasketBacktest
             if (slot.Position is not { } p || !slot.A.HasQuote || !slot.B.HasQuote) continue;
             // The close is priced at the broker's current time and equity, with the configured
             // leverage.
-            ExitOutcome outcome = executor.CloseAsync(Context(slot, broker.Now, broker, broker.Equity, peak, slots, false, config.OrderLeverage), p, "fine dei dati").GetAwaiter().GetResult();
+            ExitOutcome outcome = executor.CloseAsync(Context(slot, broker.Now, broker, broker.Equity, peak, slots, false, config.OrderLeverage), p, "fine dei dati", CancellationToken.None).GetAwaiter().GetResult();
             trades.Add(new BacktestTrade(slot.Name, p.OpenedUtc, broker.Now, p.BuyCross, p.EntryZ, slot.PendingZ,
                 outcome.RealizedPnlUsd, outcome.PipsTotal, p.EntryCostPips, p.Adds, p.BarsHeld, "end_of_data", p.EquityAtEntry));
             slot.Position = null;
@@ -290,7 +290,7 @@ public static class BasketBacktest
         {
             case DecisionKind.Enter:
                 if (slot.Position != null) return;
-                EntryOutcome entry = executor.OpenAsync(ctx, decision, preset).GetAwaiter().GetResult();
+                EntryOutcome entry = executor.OpenAsync(ctx, decision, preset, CancellationToken.None).GetAwaiter().GetResult();
                 // A failed entry leaves the slot flat.
                 if (entry.Ok) slot.Position = entry.Position;
                 break;
@@ -298,11 +298,11 @@ public static class BasketBacktest
                 if (slot.Position == null) return;
                 // The outcome of an add is discarded; the position object itself is passed to the
                 // executor through ctx.
-                _ = executor.AddAsync(ctx, decision).GetAwaiter().GetResult();
+                _ = executor.AddAsync(ctx, decision, CancellationToken.None).GetAwaiter().GetResult();
                 break;
             case DecisionKind.Exit:
                 if (slot.Position is not { } p) return;
-                ExitOutcome outcome = executor.CloseAsync(ctx, p, decision.Motivazione).GetAwaiter().GetResult();
+                ExitOutcome outcome = executor.CloseAsync(ctx, p, decision.Motivazione, CancellationToken.None).GetAwaiter().GetResult();
                 // The trade's reason is the decision's first reason code, or "exit" when there is
                 // none.
                 trades.Add(new BacktestTrade(slot.Name, p.OpenedUtc, t, p.BuyCross, p.EntryZ, slot.PendingZ,

@@ -62,32 +62,32 @@ public static class DatasetStats
         return new DatasetSummary(
             ComputedUtc: computedUtc,
             DatasetHash: datasetHash,
-            TotalRows: all.Count,
+            ClosedRows: all.Count,
             LabelledRows: n,
             WithoutEntryRow: withoutEntryRow,
             EntryRowsWithoutFeatures: entryRowsWithoutFeatures,
             LoneLegRows: all.Count(r => r.IsLoneLeg),
-            Corrected: all.Count(r => r.Corrected),
-            Unverified: all.Count(r => r.Unverified),
+            CorrectedRows: all.Count(r => r.Corrected),
+            UnverifiedRows: all.Count(r => r.Unverified),
             Wins: wins,
             Losses: n - wins,
             WinRate: n == 0 ? double.NaN : (double)wins / n,
-            PnlSumUsd: pnl.Sum(),
-            PnlMeanUsd: pnl.Length == 0 ? double.NaN : pnl.Average(),
-            PnlMedianUsd: Quantile(pnl, 0.5),
-            Pnl05PctileUsd: Quantile(pnl, 0.05),
-            OldestUtc: training.Count == 0 ? null : training.Min(r => r.OpenedUtc),
-            NewestUtc: training.Count == 0 ? null : training.Max(r => r.ClosedUtc),
+            PnlNetUsd: pnl.Sum(),
+            MeanPnlUsd: pnl.Length == 0 ? double.NaN : pnl.Average(),
+            MedianPnlUsd: Quantile(pnl, 0.5),
+            P5PnlUsd: Quantile(pnl, 0.05),
+            FirstOpenedUtc: training.Count == 0 ? null : training.Min(r => r.OpenedUtc),
+            LastClosedUtc: training.Count == 0 ? null : training.Max(r => r.ClosedUtc),
             DemoClosed: all.Count(r => r.HasLabel && !r.IsLoneLeg && IsDemo(r.Mode)),
-            DemoTarget: target,
-            DemoProgress: progress,
+            ActivationTarget: target,
+            ActivationProgress: progress,
             ByMode: [.. training
                     .GroupBy(r => r.Mode.Length > 0 ? r.Mode : UnknownKey)
                     .Select(g => new KeyCount(g.Key, g.Count()))
                 .OrderByDescending(k => k.Count)
                 .ThenBy(k => k.Key, StringComparer.Ordinal)],
             ByBasket: Group(training, r => r.Basket),
-            ByVectorPreset: Group(training, r => r.Preset),
+            ByPreset: Group(training, r => r.Preset),
             ByExitReason: Group(training, r => r.ExitReason),
             LabelsSuspect: suspect,
             why);
@@ -285,10 +285,10 @@ public static class ActivationRules
             }.Where(s => s is not null));
 
         return new ActivationChecklist(
-            WouldActivate: wouldActivate,
-            DatasetReady: forwardOk,
+            PassesWalkForward: wouldActivate,
+            PassesAdr0006: forwardOk,
             OperatorEnabled: operatorEnabled,
-            MissingReason: reason,
+            Motivazione: reason,
             Items: items);
     }
 

@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using Selvedex.Core.Engine;
 using Selvedex.Core.Ml;
 
 namespace Selvedex.Core.Baskets.Learning;
@@ -49,7 +48,7 @@ public static class LearningJson
         ArgumentNullException.ThrowIfNull(r);
         w.WriteNumber("schema", CycleFileSchema);
         TimeOrNull(w, "generatedUtc", r.GeneratedUtc);
-        w.WriteString("source", r.Source == DataSource.Engine ? "engine" : "disk");
+        w.WriteString("source", r.Source == LearningSource.Disk ? "disk" : "engine");
         w.WriteString("engineState", r.EngineState);
         WriteStatus(w, "status", r.Status);
         // Optional sections are written as an explicit JSON null rather than left out, so the

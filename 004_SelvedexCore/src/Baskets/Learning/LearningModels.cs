@@ -6,8 +6,6 @@
  */
 using System.Globalization;
 
-using Selvedex.Core.StrategyBot;
-
 namespace Selvedex.Core.Baskets.Learning;
 
 public sealed record LearningStatus(

@@ -4,7 +4,6 @@
  * label timestamp, labelled row count and volatility model name. Required members must be set in
  * the object initializer.
  */
-using Selvedex.Core.Baskets.Rebalancing.Baskets;
 
 namespace Selvedex.Core.Baskets.Learning;
 

@@ -33,13 +33,13 @@ public static class LearningRows
         double scale = s.Ratio;
         return new BasketVolRow(
             Bars: s.Bars,
-            Model: s.ActiveModel,
+            ActiveModel: s.ActiveModel,
             EwmaSigma: s.EwmaSigma,
             HarSigma: s.HarSigma,
             ForecastSigma: s.ForecastSigma,
-            Average30d: s.Average30dSigma,
-            RatioVsAverage30d: scale,
-            VolScale: double.IsFinite(scale) ? Math.Clamp(scale, volScaleMin, volScaleMax) : double.NaN,
+            Average30dSigma: s.Average30dSigma,
+            VolRatio: scale,
+            ZInScale: double.IsFinite(scale) ? Math.Clamp(scale, volScaleMin, volScaleMax) : double.NaN,
             RmseEwma: s.RmseEwma,
             RmseHar: s.RmseHar,
             Scored: s.Scored,
@@ -63,10 +63,10 @@ public static class LearningRows
         // High is sorted[6].
         return sorted.Length >= 9
             ? new VolatilityContextSummary(
-                Count: history.Count,
-                Low: sorted[sorted.Length / 3],
-                High: sorted[2 * sorted.Length / 3])
-            : new VolatilityContextSummary(Count: history.Count, Low: double.NaN, High: double.NaN);
+                HistoryCount: history.Count,
+                TercileLow: sorted[sorted.Length / 3],
+                TercileHigh: sorted[2 * sorted.Length / 3])
+            : new VolatilityContextSummary(HistoryCount: history.Count, TercileLow: double.NaN, TercileHigh: double.NaN);
     }
 
     /// <summary>Etichetta leggibile del punto in cui il punteggio è stato letto.</summary>
@@ -100,15 +100,15 @@ public static class LearningRows
         // through even when it is NaN. Top takes the five leading features from a list that may be
         // empty.
         return new BasketLearningRow(
-            Name: name,
+            Basket: name,
             Cross: cross,
             Enabled: enabled,
             State: state,
-            Pml: pMl,
-            PmlUtc: haveScore ? pMlUtc : null,
-            Kind: haveScore ? kind : string.Empty,
-            BelowMin: haveScore && pMl < pMin,
-            Top: OnlineLogistic.Top(features, 5),
+            PMl: pMl,
+            PMlUtc: haveScore ? pMlUtc : null,
+            PMlKind: haveScore ? kind : string.Empty,
+            WouldBeFiltered: haveScore && pMl < pMin,
+            TopContributions: OnlineLogistic.Top(features, 5),
             Features: features,
             Vol: vol)
         {

@@ -72,7 +72,7 @@ public static class LearningSchedule
             Due: runsInBot && next is { } due && nowUtc >= due,
             Running: run.Running,
             RunningSinceUtc: run.RunningSinceUtc,
-            Phase: run.Phase,
+            RunningPhase: run.Phase,
             LastDurationMs: run.LastDurationMs ?? lastCycle?.DurationMs,
             LastError: run.LastError,
             LastTrigger: run.LastTrigger.Length > 0 ? run.LastTrigger : lastCycle?.Trigger ?? string.Empty);

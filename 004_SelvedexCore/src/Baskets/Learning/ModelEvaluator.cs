@@ -169,8 +169,8 @@ public static class ModelEvaluator
         // The standardizer is fitted on fitting rows only, so holdout rows never set it.
         net.FitStandardizer(lo.Select(i => ordered[i].Features).ToList());
         var xLo = new double[lo.Count][]; var yLo = new int[lo.Count];
-        for (int i = 0; i < lo.Count; i++) { xLo[i] = net.Standardize(ordered[lo[i]].Features); yLo[i] = ordered[lo[i]].Label; }
-        double[][] xHi = hi.Select(i => net.Standardize(ordered[i].Features)).ToArray();
+        for (int i = 0; i < lo.Count; i++) { xLo[i] = net.Standardize(ordered[lo[i]].Features, false); yLo[i] = ordered[lo[i]].Label; }
+        double[][] xHi = hi.Select(i => net.Standardize(ordered[i].Features, false)).ToArray();
         int[] yHi = hi.Select(i => ordered[i].Label).ToArray();
         var rng = new Random(seed);
         var best = net.Clone();
@@ -187,7 +187,7 @@ public static class ModelEvaluator
                 int size = Math.Min(batch, idx.Length - from);
                 var xb = new double[size][]; var yb = new int[size];
                 for (int i = 0; i < size; i++) { xb[i] = xLo[idx[from + i]]; yb[i] = yLo[idx[from + i]]; }
-                net.TrainBatchRaw(xb, yb);
+                net.TrainBatchRaw(xb, yb, learningRate: 1e-3);
             }
             // Without a holdout the last epoch's weights are kept.
             if (xHi.Length == 0) continue;

@@ -6,7 +6,6 @@
  * per-feature contributions into named rows. ToJson and FromJson round-trip the weights, bias,
  * counters and standardizer state.
  */
-using Selvedex.Analytics.Online;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;

@@ -83,7 +83,7 @@ public static class RollingMetrics
             lastOutcomes10,
             last10Probabilities,
             last10Outcomes,
-            new ReadOnlyArray<AucPoint>([.. history]),
+            history.ToArray(),
             count > 0 ? Classification.Calibration(last10Probabilities, last10Outcomes, 10) : new List<CalibrationBin>());
     }
 

@@ -79,7 +79,7 @@ public sealed class ThompsonBandit
         var list = new List<BanditArm>(_contexts * 3);
         for (int c = 0; c < _contexts; c++)
         {
-            // Preset col belief atteso più alto per questo contesto: IsLeading. È ciò che il
+            // Preset col belief atteso più alto per questo contesto: BestInContext. È ciò che il
             // bandit proporrebbe a questo contesto di volatilità senza esplorare.
             var means = new[] { _alpha[c, 0] / (_alpha[c, 0] + _beta[c, 0]), _alpha[c, 1] / (_alpha[c, 1] + _beta[c, 1]), _alpha[c, 2] / (_alpha[c, 2] + _beta[c, 2]) };
             // ArgMax keeps the lowest index on ties, so with no data all means are 0.5 and arm 0
@@ -93,14 +93,14 @@ public sealed class ThompsonBandit
                 int wins = (int)Math.Round(Math.Max(0, a - 1));
                 int losses = (int)Math.Round(Math.Max(0, b - 1));
                 int pulls = wins + losses;
-                // IsLeading also needs recorded outcomes, so an untouched arm never leads even
+                // BestInContext also needs recorded outcomes, so an untouched arm never leads even
                 // when it wins the tie.
                 list.Add(new BanditArm(c, ContextLabel(c), ((PresetName)p).ToString(),
                     a, b, wins, losses, pulls,
                     means[p],
                     BetaDistribution.Quantile(0.025, a, b),
                     BetaDistribution.Quantile(0.975, a, b),
-                    IsLeading: p == argmax && pulls > 0));
+                    BestInContext: p == argmax && pulls > 0));
             }
         }
         return list;
@@ -112,9 +112,9 @@ public sealed class ThompsonBandit
                ExplorationCap: ExplorationCap,
                Choices: _choices,
                Explorations: _explorations,
-               ExplorationRate: _choices > 0 ? (double)_explorations / _choices : double.NaN,
+               ExplorationShare: _choices > 0 ? (double)_explorations / _choices : double.NaN,
                CurrentPreset: currentPreset,
-               IdleFrozen: false, // impostato dal chiamante
+               Applied: false, // impostato dal chiamante
                RewardsSuspect: rewardsSuspect,
                Arms: Arms(),
                LastProposal: lastProposal);
