@@ -53,7 +53,7 @@ public sealed record BasketView
     public string Intent { get; init; } = string.Empty;
 
     /// <summary>Ultima consegna del basket.</summary>
-    public DecisionView LastDecision { get; init; } = new();
+    public DecisionView? LastDecision { get; init; }
 
     /// <summary>Valutazione live dalle quote in cache.</summary>
     public BasketEvaluation Evaluation { get; init; } = new();

@@ -475,10 +475,10 @@ public sealed partial class BotSupervisor : IAsyncDisposable
     /// </summary>
     async Task ShutdownCommandAsync(IEngine engine, bool close, string? busy)
     {
-        // The Detail text is the only thing that tells the engine whether to close baskets.
+        // The Argument text is the only thing that tells the engine whether to close baskets.
         var command = new EngineCommand(
             EngineCommandKind.Shutdown,
-            Detail: close ? "chiudi" : string.Empty,
+            Argument: close ? EngineCommand.CloseAll : string.Empty,
             Reason: close ? "arresto del motore (closeOnShutdown)" : "arresto del motore");
         var budget = ShutdownBudget;
         // The budget is read once, so the time in the timeout message matches the time actually

@@ -6,6 +6,7 @@
  */
 using System.Globalization;
 using Selvedex.Core.News;
+using Selvedex.Engine.Baskets;
 
 namespace Selvedex.Engine;
 

@@ -5,9 +5,6 @@
  * HeartbeatFresh combines an EngineStatus with the heartbeat helpers, so every rule must be given
  * the same nowUtc to agree.
  */
-using Selvedex.Engine.Api;
-using Selvedex.Engine.Operations;
-
 namespace Selvedex.Engine
 {
     /// <summary>
@@ -25,7 +22,7 @@ namespace Selvedex.Engine
 
         /// <summary>Vero nei regimi <em>"in esecuzione"</em>, <em>"fermo"</em> ed <em>"errore"</em>:
         /// quelli in cui la vista corrente è significativa.</summary>
-        public bool Active => State is BotState.Running or BotState.Halted or BotState.Faulted;
+        public bool Active => State is BotState.Running or BotState.Faulted;
         /// <summary>
         /// Null outside the active states, so callers reading Live never see a view while the
         /// engine is Stopped.

@@ -1,8 +1,6 @@
 /*
- * Defines the read-only contract for every displayed or notified fact, and a synthetic
- * implementation that answers it from generated sample data. Several interface members have
- * default bodies that return null. An implementation that doesn't override them, such as the
- * sample one, therefore reports no cycle time, no bar and no profile stamp. SampleReadModel fixes
+ * A synthetic implementation of the read-only contract IBotReadModel (IBotReadModel.2.cs) that
+ * answers it from generated sample data. SampleReadModel fixes
  * an epoch when it is constructed. It then hands that epoch, the current time and the active
  * strategy to the SampleData generators. The view is cached per whole second and the history tails
  * for thirty seconds, both under one lock; building a view reads the history first.
@@ -11,80 +9,10 @@ using System.Globalization;
 using Selvedex.Core.Baskets;
 using Selvedex.Core.Baskets.History;
 using Selvedex.Core.Baskets.Learning;
-using Selvedex.Core.Intelligence;
 using Selvedex.Core.Notifications;
 using Selvedex.Engine.Settings;
 
 namespace Selvedex.Engine;
-
-/// <summary>
-/// Source of every human-readable fact shown or notified by the engine.
-/// <see cref="BotController"/> reads published snapshots and the latest
-/// completed bar; <see cref="SampleReadModel"/> returns synthetic data for
-/// smoke and design. Listings from eToro map at the adapter boundary, never
-/// in an interface.
-/// </summary>
-public interface IBotReadModel
-{
-    /// <summary>Last time the execution phase wrote this view as a complete cycle.</summary>
-    DateTime? LastCycleAtUtc => null;
-
-    /// <summary>Latest completed M15 decision bar, inclusive UTC ticks, or <c>null</c>.</summary>
-    long? LatestBarOpenedUtcTicks => null;
-
-    /// <summary>Closing time for <see cref="LatestBarOpenedUtcTicks"/>, or <c>null</c>.</summary>
-    DateTime? LatestBarClosedAtUtc => null;
-
-    /// <summary>Whether this model returns synthetic data instead of the live engine.</summary>
-    bool IsSample { get; }
-
-    /// <summary>Machine-state slice, including a missing active configuration.</summary>
-    EngineStatus Engine();
-
-    /// <summary>
-    /// Human-readable slice. If no completed cycle has been computed yet,
-    /// returns a live, neutral view clearly outside the soft-stale window.
-    /// </summary>
-    EngineView View(DateTime nowUtc);
-
-    /// <summary>Read-only economic context for the currencies currently configured.</summary>
-    ContextView Context();
-
-    /// <summary>
-    /// Current-configuration learning sample, including closed baskets whose
-    /// historical input timestamp is inconsistent with current guards and the
-    /// effective learning profile versions.
-    /// </summary>
-    LearningReport Learning(DateTime nowUtc);
-
-    /// <summary>
-    /// Source/version stamp for learning weekly aggregates and the latest
-    /// effective profile, independent of wall-clock sample age.
-    /// </summary>
-    string LearningStamp(DateTime nowUtc);
-
-    /// <summary>
-    /// Content stamp of whatever runs in a basket. A profile activated outside
-    /// the weekly cycle must be part of basket view versions and display
-    /// rebuild stamps, or the screen silently keeps the previous profile.
-    /// </summary>
-    string? LearningProfileStamp => null;
-
-    /// <summary>Bounded header learning summary; never loads baskets or ledger rows.</summary>
-    LearningHeadline LearningHeadline(DateTime nowUtc);
-
-    /// <summary>Telegram availability and delivery source; never sent a message here.</summary>
-    TelegramStatus Telegram();
-
-    /// <summary>Local configured/missing names. Adapter code never returns values.</summary>
-    SecretsSummary Secrets();
-
-    /// <summary>
-    /// Cached bounded history tails for this UI-owned view.
-    /// Position and order rows are deliberately separate slices.
-    /// </summary>
-    (IReadOnlyList<PositionRecord> Positions, IReadOnlyList<OrderRecord> Orders) History(DateTime nowUtc);
-}
 
 /// <summary>Synthetic stand-in for smoke/design only.</summary>
 public sealed class SampleReadModel : IBotReadModel

@@ -5,7 +5,6 @@
  * implementation overrides only what it tracks.
  */
 using Selvedex.Core.Baskets.Learning;
-using Selvedex.Engine.Api;
 
 namespace Selvedex.Engine
 {

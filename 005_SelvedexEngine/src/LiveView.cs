@@ -1,5 +1,5 @@
 /*
- * Immutable records hold dashboard snapshots of legs, pending orders and quotes. Only QuoteView
+ * Immutable records hold dashboard snapshots of positions, legs, pending orders and quotes. Only QuoteView
  * computes anything: it derives mid price and spread ratio from its stored fields, and returns NaN
  * whenever an input is missing.
  */
@@ -12,6 +12,47 @@ public sealed record LegVenueView(
 	double CurrentRate,
 	double Margin,
 	int Leverage);
+
+/// <summary>Open basket position for the dashboard: entry figures, limits and both legs.</summary>
+public sealed record PositionView(
+	string BasketId,
+	bool BuyCross,
+	DateTime OpenedUtc,
+	int BarsHeld,
+	int Adds,
+	double EntryZ,
+	double LastAddZ,
+	double EntryCostPips,
+	double TpPips,
+	double ZStop,
+	int MaxAdds,
+	double MaxLossUsd,
+	double AccruedFeesUsd,
+	double EquityAtEntry,
+	string EntryMotivazione,
+	int BarsWithBrokenCorrelation,
+	int BarsWithSpreadAnomaly,
+	LegView A,
+	LegView B);
+
+/// <summary>One leg of an open basket marked at its closing price; <see cref="Venue"/> is null
+/// when the broker reports none of its positions.</summary>
+public sealed record LegView(
+	string Leg,
+	string Symbol,
+	long InstrumentId,
+	bool IsBuy,
+	double Units,
+	double TotalUnits,
+	double EntryPrice,
+	double EntryFeesUsd,
+	double StopLossRate,
+	long[] PositionIds,
+	double Bid,
+	double Ask,
+	double Pips,
+	double PnlUsd,
+	LegVenueView? Venue);
 
 /// <summary>One not-yet-filled order.</summary>
 public sealed record PendingView(

@@ -34,8 +34,8 @@ public sealed record AccountPositionView(
     /// <summary>Origine come etichetta testuale.</summary>
     public string OriginName => Origin switch
     {
-        PositionOrigin.OwnedByBasket       => "basket",
-        PositionOrigin.OwnedButOrphanedBot => "orfana-bot",
+        PositionOrigin.Basket              => "basket",
+        PositionOrigin.OrphanBot           => "orfana-bot",
         _                                  => "esterna",
     };
 }

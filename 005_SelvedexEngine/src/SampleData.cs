@@ -243,7 +243,7 @@ public static class SampleData
             OpenBaskets = baskets.Count(b => b.IsOpen),
             PendingBaskets = baskets.Count(b => b.Pending is not null),
             PendingOrders = pendingOrders.Length,
-            OrphanLegs = positions.Count(p => p.Origin == PositionOrigin.BotOrphan),
+            OrphanLegs = positions.Count(p => p.Origin == PositionOrigin.OrphanBot),
             ForeignPositions = positions.Count(p => p.Origin == PositionOrigin.Foreign),
             Baskets = baskets,
             Quotes = fxQuotes,
@@ -306,8 +306,8 @@ public static class SampleData
         ];
         // Latency figures wave around 138 and 151 with amplitudes 22 and 6. The last error is
         // dated 47 minutes before the epoch, so it stays put while time advances.
-        var stats = new EtoroHttpStats(Math.Round(138 + Wave(t, 5, 22), 1), Math.Round(151 + Wave(t, 60, 6), 1), used, LastServerResidualSeconds: 3, DriftEvents: 0,
-            LastError: new ApiError(epoch.AddMinutes(-47), "GET api/v1/trading/info/trade/demo/history: nessuna risposta entro il timeout"), Budgets: budgets);
+        var stats = new EtoroHttpStats(Math.Round(138 + Wave(t, 5, 22), 1), Math.Round(151 + Wave(t, 60, 6), 1), used, Failures: 3, ConsecutiveFailures: 0,
+            LastError: new ApiError(epoch.AddMinutes(-47), "GET api/v1/trading/info/trade/demo/history: nessuna risposta entro il timeout"), Quotas: budgets);
         return new ApiView(@"connesso", "https://public-api.etoro.com", Math.Round(0.4 + Wave(t, 90, 0.1), 2), 5, 0, now.AddSeconds(-(t % 3)), stats);
     }
 
@@ -328,9 +328,9 @@ public static class SampleData
         var basketId = OpenBasketId(epoch);
         return
         [
-            Position(3104555001, "EURUSD", false, 43000, 1.15612, epoch.AddMinutes(-90), 1.6, q, mid, PositionOrigin.Model, "EURUSD/USDCHF", basketId, "A", "gamba di un basket noto"),
-            Position(3104555002, "USDCHF", false, 49000, 0.81950, epoch.AddMinutes(-90), 1.8, q, mid, PositionOrigin.Model, "EURUSD/USDCHF", basketId, "B", "gamba di un basket noto"),
-            Position(3104551234, "NZDUSD", true, 12000, 0.58321, epoch.AddDays(-2).AddHours(-3), 0.95, q, mid, PositionOrigin.BotOrphan, "NZDUSD/EURNZD", string.Create(CultureInfo.InvariantCulture, $"B{epoch.AddDays(-2).AddHours(-3):yyyyMMddHHmm}00-NZDUSDEURNZD"), "", string.Create(CultureInfo.InvariantCulture, $"firma del bot: ingresso di NZDUSD/EURNZD alle {epoch.AddDays(-2).AddHours(-3):HH:mm}:11 UTC (3 s), unità coerenti")),
+            Position(3104555001, "EURUSD", false, 43000, 1.15612, epoch.AddMinutes(-90), 1.6, q, mid, PositionOrigin.Basket, "EURUSD/USDCHF", basketId, "A", "gamba di un basket noto"),
+            Position(3104555002, "USDCHF", false, 49000, 0.81950, epoch.AddMinutes(-90), 1.8, q, mid, PositionOrigin.Basket, "EURUSD/USDCHF", basketId, "B", "gamba di un basket noto"),
+            Position(3104551234, "NZDUSD", true, 12000, 0.58321, epoch.AddDays(-2).AddHours(-3), 0.95, q, mid, PositionOrigin.OrphanBot, "NZDUSD/EURNZD", string.Create(CultureInfo.InvariantCulture, $"B{epoch.AddDays(-2).AddHours(-3):yyyyMMddHHmm}00-NZDUSDEURNZD"), "", string.Create(CultureInfo.InvariantCulture, $"firma del bot: ingresso di NZDUSD/EURNZD alle {epoch.AddDays(-2).AddHours(-3):HH:mm}:11 UTC (3 s), unità coerenti")),
             Position(3104549876, "GBPUSD", true, 20000, 1.33810, epoch.AddDays(-5), 2.1, q, mid, PositionOrigin.Foreign, "", "", "", "nessun basket, nessun ordine del registro, nessuna decisione del ledger coerente"),
             Position(3104540001, "USDJPY", false, 15000, 149.10, epoch.AddDays(-9), 3.4, q, mid, PositionOrigin.Foreign, "", "", "", "nessun basket, nessun ordine del registro, nessuna decisione del ledger coerente")
         ];
@@ -430,7 +430,7 @@ public static class SampleData
 
         PositionView? open = null;
         PendingView? pending = null;
-        var state = BasketState.Flat;
+        var state = BasketState.Idle;
         // The ML features use placeholder series, unit pip values and the fixed balance as equity.
         // Only the context features, volatility and evaluation carry basket-specific data. The z <
         // 0 flag matches the pending scenario, where a negative z buys the cross.
@@ -494,7 +494,7 @@ public static class SampleData
                 var pendingSince = now.AddSeconds(-(95 + (t % 240)));
                 pending = new PendingView("A", PendingBasketId(epoch), true, pendingSince, 21000, 23000, z, false);
                 // Only leg A is awaiting its result, so the state marks the first leg as pending.
-                state = BasketState.PendingLegA;
+                state = BasketState.PendingA;
                 intent = F($"IN ATTESA dell'esito della gamba A (ordine nel registro dalle {pendingSince:HH:mm:ss} UTC)");
                 break;
 
@@ -835,7 +835,7 @@ public static class SampleData
                 // Every basket leg gets an executed, confirmed order with the same units, price
                 // and fees. The broker order id is derived from the position id modulo one
                 // million.
-                orders.Add(new OrderRecord(opened, RunId, "Demo", pair, basket, symbol, Instruments.First(x => x.Symbol == symbol).Id, direction, i == 0 ? OrderLeg.Leg1 : OrderLeg.Leg2, 40000 + i * 6000, 40000 + i * 6000, open, open, 0.1, "Executed", 3, OrderResolution.Confirmed, 90000000 + (id % 1000000), id, string.Create(CultureInfo.InvariantCulture, $"sample-{id}"), fees, "risolto", "eseguito"));
+                orders.Add(new OrderRecord(opened, RunId, "Demo", pair, basket, symbol, Instruments.First(x => x.Symbol == symbol).Id, direction, i == 0 ? OrderLeg.A : OrderLeg.B, 40000 + i * 6000, 40000 + i * 6000, open, open, 0.1, "Executed", 3, OrderResolution.Filled, 90000000 + (id % 1000000), id, string.Create(CultureInfo.InvariantCulture, $"sample-{id}"), fees, "risolto", "eseguito"));
             }
         }
 
@@ -1070,7 +1070,7 @@ public static class SampleData
             var volumn = ThompsonBandit.VolatilityContext(b.Vol.ForecastSigma, core.VolHistory);
             // A basket is reported as disabled only when it is disabled, flat, and has no position
             // or pending order. Every other case reports its actual state.
-            var state = b.Enabled || b.Position is not null || b.Pending is not null || b.State != BasketState.Flat ? b.State.ToString() : "Disabled";
+            var state = b.Enabled || b.Position is not null || b.Pending is not null || b.State != BasketState.Idle ? b.State.ToString() : "Disabled";
             // The decision time is one minute before the position opened, the pending order's
             // decision time, or the current bar close, in that order of preference.
             var decidedAt = b.Position is { } position ? position.OpenedUtc.AddMinutes(-1)

@@ -13,7 +13,6 @@ using Selvedex.Core.Baskets;
 using Selvedex.Core.Baskets.Data;
 using Selvedex.Core.Baskets.Learning;
 using Selvedex.Core.Broker;
-using Selvedex.Core.Models;
 using Selvedex.Core.Notifications;
 using Selvedex.Engine.Logging;
 
@@ -85,9 +84,9 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
         {
             // Re-checked just before: between computing the batch and executing
             // each entry the account is refreshed together with the basket of the previous entries.
-            if (slot.State != BasketState.Flat || slot.Position is not null
+            if (slot.State != BasketState.Idle || slot.Position is not null
                 || !BasketSlotPolicy.MayExecute(slot.Enabled, DecisionKind.Enter)) continue;
-            if (!first) await RefreshAccountAsync(double.NaN, ct, record: false).ConfigureAwait(false);
+            if (!first) await RefreshAccountAsync(double.NaN, ct, rebase: false).ConfigureAwait(false);
             first = false;
             // The context is rebuilt at the current time, but the model probability is the one
             // scored at bar close rather than a new score; only MlActive is recomputed.
@@ -122,7 +121,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
 
         // A write failure is logged and processing continues, so the quality check below still
         // runs.
-        try { BidAskBarCsv.Append(Path.Combine(_marketDir, BidAskBarCsv.FileName(s.Symbol)), bar); }
+        try { BidAskBarCsv.AppendNewer(Path.Combine(_marketDir, BidAskBarCsv.FileName(s.Symbol)), [bar]); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         { Log.Warn($"[{s.Symbol}] barra non salvata: {ex.Message}"); }
 
@@ -158,13 +157,13 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
     {
         // Busy slots and slots in a transition state are not evaluated at all, so no decision is
         // recorded for that bar.
-        if (slot.Busy || slot.State is BasketState.Opening or BasketState.Adding or BasketState.Closing ||
+        if (slot.Busy || slot.State is BasketState.Entering or BasketState.Adding or BasketState.Exiting ||
             BasketLifecycle.IsPending(slot.State))
         {
             if (BasketLifecycle.IsPending(slot.State))
             {
-                // Names leg A for PendingOpen and leg B for any other pending state.
-                slot.Intent = $"IN ATTESA dell'esito della gamba {(slot.State == BasketState.PendingOpen ? "A" : "B")} (ordine nel registro dal {slot.Pending?.DecidedUtc:HH:mm:ss} UTC)";
+                // Names leg A for PendingA and leg B for any other pending state.
+                slot.Intent = $"IN ATTESA dell'esito della gamba {(slot.State == BasketState.PendingA ? "A" : "B")} (ordine nel registro dal {slot.Pending?.DecidedUtc:HH:mm:ss} UTC)";
             }
             return;
         }
@@ -435,4 +434,8 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
             return (double.NaN, double.NaN);
         }
     }
+
+    /// <summary>Markup and overnight of a cost estimate, in pips of the series' symbol.</summary>
+    private (double, double) ToMarkupPips(SymbolSeries s, CostEstimate c, double units)
+        => CostInPips(c, units, s.Symbol);
 }

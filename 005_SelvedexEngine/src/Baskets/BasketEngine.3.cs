@@ -43,7 +43,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
             // vector, slot.PMl and the explanation.
             if (slot.LastFeatures is { } vector)
                 Learner.RememberEntry(basketId, vector, slot.PMl, DateTime.UtcNow, slot.Explained);
-            Transition(slot, BasketState.Posizione);
+            Transition(slot, BasketState.Open);
             // All position ids of both legs are added to the known set. CloseBasket and the unwind
             // path remove them again.
             _knownPositions.UnionWith(newPos.A.AllPositionIds);
@@ -91,9 +91,9 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
         {
             slot.Pending = pending;
             slot.PositionBasketId = basketId;
-            // A pending second leg gets its own state, InAttesaGambaB. Any other pending leg maps
-            // to InAttesa.
-            Transition(slot, outcome.PendingLeg == PendingLeg.B ? BasketState.InAttesaGambaB : BasketState.InAttesa);
+            // A pending second leg gets its own state, PendingB. Any other pending leg maps
+            // to PendingA.
+            Transition(slot, outcome.PendingLeg == PendingLeg.B ? BasketState.PendingB : BasketState.PendingA);
             // Only a leg A that already has a positive position id is registered as known.
             if (pending.LegA is { PositionId: > 0 } eventualA) _knownPositions.Add(eventualA.PositionId);
             slot.Intent = "IN ATTESA — " + outcome.Error;
@@ -149,7 +149,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
             {
                 // La posizione orfana è aperta: il basket resta protetto finché la riconciliazione
                 // non la ricollega o la riesce a chiudere.
-                Transition(slot, BasketState.Errore);
+                Transition(slot, BasketState.Error);
                 _entriesBlocked = "gamba orfana su " + slot.Name + ": serve una riconciliazione";
             }
         }
@@ -161,18 +161,18 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
     private async Task ExecuteAddAsync(BasketSlot slot, BasketContext ctx, BasketDecision d, CancellationToken ct)
     {
         // An add is silently skipped while stopping or during a switch block. It is also skipped
-        // unless the slot holds a position in state Posizione.
-        if (_stopping || _switchBlock is not null || slot.Position is null || slot.State != BasketState.Posizione) return;
-        Transition(slot, BasketState.Aggiunta);
+        // unless the slot holds a position in state Open.
+        if (_stopping || _switchBlock is not null || slot.Position is null || slot.State != BasketState.Open) return;
+        Transition(slot, BasketState.Adding);
         // Busy is set after the transition and cleared in finally on every path, including
         // cancellation.
         slot.Busy = true;
         try
         {
             var outcome = await _executor.AddAsync(ctx, d, ct).ConfigureAwait(false);
-            // The state goes back to Posizione before the result is checked, whether the add
+            // The state goes back to Open before the result is checked, whether the add
             // succeeded or not.
-            Transition(slot, BasketState.Posizione);
+            Transition(slot, BasketState.Open);
             if (outcome.Ok)
             {
                 // The legs' id lists are read again after the add, so any ids they now hold are
@@ -203,9 +203,9 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Cancellation is not caught here and propagates after finally clears Busy. Any other
-            // exception is logged and the slot returns to Posizione.
+            // exception is logged and the slot returns to Open.
             Log.Error($"[{slot.Name}] aggiunta fallita", ex);
-            Transition(slot, BasketState.Posizione);
+            Transition(slot, BasketState.Open);
         }
         finally { slot.Busy = false; }
     }
@@ -214,10 +214,10 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
         string reasonCode, CancellationToken ct)
     {
         var p = slot.Position;
-        // Exit is allowed from Posizione or Errore, so a basket left in Errore by an incomplete
+        // Exit is allowed from Open or Error, so a basket left in Error by an incomplete
         // close can be closed again. The position is read before the await.
-        if (p is null || slot.State is not (BasketState.Posizione or BasketState.Errore)) return;
-        Transition(slot, BasketState.InUscita);
+        if (p is null || slot.State is not (BasketState.Open or BasketState.Error)) return;
+        Transition(slot, BasketState.Exiting);
         slot.Busy = true;
         try
         {
@@ -228,9 +228,9 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
             }
             else
             {
-                // An incomplete close keeps slot.Position, sets Errore and blocks new entries
+                // An incomplete close keeps slot.Position, sets Error and blocks new entries
                 // engine-wide until the issue is resolved.
-                Transition(slot, BasketState.Errore);
+                Transition(slot, BasketState.Error);
                 _entriesBlocked = "chiusura incompleta su " + slot.Name + ": " + outcome.Error;
                 slot.Intent = "ERRORE — " + outcome.Error;
                 Log.Error($"[{slot.Name}] chiusura incompleta: {outcome.Error}. Nuove entrate bloccate "
@@ -240,9 +240,9 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             Log.Error($"[{slot.Name}] chiusura fallita", ex);
-            // An exception sets Errore but, unlike an incomplete close, does not set
+            // An exception sets Error but, unlike an incomplete close, does not set
             // _entriesBlocked.
-            Transition(slot, BasketState.Errore);
+            Transition(slot, BasketState.Error);
         }
         finally { slot.Busy = false; }
     }
@@ -278,7 +278,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
         // VolContextAtClose runs here on every close. It adds the forecast to the volatility
         // history even when the close is later skipped as already recorded.
         var settlement = new PendingSettlement(PnlCorrectionRecord.KeyOf(row), row, unknowing,
-            x.RealizedPnlUsd, x.ClosedUtc, IsLoneLeg: true, VolContextAtClose(slot),
+            x.RealizedPnlUsd, x.ClosedUtc, Learn: true, VolContextAtClose(slot),
             "Basket chiuso: " + slot.Name, settled);
 
         // Skipping needs at least one positive id. A close with no ids never counts as already
@@ -322,9 +322,9 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
         }
         slot.Position = null;
         slot.PositionBasketId = string.Empty;
-        // Passing through InRegolazione before Idle keeps the lifecycle sequence; each Transition
+        // Passing through Closed before Idle keeps the lifecycle sequence; each Transition
         // publishes the view.
-        Transition(slot, BasketState.InRegolazione);
+        Transition(slot, BasketState.Closed);
         Transition(slot, BasketState.Idle);
         slot.Intent = "chiuso (" + reasonCode + "): " + pnlTxt;
         SaveState();

@@ -295,19 +295,19 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
         }
         else
         {
-            // Both PnlUsd and ProfitUsd carry the estimate; pips, MAE and MFE are NaN because no
-            // fills are known. Detail appends the marks of the unrecorded legs after the reason.
+            // Both PnlGrossUsd and PnlNetUsd carry the estimate; pips, cost and slippage are NaN
+            // because no fills are known. Motivazione appends the marks of the unrecorded legs after the reason.
             var row = new BasketOutcomeRow(
-                ExitKey: slot.PositionBasketId, RunId: _runId, Basket: slot.Name, Env: ModeLabel,
+                BasketId: slot.PositionBasketId, RunId: _runId, Basket: slot.Name, Mode: ModeLabel,
                 Preset: EntryPresetOf(p),
                 OpenedUtc: p.OpenedUtc, ClosedUtc: exitUtc,
                 BuyCross: p.BuyCross, EntryZ: p.EntryZ, ExitZ: slot.LastEvaluation.Z,
-                PnlUsd: estimated, ProfitUsd: estimated, PnlPips: double.NaN,
-                CostPips: p.EntryCostPips, Mae: double.NaN, Mfe: double.NaN,
+                PnlGrossUsd: estimated, PnlNetUsd: estimated, PipsGross: double.NaN,
+                CostPips: p.EntryCostPips, CostUsd: double.NaN, SlippagePips: double.NaN,
                 Adds: p.Adds, BarsHeld: p.BarsHeld,
                 ExitReason: exitReason, EquityAtEntry: p.EquityAtEntry,
-                ModelProb: slot.PMl,
-                Detail: reason + " | " + PositionMap.Mark(missing));
+                PMlAtEntry: slot.PMl,
+                Motivazione: reason + " | " + PositionMap.Mark(missing));
             // The settlement key is derived from the row itself. The notification title depends on
             // whether the broker closed the basket.
             EnqueueSettlement(new PendingSettlement(PnlCorrectionRecord.KeyOf(row), row, missing, estimated,

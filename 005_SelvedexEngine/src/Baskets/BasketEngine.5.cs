@@ -14,9 +14,6 @@ using Selvedex.Core.Baskets;
 using Selvedex.Core.Baskets.History;
 using Selvedex.Core.Baskets.Learning;
 using Selvedex.Core.Broker;
-using Selvedex.Core.Common;
-using Selvedex.Core.Infrastructure;
-using Selvedex.Core.Strategy;
 using Selvedex.Engine.Logging;
 using Selvedex.Etoro;
 
@@ -483,7 +480,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
             double pip = _seriesById.TryGetValue(position.InstrumentId, out var series) ? series.Instrument.Pip : double.NaN;
             var (basketId, legName) = legs.GetValueOrDefault(position.PositionId, (string.Empty, string.Empty));
             // An orphan that no slot claims still gets a basket id from the origins classifier.
-            if (basketId.Length == 0 && classified.Origin == PositionOrigin.Orphan)
+            if (basketId.Length == 0 && classified.Origin == PositionOrigin.OrphanBot)
                 basketId = _origins.Classify(position.PositionId).BasketId;
             rows.Add(new AccountPositionView(position, symbol, pip, classified.Origin, classified.Basket, basketId,
                 legName, classified.Reason));

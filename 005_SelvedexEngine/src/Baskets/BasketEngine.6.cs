@@ -1,6 +1,6 @@
 /*
  * Opens an idle basket by sending its entry through the executor under a time-stamped order tag.
- * The slot goes to Opening and is marked busy for the whole attempt. An execution error puts the
+ * The slot goes to Entering and is marked busy for the whole attempt. An execution error puts the
  * slot in Error and blocks further entries.
  */
 using System.Globalization;
@@ -18,14 +18,14 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
     /// Apre un basket libero sulla decisione data. Un errore di esecuzione
     /// porta la seduta in errore e blocca le nuove aperture.
     /// </summary>
-    private async Task OpenSlotAsync(BasketSlot slot, BasketContext ctx, BasketDecision d, CancellationToken ct)
+    private async Task ExecuteEntryAsync(BasketSlot slot, BasketContext ctx, BasketDecision d, CancellationToken ct)
     {
         // Does nothing while stopping, during a switch block, or when the slot already has a
         // position or isn't idle.
         if (_stopping || _switchBlock != null || slot.Position != null || slot.State != BasketState.Idle)
             return;
 
-        Transition(slot, BasketState.Opening);
+        Transition(slot, BasketState.Entering);
         slot.Busy = true;
         try
         {

@@ -9,24 +9,15 @@
  */
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
-using Selvedex.Core.Account;
-using Selvedex.Core.Backtest;
 using Selvedex.Core.Baskets;
-using Selvedex.Core.Configuration;
-using Selvedex.Core.Eligibility;
-using Selvedex.Core.Execution;
-using Selvedex.Core.Ledger;
-using Selvedex.Core.Learning;
-using Selvedex.Core.Market;
 using Selvedex.Core.Notifications;
-using Selvedex.Engine.Execution;
 using Selvedex.Engine.Logging;
 
 namespace Selvedex.Engine.Baskets;
 
 public sealed partial class BasketEngine : IEngine
 {
-    private async Task RunLoopAsync(CancellationToken ct)
+    private async Task LoopAsync(CancellationToken ct)
     {
         using PeriodicTimer timer = new(TimeSpan.FromSeconds(1));
         // The reconcile interval is fixed at 20 seconds, unlike the poll and status intervals,
@@ -102,7 +93,7 @@ public sealed partial class BasketEngine : IEngine
             // The finally block runs on every exit path. It saves state, writes a stopping
             // heartbeat and reports the slots that still hold a position.
             SaveState();
-            WriteHeartbeat(DateTime.UtcNow, "arresto", stopping: true);
+            WriteHeartbeat(DateTime.UtcNow, "arresto", force: true);
             _notifier.Notify(NotificationKind.Info,
                 "Bot fermato",
                 $"{_slots.Count(s => s.Position is not null)} basket restano aperti sul conto (closeOnShutdown = {(_config.Run.CloseOnShutdown ? "sì" : "no")})");
@@ -123,7 +114,7 @@ public sealed partial class BasketEngine : IEngine
         {
             // At most one basket is closed per call. It is the in-position, non-busy basket with
             // quotes on both legs and the lowest open P&L, with a non-finite P&L ranked as 0.
-            BasketSlot? worst = _slots.Where(s => s.Position is not null && s.State == BasketState.InPosition && !s.Busy
+            BasketSlot? worst = _slots.Where(s => s.Position is not null && s.State == BasketState.Open && !s.Busy
                     && s.A.HasQuote && s.B.HasQuote)
                 .OrderBy(s => double.IsFinite(s.LastEvaluation.PnlOpenUsd) ? s.LastEvaluation.PnlOpenUsd : 0)
                 .FirstOrDefault();
@@ -139,8 +130,8 @@ public sealed partial class BasketEngine : IEngine
                     w.WriteNumber("close_ratio", _strategy.Risk.MarginCallCloseRatio);
                 });
                 BasketContext ctx = await BuildContextAsync(worst,
-                    DateTime.UtcNow, systemic: false, ct).ConfigureAwait(false);
-                await ExecuteExitAsync(worst, ctx, exitEvent: null, reason, "margin_guard", ct)
+                    DateTime.UtcNow, isBarClose: false, ct).ConfigureAwait(false);
+                await ExecuteExitAsync(worst, ctx, d: null, reason, "margin_guard", ct)
                     .ConfigureAwait(false);
             }
         }

@@ -13,16 +13,13 @@ using Selvedex.Core.Baskets;
 using Selvedex.Core.Baskets.History;
 using Selvedex.Core.Broker;
 using Selvedex.Core.Notifications;
-using Selvedex.Core.Routing;
-using Selvedex.Core.Strategies;
 using Selvedex.Engine.Logging;
-using Selvedex.Engine.Lab;
 
 namespace Selvedex.Engine.Baskets;
 
 public sealed partial class BasketEngine : IEngine, IAsyncDisposable
 {
-	public async Task RunAsync(CancellationToken ct)
+	private async Task RunCoreAsync(CancellationToken ct)
 	{
 		Log.Info($"motore basket: {_mode} su {_broker.Name}, preset {PresetLabel}, strategia {_configHash}, run {_runId}");
 		_startedUtc = DateTime.UtcNow;
@@ -78,9 +75,9 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
 		await LoopAsync(ct).ConfigureAwait(false);
 	}
 
-	// Ordini senza esito: all'avvio (force) e a ogni ciclo. Quelli rimasti senza esito oltre la soglia
-	// di rifiuto del broker vengono segnalati al massimo ogni dieci minuti e il loro basket resta in attesa.
-	public async Task ResolvePendingOrdersAsync(CancellationToken ct, bool force)
+	// Ordini senza esito: all'avvio (force) e a ogni ciclo. Quelli rimasti senza esito oltre la finestra
+	// di abbinamento del registro (OrderTracker.MatchWindow) vengono segnalati al massimo ogni dieci minuti e il loro basket resta in attesa.
+	public async Task ResolvePendingOrdersAsync(CancellationToken ct, bool force = false)
 	{
 		var now = DateTime.UtcNow;
 		// This prunes at most once per hour: a call 30 minutes after the last prune skips pruning,
@@ -100,8 +97,8 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
 			if (force)
 				foreach (var order in _tracker.Pending)
 					order.LastCheckUtc = default;
-			// The predicate reports whether a deal id is the position held by any basket slot.
-			settled = await _tracker.ResolveAsync(_broker, now, id => _slots.Any(s => s.Position?.DealId == id), ct)
+			// The predicate reports whether a position id is a leg held by any basket slot.
+			settled = await _tracker.ResolveAsync(_broker, now, id => _slots.Any(s => s.LegPositionIds().Contains(id)), ct)
 				.ConfigureAwait(false);
 		}
 		catch (Exception exception) when (exception is not OperationCanceledException)
@@ -120,7 +117,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
 			}
 		}
 		var stuck = _tracker.Pending
-			.Where(o => o.ExpiredAt(now, _config.Run.BrokerRejectionSeconds))
+			.Where(o => o.Age(now) > OrderTracker.MatchWindow)
 			.ToList();
 		// If the last warning was 5 minutes ago, stuck orders are not logged; if it was 11 minutes
 		// ago, each one is logged again.

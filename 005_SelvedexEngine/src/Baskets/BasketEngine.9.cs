@@ -27,7 +27,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
     /// <summary>Valutazione di recupero dopo un periodo di inattività: attende quotazioni fresche,
     /// riallinea ordini e posizioni, riscalda le serie e decide per ogni basket aperto se
     /// chiuderlo o tenerlo; poi blocca le entrate per il riscaldamento.</summary>
-    private async Task RunRecoveryAsync(DateTime now, CancellationToken ct)
+    private async Task RunRecoveryIfDueAsync(DateTime now, CancellationToken ct)
     {
         if (!_recoveryPending)
             return;
@@ -111,7 +111,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
             // closed. Positions of any other origin get no row.
             foreach (var classified in _classified)
             {
-                if (classified.Origin == PositionOrigin.Orphan)
+                if (classified.Origin == PositionOrigin.OrphanBot)
                     rows.Add(RecoveryPlanner.ForOrphan(classified));
                 else if (classified.Origin == PositionOrigin.Foreign)
                     rows.Add(RecoveryPlanner.ForForeign(classified));
@@ -146,7 +146,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
     }
 
     /// <summary>Verifica le chiavi eToro, misura latenza e scarto d'orologio e controlla il file STOP.</summary>
-    private async Task VerifyConnectionAsync(CancellationToken ct)
+    private async Task StartupChecksAsync(CancellationToken ct)
     {
         // Without trading support it blocks entries and then throws, so the start fails instead of
         // running blind.

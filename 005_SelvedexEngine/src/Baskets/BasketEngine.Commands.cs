@@ -118,7 +118,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
     private bool _recoveryPending;
     private TimeSpan _recoveryInactivity;
     private DateTime _recoveryDeferredWarnUtc;
-    private static (string, DateTime, long, BasketStrategyConfig)? _idleStrategy;
+    private static (string Path, DateTime Stamp, long Length, BasketStrategyConfig Cfg)? _idleStrategy;
     private bool _stateLoaded;
     private EngineView? _view;
     private Dictionary<string, List<string>>? _usedBy;
@@ -492,7 +492,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
             await ReconcileAsync(ct).ConfigureAwait(false);
             // Lists every position not owned by a basket, labelled as a bot orphan or as external,
             // from the fresh classification.
-            var rows = _classified.Where(c => c.Origin != PositionOrigin.Owned)
+            var rows = _classified.Where(c => c.Origin != PositionOrigin.Basket)
                 .Select(c => new PositionInfo(c.Position.PositionId, SymbolOf(c.Position.InstrumentId),
                     c.Position.IsBuy, c.Position.Units, c.Position.OpenedUtc, c.Position.UnrealizedPnl,
                     c.Origin == PositionOrigin.OrphanBot ? "orfana-bot" : "esterna", c.Basket, c.Reason))
@@ -522,7 +522,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
             // Basket legs and external positions are refused; only bot orphans are closed here.
             if (hit.Origin != PositionOrigin.OrphanBot)
                 return new CommandResult(false, $"posizione {positionId} è " +
-                    (hit.Origin == PositionOrigin.Owned ? "una gamba di un basket" : "esterna") +
+                    (hit.Origin == PositionOrigin.Basket ? "una gamba di un basket" : "esterna") +
                     ": la bonifica chiude solo le orfane del bot");
             // The unrealized PnL is read before closing and serves as the fallback if the history
             // has no row.

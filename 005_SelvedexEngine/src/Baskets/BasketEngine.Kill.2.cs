@@ -1,6 +1,6 @@
 /*
  * Closes the positions left on the account after a kill-switch, either all of them or a single one
- * chosen by id. It then waits until those positions and the legs of unpaused baskets have left the
+ * chosen by id. It then waits until those positions and the legs of the baskets have left the
  * account, and closes as external any basket whose legs are all gone. Settlements are gathered in
  * the shared _collect list only while the try block runs. Its totals feed a ledger note, after
  * which the state is saved.
@@ -36,7 +36,8 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
             return new CommandResult(false, $"posizione {argument} non è fra i residui");
 
         var targets = chosen
-            .Select(pos => new FlattenTarget(pos.PositionId, pos.InstrumentId, pos.IsBuy, 0m))
+            .Select(pos => new FlattenTarget(pos.PositionId, 0, pos.Symbol, pos.IsBuy, pos.Units, pos.Basket,
+                pos.Origin == "esterna" ? "esterna" : "orfana-bot"))
             .ToList();
 
         // Lo strumento di una leg mancante, si prende dalla posizione classificata.
@@ -47,11 +48,11 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
             ClassifiedPosition? c = _classified.FirstOrDefault(x => x.Position.PositionId == t.PositionId);
             targets.Remove(t);
             if (c != null)
-                targets.Add(t with { InstrumentId = c.Position.InstrumentId });
+                targets.Add(t with { InstrumentId = c.Position.InstrumentId, Symbol = SymbolOf(c.Position.InstrumentId) });
         }
 
-        List<BasketSlot> slots = _slots.Where(s => !s.Paused).ToList();
-        // The flatness check covers the residue plus every leg of unpaused baskets, so that
+        List<BasketSlot> slots = _slots.ToList();
+        // The flatness check covers the residue plus every leg of the baskets, so that
         // baskets whose legs vanished can be recognised below.
         var pending = new HashSet<long>(_haltResidue.Select(r => r.PositionId));
         foreach (BasketSlot slot in slots)
@@ -68,7 +69,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
         try
         {
             closes = await FlattenProcedure.CloseTargetsAsync(
-                targets, (t, c) => _broker.ClosePositionAsync(t.PositionId, t.InstrumentId, t.IsBuy),
+                targets, ClosePositionAsync,
                 m => Log.Warn(m), ct).ConfigureAwait(false);
 
             (outsideUsd, outsideTradeCount, _) =

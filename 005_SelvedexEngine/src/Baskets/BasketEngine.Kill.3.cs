@@ -19,7 +19,7 @@ public sealed partial class BasketEngine
     /// <paramref name="includeForeign"/>, ogni posizione esterna. Poi verifica che il conto
     /// sia piatto per le posizioni del bot e salva lo stato.
     /// </summary>
-    public async Task<FlattenReport> KillSwitchAsync(
+    private async Task<FlattenReport> KillCoreAsync(
         string reason,
         bool includeForeign = false,
         string? foreignBy = null,
@@ -37,7 +37,7 @@ public sealed partial class BasketEngine
             : includeForeign
                 ? " (anche le posizioni esterne, per l'impostazione risk.closeForeignOnKill)"
                 : string.Empty;
-        _ledger.Note(_runId, "kill_switch_avviato", note: "kill-switch: " + reason + origin);
+        _ledger.Note(_runId, "kill_switch_avviato", string.Empty, "kill-switch: " + reason + origin);
         Log.Warn("KILL-SWITCH (" + reason + "): blocco le entrate, annullo gli ordini pendenti, chiudo basket e orfane" + origin);
 
         var flatten = new FlattenProcedure(_broker, _tracker, message => Log.Warn(message));
@@ -56,7 +56,7 @@ public sealed partial class BasketEngine
                 targets.Add(new FlattenTarget(legPositionId, 0, slot.Name, false, 0, slot.Name, "gamba di basket non chiusa"));
         foreach (var position in _classified)
         {
-            if (position.Origin == PositionOrigin.Orphan
+            if (position.Origin == PositionOrigin.OrphanBot
                 || (includeForeign && position.Origin == PositionOrigin.Foreign))
                 targets.Add(new FlattenTarget(
                     position.Position.PositionId, position.Position.InstrumentId,
@@ -86,7 +86,7 @@ public sealed partial class BasketEngine
         // After reconciliation, any position still classified as an orphan counts as residue even
         // if verification passed it. The Contains check keeps each ID once.
         foreach (var position in _classified)
-            if (position.Origin == PositionOrigin.Orphan && !residue.Contains(position.Position.PositionId))
+            if (position.Origin == PositionOrigin.OrphanBot && !residue.Contains(position.Position.PositionId))
                 residue.Add(position.Position.PositionId);
         _haltResidue = residue.Select(ResidueRow).ToList();
         var consolidatedClean = residue.Count == 0;
@@ -113,7 +113,7 @@ public sealed partial class BasketEngine
             Log.Error("KILL-SWITCH: " + summary);
         }
         else Log.Warn("KILL-SWITCH concluso: " + summary);
-        _ledger.Note(_runId, "kill_switch_concluso", note: summary);
+        _ledger.Note(_runId, "kill_switch_concluso", string.Empty, summary);
 
         // State is saved before the alert, so the stored halt reason matches the one sent.
         SaveState();

@@ -22,7 +22,7 @@ public sealed partial class BasketEngine
     /// poi riconcilia e verifica i residui. Torna idle soltanto se non resta nulla; altrimenti
     /// resta bloccato e dice perché.
     /// </summary>
-    private async Task<CommandResult> HaltResetAsync(string reason, CancellationToken ct)
+    private async Task<CommandResult> ResetAsync(string reason, CancellationToken ct)
     {
         var report = new List<string>();
         // Returns without a report or any side effect when neither halt flag is set.
@@ -82,14 +82,16 @@ public sealed partial class BasketEngine
             // leaves only 12.
             IReadOnlyCollection<long> pending = [.. _haltResidue.Select(r => r.PositionId)];
 
-            var flatCheck = new FlattenProcedure(_broker, _tracker, m => Log.Warn(m));
-            flatCheck.FlatnessTimeout = TimeSpan.FromSeconds(5);
+            var flatCheck = new FlattenProcedure(_broker, _tracker, m => Log.Warn(m))
+            {
+                FlatnessTimeout = TimeSpan.FromSeconds(5),
+            };
             var residue = await flatCheck.VerifyFlatAsync(pending, ct).ConfigureAwait(false);
             _haltResidue = _haltResidue.Where(r => residue.Contains(r.PositionId)).ToList();
         }
 
         // Orphan positions block the reset even when no halt residue is left.
-        if (_haltResidue.Count > 0 || _classified.Any(c => c.Origin == PositionOrigin.Orphan))
+        if (_haltResidue.Count > 0 || _classified.Any(c => c.Origin == PositionOrigin.OrphanBot))
         {
             report.Add($"4. riconciliazione: {_haltResidue.Count} residui e {_orphanCount} orfane ancora sul conto: il blocco resta (Halted-Residuo). Chiudile con «chiudi ora» o a mano su eToro, poi ripeti il reset");
 
@@ -118,8 +120,8 @@ public sealed partial class BasketEngine
         _haltReason = null;
         _haltResidue = [];
 
-        // Only slots in CompletedNext that hold no position return to Idle.
-        foreach (var slot in _slots.Where(s => s.State == BasketState.CompletedNext && s.Position == null))
+        // Only slots in Closed that hold no position return to Idle.
+        foreach (var slot in _slots.Where(s => s.State == BasketState.Closed && s.Position == null))
         {
             Transition(slot, BasketState.Idle);
         }

@@ -59,7 +59,7 @@ public sealed partial class BasketEngine
         foreach (BasketSlot slot in _slots) ids.UnionWith(slot.LegPositionIds());
         foreach (ClassifiedPosition candidate in _classified)
         {
-            if (candidate.Origin is PositionOrigin.OrphanOwned
+            if (candidate.Origin is PositionOrigin.OrphanBot
                 || (includeForeign && candidate.Origin is PositionOrigin.Foreign)) ids.Add(candidate.Position.PositionId);
         }
         // Id 0 is never reported or counted; elsewhere only ids above 0 are treated as positions
@@ -91,7 +91,7 @@ public sealed partial class BasketEngine
             position is null ? "?" : SymbolOf(position.InstrumentId), position?.IsBuy ?? false, position?.Units ?? 0,
             position?.OpenedUtc ?? default, position?.UnrealizedPnl ?? 0,
             classified is null ? "?" : classified.Origin is PositionOrigin.Foreign ? "esterna"
-                : classified.Origin is PositionOrigin.Owned ? "basket" : "orfana-bot",
+                : classified.Origin is PositionOrigin.Basket ? "basket" : "orfana-bot",
             classified?.Basket ?? string.Empty, classified?.Reason ?? "non più classificabile");
     }
 
@@ -117,7 +117,7 @@ public sealed partial class BasketEngine
             if (Selvedex.Core.Baskets.BasketLifecycle.IsPending(slot.State))
             {
                 BasketLeg? owned = slot.Pending?.LegA;
-                // Only a leg with a real position id is unwound. The slot returns to Flat only
+                // Only a leg with a real position id is unwound. The slot returns to Idle only
                 // when the unwind reports Closed; a failed close leaves the pending entry as it
                 // was.
                 if (owned is { PositionId: > 0 })
@@ -131,7 +131,7 @@ public sealed partial class BasketEngine
                             PlanPresetOf(slot.Pending));
                         slot.Pending = null;
                         slot.PositionBasketId = string.Empty;
-                        Transition(slot, Selvedex.Core.Baskets.BasketState.Flat);
+                        Transition(slot, Selvedex.Core.Baskets.BasketState.Idle);
                     }
                 }
             }
@@ -139,7 +139,7 @@ public sealed partial class BasketEngine
 
         // ToList copies the orphans before any close is awaited, so changes to _classified during
         // a close do not disturb the loop.
-        foreach (ClassifiedPosition orphan in _classified.Where(c => c.Origin is PositionOrigin.OrphanOwned).ToList())
+        foreach (ClassifiedPosition orphan in _classified.Where(c => c.Origin is PositionOrigin.OrphanBot).ToList())
             await CloseOrphanAsync(orphan, code, reason, ct).ConfigureAwait(false);
     }
 
@@ -190,7 +190,7 @@ public sealed partial class BasketEngine
             if (_slots.Any(s => s.Position is { } position && LegsOf(position).Contains(target.PositionId)))
                 continue; // still held by an open basket, which settles it on its own exit
             // A position that was a pending basket's first leg closes through that basket, which
-            // also resets the slot to Flat.
+            // also resets the slot to Idle.
             BasketSlot? pendingSlot = _slots.FirstOrDefault(s => s.Pending?.LegA?.PositionId == target.PositionId);
             PendingEntry? pending = pendingSlot?.Pending;
             if (pending?.LegA is { } pendingLeg)
@@ -199,7 +199,7 @@ public sealed partial class BasketEngine
                     double.NaN, double.NaN, PlanPresetOf(pending));
                 pendingSlot.Pending = null;
                 pendingSlot.PositionBasketId = string.Empty;
-                Transition(pendingSlot, BasketState.Flat);
+                Transition(pendingSlot, BasketState.Idle);
                 continue;
             }
             // Any other bot position is recorded under its basket name, or under its symbol when

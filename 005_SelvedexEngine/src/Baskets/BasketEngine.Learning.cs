@@ -10,7 +10,6 @@ using System.Globalization;
 using System.Text.Json;
 using Selvedex.Core.Baskets;
 using Selvedex.Core.Baskets.Learning;
-using Selvedex.Core.Baskets.Meta;
 
 namespace Selvedex.Engine.Baskets;
 
@@ -224,7 +223,7 @@ public sealed partial class BasketEngine
                 stats = true;
             }
             // a disabled basket that holds nothing shows as Disabled
-            string shown = slot.Enabled || slot.Position is not null || slot.Pending is not null || slot.State != BasketState.Flat
+            string shown = slot.Enabled || slot.Position is not null || slot.Pending is not null || slot.State != BasketState.Idle
                 ? slot.State.ToString() : "Disabled";
             // True for an open position or a pending state; it selects the row kind.
             bool has = slot.Position is not null || BasketLifecycle.IsPending(slot.State);

@@ -48,10 +48,10 @@ public sealed partial class BasketEngine
 
         switch (order.Leg)
         {
-            case OrderLeg.Entry:
+            case OrderLeg.A:
             {
                 // The plan it was sent under — the entry still waiting on this reference.
-                var plan = slot?.State == BasketState.EntryPending ? slot.Pending : null;
+                var plan = slot?.State == BasketState.PendingA ? slot.Pending : null;
                 // Matching the client reference keeps a late answer for an earlier attempt from
                 // acting on a different entry now pending in the same slot.
                 if (plan != null && plan.ClientRefA == order.ClientRef)
@@ -60,14 +60,14 @@ public sealed partial class BasketEngine
                     await HandleLegAResolvedAsync(slot!, plan, outcome, ct).ConfigureAwait(false);
                     return;
                 }
-                // An unmatched entry, or a leg with no case here such as HedgeRetry, continues to
-                // the orphan check below.
+                // An unmatched entry, like an unmatched hedge, continues to the orphan
+                // check below.
                 break;
             }
-            case OrderLeg.Hedge:
+            case OrderLeg.B:
             {
                 // The hedge still waiting on this reference.
-                var plan = slot?.State == BasketState.HedgePending ? slot.Pending : null;
+                var plan = slot?.State == BasketState.PendingB ? slot.Pending : null;
                 if (plan != null && plan.ClientRefB == order.ClientRef)
                 {
                     await HandleLegBResolvedAsync(slot!, plan, outcome, ct).ConfigureAwait(false);
@@ -79,7 +79,7 @@ public sealed partial class BasketEngine
 
         // An opening order that filled with no basket waiting for it: the position is an
         // orphan leg, and the reconciliation is brought forward to close it.
-        if (order.Leg is OrderLeg.Entry or OrderLeg.Hedge or OrderLeg.HedgeRetry
+        if (order.Leg is OrderLeg.A or OrderLeg.B
             && outcome.Filled && outcome.PositionId > 0 && !_knownPositions.Contains(outcome.PositionId))
         {
             // Only a fill with a positive position id that is missing from _knownPositions counts
@@ -127,16 +127,16 @@ public sealed partial class BasketEngine
             if (!slot.A.HasQuote || !slot.B.HasQuote)
             {
                 Log.Warn($"[{slot.Name}] gamba A eseguita ma senza quotazioni: riprovo al prossimo ciclo");
-                // The filled leg is stored on the plan while the slot stays EntryPending, so the
+                // The filled leg is stored on the plan while the slot stays PendingA, so the
                 // open position is not lost before the next attempt.
                 plan.LegA = LegFromOutcome(slot, plan, outcome);
                 SaveState();
                 return;
             }
-            var ctx = await BuildContextAsync(slot, DateTime.UtcNow, quotesAt: true, ct)
+            var ctx = await BuildContextAsync(slot, DateTime.UtcNow, isBarClose: true, ct)
                 .ConfigureAwait(false);
             // The signal is evaluated as it would be now, without this very basket counted
-            // against the cap — the slot is EntryPending, but as a candidate it is new.
+            // against the cap — the slot is PendingA, but as a candidate it is new.
             var fresh = _decider.Evaluate(ctx with
             {
                 OpenBaskets = Math.Max(0, ctx.OpenBaskets - 1),
@@ -153,9 +153,9 @@ public sealed partial class BasketEngine
             {
                 Log.Info($"[{slot.Name}] gamba A eseguita in ritardo e segnale ancora valido "
                        + $"(z {fresh.Evaluation.Z:+0.00;-0.00}): invio la gamba B");
-                // The slot moves to LegBPending before the hedge is awaited; ApplyEntryOutcome
+                // The slot moves to Entering before the hedge is awaited; ApplyEntryOutcome
                 // then sets the final state from the executor's result.
-                Transition(slot, BasketState.LegBPending);
+                Transition(slot, BasketState.Entering);
                 var outB = await _executor.ResumeAfterAAsync(ctx, plan, outcome, ct)
                                           .ConfigureAwait(false);
                 ApplyEntryOutcome(slot, ctx, fresh, outB, plan.BasketId);
@@ -207,7 +207,7 @@ public sealed partial class BasketEngine
                 // Could not be closed; the position is still open and unhedged. Record it so
                 // the next reconciliation sees it.
                 plan.LegA = legA;
-                Transition(slot, BasketState.MismatchPending);
+                Transition(slot, BasketState.Error);
                 // As the check above shows, any non-null _entriesBlocked makes later entries
                 // invalid, and its text becomes the reason given for unwinding them.
                 _entriesBlocked = $"gamba orfana su {slot.Name}: chiusura non riuscita ({close.Error})";
@@ -236,14 +236,14 @@ public sealed partial class BasketEngine
             }
             // The Pending plan is not cleared here; ApplyEntryOutcome receives a null decision and
             // sets the slot's state from the executor's result alone.
-            var ctx = await BuildContextAsync(slot, DateTime.UtcNow, quotesAt: false, ct)
+            var ctx = await BuildContextAsync(slot, DateTime.UtcNow, isBarClose: false, ct)
                 .ConfigureAwait(false);
             var outcomeEntry = await _executor.CompleteAfterBAsync(ctx, plan, outcome, ct)
                                               .ConfigureAwait(false);
             // A failed basket that closed leg A removed the position from the books.
             if (!outcomeEntry.Ok && plan.LegA is { } la && outcomeEntry.Unwound)
                 _knownPositions.Remove(la.PositionId);
-            ApplyEntryOutcome(slot, ctx, decision: null, outcomeEntry, plan.BasketId);
+            ApplyEntryOutcome(slot, ctx, d: null, outcomeEntry, plan.BasketId);
         }
         finally
         {
@@ -488,7 +488,7 @@ public sealed partial class BasketEngine
         var all = new List<EntrySignature>(_signatures);
         foreach (var order in _tracker.All)
         {
-            if (order.Leg is OrderLeg.Entry or OrderLeg.Hedge or OrderLeg.HedgeRetry)
+            if (order.Leg is OrderLeg.A or OrderLeg.B)
                 all.Add(new EntrySignature(order.SentUtc, order.InstrumentId, order.Symbol, order.IsBuy,
                     order.RequestedUnits, order.Basket, "registro ordini"));
         }
@@ -503,7 +503,7 @@ public sealed partial class BasketEngine
         _classified = _classified.Where(c => c.Position.PositionId != positionId).ToList();
         if (_classified.Count != before)
         {
-            _orphanCount = _classified.Count(c => c.Origin == PositionOrigin.Orphan);
+            _orphanCount = _classified.Count(c => c.Origin == PositionOrigin.OrphanBot);
             _foreignCount = _classified.Count(c => c.Origin == PositionOrigin.Foreign);
             OnPositionsClassified("");
         }

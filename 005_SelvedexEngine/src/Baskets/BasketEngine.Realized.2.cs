@@ -22,7 +22,7 @@ public sealed partial class BasketEngine
     /// P&L REALIZZATO: la fonte è /history. Le chiusure lette sono regolate e applicate al
     /// P&L di oggi; la lettura successiva segue la coda delle chiusure in attesa.
     /// </summary>
-    private async Task RefreshClosedPnLAsync(bool force, DateTime now, CancellationToken ct)
+    private async Task RefreshRealizedAsync(DateTime now, CancellationToken ct, bool force = false)
     {
         // force skips the schedule. Otherwise the call is a no-op until the next due time.
         if (!force && now < _nextHistoryUtc)

@@ -27,7 +27,7 @@ public sealed partial class BasketEngine
     /// maschera lastNOutcomes e ritira i modelli addestrati su quelle. Se qualcosa non riesce
     /// riprova al prossimo avvio.
     /// </summary>
-    private async Task RecoverRealizedProfitAsync(CancellationToken ct)
+    private async Task BackfillRealizedAsync(CancellationToken ct)
     {
         // Declared outside the try so the second block can read it; it is always assigned there,
         // because the catch returns.

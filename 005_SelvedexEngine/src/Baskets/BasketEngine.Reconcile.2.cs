@@ -23,7 +23,7 @@ public sealed partial class BasketEngine
     /// Se è chiesto un ribasamento e il P&amp;L chiuso non è noto, l'equity viene ribasata;
     /// altrimenti l'osservazione può segnalare un movimento di cassa.
     /// </remarks>
-    private async Task<bool> ReconcileAsync(bool rebase, double closedNetSinceLast, CancellationToken ct)
+    private async Task<bool> RefreshAccountAsync(double closedNetSinceLast, CancellationToken ct, bool rebase = false)
     {
         try
         {
@@ -62,7 +62,7 @@ public sealed partial class BasketEngine
         {
             Log.Warn($"MOVIMENTO DI CASSA: {movement.Motivazione}");
             _ledger.Note(_runId, "movimento_di_cassa", string.Empty, movement.Motivazione,
-                w => { w.WriteString("perdita", movement.Perdita); w.WriteString("delta", movement.Delta); });
+                w => { w.WriteNumber("importo", movement.Amount); w.WriteNumber("saldo_prima", movement.BalanceBefore); w.WriteNumber("saldo_dopo", movement.BalanceAfter); });
             // State is persisted only when a cash movement was detected.
             SaveState();
         }

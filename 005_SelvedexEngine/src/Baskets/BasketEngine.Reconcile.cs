@@ -25,7 +25,7 @@ public sealed partial class BasketEngine
     ///  - basket Open con una gamba sparita: il superstite è chiuso subito con motivo
     ///    leg_risk, via exit idempotente,
     ///  - posizioni sul conto di strumenti del basket ma non riferibili a nessun basket noto:
-    ///    orfane — adottate e chiuse se OrphanPolicy.CloseOnStartup (default),
+    ///    orfane — adottate e chiuse se OrphanPolicy.Close (default),
     ///    altrimenti segnalate e lasciate in attesa della bonifica,
     ///  - posizioni sul conto non del basket: estere, si lasciano in pace.</summary>
     private async Task<bool> ReconcileAsync(CancellationToken ct)
@@ -108,7 +108,7 @@ public sealed partial class BasketEngine
 
         foreach (var slot in _slots)
         {
-            if (slot.State == BasketState.AwaitingLegB)
+            if (slot.State == BasketState.PendingB)
             {
                 var legA = slot.Pending?.LegA;
                 // PositionId > 0 skips a leg A that has no broker id yet, so only a leg that was
@@ -145,7 +145,7 @@ public sealed partial class BasketEngine
                 opened[positionId] = basket;
 
         _classified = PositionClassifier.Classify(positions, basketLegs, opened, Signatures(), SymbolOf, null, 0.01);
-        var orphans = _classified.Where(c => c.Origin == PositionOrigin.Orphan).ToList();
+        var orphans = _classified.Where(c => c.Origin == PositionOrigin.OrphanBot).ToList();
         var foreign = _classified.Where(c => c.Origin == PositionOrigin.Foreign).ToList();
         _orphanCount = orphans.Count;
         _foreignCount = foreign.Count;
@@ -157,14 +157,14 @@ public sealed partial class BasketEngine
         {
             var bp = c.Position;
             // Add succeeds only the first time, so log, notification and ledger note happen once
-            // per position id, while closing is retried every cycle under CloseOnStartup.
+            // per position id, while closing is retried every cycle under OrphanPolicy.Close.
             if (_orphanReported.Add(bp.PositionId))
             {
                 Log.Warn(string.Create(CultureInfo.InvariantCulture,
-                    $"GAMBA ORFANA del bot: posizione {bp.PositionId} su {SymbolOf(bp.InstrumentId)} ({(bp.IsBuy ? "long" : "short")} {bp.Units:0.##} @ {bp.OpenRate}, P&L {bp.UnrealizedPnl:+0.00;-0.00}) — {c.Reason}; {(OrphanPolicy == OrphanPolicy.CloseOnStartup ? "la adotto e la chiudo" : "in attesa della bonifica")}"));
+                    $"GAMBA ORFANA del bot: posizione {bp.PositionId} su {SymbolOf(bp.InstrumentId)} ({(bp.IsBuy ? "long" : "short")} {bp.Units:0.##} @ {bp.OpenRate}, P&L {bp.UnrealizedPnl:+0.00;-0.00}) — {c.Reason}; {(OrphanPolicy == OrphanPolicy.Close ? "la adotto e la chiudo" : "in attesa della bonifica")}"));
                 _notifier.Notify(NotificationKind.Warning, "Gamba orfana del bot",
                     TelegramEscape(string.Create(CultureInfo.InvariantCulture,
-                        $"posizione {bp.PositionId} {SymbolOf(bp.InstrumentId)} {(bp.IsBuy ? "long" : "short")} {bp.Units:0.##}, P&L {bp.UnrealizedPnl:+0.00;-0.00}: {c.Reason}; {(OrphanPolicy == OrphanPolicy.CloseOnStartup ? "la chiudo" : "in attesa della bonifica")}")));
+                        $"posizione {bp.PositionId} {SymbolOf(bp.InstrumentId)} {(bp.IsBuy ? "long" : "short")} {bp.Units:0.##}, P&L {bp.UnrealizedPnl:+0.00;-0.00}: {c.Reason}; {(OrphanPolicy == OrphanPolicy.Close ? "la chiudo" : "in attesa della bonifica")}")));
                 _ledger.Note(_runId, "orfana_adottata", string.Empty, c.Reason, w =>
                 {
                     w.WriteNumber("position_id", bp.PositionId);
@@ -175,7 +175,7 @@ public sealed partial class BasketEngine
                     w.WriteNumber("unrealized_pnl", bp.UnrealizedPnl);
                 });
             }
-            if (OrphanPolicy != OrphanPolicy.CloseOnStartup)
+            if (OrphanPolicy != OrphanPolicy.Close)
                 continue;
             await CloseOrphanAsync(c, "orphan_closed", "adottata alla riconciliazione e chiusa", ct).ConfigureAwait(false);
         }

@@ -1,15 +1,13 @@
 /*
  * Does three jobs within a basket tick: it builds a slot's decision context, applies the equity
  * stop, and closes single orphan legs. They share engine state. _equityStopped and
- * _entriesBlocked, which the stop and orphan paths set, come back through ContextAsync as
- * EquityStopped and EntriesBlockedReason, and these gate new entries for every slot. ContextAsync
+ * _entriesBlocked, which the stop and orphan paths set, come back through BuildContextAsync as
+ * EquityStopped and EntriesBlockedReason, and these gate new entries for every slot. BuildContextAsync
  * also writes the slot's features as a side effect. CloseOrphanAsync keeps a per-position attempt
  * count for the run, and a successful close removes the position from the tracking maps.
  */
 using System.Globalization;
-using Selvedex.Core.Analytics;
 using Selvedex.Core.Baskets;
-using Selvedex.Core.Baskets.Analysis;
 using Selvedex.Core.Baskets.Learning;
 using Selvedex.Core.Broker;
 using Selvedex.Core.Notifications;
@@ -24,7 +22,7 @@ public sealed partial class BasketEngine
     /// Contesto del tick di uno slot: feature del cross al momento attuale, markup e overnight
     /// delle due gambe, valore del pip in USD, stato del conto e freni sugli ingressi.
     /// </summary>
-    private async Task<BasketContext> ContextAsync(BasketSlot slot, bool isBarClose, DateTime now, CancellationToken ct)
+    private async Task<BasketContext> BuildContextAsync(BasketSlot slot, DateTime now, bool isBarClose, CancellationToken ct)
     {
         var (baseCcy, counterCcy) = slot.Cross.Exposure();
         var features = _context.For(baseCcy, counterCcy, slot.Cross.Common, now);
@@ -49,13 +47,13 @@ public sealed partial class BasketEngine
         // slot itself is excluded.
         var sameCrossOpen = _slots.Any(existing => existing != slot &&
                                                    Equals(existing.Cross, slot.Cross) &&
-                                                   existing.Position is not null && !existing.Closing);
+                                                   existing.Position is not null && existing.State != BasketState.Exiting);
         var equity = NetEquityNow;
         // NaN when no day-start equity is set or equity is not finite; equity 10,250 against a day
         // start of 10,000 gives 250. This uses NetEquityNow, while the Equity field below uses
         // _account.Equity.
         var dailyPnl = _dayStartEquity > 0 && double.IsFinite(equity) ? equity - _dayStartEquity : double.NaN;
-        var dailyLossHit = UpdateDailyLoss(record: false);
+        var dailyLossHit = UpdateDailyLoss();
 
         return new BasketContext
         {
@@ -68,7 +66,7 @@ public sealed partial class BasketEngine
             Equity = _account.Equity,
             PeakEquity = _equity.PeakEquity,
             DailyPnlUsd = dailyPnl,
-            OpenBaskets = _slots.Count(s => s.Position is not null || s.State == BasketState.Cooldown || s.State.IsPending()),
+            OpenBaskets = _slots.Count(s => s.Position is not null || s.State == BasketState.Closed || s.State.IsPending()),
             SameCrossOpen = sameCrossOpen,
             DailyLossHit = dailyLossHit,
             AvailableMargin = _account.TimeUtc == DateTime.MinValue ? double.NaN : _account.Available,
@@ -106,7 +104,7 @@ public sealed partial class BasketEngine
         };
     }
 
-    private async Task EquityBrakeAsync(CancellationToken ct)
+    private async Task CheckEquityStopAsync(CancellationToken ct)
     {
         // Does nothing once stopped, or before a positive net-equity peak exists, so the stop
         // fires at most once per stopped state.

@@ -36,7 +36,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
     /// Each queued command is paired with its own completion source, so whoever enqueues it can
     /// await the CommandResult.
     /// </summary>
-    private readonly ConcurrentQueue<(EngineCommand Command, TaskCompletionSource<CommandResult> Completion)> _commands = new();
+    private readonly ConcurrentQueue<(EngineCommand Command, TaskCompletionSource<CommandResult> Reply)> _commands = new();
 
     /// <summary>
     /// Series keyed by symbol, ignoring case. LoadInstrumentsAsync fills this map and _seriesById
@@ -90,7 +90,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
 
     private string _recoveryCause = string.Empty;
     private DateTime _loopTickUtc = DateTime.MinValue;
-    private Baskets.PositionsView _positionsView = Baskets.PositionsView.Empty;
+    private PositionsView _positionsView = PositionsView.Empty;
     private readonly Dictionary<string, (DateTime Updated, double Mid, double Taken)> _seriesStats = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Accoda una riga al rapporto di bonifica del giorno.</summary>

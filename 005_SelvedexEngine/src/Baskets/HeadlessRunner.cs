@@ -70,7 +70,7 @@ public static class HeadlessRunner
                     // The argument is passed on as given and may be empty; the supervisor decides
                     // what an empty target means.
                     PrintResult(await supervisor.ExecuteAsync(
-                        new EngineCommand(EngineCommandKind.Close, argument, "chiusura manuale da console")).ConfigureAwait(false));
+                        new EngineCommand(EngineCommandKind.Close, argument, "chiusura manuale da console"), stopping.Token).ConfigureAwait(false));
                     break;
                 case "kill":
                     var snapKill = supervisor.Snapshot();
@@ -90,7 +90,7 @@ public static class HeadlessRunner
                         kScope = yesNo is "" ? (defaultYes ? "esterne" : "solo-bot") : (yesNo is "s" or "si" or "sì" or "y" or "yes" ? "esterne" : "solo-bot");
                     }
                     var kill = await supervisor.ExecuteAsync(
-                        new EngineCommand(EngineCommandKind.KillSwitch, kScope, "kill-switch da console")).ConfigureAwait(false);
+                        new EngineCommand(EngineCommandKind.KillSwitch, kScope, "kill-switch da console"), stopping.Token).ConfigureAwait(false);
                     PrintResult(kill);
                     // The payload lists positions the kill switch could not close; they are
                     // printed so the operator can retry them with residuo.
@@ -103,11 +103,11 @@ public static class HeadlessRunner
                 case "residuo":
                     PrintResult(await supervisor.ExecuteAsync(
                         new EngineCommand(EngineCommandKind.CloseResidue, argument.Length > 0 ? argument : "all",
-                            "chiusura dei residui da console")).ConfigureAwait(false));
+                            "chiusura dei residui da console"), stopping.Token).ConfigureAwait(false));
                     break;
                 case "reset":
                     PrintResult(await supervisor.ExecuteAsync(
-                        new EngineCommand(EngineCommandKind.ResetEquityStop, string.Empty, argument)).ConfigureAwait(false));
+                        new EngineCommand(EngineCommandKind.ResetEquityStop, string.Empty, argument), stopping.Token).ConfigureAwait(false));
                     break;
                 case "bonifica":
                     await BonificaAsync(supervisor, stopping.Token).ConfigureAwait(false);

@@ -270,7 +270,7 @@ public sealed class HistoryService : IAsyncDisposable
         }
         if (old is not null)
             _ = Task.Delay(TimeSpan.FromSeconds(30))
-                    .ContinueWith(_ => old.DisposeAsync().AsTask(), TaskScheduler.Default)
+                    .ContinueWith(_ => old is IAsyncDisposable d ? d.DisposeAsync().AsTask() : Task.CompletedTask, TaskScheduler.Default)
                     .Unwrap();
     }
 
@@ -332,6 +332,6 @@ public sealed class HistoryService : IAsyncDisposable
     {
         IBroker? old;
         lock (_gate) { old = _broker; _broker = null; }
-        if (old is not null) await old.DisposeAsync().ConfigureAwait(false);
+        if (old is IAsyncDisposable d) await d.DisposeAsync().ConfigureAwait(false);
     }
 }

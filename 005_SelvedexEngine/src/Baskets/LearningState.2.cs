@@ -496,7 +496,7 @@ public sealed class LearningState : IDisposable
         {
             // Training runs outside the lock. Closures arriving meanwhile go through Observe and
             // land in the replay list that BeginCycle opened.
-            CycleResult result = LearningCycle.Train(new CycleInputs(_dataDir, _knowledgeDir, _cfg.MlMinProbability, TrainChallenger, trigger, nowUtc), ct: ct);
+            CycleResult result = LearningCycle.Train(new CycleInputs(_dataDir, _knowledgeDir, _cfg.MlMinProbability, TrainChallenger, trigger, nowUtc), null, ct);
             CycleApplied applied = Apply(result, nowUtc);
             Log.Info($"ciclo di apprendimento ({trigger}) eseguito su {applied.Rows} basket: {applied.Summary}");
             return applied;

@@ -17,7 +17,7 @@ public sealed record LegacyStateOwner(string Mode, ExecutionMode? Account)
         // A null mode is parsed as Demo; only a live result is labelled Live, and the account
         // comes from the non-blank environment text.
         ExecutionModeExtensions.TryParse(mode ?? "Demo", out var requested);
-        var account = environment.Trim().Equals("real", StringComparison.OrdinalIgnoreCase) ? ExecutionMode.Real : ExecutionMode.Demo;
+        var account = environment.Trim().Equals("real", StringComparison.OrdinalIgnoreCase) ? ExecutionMode.Live : ExecutionMode.Demo;
         return new LegacyStateOwner(requested.IsLive() ? "Live" : "Demo", account);
     }
 

@@ -3,8 +3,6 @@
  * fills each field with a sentinel: int.MaxValue minutes, NaN for every double, zero news and a
  * dash as the label.
  */
-using Selvedex.Core.Baskets.News;
-
 namespace Selvedex.Engine.Baskets;
 
 /// <summary>Le feature di contesto di un basket: evento macro in arrivo, sentiment e un dato sulle

@@ -91,13 +91,13 @@ public sealed class Settlements
         // Any source other than history or estimate gets the simulator label.
         var source = s.Source switch
         {
-            SettlementSource.EtoroHistory => "storico eToro",
+            SettlementSource.Venue => "storico eToro",
             SettlementSource.Estimate => "stima dai prezzi di chiusura",
             _ => "simulatore",
         };
         // The estimate suffix appears only for history-sourced outcomes whose estimate is finite;
         // a net of -3.2 prints as "-3.20".
-        var outcome = FormattableString.Invariant($"{(p.IsLoneLeg ? "gamba singola" : "basket")} {p.Row.Basket} ({p.Row.ExitReason}): netto {Signed(s.NetUsd)} USD dallo {source}{(s.Source == SettlementSource.EtoroHistory && double.IsFinite(p.Estimate) ? $", stimato {Signed(p.Estimate)} alla chiusura" : string.Empty)}");
+        var outcome = FormattableString.Invariant($"{(p.IsLoneLeg ? "gamba singola" : "basket")} {p.Row.Basket} ({p.Row.ExitReason}): netto {Signed(s.NetUsd)} USD dallo {source}{(s.Source == SettlementSource.Venue && double.IsFinite(p.Estimate) ? $", stimato {Signed(p.Estimate)} alla chiusura" : string.Empty)}");
         _ledger.Note(_runId, "realizzato", p.Row.BasketId, outcome, w =>
         {
             w.WriteString("basket", p.Row.Basket);

@@ -237,11 +237,11 @@ public static class ConfigLoader
 
         // fromMode starts at the enum default before TryParse may set it from the mode string.
         ExecutionMode fromMode = default;
-        ExecutionModeExtensions.TryParse(config.Run.ExecutionMode, ref fromMode);
+        ExecutionModeExtensions.TryParse(config.Run.ExecutionMode, out fromMode);
         // Merge yields the mode that decides the account and reports whether the mode and the
         // environment label pointed different ways; either way a warning is added, because the key
         // itself is obsolete.
-        var merged = fromMode.Merge(state.Environment, out var disagreement);
+        var merged = ExecutionModeExtensions.Merge(fromMode, state.Environment, out var disagreement);
         if (disagreement)
             warnings.Add($"run.executionMode '{config.Run.ExecutionMode}' ed etoro.environment '{state.Environment}' non erano d'accordo: letto come {merged}. Dalla 5.1 la modalità sceglie anche il conto (Demo = conto demo, Live = conto reale).");
         else
@@ -256,7 +256,7 @@ public static class ConfigLoader
     /// Called once per file on the same config; each reader only assigns the keys present, so a
     /// second call overrides field by field.
     /// </summary>
-    private static void ApplyJson(BotConfig config, JsonElement root, List<string> warnings, ParseState state)
+    internal static void ApplyJson(BotConfig config, JsonElement root, List<string> warnings, ParseState state)
     {
         // Only the root shape is checked here; malformed or wrongly shaped sections below produce
         // warnings, not exceptions.
@@ -362,7 +362,7 @@ public static class ConfigLoader
                     o.ExecutionMode = Str(p);
                     if (ExecutionModeExtensions.IsLegacyName(o.ExecutionMode))
                     {
-                        ExecutionModeExtensions.TryParse(o.ExecutionMode, ref mapped);
+                        ExecutionModeExtensions.TryParse(o.ExecutionMode, out mapped);
                         // The "paper" name gets its own message; every other legacy name gets the
                         // generic one, and both quote the mapped mode.
                         warnings.Add(o.ExecutionMode.Trim().Equals("paper", StringComparison.OrdinalIgnoreCase)
@@ -638,7 +638,7 @@ public static class ConfigLoader
     ];
 
     /// <summary>Stato accumulato durante il parsing: serve a fondere modalità e conto a fine config.</summary>
-    private sealed class ParseState
+    internal sealed class ParseState
     {
         /// <summary>
         /// Set only by ReadEtoro, and null while neither file has the environment key, which is the

@@ -165,7 +165,7 @@ public static class EnvironmentImport
                     imported.Add("etoro.apiKey/userKey (file)");
             }
 
-            ImportLegacyKeyFile(directory, store, Env(V.LegacyPassphrase), imported, notes);
+            ImportLegacyKeyFile(directory, store, Env(KeyStores.PassphraseVariable), imported, notes);
 
             var envToken = Env("TELEGRAM_BOT_TOKEN") ?? (legacy.TelegramToken.Length > 0 ? legacy.TelegramToken : null);
             if (envToken is not null)

@@ -18,6 +18,10 @@ public static class KeyStores
 
     public const string FileName = "etoro.keys.enc";
 
+    /// <summary>Il valore senza spazi ai bordi; null se manca o è vuoto.</summary>
+    public static string? Clean(string? value) =>
+        string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+
     public static string Mask(string value) =>
         string.IsNullOrEmpty(value) ? "(vuota)" : value.Length <= 6 ? new string('*', value.Length) : value[..6] + new string('*', Math.Min(12, value.Length - 6));
 }

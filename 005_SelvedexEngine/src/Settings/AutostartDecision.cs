@@ -8,7 +8,7 @@ public enum AutostartDecision
 {
     Start,
     Disabled,
-    NoAutostartFlag,
-    Sample,
-    LiveWaits,
+    ByFlag,
+    SyntheticData,
+    Suppressed,
 }

@@ -8,6 +8,7 @@
  * names. `Index` flattens any group list into a case-insensitive lookup by path.
  */
 using Selvedex.Core.Baskets;
+using Selvedex.Core.Notifications;
 using Selvedex.Engine.Configuration;
 
 namespace Selvedex.Engine.Settings;
@@ -199,8 +200,8 @@ public static class SettingsCatalogue
                 $"Fissa sei numeri. Conservative: zIn {conservative.ZIn}, rischio {conservative.RiskPerBasketPct} % per basket, {conservative.MaxBaskets} basket, TP {conservative.TpPips} pip, {conservative.MaxAdds} aggiunte, zStop {conservative.ZStop}. "
                 + $"Moderate: zIn {moderate.ZIn}, rischio {moderate.RiskPerBasketPct} %, {moderate.MaxBaskets} basket, TP {moderate.TpPips} pip, {moderate.MaxAdds} aggiunta, zStop {moderate.ZStop}. "
                 + $"Aggressive: zIn {aggressive.ZIn}, rischio {aggressive.RiskPerBasketPct} %, {aggressive.MaxBaskets} basket, TP {aggressive.TpPips} pip, {aggressive.MaxAdds} aggiunte, zStop {aggressive.ZStop}. "
-                + "I valori in Avanzate ▸ Sovrascritture, se compilati, prevalgono. Il bandit propone un preset ma non lo "
-                + "cambia mai: lo sceglie solo chi opera.")
+                + $"I valori in Avanzate ▸ Sovrascritture, se compilati, prevalgono. Il bandit propone un preset ma non lo "
+                + $"cambia mai: lo sceglie solo chi opera.")
         });
 
         // Adds one on/off field per basket. The path uses the list index, so reordering
@@ -306,7 +307,7 @@ public static class SettingsCatalogue
         // as "always".
         g.Fields.Add(new SettingField
         {
-            Path = $"{S}sessions", Label = "Fasce orarie di ingresso", Initial = string.Join(",", s.Sessions.Select(x => string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{x.StartUtc:00}-{x.EndUtc:00}"))),
+            Path = $"{S}sessions", Label = "Fasce orarie di ingresso", Initial = string.Join(",", s.Sessions.Select(x => string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{x.From:00}-{x.To:00}"))),
             Kind = SettingKind.List, Scope = SettingScope.Engine, AllowEmpty = true, Suffix = "UTC, HH-HH",
             Tooltip = "Fasce orarie UTC in cui sono ammesse le entrate, separate da virgole (es. 07-16,20-22). Vuoto = sempre. Le uscite non hanno orari."
         });

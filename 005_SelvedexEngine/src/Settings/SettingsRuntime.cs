@@ -667,7 +667,7 @@ public sealed partial class SettingsRuntime
     /// <summary>
     /// Avvia il motore sul conto configurato; in Live serve la frase di conferma.
     /// </summary>
-    public async Task<CommandResult> StartEngineAsync(string? confirm)
+    public async Task<CommandResult> StartEngineAsync(string? confirm = null)
     {
         // Start takes the same semaphore but without a token, so it waits behind any save, key
         // change or restore already in progress and cannot be cancelled while waiting.

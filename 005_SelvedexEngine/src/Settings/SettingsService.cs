@@ -203,7 +203,7 @@ public static class SettingsService
             w.WriteString("description", g.Description);
             // Only Strategy maps to "strategy"; every other target is written as "config".
             w.WriteString("target", g.Target == SettingTarget.Strategy ? "strategy" : "config");
-            w.WriteBoolean("advanced", g.Advanced);
+            w.WriteBoolean("advanced", g.IsAdvanced);
             w.WriteStartArray("fields");
             foreach (var f in g.Fields)
             {
@@ -290,7 +290,7 @@ public static class SettingsService
     }
 
     /// <summary>The factory config.json whose descriptions are spliced back into the written file.</summary>
-    private const string Factory =
+    internal const string Factory =
         "{\n" +
         "  \"_commento\": \"Configurazione di Selvedex — Correlation Baskets su eToro (CFD forex). Si modifica da Impostazioni nell'interfaccia web, che applica subito tutto quello che può (quando serve riavvia il motore da sé, senza chiudere i basket). Le chiavi con il prefisso _ sono documentazione e vengono ignorate. I parametri della strategia (basket, preset, soglie, rischio) stanno in strategy.json accanto a questo file. Le chiavi eToro e il token Telegram non stanno qui: si inseriscono da Impostazioni e vivono cifrati in secrets.enc con la password dell'interfaccia.\",\n" +
         "\n" +
