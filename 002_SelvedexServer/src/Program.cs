@@ -146,7 +146,7 @@ public static class Program
             case SecretStoreState.Locked:
                 Log.Warn($"segreti BLOCCATI: {secrets.Problem}. Sbloccali con la password precedente o ricomincia da Impostazioni ▸ Conto; il motore non può partire finché restano bloccati.");
                 break;
-            case SecretStoreState.Degraded:
+            case SecretStoreState.LocalKey:
                 Log.Warn("segreti cifrati con una chiave locale (secrets.key): senza password dell'interfaccia il server ascolta solo su localhost");
                 break;
         }
@@ -196,12 +196,12 @@ public static class Program
         var versions = new SectionVersions();
         // No context feed exists in sample mode; when present it is disposed when Main returns.
         using var context = sample ? null : new FeedContextProvider(config.Run.DataPath, config.Etoro.UserAgent);
-        // Each publish bumps both the Context and Basket versions, so readers that compare section
+        // Each publish bumps both the Market and Positions versions, so readers that compare section
         // versions see both as changed.
         context?.Published += _ =>
         {
-            versions.Bump(Section.Context);
-            versions.Bump(Section.Basket);
+            versions.Bump(Section.Market);
+            versions.Bump(Section.Positions);
         };
         // The refresher exists only with a feed and is ticked by the main loop while the engine is
         // stopped.
@@ -221,9 +221,9 @@ public static class Program
             (c, confirmed) => new BasketEngine(c, secrets.Etoro(!Core.Baskets.ExecutionModeExtensions.IsLive(c.Run.Mode)), confirmed,
                 context!, hub, versions)
             {
-                // --bonifica applies RecoverLocal to every engine the factory builds; without it,
-                // orphans are only observed.
-                OrphanPolicy = bonifica ? OrphanPolicy.RecoverLocal : OrphanPolicy.Observe,
+                // --bonifica applies Report to every engine the factory builds (orphans wait for the
+                // bonifica); without it, orphans are closed.
+                OrphanPolicy = bonifica ? OrphanPolicy.Report : OrphanPolicy.Close,
             },
             hub, versions);
         // ReconfigureAsync applies the Telegram settings now instead of waiting for the first
@@ -255,7 +255,7 @@ public static class Program
             {
                 history.Invalidate();
                 versions.Bump(Section.History);
-                versions.Bump(Section.Snapshot);
+                versions.Bump(Section.Positions);
             },
             SendTelegramTest = sample ? null : hub.SendTestAsync,
         };
@@ -278,6 +278,9 @@ public static class Program
             Start = sample
                 ? static _ => Task.FromResult(new CommandResult(false, "modalità dimostrativa (--sample): il motore non parte"))
                 : settings.StartEngineAsync,
+            Learn = sample
+                ? static () => Task.FromResult(new CommandResult(false, "modalità dimostrativa (--sample): il ciclo d'apprendimento non parte"))
+                : () => supervisor.RunLearningCycleAsync(),
             Context = context,
             Telegram = hub.Describe,
         };

@@ -100,7 +100,7 @@ internal static class SystemJson
         Json.TimeOrNull(w, "entriesBlockedUntilUtc", v?.Alarms.EntriesBlockedUntilUtc);
         w.WriteBoolean("paused", v?.Alarms.Paused ?? false);
         w.WriteBoolean("autostart", ctx.Config.Run.Autostart);
-        w.WriteString("orphanPolicy", (v?.OrphanPolicy ?? OrphanPolicy.Freeze).ToString());
+        w.WriteString("orphanPolicy", (v?.OrphanPolicy ?? OrphanPolicy.Close).ToString());
         w.WriteString("instanceLock", v?.InstanceLock ?? string.Empty);
         w.WriteEndObject();
     }

@@ -709,22 +709,22 @@ public static class WebHost
                 return await ctx.Supervisor.StopAsync(true).ConfigureAwait(false);
             case "close":
                 return await ctx.Supervisor.ExecuteAsync(
-                    new EngineCommand(EngineCommandKind.ClosePosition, arg, reason.Length > 0 ? reason : "chiusura manuale dalla web UI"), ct).ConfigureAwait(false);
+                    new EngineCommand(EngineCommandKind.Close, arg, reason.Length > 0 ? reason : "chiusura manuale dalla web UI"), ct).ConfigureAwait(false);
             case "kill":
                 // foreign: true, false o assente.
                 if (KillArgument(body.GetValueOrDefault("foreign")) is { } killArg)
-                    return await ctx.Supervisor.ExecuteAsync(new EngineCommand(EngineCommandKind.Kill, killArg, "kill-switch dalla web UI"), ct).ConfigureAwait(false);
+                    return await ctx.Supervisor.ExecuteAsync(new EngineCommand(EngineCommandKind.KillSwitch, killArg, "kill-switch dalla web UI"), ct).ConfigureAwait(false);
                 return new CommandResult(false, "foreign deve essere true o false (o assente: vale l'impostazione risk.closeForeignOnKill)");
             case "preset":
                 // Kept as a named case so old clients get an explanation rather than "unknown
                 // command".
                 return new CommandResult(false, "il comando preset non esiste più: il preset si sceglie in Impostazioni ▸ Strategia");
             case "reset":
-                return await ctx.Supervisor.ExecuteAsync(new EngineCommand(EngineCommandKind.ResetDaily, string.Empty, reason), ct).ConfigureAwait(false);
+                return await ctx.Supervisor.ExecuteAsync(new EngineCommand(EngineCommandKind.ResetEquityStop, string.Empty, reason), ct).ConfigureAwait(false);
             case "residue":
                 // With no argument, residue runs with "all" and bonifica below runs with "list".
                 return await ctx.Supervisor.ExecuteAsync(
-                    new EngineCommand(EngineCommandKind.ResidualCleanup, arg.Length > 0 ? arg : "all", "chiusura dei residui dalla web UI"), ct).ConfigureAwait(false);
+                    new EngineCommand(EngineCommandKind.CloseResidue, arg.Length > 0 ? arg : "all", "chiusura dei residui dalla web UI"), ct).ConfigureAwait(false);
             case "pause":
                 return await ctx.Supervisor.ExecuteAsync(new EngineCommand(EngineCommandKind.Pause, string.Empty, "pausa dalla web UI"), ct).ConfigureAwait(false);
             case "resume":

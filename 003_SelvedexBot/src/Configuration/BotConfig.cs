@@ -1,6 +1,5 @@
 using System.IO;
 using Selvedex.Alpaca;
-using Selvedex.Bot.Secrets;
 using Selvedex.Core.Market;
 using Selvedex.Core.Risk;
 using Selvedex.Core.Strategies;

@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -94,6 +95,12 @@ public static class CredentialStore
         Delete();
         return true;
     }
+
+    /// <summary>
+    /// Chiave come digitata, senza spazi ai bordi; null se vuota o fatta solo di spazi.
+    /// </summary>
+    public static string? Clean(string? value) =>
+        string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
     /// <summary>
     /// Versione mascherata di una chiave, sicura da stampare nei log.

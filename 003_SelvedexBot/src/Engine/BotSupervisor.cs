@@ -329,7 +329,7 @@ public sealed class BotSupervisor : IAsyncDisposable
                 quote.IsValid ? quote.AskPrice : 0,
                 quote.IsValid ? quote.RelativeSpread : 0,
                 age,
-                HasPosition: !engine.Book.View(p.Symbol).IsFlat,
+                InPosition: !engine.Book.View(p.Symbol).IsFlat,
                 Metrics: metrics));
         }
 
@@ -410,7 +410,7 @@ public sealed class BotSupervisor : IAsyncDisposable
         // No raw account data yet yields no account row rather than zeros.
         if (a is null) return null;
         return new AccountRow(
-            Number: a.AccountNumber,
+            AccountNumber: a.AccountNumber,
             Status: a.Status,
             Currency: a.Currency,
             Equity: (double)a.Equity,

@@ -71,7 +71,7 @@ public sealed class ExecutionRouter
         _queue = Channel.CreateUnbounded<ExecutionIntent>(
             new UnboundedChannelOptions { SingleReader = true, SingleWriter = false });
 
-        _isEquity = options.ResolvedAssetClass == AssetClass.UnitedStatesEquity;
+        _isEquity = options.ResolvedAssetClass == AssetClass.UsEquity;
     }
 
     /// <summary>Intents accepted but not yet acted on.</summary>
@@ -228,19 +228,19 @@ public sealed class ExecutionRouter
             }
 
             var request = new EntryRequest(
-                symbol: intent.Symbol,
-                side: side,
-                referencePrice: reference,
-                signalStop: signal.StopPrice,
-                signalStrength: signal.Strength,
-                equity: _account.Equity,
-                buyingPower: _account.BuyingPower,
-                grossExposure: _book.GrossExposure,
-                openPositions: _book.OpenPositionCount,
-                alreadyOpenQuantity: position.Quantity,
-                relativeSpread: pipeline.LastQuote.IsValid ? pipeline.LastQuote.RelativeSpread : 0,
-                allowFractional: _options.AllowFractionalShares,
-                nowUtc: DateTime.UtcNow);
+                Symbol: intent.Symbol,
+                Side: side,
+                Price: reference,
+                StopPrice: signal.StopPrice,
+                Strength: signal.Strength,
+                Equity: _account.Equity,
+                BuyingPower: _account.BuyingPower,
+                GrossExposure: _book.GrossExposure,
+                OpenPositions: _book.OpenPositionCount,
+                ExistingQuantity: position.Quantity,
+                RelativeSpread: pipeline.LastQuote.IsValid ? pipeline.LastQuote.RelativeSpread : 0,
+                AllowFractional: _options.AllowFractionalShares,
+                NowUtc: DateTime.UtcNow);
 
             RiskVerdict verdict = _risk.ApproveEntry(request);
 
@@ -289,8 +289,8 @@ public sealed class ExecutionRouter
                     verdict.Quantity,
                     basePrice,
                     signal.Reason,
-                    stop: order.StopLossStopPrice,
-                    target: order.TakeProfitLimitPrice,
+                    stopPrice: order.StopLossStopPrice,
+                    targetPrice: order.TakeProfitLimitPrice,
                     equity: _account.Equity);
 
                 return;
@@ -367,8 +367,8 @@ public sealed class ExecutionRouter
                 basePrice,
                 signal.Reason,
                 submitted.Id,
-                stop: order.StopLossStopPrice,
-                target: order.TakeProfitLimitPrice,
+                stopPrice: order.StopLossStopPrice,
+                targetPrice: order.TakeProfitLimitPrice,
                 equity: _account.Equity);
 
             _analytics.Execution(
@@ -470,7 +470,7 @@ public sealed class ExecutionRouter
             Quantity = verdict.Quantity,
             Type = isLimit ? OrderType.Limit : OrderType.Market,
             LimitPrice = isLimit ? limit : double.NaN,
-            TimeInForce = _isEquity ? TimeInForce.Day : TimeInForce.Gtc,
+            TimeInForce = _isEquity ? TimeInForce.Day : TimeInForce.GoodTillCanceled,
             ClientOrderId = NextClientOrderId(intent.Symbol),
             StopLossStopPrice = stopLoss,
             TakeProfitLimitPrice = takeProfit
@@ -611,7 +611,7 @@ public sealed class ExecutionRouter
             // cancelOpenOrders. This means a failed cancel-all does not leave orders that block
             // the closes.
             await _trading.CloseAllPositionsAsync(cancelOpenOrders: true, ct).ConfigureAwait(false);
-            _journal.Record("flatten-all", "*", Side.Flat, 0, 0, reason, equity: _account.Equity);
+            _journal.Record("flatten-all", "*", Side.None, 0, 0, reason, equity: _account.Equity);
         }
         catch (AlpacaApiException ex)
         {

@@ -23,7 +23,7 @@ public sealed class SessionGuard
         _options = options;
         // Crypto trades around the clock, so no broker clock is fetched and every open check
         // short-circuits.
-        _alwaysOpen = options.ResolvedAssetClass == Core.Market.AssetClass.CryptoSpot;
+        _alwaysOpen = options.ResolvedAssetClass == Core.Market.AssetClass.Crypto;
     }
 
     /// <summary>

@@ -473,7 +473,7 @@ public sealed class TradingEngine : IAsyncDisposable
                                  "Suppressed", why,
                                  0, referencePrice, signal.StopPrice, signal.TargetPrice,
                                  _account.Equity, _account.BuyingPower, _book.GrossExposure,
-                                 _book.OpenPositionCount);
+                                 _book.OpenPositionCount, null, null, 0);
             return;
         }
 

@@ -14,6 +14,9 @@ public interface IStrategy
     /// <summary>True once the strategy has seen enough bars for its signals to mean anything.</summary>
     bool IsReady { get; }
 
+    /// <summary>The strategy's internal readings, always the same names in the same order.</summary>
+    IReadOnlyList<StrategyMetric> Diagnostics { get; }
+
     /// <summary>Called on every closed bar.</summary>
     Signal OnBar(in Bar bar, in PositionView position);
 

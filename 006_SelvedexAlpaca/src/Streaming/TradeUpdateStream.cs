@@ -178,11 +178,11 @@ public sealed class TradeUpdateStream : WebSocketChannel
         var at = JsonRead.Timestamp(data, "timestamp");
         var update = new TradeUpdate(
             Event: JsonRead.StringOrEmpty(data, "event"),
-            At: at == DateTime.MinValue ? DateTime.UtcNow : at,
+            TimestampUtc: at == DateTime.MinValue ? DateTime.UtcNow : at,
             Symbol: order.Symbol,
             Side: order.Side,
-            FillPrice: JsonRead.Double(data, "price", order.FilledAveragePrice),
-            FillQuantity: JsonRead.Double(data, "qty", 0),
+            Price: JsonRead.Double(data, "price", order.FilledAveragePrice),
+            Quantity: JsonRead.Double(data, "qty", 0),
             PositionQuantity: JsonRead.Double(data, "position_qty", 0),
             Order: order);
 
@@ -222,6 +222,7 @@ public sealed class TradeUpdateStream : WebSocketChannel
         writer.WriteString("secret_key", secret);
         writer.WriteEndObject();
         writer.WriteEndObject();
+        writer.Flush();
         return buffer.WrittenSpan.ToArray();
     }
 
@@ -234,6 +235,7 @@ public sealed class TradeUpdateStream : WebSocketChannel
         writer.WriteString("key", key);
         writer.WriteString("secret", secret);
         writer.WriteEndObject();
+        writer.Flush();
         return buffer.WrittenSpan.ToArray();
     }
 
@@ -249,6 +251,7 @@ public sealed class TradeUpdateStream : WebSocketChannel
         writer.WriteEndArray();
         writer.WriteEndObject();
         writer.WriteEndObject();
+        writer.Flush();
         return buffer.WrittenSpan.ToArray();
     }
 }
