@@ -195,7 +195,7 @@ public static class Program
         var buffer = new LogBuffer(config.Logging.BufferedLines);
         var versions = new SectionVersions();
         // No context feed exists in sample mode; when present it is disposed when Main returns.
-        using var context = sample ? null : new FeedContextProvider(config.Run.DataPath, config.Etoro.UserAgent);
+        using var context = sample ? null : new FeedContextProvider(config.Run.DataPath, config.Etoro.UserAgent, config.Run.FeedsBaseUrl);
         // Each publish bumps both the Market and Positions versions, so readers that compare section
         // versions see both as changed.
         context?.Published += _ =>

@@ -51,10 +51,11 @@ public static class CredentialResolver
     }
 
     /// <summary>
-    /// Verifica le credenziali con una chiamata autenticata leggera all'API Trading.
+    /// Verifica le credenziali con una chiamata autenticata leggera all'API Trading, sull'host in uso
+    /// (<paramref name="tradingBaseUrl"/>, cioè <c>alpaca.tradingBaseUrl</c>; vuoto = host paper/live predefinito).
     /// </summary>
     public static async Task<(bool Ok, string Message, AlpacaAccount? Account)> VerifyAsync(
-        string keyId, string secretKey, bool paper, CancellationToken ct)
+        string keyId, string secretKey, bool paper, string? tradingBaseUrl, CancellationToken ct)
     {
         // A short timeout and a single retry keep the check quick when the broker is unreachable.
         var options = new AlpacaOptions
@@ -62,6 +63,7 @@ public static class CredentialResolver
             KeyId = keyId,
             SecretKey = secretKey,
             Paper = paper,
+            TradingBaseUrlOverride = tradingBaseUrl,
             HttpTimeout = TimeSpan.FromSeconds(20),
             MaxRetries = 1,
         };

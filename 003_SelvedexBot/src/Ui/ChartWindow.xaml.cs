@@ -33,6 +33,6 @@ public partial class ChartWindow : Window
 
 		// Only the live button's state is read, so either radio firing Checked yields the right
 		// mode.
-		Chart.Mode = LiveMode.IsChecked == true ? PriceChartMode.Live : PriceChartMode.Candle;
+		Chart.Mode = LiveMode.IsChecked == true ? PriceChartMode.Live : PriceChartMode.Candles;
 	}
 }

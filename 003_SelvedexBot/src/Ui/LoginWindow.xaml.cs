@@ -58,7 +58,7 @@ public partial class LoginWindow : Window
 		try
 		{
 			var (works, message, account) = await Configuration
-				.CredentialResolver.VerifyAsync(keyId, secret, _config.Alpaca.Paper, CancellationToken.None)
+				.CredentialResolver.VerifyAsync(keyId, secret, _config.Alpaca.Paper, _config.Alpaca.TradingBaseUrlOverride, CancellationToken.None)
 				.ConfigureAwait(true);
 			if (!works)
 			{

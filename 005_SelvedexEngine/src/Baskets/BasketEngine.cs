@@ -258,7 +258,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
         // and bumps the Market version on each publish. A supplied context is not marked as owned.
         if (context is null)
         {
-            var feedContext = new FeedContextProvider(_dataDir, config.Etoro.UserAgent);
+            var feedContext = new FeedContextProvider(_dataDir, config.Etoro.UserAgent, config.Run.FeedsBaseUrl);
             feedContext.Published += _ => _versions.Bump(Section.Market);
             _context = feedContext;
             _ownsContext = true;

@@ -72,7 +72,9 @@ public sealed class FeedContextProvider : IContextProvider, IDisposable
     private string _calendarState = "non ancora letto";
     private string _newsState = "non ancora letti";
 
-    public FeedContextProvider(string dataDir, string userAgent)
+    /// <param name="feedsBaseUrl">run.feedsBaseUrl: empty asks each source of its own host;
+    /// otherwise every source is asked of this address, as {feedsBaseUrl}/{host}{path}{query}.</param>
+    public FeedContextProvider(string dataDir, string userAgent, string feedsBaseUrl = "")
     {
         // Throws before any directory is created when the data directory is null, empty or blank.
         ArgumentException.ThrowIfNullOrWhiteSpace(dataDir);
@@ -82,6 +84,12 @@ public sealed class FeedContextProvider : IContextProvider, IDisposable
         Directory.CreateDirectory(_newsDir);
         _fetcher = new FeedFetcher(Path.Combine(dataDir, "cache"), userAgent);
         _sources = DefaultSources();
+        if (!string.IsNullOrWhiteSpace(feedsBaseUrl))
+        {
+            // One stand-in serves every source: the original host becomes the first path segment.
+            var root = feedsBaseUrl.Trim().TrimEnd('/');
+            _sources = _sources.Select(s => s with { Url = new Uri(root + "/" + s.Url.Host + s.Url.PathAndQuery) }).ToList();
+        }
         // Loading comes before the first publication, so the view built on the next line already
         // carries the reloaded events and news instead of an empty context.
         LoadFromDisk();

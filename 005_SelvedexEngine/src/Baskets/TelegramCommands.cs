@@ -73,8 +73,10 @@ public sealed class TelegramCommands
             case "/posizioni":
                 return TelegramReports.Positions(_supervisor.Snapshot());
             case "/storico":
-                // Without an argument the history request defaults to "7d".
-                return Text(await _supervisor.ExecuteAsync(new EngineCommand(EngineCommandKind.History, argument.Length > 0 ? argument : "7d", "telegram"), ct).ConfigureAwait(false));
+                // Without an argument the history request defaults to "7d". The engine's period
+                // report is HTML already (TelegramReports.Period), so only a refusal is escaped.
+                var history = await _supervisor.ExecuteAsync(new EngineCommand(EngineCommandKind.History, argument.Length > 0 ? argument : "7d", "telegram"), ct).ConfigureAwait(false);
+                return history.Ok ? "✅ " + history.Message : Text(history);
             case "/pausa":
                 return Text(await _supervisor.ExecuteAsync(new EngineCommand(EngineCommandKind.Pause, string.Empty, "pausa da Telegram"), ct).ConfigureAwait(false));
             case "/riprendi":

@@ -620,6 +620,9 @@ public sealed class RunOptions
     public string DataDirectory { get; set; } = "data";
     public string KnowledgeDirectory { get; set; } = "knowledge";
     public string ReportsDirectory { get; set; } = "reports";
+    /// <summary>Empty = the feeds' own hosts. Otherwise every context feed is asked of this
+    /// address instead, as {feedsBaseUrl}/{host}{path}{query} of its usual URL (a local stand-in).</summary>
+    public string FeedsBaseUrl { get; set; } = string.Empty;
     /// <summary>The folder relative paths resolve against: the executable's folder
     /// unless <see cref="AppPaths.Load"/> sets it to the configuration folder.</summary>
     public string BaseDirectory { get; set; } = AppContext.BaseDirectory;
@@ -681,6 +684,12 @@ public sealed class RunOptions
         if (StatusSeconds is < 10 or > 3600)
             throw new System.InvalidOperationException(
                 "run.statusSeconds deve essere fra 10 e 3600.");
+        // Empty keeps the feeds' own hosts; anything else must be an absolute http(s) address.
+        if (FeedsBaseUrl.Length > 0
+            && (!System.Uri.TryCreate(FeedsBaseUrl, System.UriKind.Absolute, out var feedsUrl)
+                || (feedsUrl.Scheme != System.Uri.UriSchemeHttps && feedsUrl.Scheme != System.Uri.UriSchemeHttp)))
+            throw new System.InvalidOperationException(
+                "run.feedsBaseUrl deve essere vuoto oppure un URL http o https assoluto.");
     }
 }
 

@@ -400,6 +400,9 @@ public static class ConfigLoader
                 case "reportsdirectory":
                     o.ReportsDirectory = Str(p);
                     break;
+                case "feedsbaseurl":
+                    o.FeedsBaseUrl = Str(p);
+                    break;
                 // Keys from the removed mode are ignored with a warning; they also appear in
                 // ObsoleteKeys so the next save drops them.
                 case "paperstartingbalance" or "paperslippagepips":

@@ -211,7 +211,7 @@ public class ServerTests
     [Fact]
     public async Task NoAutostartFlag_LeavesEngineStopped_AndSigtermEndsInOrder()
     {
-        using var server = ServerProcess.Start("--no-autostart --port {port}");
+        using var server = ServerProcess.Start("--no-autostart --port {port}", configJson: "{\"run\":{\"feedsBaseUrl\":\"http://127.0.0.1:9\"}}");
         await server.WaitReadyAsync();
         var health = await JsonAsync(await server.Http.GetAsync("/api/health"));
         Assert.Equal("stopped", health.GetProperty("state").GetString());
@@ -226,7 +226,7 @@ public class ServerTests
     [Fact]
     public async Task AutostartOffInSettings_LeavesEngineStopped()
     {
-        using var server = ServerProcess.Start("--port {port}", configJson: "{\"run\":{\"autostart\":false}}");
+        using var server = ServerProcess.Start("--port {port}", configJson: "{\"run\":{\"autostart\":false,\"feedsBaseUrl\":\"http://127.0.0.1:9\"}}");
         await server.WaitReadyAsync();
         var health = await JsonAsync(await server.Http.GetAsync("/api/health"));
         Assert.Equal("stopped", health.GetProperty("state").GetString());
