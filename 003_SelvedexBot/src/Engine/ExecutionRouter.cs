@@ -67,9 +67,10 @@ public sealed class ExecutionRouter
         _pipelines = pipelines;
 
         // The channel has one reader (ConsumeAsync) and many writers. It is unbounded, so TryWrite
-        // in Enqueue only fails after StopAsync completes the writer.
+        // in Enqueue only fails after StopAsync completes the writer. It is not created as
+        // single-reader: that variant cannot count its items, and ConsumeAsync reads the count.
         _queue = Channel.CreateUnbounded<ExecutionIntent>(
-            new UnboundedChannelOptions { SingleReader = true, SingleWriter = false });
+            new UnboundedChannelOptions { SingleReader = false, SingleWriter = false });
 
         _isEquity = options.ResolvedAssetClass == AssetClass.UsEquity;
     }
@@ -540,7 +541,9 @@ public sealed class ExecutionRouter
         try
         {
             // The list is capped at 100 open orders, and the symbol is matched again on each
-            // result. A failed cancel is only logged, and the close is still attempted.
+            // result. A failed cancel is only logged, and the close is still attempted. A filled
+            // bracket entry is listed for its working legs (nested), which hold the shares: the
+            // legs are what gets cancelled then.
             IReadOnlyList<AlpacaOrder> working = await _trading.ListOrdersAsync("open", 100, symbol, ct).ConfigureAwait(false);
             foreach (AlpacaOrder stale in working)
             {
@@ -549,7 +552,13 @@ public sealed class ExecutionRouter
                     continue;
                 }
 
-                await _trading.CancelOrderAsync(stale.Id, ct).ConfigureAwait(false);
+                foreach (AlpacaOrder order in stale.Legs.Prepend(stale))
+                {
+                    if (order.IsWorking)
+                    {
+                        await _trading.CancelOrderAsync(order.Id, ct).ConfigureAwait(false);
+                    }
+                }
             }
         }
         catch (AlpacaApiException ex)
