@@ -63,6 +63,8 @@ public sealed partial class BasketEngine
         }
         await MarginGuardAsync(ct).ConfigureAwait(false);
 
+        // Survivors closed below are still in the list just read: they are not orphans.
+        var closedNow = new HashSet<long>();
         foreach (var slot in _slots)
         {
             var position = slot.Position;
@@ -103,6 +105,7 @@ public sealed partial class BasketEngine
                 var context = await BuildContextAsync(slot, DateTime.UtcNow, false, ct).ConfigureAwait(false);
                 await ExecuteExitAsync(slot, context, null, $"gamba {gone} chiusa dal broker", "leg_closed_by_broker", ct)
                     .ConfigureAwait(false);
+                if (slot.Position is null) closedNow.UnionWith(position.A.AllPositionIds.Concat(position.B.AllPositionIds));
             }
         }
 
@@ -144,7 +147,7 @@ public sealed partial class BasketEngine
             if (!basketLegs.ContainsKey(positionId))
                 opened[positionId] = basket;
 
-        _classified = PositionClassifier.Classify(positions, basketLegs, opened, Signatures(), SymbolOf, null, 0.01);
+        _classified = PositionClassifier.Classify(positions.Where(p => !closedNow.Contains(p.PositionId)).ToList(), basketLegs, opened, Signatures(), SymbolOf, null, 0.01);
         var orphans = _classified.Where(c => c.Origin == PositionOrigin.OrphanBot).ToList();
         var foreign = _classified.Where(c => c.Origin == PositionOrigin.Foreign).ToList();
         _orphanCount = orphans.Count;
