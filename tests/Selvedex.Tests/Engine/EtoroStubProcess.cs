@@ -28,8 +28,8 @@ internal sealed class EtoroStubProcess : IAsyncDisposable
     public HttpClient Http { get; }
     public string Output => string.Join(Environment.NewLine, _output.TakeLast(40));
 
-    /// <summary>Starts the stand-in with <paramref name="timeScale"/> simulated seconds per real second.</summary>
-    public static async Task<EtoroStubProcess> StartAsync(double timeScale)
+    /// <summary>Starts the stand-in with <paramref name="timeScale"/> simulated seconds per real second (and extra environment variables).</summary>
+    public static async Task<EtoroStubProcess> StartAsync(double timeScale, IReadOnlyDictionary<string, string>? environment = null)
     {
         string root = RepoRoot();
         string cert = Path.Combine(root, "stubs", "certs", "server.pfx");
@@ -48,6 +48,7 @@ internal sealed class EtoroStubProcess : IAsyncDisposable
                 "--time-scale", timeScale.ToString(System.Globalization.CultureInfo.InvariantCulture) },
             RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
         };
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
         var stub = new EtoroStubProcess(Process.Start(start)!, $"https://127.0.0.1:{port}");
         stub._process.OutputDataReceived += (_, e) => { if (e.Data is not null) stub._output.Enqueue(e.Data); };
         stub._process.ErrorDataReceived += (_, e) => { if (e.Data is not null) stub._output.Enqueue(e.Data); };
