@@ -32,7 +32,9 @@ if [[ ! -s server.pfx || ! -s server.crt ]] \
 fi
 chmod 644 ca.crt server.crt server.pfx
 
-dest=/usr/local/share/ca-certificates/selvedex-stub-ca.crt
+# Named by the CA's fingerprint, so that two checkouts on one machine each keep their own CA trusted.
+fp=$(openssl x509 -noout -fingerprint -sha256 -in ca.crt | cut -d= -f2 | tr -d : | cut -c1-16)
+dest=/usr/local/share/ca-certificates/selvedex-stub-ca-$fp.crt
 if ! cmp -s ca.crt "$dest"; then
   sudo=""; [[ $(id -u) -eq 0 ]] || sudo=sudo
   $sudo cp ca.crt "$dest"
