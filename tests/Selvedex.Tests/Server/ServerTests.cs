@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
@@ -34,14 +33,7 @@ internal sealed class ServerProcess : IDisposable
 
     public string Output { get { lock (_output) return _output.ToString(); } }
 
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    public static int FreePort() => StubHost.FreePort();
 
     /// <summary>Starts the program; <paramref name="configJson"/> seeds selvedex.json in the config folder.</summary>
     public static ServerProcess Start(string args, IDictionary<string, string>? env = null, string? configJson = null, int? port = null)
