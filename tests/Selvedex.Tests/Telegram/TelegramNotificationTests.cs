@@ -18,7 +18,7 @@ public class TelegramNotificationTests
         using var clock = new FakeClock(day + new TimeSpan(10, 56, 0));
         await using var etoro = await EtoroStubProcess.StartAsync(timeScale: 1, clock.Environment);
         await using var run = await TelegramServer.StartAsync(withToken: true, etoro,
-            new() { ["dailySummaryUtcHour"] = 11 }, environment: clock.Environment);
+            new() { ["dailySummaryUtcHour"] = 11, ["hourlyStatus"] = true }, environment: clock.Environment);
         var tg = run.Telegram;
 
         var started = await tg.WaitForAsync("Bot avviato", seconds: 60);

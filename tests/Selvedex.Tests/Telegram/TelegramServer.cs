@@ -40,7 +40,7 @@ internal sealed class TelegramServer : IAsyncDisposable
         var block = new JsonObject
         {
             ["enabled"] = true, ["chatId"] = TelegramStubProcess.ChatId, ["baseUrl"] = tg.BaseUrl,
-            ["hourlyStatus"] = true, ["eventAlerts"] = true, ["dailySummaryUtcHour"] = -1, ["commands"] = true,
+            ["hourlyStatus"] = false, ["eventAlerts"] = true, ["dailySummaryUtcHour"] = -1, ["commands"] = true,
         };
         foreach (var (k, v) in telegram ?? []) block[k] = v.DeepClone();
         var config = new JsonObject
