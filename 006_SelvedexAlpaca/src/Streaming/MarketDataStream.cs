@@ -64,32 +64,23 @@ public sealed class MarketDataStream : WebSocketChannel
             return;
         }
 
-        JsonDocument doc;
-        try
+        using var doc = ParseFrame(payload);
+        if (doc is null)
         {
-            var reader = new Utf8JsonReader(payload);
-            doc = JsonDocument.ParseValue(ref reader);
-        }
-        catch (JsonException ex)
-        {
-            Log($"[{Name}] undecodable frame: {ex.Message}");
             return;
         }
 
-        using (doc)
+        var root = doc.RootElement;
+        if (root.ValueKind == JsonValueKind.Array)
         {
-            var root = doc.RootElement;
-            if (root.ValueKind == JsonValueKind.Array)
+            foreach (var message in root.EnumerateArray())
             {
-                foreach (var message in root.EnumerateArray())
-                {
-                    Handle(message);
-                }
+                Handle(message);
             }
-            else
-            {
-                Handle(root);
-            }
+        }
+        else
+        {
+            Handle(root);
         }
     }
 

@@ -98,49 +98,40 @@ public sealed class TradeUpdateStream : WebSocketChannel
             return;
         }
 
-        JsonDocument doc;
-        try
+        using var doc = ParseFrame(payload);
+        if (doc is null)
         {
-            var reader = new Utf8JsonReader(payload);
-            doc = JsonDocument.ParseValue(ref reader);
-        }
-        catch (JsonException ex)
-        {
-            Log($"[{Name}] undecodable frame: {ex.Message}");
             return;
         }
 
-        using (doc)
+        var root = doc.RootElement;
+        // Arrays, scalars and frames without "data" are ignored without logging.
+        if (root.ValueKind != JsonValueKind.Object)
         {
-            var root = doc.RootElement;
-            // Arrays, scalars and frames without "data" are ignored without logging.
-            if (root.ValueKind != JsonValueKind.Object)
-            {
-                return;
-            }
+            return;
+        }
 
-            var stream = JsonRead.StringOrEmpty(root, "stream");
-            if (!root.TryGetProperty("data", out var data))
-            {
-                return;
-            }
+        var stream = JsonRead.StringOrEmpty(root, "stream");
+        if (!root.TryGetProperty("data", out var data))
+        {
+            return;
+        }
 
-            // Stream names not listed here are dropped silently.
-            switch (stream)
-            {
-                case "authorization":
-                    HandleAuthorization(data);
-                    break;
-                case "listening":
-                    // Live is reached only after "listening", and entering Live clears the base
-                    // class's refusal and backoff counters.
-                    SetState(ChannelState.Live);
-                    Log($"[{Name}] listening for trade updates");
-                    break;
-                case "trade_updates":
-                    HandleTradeUpdate(data);
-                    break;
-            }
+        // Stream names not listed here are dropped silently.
+        switch (stream)
+        {
+            case "authorization":
+                HandleAuthorization(data);
+                break;
+            case "listening":
+                // Live is reached only after "listening", and entering Live clears the base
+                // class's refusal and backoff counters.
+                SetState(ChannelState.Live);
+                Log($"[{Name}] listening for trade updates");
+                break;
+            case "trade_updates":
+                HandleTradeUpdate(data);
+                break;
         }
     }
 

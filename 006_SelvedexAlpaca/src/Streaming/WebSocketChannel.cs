@@ -1,5 +1,6 @@
 using System.Buffers;
 using System.Net.WebSockets;
+using System.Text.Json;
 
 namespace Selvedex.Alpaca.Streaming;
 
@@ -285,6 +286,21 @@ public abstract class WebSocketChannel : IAsyncDisposable
     }
 
     protected void Log(string message, Exception? ex = null) => OnLog?.Invoke(message, ex);
+
+    /// <summary>The text frame as JSON; null, and logged, when it does not parse.</summary>
+    protected JsonDocument? ParseFrame(ReadOnlySpan<byte> payload)
+    {
+        try
+        {
+            var reader = new Utf8JsonReader(payload);
+            return JsonDocument.ParseValue(ref reader);
+        }
+        catch (JsonException ex)
+        {
+            Log($"[{Name}] undecodable frame: {ex.Message}");
+            return null;
+        }
+    }
 
     /// <param name="failures">
     /// Consecutive drops since the last *accepted* connection — not the total open count.
