@@ -10,14 +10,6 @@ using System.Collections.Concurrent;
 
 namespace Selvedex.Stubs.Alpaca;
 
-/// <summary>Simulated time: runs <see cref="Scale"/> times faster than real time from the start of the stand-in.</summary>
-public sealed class SimClock(double scale)
-{
-    public DateTime Anchor { get; } = DateTime.UtcNow;
-    public double Scale { get; } = scale;
-    public DateTime Now => Anchor + TimeSpan.FromTicks((long)((DateTime.UtcNow - Anchor).Ticks * Scale));
-}
-
 /// <summary>One instrument of the path.</summary>
 /// <param name="Symbol">As orders and streams spell it (upper case; crypto with a slash).</param>
 /// <param name="HalfSpread">Half the quoted spread, as a fraction of the mid.</param>
@@ -147,15 +139,9 @@ public sealed class Market
         return Hash(h);
     }
 
-    internal static ulong Hash(ulong z)
-    {
-        z += 0x9E3779B97F4A7C15UL;
-        z = (z ^ (z >> 30)) * 0xBF58476D1CE4E5B9UL;
-        z = (z ^ (z >> 27)) * 0x94D049BB133111EBUL;
-        return z ^ (z >> 31);
-    }
+    internal static ulong Hash(ulong z) => SeededWalk.Mix(z);
 
-    internal static double Unit(ulong h) => ((h >> 11) + 0.5) / (1UL << 53);
+    internal static double Unit(ulong h) => SeededWalk.Unit(h);
 
     /// <summary>
     /// The log-price path of one instrument. Daily points follow an AR(1) walk (half-life 60 days) from the epoch;
@@ -163,11 +149,8 @@ public sealed class Market
     /// </summary>
     private sealed class Path(Instrument instrument, ulong seed)
     {
-        private static readonly double Phi = Math.Pow(0.5, 1 / 60.0);
         private readonly Lock _gate = new();
-        private readonly List<double> _days = [0];
-        private readonly Dictionary<long, double[]> _minutes = [];
-        private readonly Dictionary<long, double[]> _seconds = [];
+        private readonly SeededWalk _walk = new(seed, Math.Pow(0.5, 1 / 60.0), instrument.DailySigma, 0, 0x9E3779B97F4A7C15UL);
         private readonly List<(DateTime From, double PctPerMinute)> _drifts = [];
 
         public Instrument Instrument { get; } = instrument;
@@ -185,13 +168,13 @@ public sealed class Market
                 var start = new DateTime(minute.Ticks / TimeSpan.TicksPerMinute * TimeSpan.TicksPerMinute, DateTimeKind.Utc);
                 long m = (long)(start - Epoch).TotalMinutes, day = m / 1440;
                 double Px(double log, DateTime t) => Instrument.StartPrice * Math.Exp(log + Drift(t));
-                var mins = Minutes(day);
+                var mins = _walk.Minutes(day);
                 int k = (int)(m - day * 1440);
                 double open = Px(mins[k], start), close = Px(mins[k + 1], start.AddMinutes(1));
                 double high = Math.Max(open, close), low = Math.Min(open, close);
                 if (fine)
                 {
-                    var secs = Seconds(day, m);
+                    var secs = _walk.Seconds(day, m);
                     for (var s = 1; s < 60; s++)
                     {
                         var p = Px(secs[s], start.AddSeconds(s));
@@ -229,55 +212,6 @@ public sealed class Market
             return log;
         }
 
-        private double Log(DateTime sim)
-        {
-            var ticks = Math.Max(0, (sim - Epoch).Ticks);
-            long second = ticks / TimeSpan.TicksPerSecond, minute = second / 60, day = minute / 1440;
-            var s = Seconds(day, minute);
-            var k = (int)(second % 60);
-            var frac = (ticks % TimeSpan.TicksPerSecond) / (double)TimeSpan.TicksPerSecond;
-            return s[k] + frac * (s[k + 1] - s[k]);
-        }
-
-        private double Day(long d)
-        {
-            while (_days.Count <= d)
-                _days.Add(Phi * _days[^1] + Instrument.DailySigma * Normal(0, _days.Count));
-            return _days[(int)d];
-        }
-
-        private double[] Minutes(long day)
-        {
-            if (_minutes.TryGetValue(day, out var m)) return m;
-            if (_minutes.Count > 1000) _minutes.Clear();
-            return _minutes[day] = Bridge(Day(day), Day(day + 1), 1440, Instrument.DailySigma / Math.Sqrt(1440), 1, day);
-        }
-
-        private double[] Seconds(long day, long minute)
-        {
-            if (_seconds.TryGetValue(minute, out var s)) return s;
-            if (_seconds.Count > 20_000) _seconds.Clear();
-            var m = Minutes(day);
-            var i = (int)(minute - day * 1440);
-            return _seconds[minute] = Bridge(m[i], m[i + 1], 60, Instrument.DailySigma / Math.Sqrt(1440 * 60), 2, minute);
-        }
-
-        /// <summary>n steps of a seeded walk from a to b, pinned at both ends.</summary>
-        private double[] Bridge(double a, double b, int n, double sigma, int level, long key)
-        {
-            var w = new double[n + 1];
-            for (var j = 1; j <= n; j++)
-                w[j] = w[j - 1] + sigma * Normal(level, key * 4096 + j);
-            var gap = w[n] - (b - a);
-            for (var j = 0; j <= n; j++)
-                w[j] = a + w[j] - gap * j / n;
-            return w;
-        }
-
-        private double Normal(int level, long key)
-        {
-            ulong h = Hash(seed ^ Hash((ulong)level * 0x9E3779B97F4A7C15UL) ^ (ulong)key);
-            return Math.Sqrt(-2 * Math.Log(Unit(h))) * Math.Cos(2 * Math.PI * Unit(Hash(h)));
-        }
+        private double Log(DateTime sim) => _walk.At(sim - Epoch);
     }
 }

@@ -18,8 +18,8 @@
  *   --cert stubs/certs/server.pfx   server certificate (PKCS#12) for https, made by stubs/cert.sh; --cert-password
  */
 using System.Globalization;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using Selvedex.Stubs;
 using Selvedex.Stubs.Alpaca;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -44,11 +44,10 @@ var urls = builder.Configuration["urls"] ?? "http://127.0.0.1:5490";
 string? certPath = null;
 if (urls.Contains("https://", StringComparison.OrdinalIgnoreCase))
 {
-    certPath = Opt("cert") ?? FindCert();
+    certPath = Opt("cert") ?? Certificates.FindCert();
     if (certPath is null || !File.Exists(certPath))
         throw new FileNotFoundException("https needs a server certificate: run stubs/cert.sh or pass --cert <file.pfx>", certPath);
-    var cert = X509CertificateLoader.LoadPkcs12FromFile(certPath, Opt("cert-password") ?? "");
-    builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = cert));
+    Certificates.LoadInto(builder, certPath, Opt("cert-password"));
 }
 builder.Logging.AddFilter("Microsoft", LogLevel.Warning);
 
@@ -253,14 +252,4 @@ static async Task<JsonElement?> ReadBody(HttpRequest req)
     {
         return null;
     }
-}
-
-static string? FindCert()
-{
-    foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
-        for (var dir = new DirectoryInfo(start); dir is not null; dir = dir.Parent)
-            foreach (var rel in new[] { "stubs/certs/server.pfx", "certs/server.pfx" })
-                if (File.Exists(Path.Combine(dir.FullName, rel)))
-                    return Path.Combine(dir.FullName, rel);
-    return null;
 }

@@ -17,16 +17,6 @@ public sealed record StubInstrument(long Id, string Symbol, double Pip, int Digi
     public double Spread => SpreadPips * Pip;
 }
 
-/// <summary>Simulated time: runs <see cref="Scale"/> times faster than real time from the start of the stand-in.</summary>
-public sealed class SimClock(double scale)
-{
-    public DateTime Anchor { get; } = DateTime.UtcNow;
-    public double Scale { get; } = scale;
-    public DateTime Now => Sim(DateTime.UtcNow);
-    public DateTime Sim(DateTime real) => Anchor + TimeSpan.FromTicks((long)((real - Anchor).Ticks * Scale));
-    public DateTime Real(DateTime sim) => Anchor + TimeSpan.FromTicks((long)((sim - Anchor).Ticks / Scale));
-}
-
 public sealed class Market
 {
     // Ids are fixed by the order of this table.
@@ -61,13 +51,14 @@ public sealed class Market
 
     private static readonly DateTime Epoch = new(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     private readonly Lock _gate = new();
-    private readonly Factor[] _factors;
+    private readonly SeededWalk[] _factors;
     private readonly Dictionary<string, List<(DateTime From, double PipsPerMinute)>> _drifts = new(StringComparer.OrdinalIgnoreCase);
 
     public Market(ulong seed, SimClock clock)
     {
         Clock = clock;
-        _factors = DailySigma.Select((s, i) => new Factor(seed, i, s)).ToArray();
+        // One factor: half-life 90 days.
+        _factors = DailySigma.Select((s, i) => new SeededWalk(seed, Math.Pow(0.5, 1 / 90.0), s, (ulong)i * 0x9E3779B97F4A7C15UL)).ToArray();
         Instruments = Table.Select((t, i) => new StubInstrument(i + 1, t.Symbol, t.Symbol.EndsWith("JPY") ? 0.01 : 0.0001,
                                                                  t.Symbol.EndsWith("JPY") ? 3 : 5, t.SpreadPips)).ToArray();
         BySymbol = Instruments.ToDictionary(i => i.Symbol, StringComparer.OrdinalIgnoreCase);
@@ -163,80 +154,5 @@ public sealed class Market
         foreach (var (f, w) in Loadings[currency])
             x += w * _factors[f].At(sim - Epoch);
         return x;
-    }
-
-    /// <summary>
-    /// One latent factor. Daily points follow an AR(1) walk (half-life 90 days) from the epoch; minutes inside a day
-    /// and seconds inside a minute are Brownian bridges between the coarser points, so any level agrees with the others.
-    /// </summary>
-    private sealed class Factor(ulong seed, int index, double sigmaDay)
-    {
-        private static readonly double Phi = Math.Pow(0.5, 1 / 90.0);
-        private readonly List<double> _days = [0];
-        private readonly Dictionary<long, double[]> _minutes = [];
-        private readonly Dictionary<long, double[]> _seconds = [];
-
-        public double At(TimeSpan sinceEpoch)
-        {
-            var ticks = Math.Max(0, sinceEpoch.Ticks);
-            long second = ticks / TimeSpan.TicksPerSecond, minute = second / 60, day = minute / 1440;
-            if (ticks % TimeSpan.TicksPerMinute == 0)
-                return Minutes(day)[(int)(minute - day * 1440)];
-            var s = Seconds(day, minute);
-            var k = (int)(second % 60);
-            var frac = (ticks % TimeSpan.TicksPerSecond) / (double)TimeSpan.TicksPerSecond;
-            return s[k] + frac * (s[k + 1] - s[k]);
-        }
-
-        private double Day(long d)
-        {
-            while (_days.Count <= d)
-                _days.Add(Phi * _days[^1] + sigmaDay * Normal(0, _days.Count));
-            return _days[(int)d];
-        }
-
-        private double[] Minutes(long day)
-        {
-            if (_minutes.TryGetValue(day, out var m)) return m;
-            if (_minutes.Count > 2000) _minutes.Clear();
-            return _minutes[day] = Bridge(Day(day), Day(day + 1), 1440, sigmaDay / Math.Sqrt(1440), 1, day);
-        }
-
-        private double[] Seconds(long day, long minute)
-        {
-            if (_seconds.TryGetValue(minute, out var s)) return s;
-            if (_seconds.Count > 20000) _seconds.Clear();
-            var m = Minutes(day);
-            var i = (int)(minute - day * 1440);
-            return _seconds[minute] = Bridge(m[i], m[i + 1], 60, sigmaDay / Math.Sqrt(1440 * 60), 2, minute);
-        }
-
-        /// <summary>n steps of a seeded walk from a to b, pinned at both ends.</summary>
-        private double[] Bridge(double a, double b, int n, double sigma, int level, long key)
-        {
-            var w = new double[n + 1];
-            for (var j = 1; j <= n; j++)
-                w[j] = w[j - 1] + sigma * Normal(level, key * 4096 + j);
-            var gap = w[n] - (b - a);
-            for (var j = 0; j <= n; j++)
-                w[j] = a + w[j] - gap * j / n;
-            return w;
-        }
-
-        private double Normal(int level, long key)
-        {
-            ulong h = Mix(seed ^ Mix((ulong)index * 0x9E3779B97F4A7C15UL + (ulong)level) ^ (ulong)key);
-            double u1 = ((h >> 11) + 0.5) / (1UL << 53);
-            double u2 = ((Mix(h) >> 11) + 0.5) / (1UL << 53);
-            return Math.Sqrt(-2 * Math.Log(u1)) * Math.Cos(2 * Math.PI * u2);
-        }
-
-        private static ulong Mix(ulong z)
-        {
-            z += 0x9E3779B97F4A7C15UL;
-            z = (z ^ (z >> 30)) * 0xBF58476D1CE4E5B9UL;
-            z = (z ^ (z >> 27)) * 0x94D049BB133111EBUL;
-            return z ^ (z >> 31);
-        }
     }
 }

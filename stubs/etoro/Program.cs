@@ -14,8 +14,8 @@
  *   --username stub-user            the name /api/v1/me returns
  */
 using System.Globalization;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using Selvedex.Stubs;
 using Selvedex.Stubs.Etoro;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -31,14 +31,13 @@ if (!(scale > 0)) throw new ArgumentException("--time-scale must be positive");
 var apiKey = Opt("api-key") ?? "";
 var userKey = Opt("user-key") ?? "";
 var username = Opt("username") ?? "stub-user";
-var certPath = Opt("cert") ?? FindCert();
+var certPath = Opt("cert") ?? Certificates.FindCert();
 if (certPath is null || !File.Exists(certPath))
     throw new FileNotFoundException("server certificate not found: run stubs/cert.sh or pass --cert <file.pfx>", certPath);
-var cert = X509CertificateLoader.LoadPkcs12FromFile(certPath, Opt("cert-password") ?? "");
+Certificates.LoadInto(builder, certPath, Opt("cert-password"));
 
 if (string.IsNullOrEmpty(builder.Configuration["urls"]))
     builder.WebHost.UseUrls("https://127.0.0.1:5443");
-builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = cert));
 builder.Logging.AddFilter("Microsoft", LogLevel.Warning);
 
 var app = builder.Build();
@@ -399,16 +398,6 @@ static async Task<OpenRequest?> ReadOrder(HttpRequest req)
     if (Req.Num(b, "instrumentId") is not { } id || Req.Num(b, "units") is not { } units)
         return null;
     return new OpenRequest((long)id, tx == "buy", units, (int)(Req.Num(b, "leverage") ?? 1), Req.Num(b, "stopLossRate"), Req.Num(b, "takeProfitRate"));
-}
-
-static string? FindCert()
-{
-    foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
-        for (var dir = new DirectoryInfo(start); dir is not null; dir = dir.Parent)
-            foreach (var rel in new[] { "stubs/certs/server.pfx", "certs/server.pfx" })
-                if (File.Exists(Path.Combine(dir.FullName, rel)))
-                    return Path.Combine(dir.FullName, rel);
-    return null;
 }
 
 /// <summary>A position as the portfolio reply spells it.</summary>

@@ -25,11 +25,11 @@
  *   --cert stubs/certs/server.pfx   server certificate for an https address (made by stubs/cert.sh); --cert-password
  */
 using System.Globalization;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using Selvedex.Stubs;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Configuration.AddEnvironmentVariables("FEEDS_STUB_");
@@ -46,8 +46,7 @@ if ((builder.Configuration["urls"] ?? "").Contains("https:", StringComparison.Or
     var certPath = Opt("cert");
     if (certPath is null || !File.Exists(certPath))
         throw new FileNotFoundException("an https address needs --cert <file.pfx> (run stubs/cert.sh)", certPath);
-    var cert = X509CertificateLoader.LoadPkcs12FromFile(certPath, Opt("cert-password") ?? "");
-    builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = cert));
+    Certificates.LoadInto(builder, certPath, Opt("cert-password"));
 }
 builder.Logging.AddFilter("Microsoft", LogLevel.Warning);
 

@@ -13,10 +13,10 @@
  *   --cert stubs/certs/server.pfx   server certificate (PKCS#12) made by stubs/cert.sh; --cert-password
  */
 using System.Globalization;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Selvedex.Stubs;
 using Selvedex.Stubs.Telegram;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -25,14 +25,13 @@ string? Opt(string name) => builder.Configuration[name] ?? builder.Configuration
 
 var configured = Opt("token") ?? "";
 var username = Opt("username") ?? "selvedex_stub_bot";
-var certPath = Opt("cert") ?? FindCert();
+var certPath = Opt("cert") ?? Certificates.FindCert();
 if (certPath is null || !File.Exists(certPath))
     throw new FileNotFoundException("server certificate not found: run stubs/cert.sh or pass --cert <file.pfx>", certPath);
-var cert = X509CertificateLoader.LoadPkcs12FromFile(certPath, Opt("cert-password") ?? "");
+Certificates.LoadInto(builder, certPath, Opt("cert-password"));
 
 if (string.IsNullOrEmpty(builder.Configuration["urls"]))
     builder.WebHost.UseUrls("https://127.0.0.1:5444");
-builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = cert));
 builder.Logging.AddFilter("Microsoft", LogLevel.Warning);
 
 var app = builder.Build();
@@ -159,16 +158,6 @@ static async Task<Dictionary<string, string>> Parameters(HttpRequest req)
         }
     }
     return p;
-}
-
-static string? FindCert()
-{
-    foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
-        for (var dir = new DirectoryInfo(start); dir is not null; dir = dir.Parent)
-            foreach (var rel in new[] { "stubs/certs/server.pfx", "certs/server.pfx" })
-                if (File.Exists(Path.Combine(dir.FullName, rel)))
-                    return Path.Combine(dir.FullName, rel);
-    return null;
 }
 
 /// <summary>An update as getUpdates hands it over.</summary>
