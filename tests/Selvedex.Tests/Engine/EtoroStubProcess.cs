@@ -9,14 +9,21 @@ namespace Selvedex.Tests.Engine;
 /// </summary>
 internal sealed class EtoroStubProcess : StubHost
 {
-    /// <summary>Starts the stand-in with <paramref name="timeScale"/> simulated seconds per real second (and extra environment variables).</summary>
-    public static async Task<EtoroStubProcess> StartAsync(double timeScale, IReadOnlyDictionary<string, string>? environment = null)
+    /// <summary>Starts the stand-in with <paramref name="timeScale"/> simulated seconds per real second, on
+    /// <paramref name="clock"/> when one is given.</summary>
+    public static async Task<EtoroStubProcess> StartAsync(double timeScale, FakeClock? clock = null)
     {
-        var stub = new EtoroStubProcess();
+        var stub = new EtoroStubProcess { Clock = clock };
         await stub.LaunchAsync("etoro", "EtoroStub", "https", "eToro", ["--cert", Cert(),
-            "--time-scale", timeScale.ToString(System.Globalization.CultureInfo.InvariantCulture)], stub.StateAsync, environment);
+            "--time-scale", timeScale.ToString(System.Globalization.CultureInfo.InvariantCulture)], stub.StateAsync, clock?.Environment);
         return stub;
     }
+
+    /// <summary>The shifted clock the stand-in runs on, if any; a TradingServer over it runs on it too.</summary>
+    public FakeClock? Clock { get; private init; }
+
+    /// <summary>The wall clock that the stand-in (and a server on its clock) reads now.</summary>
+    public DateTime UtcNow => Clock?.UtcNow ?? DateTime.UtcNow;
 
     /// <summary>The stand-in's account state (positions, trades, orders), from its test hook.</summary>
     public async Task<JsonElement> StateAsync() => await Http.GetFromJsonAsync<JsonElement>("stub/state");

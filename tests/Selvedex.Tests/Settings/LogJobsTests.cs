@@ -76,7 +76,10 @@ public class LogJobsTests
         Assert.True(new FileInfo(rotated).Length >= 1_000_000, server.Output);
         Assert.Contains("primo ruotato", File.ReadAllText(Path.Combine(logs, "selvedex.2.log")));
         Assert.False(File.Exists(Path.Combine(logs, "selvedex.3.log")));
-        Assert.StartsWith(Log.Header, File.ReadAllText(Path.Combine(logs, "selvedex.log")));
-        Assert.True(new FileInfo(Path.Combine(logs, "selvedex.log")).Length < 100_000);
+        // The program writes the header into the new file just after moving the old one.
+        string current = Path.Combine(logs, "selvedex.log");
+        for (int i = 0; i < 50 && !(File.Exists(current) && new FileInfo(current).Length >= Log.Header.Length); i++) await Task.Delay(100);
+        Assert.StartsWith(Log.Header, File.ReadAllText(current));
+        Assert.True(new FileInfo(current).Length < 100_000);
     }
 }

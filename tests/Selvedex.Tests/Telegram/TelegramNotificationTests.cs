@@ -16,7 +16,7 @@ public class TelegramNotificationTests
         // Started a few minutes before 11:00 (fake), whatever time the start takes; the daily summary is set for 11 UTC.
         var day = FakeClock.NextWednesday(TimeSpan.Zero);
         using var clock = new FakeClock(day + new TimeSpan(10, 56, 0));
-        await using var etoro = await EtoroStubProcess.StartAsync(timeScale: 1, clock.Environment);
+        await using var etoro = await EtoroStubProcess.StartAsync(timeScale: 1, clock);
         await using var run = await TelegramServer.StartAsync(withToken: true, etoro,
             new() { ["dailySummaryUtcHour"] = 11, ["hourlyStatus"] = true }, environment: clock.Environment);
         var tg = run.Telegram;
@@ -49,7 +49,7 @@ public class TelegramTradeNoticeTests
     {
         // A 15-minute bar every 7.5 s; a cost gate the stand-in's spreads pass.
         using var clock = new FakeClock(FakeClock.NextWednesday(new TimeSpan(12, 5, 0)));
-        await using var etoro = await EtoroStubProcess.StartAsync(timeScale: 120, clock.Environment);
+        await using var etoro = await EtoroStubProcess.StartAsync(timeScale: 120, clock);
         await using var run = await TelegramServer.StartAsync(withToken: true, etoro, environment: clock.Environment,
             seed: (config, _) => TelegramServer.Strategy(config, new() { ["costMultiple"] = 1 }));
         var tg = run.Telegram;

@@ -6,10 +6,10 @@ namespace Selvedex.Tests.Trading;
 /// <summary>The commands of the web UI's buttons (<c>POST /api/commands/{name}</c>) on an engine trading on the stand-in.</summary>
 public class TradingWebCommandTests
 {
-    [EntryFact]
+    [Fact]
     public async Task Pause_close_resume_kill_with_and_without_foreign_positions_residue_and_reset_from_the_web_API()
     {
-        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300);
+        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300, FakeClock.ForEntries);
         await using var server = await TradingServer.RunningAsync(stub);
         var legs = await EnterAsync(stub, server);
 
@@ -84,10 +84,10 @@ public class TradingWebCommandTests
 /// <summary>The commands typed at the program's terminal (its standard input).</summary>
 public class TradingTerminalCommandTests
 {
-    [EntryFact]
+    [Fact]
     public async Task Status_close_kill_residue_reset_bonifica_and_stop_at_the_terminal()
     {
-        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300);
+        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300, FakeClock.ForEntries);
         await using var server = await TradingServer.RunningAsync(stub);
         var legs = await TradingWebCommandTests.EnterAsync(stub, server);
 

@@ -37,10 +37,10 @@ internal static class Halts
 /// <summary>The STOP file in the configuration folder fires the kill-switch.</summary>
 public class TradingStopFileTests
 {
-    [EntryFact]
+    [Fact]
     public async Task Stop_file_fires_the_kill_switch_closing_the_bot_basket_but_not_the_foreign_position_until_the_reset()
     {
-        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300);
+        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300, FakeClock.ForEntries);
         var (server, foreign) = await Halts.StartWithForeignAsync(stub, TradingServer.Strategy());
         await using var _ = server;
         var legs = await TradingWebCommandTests.EnterAsync(stub, server);
@@ -65,10 +65,10 @@ public class TradingStopFileTests
 /// <summary>The equity stop: a drawdown from the peak past equityStopPct closes the bot's baskets and halts.</summary>
 public class TradingEquityStopTests
 {
-    [EntryFact]
+    [Fact]
     public async Task Equity_stop_closes_the_basket_and_halts_until_a_reset_with_a_reason()
     {
-        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300);
+        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300, FakeClock.ForEntries);
         var strategy = TradingServer.Strategy();
         strategy["equityStopPct"] = 1;
         strategy["dailyLossPct"] = 50;
@@ -99,7 +99,7 @@ public class TradingDailyLossTests
     [Fact]
     public async Task Daily_loss_limit_latches_and_blocks_new_entries_even_after_the_equity_recovers()
     {
-        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300);
+        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300, FakeClock.ForEntries);
         var strategy = TradingServer.Strategy();
         strategy["dailyLossPct"] = 0.5;
         strategy["equityStopPct"] = 50;

@@ -10,10 +10,10 @@ namespace Selvedex.Tests.Trading;
 /// </summary>
 public class TradingReconcileTests
 {
-    [EntryFact]
+    [Fact]
     public async Task Positions_opened_and_closed_outside_are_seen_orphans_closed_foreign_kept_and_a_lone_leg_closed()
     {
-        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300);
+        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300, FakeClock.ForEntries);
         await using var server = await TradingServer.RunningAsync(stub);
         var legs = await TradingWebCommandTests.EnterAsync(stub, server);
         var eurusd = await LegAsync(server, "EURUSD");
@@ -62,10 +62,10 @@ public class TradingReconcileTests
 /// </summary>
 public class TradingBonificaTests
 {
-    [EntryFact]
+    [Fact]
     public async Task Bonifica_lists_orphans_closes_on_request_from_web_and_terminal_and_writes_the_report()
     {
-        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300);
+        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300, FakeClock.ForEntries);
         await using var server = await TradingServer.RunningAsync(stub, "--bonifica");
         var legs = await TradingWebCommandTests.EnterAsync(stub, server);
         var eurusd = await TradingReconcileTests.LegAsync(server, "EURUSD");
@@ -101,7 +101,7 @@ public class TradingBonificaTests
         Assert.DoesNotContain(second, onVenue);
         Assert.Superset(new HashSet<long>([foreign, .. legs]), onVenue);
 
-        var report = Path.Combine(server.DataDir, "reports", $"bonifica_{DateTime.UtcNow:yyyyMMdd}.csv");
+        var report = Path.Combine(server.DataDir, "reports", $"bonifica_{stub.UtcNow:yyyyMMdd}.csv");
         Assert.True(File.Exists(report), string.Join('\n', Directory.EnumerateFiles(server.DataDir, "*", SearchOption.AllDirectories)));
         var text = File.ReadAllText(report);
         Assert.Contains(first.ToString(), text);

@@ -10,10 +10,10 @@ namespace Selvedex.Tests.Trading;
 /// </summary>
 public class TradingRestartTests
 {
-    [EntryFact]
+    [Fact]
     public async Task Restart_keeps_the_open_basket_console_bonifica_closes_the_orphan_and_shutdown_closes_on_request()
     {
-        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300);
+        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300, FakeClock.ForEntries);
         string root;
         HashSet<long> legs;
         long orphan;

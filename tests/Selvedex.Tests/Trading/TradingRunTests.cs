@@ -18,15 +18,12 @@ public sealed class TradingSession : IAsyncLifetime
     public JsonElement OpenDetail { get; private set; }
     public HashSet<long> Legs { get; private set; } = [];
     public JsonElement ClosedSnapshot { get; private set; }
-    public DateTime StartedUtc { get; private set; }
     public Exception? Failure { get; private set; }
 
     public async Task InitializeAsync()
     {
-        Stub = await EtoroStubProcess.StartAsync(timeScale: 300);
-        StartedUtc = DateTime.UtcNow;
+        Stub = await EtoroStubProcess.StartAsync(timeScale: 300, FakeClock.ForEntries);
         Server = await TradingServer.RunningAsync(Stub);
-        if (EntryFactAttribute.InWeekendWindow) return;
         try
         {
             await Stub.DriftAsync("EURUSD", 1.5);
@@ -94,7 +91,7 @@ public class TradingRunTests(TradingSession session) : IClassFixture<TradingSess
         Assert.Equal("running", health.GetProperty("state").GetString());
     }
 
-    [EntryFact]
+    [Fact]
     public void Drift_makes_the_strategy_enter_a_basket_and_turned_round_exit_it()
     {
         session.Check();
@@ -125,7 +122,7 @@ public class TradingRunTests(TradingSession session) : IClassFixture<TradingSess
         Assert.True(server.Lines("take-profit").Count + server.Lines("convergenza").Count > 0, server.Tail);
     }
 
-    [EntryFact]
+    [Fact]
     public async Task History_lists_the_basket_orders_positions_and_periods_from_the_trade_history_and_the_ledger()
     {
         session.Check();
