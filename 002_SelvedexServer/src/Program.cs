@@ -298,12 +298,20 @@ public static class Program
         try
         {
             // A failed start is caught only as IOException or InvalidOperationException and gives
-            // exit 6 before any engine start.
+            // exit 6 before any engine start, after the log and the sample folder are closed as at
+            // the normal exit.
             await webApp.StartAsync().ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException)
         {
             Log.Error($"il server web non parte sulla porta {commandPort}", ex);
+            await Log.FlushAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
+            await Log.ShutdownAsync().ConfigureAwait(false);
+            if (sampleFolder is not null)
+            {
+                SampleFolders.Delete(sampleFolder);
+            }
+
             return 6;
         }
 

@@ -3,6 +3,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace Selvedex.Tests.Server;
 
@@ -161,6 +162,15 @@ public class ServerTests
 
         // --health finds the running server.
         Assert.Equal(0, await ServerProcess.HealthAsync(server.Port));
+
+        // A second server on the taken port exits 6, says so, and leaves no sample folder behind.
+        using (var clash = ServerProcess.Start("--sample --port {port}", port: server.Port))
+        {
+            Assert.Equal(6, await clash.WaitExitAsync(TimeSpan.FromSeconds(30)));
+            Assert.Contains($"il server web non parte sulla porta {server.Port}", clash.Output);
+            var folder = Regex.Match(clash.Output, @"\(([^()]*selvedex-campione-[^()]*)\)").Groups[1].Value;
+            Assert.False(folder.Length == 0 || Directory.Exists(folder), clash.Output);
+        }
 
         var page = await server.Http.GetStringAsync("/");
         Assert.Contains("/api/stream", page);
