@@ -246,14 +246,15 @@ public sealed partial class BasketEngine
     private void ExpireWarmupBlock(DateTime now)
     {
         // The deadline is cleared once reached. The block text is cleared only when it carries the
-        // warmup prefix, so a block set for another reason survives.
+        // warmup prefix, so a block set for another reason survives; an operator's pause, which the
+        // warmup text wrote over, comes back.
         if (_entriesBlockedUntilUtc is { } until && now >= until)
         {
             _entriesBlockedUntilUtc = null;
             if (_entriesBlocked?.StartsWith("riscaldamento", StringComparison.Ordinal) == true)
             {
-                _entriesBlocked = null;
-                Logging.Log.Info("riscaldamento concluso: entrate riabilitate");
+                _entriesBlocked = _pausedByOperator ? PauseReason : null;
+                Logging.Log.Info(_pausedByOperator ? "riscaldamento concluso: resta la pausa" : "riscaldamento concluso: entrate riabilitate");
             }
         }
     }

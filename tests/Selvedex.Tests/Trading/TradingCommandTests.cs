@@ -38,6 +38,8 @@ public class TradingWebCommandTests
         Assert.True(resumed.GetProperty("ok").GetBoolean(), resumed.ToString());
         Assert.False((await server.CommandAsync("resume")).GetProperty("ok").GetBoolean());
         legs = await EnterAsync(stub, server);
+        // Paused again: the pause holds through the kill-switch and the reset below.
+        Assert.True((await server.CommandAsync("pause")).GetProperty("ok").GetBoolean());
 
         // A position opened in the eToro app is foreign; the kill-switch for the bot alone leaves it.
         long foreign = await stub.OpenOutsideAsync("GBPUSD", isBuy: true, units: 1000, leverage: 10);
@@ -61,6 +63,18 @@ public class TradingWebCommandTests
         var reset = await server.CommandAsync("reset", new { reason = "controllato il conto dopo il kill-switch" });
         Assert.True(reset.GetProperty("ok").GetBoolean(), reset + "\n" + server.Tail);
         await server.WaitNotHaltedAsync();
+
+        // Past the reset's warm-up, still paused: a drift's signal opens nothing over two bar closes.
+        await stub.DriftAsync("EURUSD", 1.5);
+        await server.WaitSnapshotAsync(s => TradingServer.BasketRow(s).GetProperty("z") is { ValueKind: JsonValueKind.Number } z
+                                            && Math.Abs(z.GetDouble()) > 2.5, "signal after the reset", 60);
+        mark = server.Mark;
+        await server.WaitSnapshotAsync(_ => server.Lines("[EURUSD] barra ", mark).Count >= 2, "two bar closes");
+        snapshot = await server.SnapshotAsync();
+        Assert.False(TradingServer.BasketRow(snapshot).GetProperty("isOpen").GetBoolean(), server.Tail);
+        Assert.True(snapshot.GetProperty("alarms").GetProperty("paused").GetBoolean());
+        Assert.Contains("pausa", snapshot.GetProperty("alarms").GetProperty("entriesBlockedReason").GetString());
+        await stub.DriftAsync("EURUSD", 0);
 
         // The kill-switch with the foreign positions closes them too.
         kill = await server.CommandAsync("kill", new { foreign = "true" });
