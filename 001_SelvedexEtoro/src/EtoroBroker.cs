@@ -2,7 +2,8 @@
  * Adapts the broker's web API to the IBroker contract used by the trading engine. Every request
  * goes through one EtoroHttp session, created in the constructor and released by DisposeAsync.
  * Market-data and instrument calls parse JSON replies into engine records, while account and
- * positions share one portfolio read that is cached for a second under the _gate lock. Opening an
+ * positions share one portfolio read that is cached for a second under the _gate lock and dropped
+ * when an order or a close is sent. Opening an
  * order sends it, then polls the order lookups and, failing those, the portfolio until a deadline,
  * so the caller always gets a definite or partial outcome; closing polls the close-order endpoint
  * the same way. Paths picks every address from the demo or real setting, and calls that change the
@@ -21,7 +22,7 @@ namespace Selvedex.Etoro;
 /// <summary>
 /// Implementazione di <see cref="IBroker"/> sulla API pubblica di eToro.
 ///
-/// `GetAccountAsync` e `GetPositionsAsync` leggono la stessa risposta del portafoglio, che resta in memoria per un secondo.
+/// `GetAccountAsync` e `GetPositionsAsync` leggono la stessa risposta del portafoglio, che resta in memoria per un secondo o fino al prossimo ordine o chiusura.
 /// </summary>
 public sealed class EtoroBroker : IBroker, IAsyncDisposable
 {
@@ -43,7 +44,7 @@ public sealed class EtoroBroker : IBroker, IAsyncDisposable
     private readonly Dictionary<long, Instrument> _instruments = [];
     /// <summary>
     /// UTC time of the last portfolio read together with its parsed result; null until the first
-    /// successful read, and replaced on each fresh read.
+    /// successful read and after an order or a close is sent, and replaced on each fresh read.
     /// </summary>
     private (DateTime At, PortfolioSnapshot Value)? _portfolioCache;
 
@@ -469,6 +470,7 @@ public sealed class EtoroBroker : IBroker, IAsyncDisposable
         // The client reference travels with the order; LookupOrderAsync searches by the same value
         // when the reply carries no order id.
         var r = await _http.SendAsync(HttpMethod.Post, P.Orders, sb.ToString(), EtoroQuota.Trading, ct, request.ClientRef, 0).ConfigureAwait(false);
+        lock (_gate) _portfolioCache = null;
         if (!r.IsSuccess)
         {
             // Un 4xx è un rifiuto; gli errori del server restano sconosciuti, perché quell'ordine può essere partito lo stesso.
@@ -806,6 +808,7 @@ public sealed class EtoroBroker : IBroker, IAsyncDisposable
         // Posts to the market-close endpoint for the position; a 4xx reply marks the close as
         // rejected, and other failures do not.
         var r = await _http.SendAsync(HttpMethod.Post, P.ClosePosition(positionId), body, EtoroQuota.Trading, ct, null, 0).ConfigureAwait(false);
+        lock (_gate) _portfolioCache = null;
         if (!r.IsSuccess)
         {
             var problem = Problem(r);

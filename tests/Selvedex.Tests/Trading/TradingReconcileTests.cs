@@ -35,6 +35,12 @@ public class TradingReconcileTests
         Assert.Equal("esterna", positions.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("positionId").GetInt64() == foreign)
             .GetProperty("origin").GetString());
 
+        // The orphan is closed once: one row with the stand-in's order id, none more at the next ticks.
+        await Task.Delay(TimeSpan.FromSeconds(5));
+        var closes = (await server.GetAsync("/api/history/orders")).GetProperty("rows").EnumerateArray()
+            .Where(r => r.GetProperty("positionId").GetInt64() == orphan).ToList();
+        Assert.True(closes.Count == 1 && closes[0].GetProperty("orderId").GetInt64() > 0, string.Join('\n', closes) + "\n" + server.Tail);
+
         // A leg closed in the app: the other leg is closed at once (leg risk), the basket is over.
         var usdchf = await LegAsync(server, "USDCHF");
         await stub.CloseOutsideAsync(usdchf.Id);
