@@ -67,7 +67,7 @@ internal static class SystemJson
 
     /// <summary>
     /// Writes the engine section. A null view means there is no live engine, so fields fall back to
-    /// the configured account, the strategy's preset, the Freeze orphan policy, empty strings,
+    /// the configured account, the strategy's preset, the Close orphan policy, empty strings,
     /// false or zero.
     /// </summary>
     private static void Engine(Utf8JsonWriter w, WebContext ctx, EngineStatus status, EngineView? v, DateTime now)

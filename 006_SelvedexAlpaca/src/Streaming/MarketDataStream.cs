@@ -182,7 +182,7 @@ public sealed class MarketDataStream : WebSocketChannel
 
     // ---- frame builders ------------------------------------------------
 
-    private static byte[] BuildAuth(string key, string secret)
+    internal static byte[] BuildAuth(string key, string secret)
     {
         var buffer = new ArrayBufferWriter<byte>(160);
         using var writer = new Utf8JsonWriter(buffer);

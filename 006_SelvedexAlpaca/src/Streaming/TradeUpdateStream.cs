@@ -34,7 +34,7 @@ public sealed class TradeUpdateStream : WebSocketChannel
     {
         ArgumentNullException.ThrowIfNull(options);
         _authPrimary = BuildEnvelopeAuth(options.KeyId, options.SecretKey);
-        _authAlternate = BuildFlatAuth(options.KeyId, options.SecretKey);
+        _authAlternate = MarketDataStream.BuildAuth(options.KeyId, options.SecretKey);
         _listenPayload = BuildListen();
     }
 
@@ -212,19 +212,6 @@ public sealed class TradeUpdateStream : WebSocketChannel
         writer.WriteString("key_id", key);
         writer.WriteString("secret_key", secret);
         writer.WriteEndObject();
-        writer.WriteEndObject();
-        writer.Flush();
-        return buffer.WrittenSpan.ToArray();
-    }
-
-    private static byte[] BuildFlatAuth(string key, string secret)
-    {
-        var buffer = new ArrayBufferWriter<byte>(160);
-        using var writer = new Utf8JsonWriter(buffer, new JsonWriterOptions { SkipValidation = false });
-        writer.WriteStartObject();
-        writer.WriteString("action", "auth");
-        writer.WriteString("key", key);
-        writer.WriteString("secret", secret);
         writer.WriteEndObject();
         writer.Flush();
         return buffer.WrittenSpan.ToArray();
