@@ -45,11 +45,12 @@ public static class ConfigWriter
             return;
 
         // Every change is applied to one in-memory tree and written once, so a path that throws
-        // leaves the file untouched.
+        // leaves the file untouched. Each value goes in as a copy, so the same changes can be
+        // applied again (the settings page checks them on a copy of the file first).
         Update(configPath, root =>
         {
             foreach (var (path, value) in changes)
-                SetPath(root, path, value);
+                SetPath(root, path, value?.DeepClone());
         });
     }
 

@@ -710,7 +710,10 @@ public sealed class TradingEngine : IAsyncDisposable
         var positions = await _trading.ListPositionsAsync(ct).ConfigureAwait(false);
         var held = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        foreach (var p in positions)
+        // Alpaca lists a crypto position without the slash (BTCUSD for BTC/USD): it is booked under
+        // the symbol this engine trades, so the position is neither lost nor cleared as missing.
+        foreach (var p in positions.Select(listed => listed with { Symbol = _symbols.FirstOrDefault(s =>
+                     s.Replace("/", "").Equals(listed.Symbol, StringComparison.OrdinalIgnoreCase)) ?? listed.Symbol }))
         {
             held.Add(p.Symbol);
 

@@ -334,29 +334,21 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     private void SyncEvents(IReadOnlyList<EventRow> source)
     {
-        // Se la lista e piu corta di quella mostrata e cominciata una sessione
-        // nuova e si riparte da zero; altrimenti si accodano solo le righe nuove.
-        if (source.Count == Events.Count)
-        {
-            return;
-        }
-
-        // A shorter source means a reset, so the view is rebuilt from the start of the new list.
-        if (source.Count < Events.Count)
+        // The supervisor keeps a ring of events, whose count stops changing once it is full: the
+        // rows after the last one shown (found by reference) are appended. A last row no longer in
+        // the snapshot (a new session, or more new events than the ring holds) rebuilds the list.
+        var last = Events.Count == 0 ? -1 : source.ToList().FindLastIndex(e => ReferenceEquals(e, Events[^1]));
+        if (last < 0)
         {
             Events.Clear();
         }
 
-        // Appends only past the current count, assuming earlier entries match what is already
-        // shown.
-        for (var i = Events.Count; i < source.Count; i++)
+        for (var i = last + 1; i < source.Count; i++)
         {
             Events.Add(source[i]);
         }
 
-        // Oldest entries are trimmed from the front to keep at most StatusLines rows. Once
-        // trimming happens, Events.Count no longer tracks source.Count, so later appends start
-        // from the trimmed count.
+        // Oldest entries are trimmed from the front to keep at most StatusLines rows.
         while (Events.Count > StatusLines)
         {
             Events.RemoveAt(0);

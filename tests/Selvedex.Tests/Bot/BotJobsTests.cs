@@ -141,6 +141,38 @@ public sealed class BotJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task A_crypto_position_listed_without_the_slash_stays_the_traded_symbol_through_the_reconcile_and_is_sold_on_exit()
+    {
+        await using var stub = await AlpacaStubProcess.StartAsync(KeyId, Secret, timeScale: 60);
+        await stub.DriftAsync("BTC/USD", -1);
+        var config = ConfigLoader.Load(WriteConfig(stub, withKeys: true, "BTC/USD"), out _);
+        Log.Initialize(config.Logging);
+        await using var supervisor = new BotSupervisor(config);
+        supervisor.AttachLogSink();
+        string Events() => string.Join(Environment.NewLine, supervisor.Snapshot().Events.Select(e => $"{e.Time} {e.Level} {e.Message}"));
+        Assert.True((await supervisor.StartAsync()).Ok, Events());
+        Assert.True(await WaitAsync(() => supervisor.Snapshot() is { MarketDataState: "live" } s && s.Symbols.Single().Ready), "not live:" + Environment.NewLine + Events());
+
+        // The entry; then a reconcile (every 5 s) reads /v2/positions, which names it BTCUSD.
+        await stub.DriftAsync("BTC/USD", +0.3);
+        Assert.True(await WaitAsync(() => supervisor.Snapshot().Positions.Count == 1), "no entry filled:" + Environment.NewLine + Events());
+        await Task.Delay(TimeSpan.FromSeconds(6));
+        var position = supervisor.Snapshot().Positions.Single();
+        Assert.Equal("BTC/USD", position.Symbol);
+        var atStub = (await stub.StateAsync()).GetProperty("positions").EnumerateArray().Single();
+        Assert.Equal(position.Quantity, double.Parse(atStub.GetProperty("qty").GetString()!, System.Globalization.CultureInfo.InvariantCulture));
+
+        // The turn downwards: the exit signal sells the whole position, with its realised P&L.
+        await stub.DriftAsync("BTC/USD", -1);
+        Assert.True(await WaitAsync(() => supervisor.Snapshot().Positions.Count == 0), "position not sold:" + Environment.NewLine + Events());
+        Assert.Empty((await stub.StateAsync()).GetProperty("positions").EnumerateArray());
+        var sold = File.ReadAllLines(Path.Combine(_root, "logs", "trades.jsonl")).Select(l => JsonDocument.Parse(l).RootElement)
+                       .Single(e => e.GetProperty("event").GetString() == "fill" && e.GetProperty("side").GetString() == "sell");
+        Assert.NotEqual(0, sold.GetProperty("realizedPnl").GetDouble());
+        Assert.True((await supervisor.StopAsync()).Ok);
+    }
+
+    [Fact]
     public void Settings_written_by_the_writer_are_read_back_by_the_loader()
     {
         string path = Path.Combine(_root, "bot.json");
@@ -153,13 +185,21 @@ public sealed class BotJobsTests : IDisposable
             }
             """);
 
-        ConfigWriter.Apply(path, new Dictionary<string, JsonNode?>
+        // As Impostazioni ▸ Salva does: the same changes checked on a copy of the file first, then applied to it.
+        var changes = new Dictionary<string, JsonNode?>
         {
             ["risk.maxOpenPositions"] = 3,
             ["engine.entryOrderType"] = "market",
             ["symbols[1]"] = new JsonObject { ["symbol"] = "MSFT", ["enabled"] = false },
             ["logging.directory"] = Path.Combine(_root, "other-logs"),
-        });
+        };
+        string copy = Path.Combine(_root, "check.json");
+        File.Copy(path, copy);
+        ConfigWriter.Apply(copy, changes);
+        var check = ConfigLoader.Load(copy, out _);
+        check.Risk.Validate();
+        check.Logging.Validate();
+        ConfigWriter.Apply(path, changes);
         ConfigWriter.SetLogDirectory(path, Path.Combine(_root, "log-dir"));
 
         var config = ConfigLoader.Load(path, out var warnings);
@@ -177,7 +217,7 @@ public sealed class BotJobsTests : IDisposable
         Assert.Equal(before, File.ReadAllText(path));
     }
 
-    private string WriteConfig(AlpacaStubProcess stub, bool withKeys)
+    private string WriteConfig(AlpacaStubProcess stub, bool withKeys, string symbol = "AAPL")
     {
         var alpaca = new JsonObject { ["paper"] = true, ["tradingBaseUrl"] = stub.BaseUrl, ["dataBaseUrl"] = stub.BaseUrl };
         if (withKeys)
@@ -189,13 +229,14 @@ public sealed class BotJobsTests : IDisposable
         {
             ["alpaca"] = alpaca,
             // Limit entries 0.5 % through the ask, so a price rising between quote and order still fills.
-            ["engine"] = new JsonObject { ["timeFrame"] = "1Min", ["warmupBars"] = 60, ["reconcileSeconds"] = 5, ["limitOffsetBps"] = 50 },
+            ["engine"] = new JsonObject { ["timeFrame"] = "1Min", ["warmupBars"] = 60, ["reconcileSeconds"] = 5, ["limitOffsetBps"] = 50,
+                                          ["assetClass"] = symbol.Contains('/') ? "crypto" : "us_equity", ["allowFractionalShares"] = symbol.Contains('/') },
             ["risk"] = new JsonObject { ["minSecondsBetweenEntries"] = 0 },
             ["logging"] = new JsonObject { ["directory"] = Path.Combine(_root, "logs"), ["console"] = false },
             ["ui"] = new JsonObject { ["openBrowser"] = false },
             ["symbols"] = new JsonArray(new JsonObject
             {
-                ["symbol"] = "AAPL", ["strategy"] = "ema-cross", ["parameters"] = new JsonObject { ["fast"] = 2, ["slow"] = 4 },
+                ["symbol"] = symbol, ["strategy"] = "ema-cross", ["parameters"] = new JsonObject { ["fast"] = 2, ["slow"] = 4 },
             }),
         };
         string path = Path.Combine(_root, "bot.json");
