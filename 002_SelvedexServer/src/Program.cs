@@ -305,13 +305,7 @@ public static class Program
         catch (Exception ex) when (ex is IOException or InvalidOperationException)
         {
             Log.Error($"il server web non parte sulla porta {commandPort}", ex);
-            await Log.FlushAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
-            await Log.ShutdownAsync().ConfigureAwait(false);
-            if (sampleFolder is not null)
-            {
-                SampleFolders.Delete(sampleFolder);
-            }
-
+            await CloseLogAndSampleFolderAsync().ConfigureAwait(false);
             return 6;
         }
 
@@ -436,16 +430,20 @@ public static class Program
         {
         }
 
+        await CloseLogAndSampleFolderAsync().ConfigureAwait(false);
+        return 0;
+
         // Logs are flushed and closed before the sample folder is deleted, so that deletion is the
         // final step.
-        await Log.FlushAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
-        await Log.ShutdownAsync().ConfigureAwait(false);
-        if (sampleFolder is not null)
+        async Task CloseLogAndSampleFolderAsync()
         {
-            SampleFolders.Delete(sampleFolder);
+            await Log.FlushAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
+            await Log.ShutdownAsync().ConfigureAwait(false);
+            if (sampleFolder is not null)
+            {
+                SampleFolders.Delete(sampleFolder);
+            }
         }
-
-        return 0;
     }
 
     /// <summary>
