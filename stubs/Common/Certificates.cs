@@ -19,6 +19,19 @@ public static class Certificates
         return null;
     }
 
+    /// <summary>
+    /// Makes <paramref name="path"/>, else the file <see cref="FindCert"/> finds, the certificate of every https address
+    /// of the host; returns its path. Throws when there is no such file.
+    /// </summary>
+    public static string Use(WebApplicationBuilder builder, string? path, string? password)
+    {
+        path ??= FindCert();
+        if (path is null || !File.Exists(path))
+            throw new FileNotFoundException("server certificate not found: run stubs/cert.sh or pass --cert <file.pfx>", path);
+        LoadInto(builder, path, password);
+        return path;
+    }
+
     /// <summary>Loads the PKCS#12 file and makes it the certificate of every https address of the host.</summary>
     public static void LoadInto(WebApplicationBuilder builder, string path, string? password)
     {

@@ -44,10 +44,7 @@ var urls = builder.Configuration["urls"] ?? "http://127.0.0.1:5490";
 string? certPath = null;
 if (urls.Contains("https://", StringComparison.OrdinalIgnoreCase))
 {
-    certPath = Opt("cert") ?? Certificates.FindCert();
-    if (certPath is null || !File.Exists(certPath))
-        throw new FileNotFoundException("https needs a server certificate: run stubs/cert.sh or pass --cert <file.pfx>", certPath);
-    Certificates.LoadInto(builder, certPath, Opt("cert-password"));
+    certPath = Certificates.Use(builder, Opt("cert"), Opt("cert-password"));
 }
 builder.Logging.AddFilter("Microsoft", LogLevel.Warning);
 

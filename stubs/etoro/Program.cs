@@ -31,10 +31,7 @@ if (!(scale > 0)) throw new ArgumentException("--time-scale must be positive");
 var apiKey = Opt("api-key") ?? "";
 var userKey = Opt("user-key") ?? "";
 var username = Opt("username") ?? "stub-user";
-var certPath = Opt("cert") ?? Certificates.FindCert();
-if (certPath is null || !File.Exists(certPath))
-    throw new FileNotFoundException("server certificate not found: run stubs/cert.sh or pass --cert <file.pfx>", certPath);
-Certificates.LoadInto(builder, certPath, Opt("cert-password"));
+var certPath = Certificates.Use(builder, Opt("cert"), Opt("cert-password"));
 
 if (string.IsNullOrEmpty(builder.Configuration["urls"]))
     builder.WebHost.UseUrls("https://127.0.0.1:5443");

@@ -25,10 +25,7 @@ string? Opt(string name) => builder.Configuration[name] ?? builder.Configuration
 
 var configured = Opt("token") ?? "";
 var username = Opt("username") ?? "selvedex_stub_bot";
-var certPath = Opt("cert") ?? Certificates.FindCert();
-if (certPath is null || !File.Exists(certPath))
-    throw new FileNotFoundException("server certificate not found: run stubs/cert.sh or pass --cert <file.pfx>", certPath);
-Certificates.LoadInto(builder, certPath, Opt("cert-password"));
+var certPath = Certificates.Use(builder, Opt("cert"), Opt("cert-password"));
 
 if (string.IsNullOrEmpty(builder.Configuration["urls"]))
     builder.WebHost.UseUrls("https://127.0.0.1:5444");
