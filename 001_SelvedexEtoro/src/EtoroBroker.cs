@@ -423,12 +423,15 @@ public sealed class EtoroBroker : IBroker, IAsyncDisposable
     public async Task<OrderOutcome> OpenAsync(OrderRequest request, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(request);
-        // Without keys no request is sent and a rejected outcome comes back, with the requested
-        // units filled in.
+        // Without keys no request is sent and a rejected outcome comes back, carrying the
+        // requested units as RequestedUnits.
         if (!SupportsTrading)
         {
-            return new OrderOutcome(false, true, 0, 0, 0, request.Units, DateTime.UtcNow, 0, "Rejected",
-                "sessione in sola lettura: nessuna chiave eToro");
+            return new OrderOutcome(false, true, 0, 0, 0, 0, DateTime.UtcNow, 0, "Rejected",
+                "sessione in sola lettura: nessuna chiave eToro")
+            {
+                RequestedUnits = request.Units,
+            };
         }
 
         var sb = new StringBuilder(256);
