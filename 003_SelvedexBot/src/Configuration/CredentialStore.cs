@@ -45,9 +45,18 @@ public static class CredentialStore
 
     /// <summary>Carica le chiavi salvate per l'ambiente indicato, se presenti.</summary>
     public static StoredCredentials? Load(bool paper)
-        => LoadAll().TryGetValue(paper ? PaperKey : LiveKey, out var credentials)
-            ? credentials
-            : null;
+    {
+        try
+        {
+            return LoadAll().TryGetValue(paper ? PaperKey : LiveKey, out var credentials)
+                ? credentials
+                : null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
 
     /// <summary>Salva (o sostituisce) le chiavi per l'ambiente indicato, senza toccare l'altro.</summary>
     public static void Save(bool paper, string keyId, string secretKey)
@@ -64,7 +73,16 @@ public static class CredentialStore
     /// <summary>Elimina le chiavi dell'ambiente indicato.</summary>
     public static bool Clear(bool paper)
     {
-        var all = LoadAll();
+        Dictionary<string, StoredCredentials> all;
+        try
+        {
+            all = LoadAll();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return false;
+        }
+
         // Returns false when that mode had nothing stored, and the file is then not touched.
         if (!all.Remove(paper ? PaperKey : LiveKey))
         {
@@ -81,7 +99,7 @@ public static class CredentialStore
             Write(all);
         }
 
-        return true;
+        return all.Count > 0 || !Exists;
     }
 
     /// <summary>Elimina tutte le credenziali memorizzate.</summary>
@@ -93,7 +111,7 @@ public static class CredentialStore
         }
 
         Delete();
-        return true;
+        return !Exists;
     }
 
     /// <summary>
@@ -125,27 +143,15 @@ public static class CredentialStore
 
     private static Dictionary<string, StoredCredentials> LoadAll()
     {
-        // Any read, decryption or parse failure yields an empty result, so callers treat a broken
-        // file as no saved keys.
+        // Any decryption or parse failure yields an empty result, so callers treat a broken file as
+        // no saved keys. A file that cannot be read throws, so that it is never overwritten.
         var result = new Dictionary<string, StoredCredentials>(StringComparer.OrdinalIgnoreCase);
         if (!File.Exists(FilePath))
         {
             return result;
         }
 
-        byte[] stored;
-        try
-        {
-            stored = File.ReadAllBytes(FilePath);
-        }
-        catch (IOException)
-        {
-            return result;
-        }
-        catch (UnauthorizedAccessException)
-        {
-            return result;
-        }
+        var stored = File.ReadAllBytes(FilePath);
 
         byte[] json;
         try
