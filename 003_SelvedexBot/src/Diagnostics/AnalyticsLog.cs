@@ -47,12 +47,15 @@ public sealed class AnalyticsLog : IDisposable
     private string[] _metricNames = [];
     private long _nextId;
     private DateTime _lastFlush = DateTime.UtcNow;
+    private bool _disposed;
 
     public AnalyticsLog(LoggingOptions options)
     {
         ArgumentNullException.ThrowIfNull(options);
 
-        _decisions = Open(options.ResolvePath(options.DecisionLog));
+        var decisionPath = options.ResolvePath(options.DecisionLog);
+        _decisions = Open(decisionPath);
+        DecisionPath = _decisions is null ? null : decisionPath;
         _executions = Open(options.ResolvePath(options.ExecutionLog));
 
         // Only a new or empty file gets a header, so appending across runs keeps a single header
@@ -104,6 +107,11 @@ public sealed class AnalyticsLog : IDisposable
 
         using (_gate.EnterScope())
         {
+            if (_disposed)
+            {
+                return;
+            }
+
             // The first decision of the run, from whichever symbol comes first, sets the metric
             // columns for every row after it.
             if (!_decisionHeaderWritten)
@@ -207,6 +215,11 @@ public sealed class AnalyticsLog : IDisposable
 
         using (_gate.EnterScope())
         {
+            if (_disposed)
+            {
+                return;
+            }
+
             _row.Clear();
             // Execution rows carry wall-clock write time, whereas decision rows carry bar time.
             Add(DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture));
@@ -389,6 +402,7 @@ public sealed class AnalyticsLog : IDisposable
     {
         using (_gate.EnterScope())
         {
+            _disposed = true;
             try
             {
                 _decisions?.Flush();
