@@ -54,6 +54,9 @@ public sealed class BotSupervisor : IAsyncDisposable
 
     public async Task<CommandResult> StartAsync()
     {
+        TradingEngine? previous;
+        CancellationTokenSource? previousCts;
+        Task? previousTask;
         lock (_gate)
         {
             // State is checked and set under the lock so two concurrent Start calls cannot both
@@ -66,8 +69,18 @@ public sealed class BotSupervisor : IAsyncDisposable
             // state and waits on whatever task exists.
             _state = BotState.Starting;
             _error = null;
+            // A run that ended by itself still holds its engine, released before a new one is built.
+            previous = _engine;
+            previousCts = _engineCts;
+            previousTask = _engineTask;
+            _engine = null;
+            _engineCts = null;
+            _engineTask = null;
         }
         Log.Info("── start requested ──");
+        if (previousTask is not null) await previousTask.ConfigureAwait(false);
+        if (previous is not null) await previous.DisposeAsync().ConfigureAwait(false);
+        previousCts?.Dispose();
 
         TradingEngine engine;
         try
@@ -83,43 +96,56 @@ public sealed class BotSupervisor : IAsyncDisposable
         }
 
         var cts = new CancellationTokenSource();
+        Task? task = null;
         lock (_gate)
         {
-            _engine = engine;
-            _engineCts = cts;
-            // Each run begins a fresh equity curve so samples from a previous run are not mixed
-            // in.
-            _equityCurve.Clear();
-        }
+            // A Stop that arrived while the engine was being built has moved the state on; the
+            // engine is then not launched. The launch stays under the lock so a Stop sees the
+            // engine, its token source and its task together.
+            if (_state == BotState.Starting)
+            {
+                _engine = engine;
+                _engineCts = cts;
+                // Each run begins a fresh equity curve so samples from a previous run are not mixed
+                // in.
+                _equityCurve.Clear();
 
-        // Detached on purpose: the supervisor is a controller, not a
-        // parent. The engine outlives the Start call.
-        var task = Task.Run(async () =>
+                // Detached on purpose: the supervisor is a controller, not a
+                // parent. The engine outlives the Start call.
+                task = Task.Run(async () =>
+                {
+                    try
+                    {
+                        await engine.RunAsync(cts.Token).ConfigureAwait(false);
+                        // A normal return from RunAsync also counts as stopped, not running.
+                        lock (_gate) _state = BotState.Stopped;
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        lock (_gate) _state = BotState.Stopped;
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error("engine stopped with an error", ex);
+                        lock (_gate) { _state = BotState.Faulted; _error = ex.Message; }
+                    }
+                    finally
+                    {
+                        // Shutdown runs on every exit path; its failure is only logged so it cannot
+                        // overwrite the state set above.
+                        try { await engine.ShutdownAsync().ConfigureAwait(false); }
+                        catch (Exception ex) { Log.Warn($"shutdown reported: {ex.Message}"); }
+                    }
+                });
+                _engineTask = task;
+            }
+        }
+        if (task is null)
         {
-            try
-            {
-                await engine.RunAsync(cts.Token).ConfigureAwait(false);
-                // A normal return from RunAsync also counts as stopped, not running.
-                lock (_gate) _state = BotState.Stopped;
-            }
-            catch (OperationCanceledException)
-            {
-                lock (_gate) _state = BotState.Stopped;
-            }
-            catch (Exception ex)
-            {
-                Log.Error("engine stopped with an error", ex);
-                lock (_gate) { _state = BotState.Faulted; _error = ex.Message; }
-            }
-            finally
-            {
-                // Shutdown runs on every exit path; its failure is only logged so it cannot
-                // overwrite the state set above.
-                try { await engine.ShutdownAsync().ConfigureAwait(false); }
-                catch (Exception ex) { Log.Warn($"shutdown reported: {ex.Message}"); }
-            }
-        });
-        lock (_gate) _engineTask = task;
+            await engine.DisposeAsync().ConfigureAwait(false);
+            cts.Dispose();
+            return new(false, "the bot was stopped while starting");
+        }
 
         // Give the engine a few seconds to fail fast before reporting it
         // as started.
@@ -147,7 +173,8 @@ public sealed class BotSupervisor : IAsyncDisposable
         {
             // Faulted and Starting are accepted here, so Stop also clears the remains of a failed
             // run.
-            if (_state is BotState.Stopped or BotState.Stopping)
+            // A run that ended by itself is Stopped but still holds its engine, which Stop releases.
+            if (_state is BotState.Stopping || (_state == BotState.Stopped && _engine is null))
                 return new(false, "the bot is not running");
             _state = BotState.Stopping;
             cts = _engineCts;
