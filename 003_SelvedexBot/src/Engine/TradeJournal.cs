@@ -98,6 +98,9 @@ public sealed class TradeJournal : IDisposable
         // The lock keeps lines from concurrent callers from interleaving within the file.
         lock (_gate)
         {
+            if (_disposed)
+                return;
+
             _stream.Write(buffer.WrittenSpan);
             _stream.WriteByte((byte)'\n');
 
@@ -122,9 +125,13 @@ public sealed class TradeJournal : IDisposable
     {
         // Taken under the lock so a Record already writing finishes before the stream closes.
         lock (_gate)
+        {
+            _disposed = true;
             _stream?.Dispose();
+        }
     }
 
     private readonly FileStream? _stream;
     private readonly Lock _gate = new();
+    private bool _disposed;
 }
