@@ -63,6 +63,8 @@ public sealed class TradingEngine : IAsyncDisposable
     private readonly AccountState _account = new();
     private readonly Metrics _metrics = new();
     private readonly Dictionary<string, string> _lastIntent = new(StringComparer.OrdinalIgnoreCase);
+    // Serialises aggregator and strategy work between the market-data thread and the supervisor.
+    private readonly object _barLock = new();
     private AlpacaOrder[] _recentOrders = Array.Empty<AlpacaOrder>();
 
     public AlpacaPortfolioHistory PortfolioHistory { get; private set; } = AlpacaPortfolioHistory.Empty;
@@ -322,14 +324,20 @@ public sealed class TradingEngine : IAsyncDisposable
 
         // The aggregator folds wire bars into the configured timeframe and only reports true when
         // a full period has closed; every other wire bar stops here.
-        if (!pipe.Aggregator.TryAdd(in enriched, out var closed))
-            return;
+        lock (_barLock)
+        {
+            if (!pipe.Aggregator.TryAdd(in enriched, out var closed))
+                return;
+            // A period already evaluated through the REST poll is not evaluated again.
+            var bucket = TimeSpan.TicksPerMinute * _minutesPerBar;
+            if (closed.TimeUtc.Ticks / bucket <= pipe.LastBar.TimeUtc.Ticks / bucket) return;
 
-        Log.Info(string.Create(CultureInfo.InvariantCulture,
-                 $"[{symbol}] barra {_config.Engine.TimeFrame} CHIUSA {closed.TimeUtc:yyyy-MM-dd HH:mm} "
-               + $"C {closed.Close:N2} — valuto la strategia"));
+            Log.Info(string.Create(CultureInfo.InvariantCulture,
+                     $"[{symbol}] barra {_config.Engine.TimeFrame} CHIUSA {closed.TimeUtc:yyyy-MM-dd HH:mm} "
+                   + $"C {closed.Close:N2} — valuto la strategia"));
 
-        Decide(pipe, symbol, in closed, t0);
+            Decide(pipe, symbol, in closed, t0);
+        }
     }
 
     /// <summary>Close a bar: advance the session, value the position, and ask the strategy.</summary>
@@ -626,6 +634,7 @@ public sealed class TradingEngine : IAsyncDisposable
             {
                 if (pipe is null || !history.TryGetValue(pipe.Symbol, out var bars)) continue;
 
+                lock (_barLock)
                 foreach (var bar in bars)
                 {
                     // Bars at or before the pipeline's last evaluated bar were already decided on,
@@ -786,7 +795,8 @@ public sealed class TradingEngine : IAsyncDisposable
         // no partial bar carries over from the previous session.
         _risk.StartSession(_account.Equity, date);
         _book.ResetDailyCounters();
-        foreach (var p in _pipelines) p?.Aggregator.Reset();
+        lock (_barLock)
+            foreach (var p in _pipelines) p?.Aggregator.Reset();
     }
 
     /// <summary>What every strategy is waiting on, printed only when it changes.</summary>
