@@ -33,6 +33,11 @@ namespace Selvedex.Bot.Logging
         private static Task? _writerTask;
         private static StreamWriter? _file;
 
+        /// <summary>
+        /// Serialises every use of <see cref="_file"/> between the writer task and callers.
+        /// </summary>
+        private static readonly SemaphoreSlim FileGate = new(1, 1);
+
         private static LogLevel _minimum = LogLevel.Info;
         private static bool _console = true;
         private static bool _colors;
@@ -93,9 +98,26 @@ namespace Selvedex.Bot.Logging
             _maxBytes = options.MaxFileSizeMb > 0 ? options.MaxFileSizeMb * 1024L * 1024L : 0;
             _maxFiles = options.MaxFiles;
 
-            _path = options.ResolvePath(options.File);
-            // Reopens the file on each Initialize call, so a changed path takes effect at once.
-            OpenFile();
+            FileGate.Wait();
+            try
+            {
+                try
+                {
+                    _file?.Dispose();
+                }
+                catch (IOException)
+                {
+                }
+                _file = null;
+
+                _path = options.ResolvePath(options.File);
+                // Reopens the file on each Initialize call, so a changed path takes effect at once.
+                OpenFile();
+            }
+            finally
+            {
+                FileGate.Release();
+            }
 
             _writerTask ??= Task.Run(WriteLoopAsync);
         }
@@ -244,15 +266,18 @@ namespace Selvedex.Bot.Logging
                 await Task.Delay(5).ConfigureAwait(false);
             }
 
-            if (_file != null)
+            await FileGate.WaitAsync().ConfigureAwait(false);
+            try
             {
-                try
-                {
+                if (_file != null)
                     await _file.FlushAsync().ConfigureAwait(false);
-                }
-                catch (IOException)
-                {
-                }
+            }
+            catch (IOException)
+            {
+            }
+            finally
+            {
+                FileGate.Release();
             }
         }
 
@@ -267,6 +292,7 @@ namespace Selvedex.Bot.Logging
             // ShutdownAsync waits for.
             await foreach (var entry in Queue.Reader.ReadAllAsync().ConfigureAwait(false))
             {
+                await FileGate.WaitAsync().ConfigureAwait(false);
                 try
                 {
                     sb.Clear();
@@ -305,9 +331,10 @@ namespace Selvedex.Bot.Logging
                         _written += line.Length + Environment.NewLine.Length;
 
                         // Flush immediately for warnings and errors, otherwise at most twice a
-                        // second so a crash does not lose the tail of the log.
+                        // second or when the queue runs empty, so a crash does not lose the tail of the log.
                         if (entry.Level >= LogLevel.Warn ||
-                            Stopwatch.GetElapsedTime(lastFlush) >= TimeSpan.FromMilliseconds(500))
+                            Stopwatch.GetElapsedTime(lastFlush) >= TimeSpan.FromMilliseconds(500) ||
+                            !Queue.Reader.TryPeek(out _))
                         {
                             await _file.FlushAsync().ConfigureAwait(false);
                             lastFlush = Stopwatch.GetTimestamp();
@@ -334,6 +361,7 @@ namespace Selvedex.Bot.Logging
                     // Counted whether or not the write landed: a line that could not be
                     // written is still one the writer has dealt with, and a flush that
                     // waited on it would only wait out its own timeout.
+                    FileGate.Release();
                     Interlocked.Increment(ref _processed);
                 }
             }
@@ -368,18 +396,26 @@ namespace Selvedex.Bot.Logging
                 _writerTask = null;
             }
 
-            if (_file != null)
+            await FileGate.WaitAsync().ConfigureAwait(false);
+            try
             {
-                try
+                if (_file != null)
                 {
-                    await _file.FlushAsync().ConfigureAwait(false);
-                    await _file.DisposeAsync().ConfigureAwait(false);
-                }
-                catch (IOException)
-                {
-                }
+                    try
+                    {
+                        await _file.FlushAsync().ConfigureAwait(false);
+                        await _file.DisposeAsync().ConfigureAwait(false);
+                    }
+                    catch (IOException)
+                    {
+                    }
 
-                _file = null;
+                    _file = null;
+                }
+            }
+            finally
+            {
+                FileGate.Release();
             }
 
             // Printed to stderr because the file may already be closed at this point.
