@@ -11,6 +11,7 @@ namespace Selvedex.Bot.Ui;
 public partial class LoginWindow : Window
 {
 	private readonly Configuration.BotConfig _config;
+	private bool _closed;
 
 	public LoginWindow(Configuration.BotConfig config)
 	{
@@ -38,6 +39,7 @@ public partial class LoginWindow : Window
 		}
 
 		Loaded += (_, _) => KeyBox.Focus();
+		Closed += (_, _) => _closed = true;
 	}
 
 	private async void OnConfirm(object sender, RoutedEventArgs e)
@@ -60,6 +62,10 @@ public partial class LoginWindow : Window
 			var (works, message, account) = await Configuration
 				.CredentialResolver.VerifyAsync(keyId, secret, _config.Alpaca.Paper, _config.Alpaca.TradingBaseUrlOverride, CancellationToken.None)
 				.ConfigureAwait(true);
+			if (_closed)
+			{
+				return;
+			}
 			if (!works)
 			{
 				ShowStatus(message, warning: true);
