@@ -334,6 +334,13 @@ public static class CsvBarSource
             if (long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var epoch))
             {
                 // Integers at or above the threshold are Unix milliseconds, below it Unix seconds; 10^11 ms is 1973.
+                // Values beyond the last representable millisecond drop the row.
+                if (epoch > DateTimeOffset.MaxValue.ToUnixTimeMilliseconds())
+                {
+                    time = default;
+                    return false;
+                }
+
                 time = epoch >= MillisecondThreshold
                     ? DateTimeOffset.FromUnixTimeMilliseconds(epoch).UtcDateTime
                     : DateTimeOffset.FromUnixTimeSeconds(epoch).UtcDateTime;
