@@ -83,8 +83,13 @@ public static class BasketBacktest
         DateTime from = settings.From ?? DateTime.MinValue, to = settings.To ?? DateTime.MaxValue;
         foreach (DateTime stamp in timeline)
         {
-            // Stamps outside the From/To window are skipped entirely, including cursor movement.
-            if (stamp < from || stamp > to) continue;
+            // Stamps outside the From/To window are skipped; only the cursors move past their bars.
+            if (stamp < from || stamp > to)
+            {
+                foreach (string symbol in wanted)
+                    if (cursor[symbol] < data.Bars[symbol].Count && data.Bars[symbol][cursor[symbol]].TimeUtc == stamp) cursor[symbol]++;
+                continue;
+            }
 
             // The bars this timeline step stands for — one per symbol that has data at that instant.
             List<QuoteSnapshot> open = new();
