@@ -33,6 +33,11 @@ public sealed class BasketDecider
     private BasketPreset _preset;
 
     /// <summary>
+    /// Preset chosen at construction, or null for the config default. Reload resolves it again.
+    /// </summary>
+    private readonly PresetName? _presetName;
+
+    /// <summary>
     /// 96 bars per day means one bar every 15 minutes over 24 hours. The holding-days conversion in
     /// DecideEntry uses the same 96 as a literal.
     /// </summary>
@@ -53,8 +58,9 @@ public sealed class BasketDecider
     {
         ArgumentNullException.ThrowIfNull(config);
         _cfg = config;
-        // The preset is resolved once here. Reload resolves it again through Effective() with no
-        // argument.
+        // The preset is resolved once here. Reload resolves it again through Effective() with the
+        // same argument.
+        _presetName = preset;
         _preset = config.Effective(preset);
     }
 
@@ -66,7 +72,7 @@ public sealed class BasketDecider
     /// <summary>Ricarica il preset dal config, svuota la cache della half-life e, a richiesta, le ancore.</summary>
     public void Reload(bool resetAnchors = false)
     {
-        _preset = _cfg.Effective();
+        _preset = _cfg.Effective(_presetName);
         // Half-lives are always dropped so they are recomputed under the reloaded settings.
         // Anchors survive unless asked, so a running divergence measurement is not restarted by a
         // config reload.
