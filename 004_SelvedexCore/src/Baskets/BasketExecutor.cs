@@ -192,12 +192,12 @@ public sealed class BasketExecutor(IBroker broker, BasketStrategyConfig config, 
         // Any outcome that is not reported as filled leads to closing leg A.
         if (!legBOutcome.Filled)
         {
-            return await UnwindAAsync(ctx, plan, legA, "gamba B non eseguita: " + Describe(legBOutcome), 0, ct).ConfigureAwait(false);
+            return await UnwindAAsync(ctx, plan, legA, "gamba B non eseguita: " + Describe(legBOutcome), Environment.TickCount64, ct).ConfigureAwait(false);
         }
 
         // Uses the B quote and client ref stored on the plan when leg B was sent; the elapsed time
-        // is reported from 0.
-        return Complete(ctx, plan, legA, legBOutcome, buyB, plan.QuoteB, plan.ClientRefB, 0);
+        // is counted from this call.
+        return Complete(ctx, plan, legA, legBOutcome, buyB, plan.QuoteB, plan.ClientRefB, Environment.TickCount64);
     }
 
     /// <summary>
