@@ -70,7 +70,8 @@ public static class HeartbeatFile
             var note = root.TryGetProperty("note", out var noteEl) ? noteEl.GetString() ?? string.Empty : string.Empty;
             return new Heartbeat(utc, runId, mode, open, pending, pid, note);
         }
-        catch (Exception ex) when (ex is IOException or JsonException or FormatException)
+        catch (Exception ex) when (ex is IOException or JsonException or FormatException
+                                   or UnauthorizedAccessException or InvalidOperationException)
         {
             // Un battito corrotto non deve far crashare il motore; il chiamante decide.
             return null;
