@@ -65,7 +65,7 @@ public sealed record TrialRecord(
             N(result.PnlPercentile(0.05)),
             N(result.Psr),
             N(dsr),
-            motivazione.Replace(';', ',').Replace('\n', ' '));
+            motivazione.Replace(';', ',').Replace('\n', ' ').Replace('\r', ' '));
     }
 
     /// <summary>

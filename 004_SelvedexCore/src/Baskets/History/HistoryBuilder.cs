@@ -460,7 +460,7 @@ public static class HistoryBuilder
                 N(o.SlippagePips), o.Status, o.Resolution.ToString(),
                 o.OrderId.ToString(CultureInfo.InvariantCulture),
                 o.PositionId.ToString(CultureInfo.InvariantCulture), N(o.Fees),
-                o.Motivazione.Replace(';', ',').Replace('\n', ' ')));
+                o.Motivazione.Replace(';', ',').Replace('\n', ' ').Replace('\r', ' ')));
         }
 
         return sb.ToString();

@@ -54,7 +54,7 @@ public sealed record PeriodStats(
         N(MediaPerBasket),
         N(MaxDrawdownUsd),
         N(MovimentiDiCassa),
-        Motivazione.Replace(';', ',')
+        Motivazione.Replace(';', ',').Replace('\r', ' ').Replace('\n', ' ')
     ]);
 
     /// <summary>

@@ -69,7 +69,7 @@ public sealed record PositionRecord(
             ExitReason,
             IsOpen ? "1" : "0",
             DurationMinutes.ToString("0", CultureInfo.InvariantCulture),
-            Motivazione.Replace(';', ',').Replace('\n', ' '),
+            Motivazione.Replace(';', ',').Replace('\n', ' ').Replace('\r', ' '),
         ];
 
         return string.Join(';', fields);
