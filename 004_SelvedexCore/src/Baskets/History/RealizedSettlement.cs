@@ -252,15 +252,19 @@ public sealed class RealizedToday
         // Starting at 0 rather than NaN makes the day known after any Apply, even one with no
         // trades today.
         double settled = 0;
+        var lastDeal = new System.Collections.Generic.Dictionary<long, int>();
+        for (var i = 0; i < history.Count; i++) lastDeal[history[i].PositionId] = i;
+        var index = -1;
         foreach (var t in history)
         {
+            index++;
             if (t.ClosedUtc < start || t.ClosedUtc >= end) continue; // wide sweeps carry earlier days too
             if (distinct.Contains(t.PositionId))
             {
                 // Folded as an ESTIMATE instead — one class, not both.
                 continue;
             }
-            if (!settledSeen.Add(t.PositionId)) continue; // OPEN + CLOSE carry the same ID; count the position once
+            if (lastDeal[t.PositionId] != index || !settledSeen.Add(t.PositionId)) continue; // OPEN + CLOSE carry the same ID; count the position once, by its last deal
             // The owner lookup runs once per distinct, in-day position that no estimate covers.
             var p = owner(t.PositionId);
             if (!p.IsBot) continue; // non-bot closes contribute to neither counter NOR this headline
