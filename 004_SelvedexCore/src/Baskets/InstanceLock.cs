@@ -1,6 +1,6 @@
 /*
  * Uses an exclusively opened file as a per-folder lock that lives as long as the object. Acquire
- * opens the file with no sharing, overwrites it with the owner's pid, run id, start time and
+ * opens the file exclusively (on Windows shared for reading only), overwrites it with the owner's pid, run id, start time and
  * machine, and keeps the handle. Dispose closes and deletes it. A second Acquire on the same path
  * fails while the handle is open, and its error quotes whatever Describe can read of the file.
  */
@@ -35,8 +35,11 @@ public sealed class InstanceLock : IDisposable
         FileStream stream;
         try
         {
-            // FileShare.None: esclusiva a livello di file, niente race su lock + handle separato.
-            stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            // Su Windows FileShare.Read: esclusiva in scrittura a livello di file, niente race su lock +
+            // handle separato; chi arriva dopo puo' solo leggere il contenuto. Altrove FileShare diventa
+            // un flock e solo FileShare.None resta esclusivo.
+            stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite,
+                OperatingSystem.IsWindows() ? FileShare.Read : FileShare.None);
         }
         catch (IOException ex)
         {
@@ -74,8 +77,7 @@ public sealed class InstanceLock : IDisposable
         try
         {
             // Opened read-only with full sharing so the probe does not itself contend for the
-            // file; any IOException, including one raised by the holder's exclusive handle, yields
-            // "file bloccato".
+            // file; any IOException yields "file bloccato".
             using var probe = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var reader = new StreamReader(probe, Encoding.UTF8);
             var content = reader.ReadToEnd();
