@@ -65,10 +65,10 @@ public static class RollingMetrics
         }
 
         bool nonEmpty = last50Probabilities.Length > 0;
-        (double[] last10Probabilities, int[] last10Outcomes) = Tail(recent, count);
-        // Tail with count as its length returns the entire list, so the arrays passed after
-        // lastOutcomes10, and the 10 calibration bins, cover every recorded entry. An empty list
-        // gets an empty bin list instead.
+        (double[] last10Probabilities, int[] last10Outcomes) = Tail(recent, 10);
+        // Tail with 10 as its length returns at most the last ten entries, so the arrays passed
+        // after lastOutcomes10, and the 10 calibration bins, cover only those entries. An empty
+        // list gets an empty bin list instead.
         return new RollingPerformance(
             count,
             "entry",
