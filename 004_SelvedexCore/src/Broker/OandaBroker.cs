@@ -237,7 +237,7 @@ public sealed class RateLimiter
         var cur = Volatile.Read(ref _pausedUntil);
         // Only extends the deadline, so a later, shorter Retry-After never cuts an existing pause
         // short.
-        if (until > cur) Volatile.Write(ref _pausedUntil, until);
+        while (until > cur && Interlocked.CompareExchange(ref _pausedUntil, until, cur) != cur) cur = Volatile.Read(ref _pausedUntil);
     }
 
     private void Trim(long now)
