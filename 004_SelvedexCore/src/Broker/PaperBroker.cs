@@ -118,7 +118,8 @@ public sealed class PaperBroker : IBroker, IAsyncDisposable
             ChargeOvernight(DateTime.UtcNow);
             foreach (var p in _positions.Values)
             {
-                if (!_quotes.TryGetValue(p.InstrumentId, out var q) || !q.IsValid) continue;
+                if (!_quotes.TryGetValue(p.InstrumentId, out var q) || !q.IsValid
+                    || !_instruments.ContainsKey(p.InstrumentId)) continue;
                 // Triggers compare against the price the position would actually exit at. Example:
                 // a long with StopLoss 1.0950 and bid 1.0949 is closed; a short with the same stop
                 // closes once the ask reaches 1.0950.
@@ -135,7 +136,8 @@ public sealed class PaperBroker : IBroker, IAsyncDisposable
         {
             // CloseInternal takes the lock again and adds exit slippage, so the booked price can
             // be worse than the trigger price.
-            CloseInternal(id, reason);
+            // A null result means another refresh already closed this position.
+            if (CloseInternal(id, reason) is null) continue;
             PositionClosedByStop?.Invoke(id, reason);
         }
     }
@@ -308,7 +310,8 @@ public sealed class PaperBroker : IBroker, IAsyncDisposable
             // The position is removed first and put back if it cannot be priced, so a failed close
             // leaves positions and balance as they were.
             if (!_positions.Remove(positionId, out var p)) return null;
-            if (!_quotes.TryGetValue(p.InstrumentId, out var q) || !q.IsValid)
+            if (!_quotes.TryGetValue(p.InstrumentId, out var q) || !q.IsValid
+                || !_instruments.TryGetValue(p.InstrumentId, out var inst))
             {
                 // Senza quotazione riapri la posizione e lascia decidere al chiamante.
                 _positions[positionId] = p;
@@ -316,7 +319,6 @@ public sealed class PaperBroker : IBroker, IAsyncDisposable
                     "nessuna quotazione valida per chiudere");
             }
             // Slippage in uscita: a sfavore del cliente.
-            var inst = _instruments[p.InstrumentId];
             double slip = _options.SlippagePips * inst.Pip;
             // Exit mirrors the entry: a long sells at bid minus slip, a short buys back at ask
             // plus slip.
@@ -392,8 +394,10 @@ public sealed class PaperBroker : IBroker, IAsyncDisposable
         // Rollover fissato alle 21:00 UTC.
         var rolloverToday = new DateTime(now.Year, now.Month, now.Day, 21, 0, 0, DateTimeKind.Utc);
         // Nothing happens before today's 21:00 UTC, after this rollover was already charged, or
-        // with no open positions; in the last case the rollover is not recorded.
-        if (now < rolloverToday || _lastOvernightUtc >= rolloverToday || _positions.Count == 0)
+        // with no open positions; in the last case the rollover is not recorded. Saturday and
+        // Sunday are skipped because the Friday charge already covers them.
+        if (now < rolloverToday || _lastOvernightUtc >= rolloverToday || _positions.Count == 0
+            || now.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday)
             return;
         // Example: with OvernightPipsPerDay 0.3 a Friday charge is 0.9 pips times the pip value,
         // so 0.90 USD when one pip of the position is worth 1 USD.

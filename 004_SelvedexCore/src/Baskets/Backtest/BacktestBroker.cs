@@ -92,8 +92,10 @@ public sealed class BacktestBroker : IBroker, IAsyncDisposable
         var rollover = new DateTime(nowUtc.Year, nowUtc.Month, nowUtc.Day, 21, 0, 0, DateTimeKind.Utc);
         // Charges at most once per UTC day, on the first Advance at or after 21:00. A day with no
         // Advance between 21:00 and midnight is never charged. With no open positions, the
-        // rollover is not recorded.
-        if (nowUtc >= rollover && _lastOvernight < rollover && _positions.Count > 0)
+        // rollover is not recorded. Saturday and Sunday are skipped because the Friday charge
+        // already covers them.
+        if (nowUtc >= rollover && _lastOvernight < rollover && _positions.Count > 0
+            && nowUtc.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday))
         {
             // Friday counts as three days, so 0.5 pips per day becomes 1.5 pips times the
             // position's USD pip value.
