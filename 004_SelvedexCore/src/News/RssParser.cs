@@ -44,6 +44,7 @@ public static partial class RssParser
             // element, not by a child's end tag.
             string ctx = string.Empty;
             int itemDepth = -1;
+            string itemNs = string.Empty;
             while (xr.Read())
             {
                 if (xr.NodeType == XmlNodeType.Element)
@@ -53,6 +54,7 @@ public static partial class RssParser
                     {
                         inItem = true;
                         itemDepth = xr.Depth;
+                        itemNs = xr.NamespaceURI;
                         date = body = link = title = null;
                         ctx = string.Empty;
                         continue;
@@ -63,7 +65,7 @@ public static partial class RssParser
                         continue;
                     }
 
-                    ctx = name;
+                    ctx = name == "title" && xr.NamespaceURI != itemNs ? string.Empty : name;
                     if (name == "link" && xr.HasAttributes)
                     {
                         string? href = xr.GetAttribute("href");
