@@ -249,13 +249,15 @@ public sealed class NotifierHub : INotifier, IAsyncDisposable
         await _gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            // Switched before the early return, so after disposal Notify always reaches the null
+            // Switched before the null check, so after disposal Notify always reaches the null
             // channel, even when no bot ever ran.
             _inner = NullNotifier.Instance;
             var active = _telegram;
-            if (active == null) return;
-            _telegram = null;
-            await active.DisposeAsync().ConfigureAwait(false);
+            if (active != null)
+            {
+                _telegram = null;
+                await active.DisposeAsync().ConfigureAwait(false);
+            }
         }
         finally
         {
