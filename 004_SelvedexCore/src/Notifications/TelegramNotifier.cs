@@ -57,6 +57,8 @@ public sealed class TelegramNotifier : INotifier, IAsyncDisposable
 	/// DeliverAsync.
 	/// </summary>
 	private DateTime _lastSentUtc = DateTime.MinValue;
+	/// <summary>Serialises the pacing check and the stamp of _lastSentUtc between the two tasks.</summary>
+	private readonly SemaphoreSlim _paceGate = new(1, 1);
 	private DateTime? _lastDeliveredUtc;
 	/// <summary>
 	/// Next update_id to request. Passing it to getUpdates confirms the earlier updates, so
@@ -301,15 +303,23 @@ public sealed class TelegramNotifier : INotifier, IAsyncDisposable
 		{
 			// Pacing applies to retries too. For example, with the last send 0.3 s ago and
 			// MinInterval at 1 s, the wait is 0.7 s.
-			var wait = DateTime.UtcNow - _lastSentUtc;
-			if (wait < MinInterval)
+			await _paceGate.WaitAsync(ct).ConfigureAwait(false);
+			try
 			{
-				await Task.Delay(MinInterval - wait, ct).ConfigureAwait(false);
-			}
+				var wait = DateTime.UtcNow - _lastSentUtc;
+				if (wait < MinInterval)
+				{
+					await Task.Delay(MinInterval - wait, ct).ConfigureAwait(false);
+				}
 
-			// The stamp is set before the request, so failed attempts also count toward the
-			// interval.
-			_lastSentUtc = DateTime.UtcNow;
+				// The stamp is set before the request, so failed attempts also count toward the
+				// interval.
+				_lastSentUtc = DateTime.UtcNow;
+			}
+			finally
+			{
+				_paceGate.Release();
+			}
 			TimeSpan? retryAfter = null;
 			try
 			{
@@ -321,7 +331,7 @@ public sealed class TelegramNotifier : INotifier, IAsyncDisposable
 				var body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
 				if (response.IsSuccessStatusCode)
 				{
-					_sent++;
+					Interlocked.Increment(ref _sent);
 					_lastDeliveredUtc = DateTime.UtcNow;
 					_lastError = string.Empty;
 					return true;
@@ -336,7 +346,7 @@ public sealed class TelegramNotifier : INotifier, IAsyncDisposable
 				}
 				else if ((int)response.StatusCode is >= 400 and < 500)
 				{
-					_failed++;
+					Interlocked.Increment(ref _failed);
 					_log("Telegram: messaggio rifiutato (" + _lastError + ")");
 					return false;
 				}
@@ -357,7 +367,7 @@ public sealed class TelegramNotifier : INotifier, IAsyncDisposable
 			attempt++;
 		}
 
-		_failed++;
+		Interlocked.Increment(ref _failed);
 		_log($"Telegram: invio fallito dopo {RetryDelays.Length + 1} tentativi ({_lastError})");
 		return false;
 	}
