@@ -108,11 +108,17 @@ public sealed class PortfolioBook
     /// <summary>Advances the bar counter for an open position; called on every closed bar.</summary>
     public void OnBarClosed(string symbol)
     {
-        // BarsHeld is incremented outside the write lock, so a bar close racing a fill can lose
-        // the increment or survive a reset.
-        if (_positions.TryGetValue(symbol, out var position) && position.IsOpen)
+        // BarsHeld is incremented under the write lock, so a bar close racing a fill neither loses
+        // the increment nor survives a reset.
+        if (_positions.TryGetValue(symbol, out var position))
         {
-            position.BarsHeld++;
+            lock (_writeLock)
+            {
+                if (position.IsOpen)
+                {
+                    position.BarsHeld++;
+                }
+            }
         }
     }
 
@@ -180,9 +186,9 @@ public sealed class PortfolioBook
                 realized = closedQty * (price - position.AverageEntryPrice) * Math.Sign(before);
                 position.RealizedPnl += realized;
 
-                // Exact comparison here; a residue left by float error is snapped to zero only
-                // below, so this cleanup can be skipped while the position still ends flat.
-                if (after == 0)
+                // Uses the same tolerance as the snap below, so a residue left by float error
+                // still runs this cleanup when the position ends flat.
+                if (Math.Abs(after) < 1e-9)
                 {
                     position.AverageEntryPrice = 0;
                     position.StopPrice = double.NaN;
