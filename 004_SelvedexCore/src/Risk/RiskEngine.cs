@@ -164,6 +164,14 @@ public sealed class RiskEngine
                 _haltReason = $"daily loss limit hit ({dayReturn:P2} <= {-_limits.MaxDailyLossPct:P2})";
                 return true;
             }
+            // The second floor: the same loss percentage measured from the day's peak equity.
+            var drawdown = (equity - _peakEquity) / _peakEquity;
+            if (drawdown <= -_limits.MaxDailyLossPct)
+            {
+                _halted = true;
+                _haltReason = $"drawdown from peak hit ({drawdown:P2} <= {-_limits.MaxDailyLossPct:P2})";
+                return true;
+            }
             if (_limits.MaxDailyProfitPct > 0 && dayReturn >= _limits.MaxDailyProfitPct)
             {
                 // No trail by default — see RiskLimits.MaxDailyProfitPct for why.
