@@ -186,6 +186,8 @@ public sealed class RiskLimits
         Require(MinPrice > 0 && MaxPrice > MinPrice,                   nameof(MinPrice),              "must satisfy 0 < MinPrice < MaxPrice");
         // Must be positive so the minimum-notional rejection always sits above a zero-size order.
         Require(MinOrderNotional > 0,                                 nameof(MinOrderNotional),      "must be > 0");
+        Require(MaxOrderNotional == 0 || MaxOrderNotional >= MinOrderNotional, nameof(MaxOrderNotional), "must be 0 (no limit) or >= MinOrderNotional");
+        Require(MaxRelativeSpread >= 0 && MaxRelativeSpread < 1,      nameof(MaxRelativeSpread),     "must be in [0, 1) (0 = no limit) — it is a fraction of price");
         // A stop distance of 100% or more would put a buy's default stop at or below zero.
         Require(DefaultStopPct > 0 && DefaultStopPct < 1,             nameof(DefaultStopPct),        "must be in (0, 1)");
         Require(MaxStopDistancePct > 0 && MaxStopDistancePct < 1,     nameof(MaxStopDistancePct),    "must be in (0, 1)");
