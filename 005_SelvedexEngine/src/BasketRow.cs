@@ -52,10 +52,10 @@ public sealed record BasketRow(
     public string PipsDisplay => IsOpen ? Pips.ToString("+0.0;-0.0;0.0", CultureInfo.CurrentCulture) : "—";
 
     /// <summary>
-    /// Rounds to whole pips, so a take-profit of 12.6 shows "13". Unlike the other numeric columns,
-    /// there is no dash case here.
+    /// Rounds to whole pips, so a take-profit of 12.6 shows "13". Like the other numeric columns,
+    /// a value that is not finite shows the dash.
     /// </summary>
-    public string TpDisplay => TpPips.ToString("0", CultureInfo.CurrentCulture);
+    public string TpDisplay => double.IsFinite(TpPips) ? TpPips.ToString("0", CultureInfo.CurrentCulture) : "—";
 
     /// <summary>"—" while the correlation is not a finite number.</summary>
     public string RhoDisplay => double.IsFinite(Rho) ? Rho.ToString("0.00", CultureInfo.CurrentCulture) : "—";
