@@ -81,7 +81,7 @@ public sealed class ContextRefresher
     }
 
     /// <summary>
-    /// Cancellation ends the task quietly, with no warning, so awaiting Completion does not surface
+    /// Cancellation by the caller's token ends the task quietly, with no warning, so awaiting Completion does not surface
     /// it.
     /// </summary>
     private async Task RunAsync(DateTime nowUtc, CancellationToken ct)
@@ -90,7 +90,7 @@ public sealed class ContextRefresher
         {
             await _provider.RefreshAsync(nowUtc, ct).ConfigureAwait(false);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
