@@ -72,7 +72,8 @@ public sealed class CycleRunner
     {
         ArgumentNullException.ThrowIfNull(inputs);
 
-        using var scope = _gate.EnterScope();
+        using (var scope = _gate.EnterScope())
+        {
         if (_task is not null)
         {
             // For a pass started at 14:05 UTC that is still building data, the message ends with
@@ -97,6 +98,7 @@ public sealed class CycleRunner
         // calling the trainer. An OperationCanceledException on that token also ends it Canceled
         // rather than Faulted.
         _task = Task.Run(() => trainer(inputs, progress, ct), ct);
+        }
         Moved();
         refusal = string.Empty;
         return true;
