@@ -83,7 +83,15 @@ public static class HeadlessRunner
                         // with no provider it is false.
                         bool defaultYes = supervisor.StrategyProvider?.Invoke().Risk.CloseForeignOnKill == true;
                         Console.Write($"sul conto ci sono {snapKill.ForeignPositions} posizioni esterne: chiudere anche quelle? {(defaultYes ? "[S/n]" : "[s/N]")} ");
-                        var yesNo = (await Console.In.ReadLineAsync(stopping.Token).ConfigureAwait(false))?.Trim().ToLowerInvariant() ?? string.Empty;
+                        string yesNo;
+                        try
+                        {
+                            yesNo = (await Console.In.ReadLineAsync(stopping.Token).ConfigureAwait(false))?.Trim().ToLowerInvariant() ?? string.Empty;
+                        }
+                        catch (OperationCanceledException)
+                        {
+                            return;
+                        }
                         // An empty reply takes the default. Otherwise only s, si, sì, y or yes
                         // select "esterne". For example, with defaultYes true, Enter gives
                         // "esterne" and "n" gives "solo-bot".
