@@ -781,7 +781,11 @@ public static class LearningDiskReader
             // Judged from the file length, so a file that shrinks during the read may still be
             // reported as cut.
             var truncated = fs.Length > InsightsMaxBytes;
-            var text = Encoding.UTF8.GetString(buffer, 0, read);
+            // When the file is cut, a trailing incomplete UTF-8 sequence is held back by the decoder
+            // instead of being turned into a replacement character.
+            var decoder = Encoding.UTF8.GetDecoder();
+            var chars = new char[decoder.GetCharCount(buffer, 0, read, !truncated)];
+            var text = new string(chars, 0, decoder.GetChars(buffer, 0, read, chars, 0, !truncated));
             // Se il testo tagliato finisce con un surrogato alto monco, lo si toglie prima di
             // spedirlo al terminale.
             if (truncated && text.Length > 0 && char.IsHighSurrogate(text[^1]))
