@@ -124,13 +124,13 @@ public sealed partial class Ledger : IDisposable
         List<EntrySignature> result = [];
         // The current file is always read, even when sinceUtc is older than its month.
         List<string> liveFiles = [DecisionsPath];
-        // Il giornale del mese di partenza, se già ruotato, porta il mese nel
-        // nome: si legge per primo, poi il corrente.
-        string month = Path.Combine(_directory, $"decisions_{sinceUtc:yyyyMM}.jsonl");
-        // Only the rotated file named for sinceUtc's own month is added, and it is inserted first,
-        // so its lines come before the current file's. The base name is the one checked; suffixed
-        // copies made by FreeAside are not.
-        if (File.Exists(month)) { liveFiles.Insert(0, month); }
+        // I giornali ruotati dal mese di partenza in poi portano il mese nel
+        // nome: si leggono per primi, in ordine, poi il corrente.
+        string month = $"decisions_{sinceUtc.ToString("yyyyMM", CultureInfo.InvariantCulture)}";
+        // Every rotated file whose name sorts at or after sinceUtc's month is inserted first,
+        // suffixed copies made by FreeAside included, so their lines come before the current file's.
+        liveFiles.InsertRange(0, DecisionFiles(_directory)
+            .Where(f => string.CompareOrdinal(Path.GetFileName(f), month) >= 0));
         foreach (string file in liveFiles)
         {
             foreach (string line in ReadLines(file))
