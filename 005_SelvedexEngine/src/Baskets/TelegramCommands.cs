@@ -186,7 +186,7 @@ public static class TelegramReports
         // Takes the first listed event not yet past by the current clock; a null context shows
         // that no event is in sight.
         var next = s.Context?.NextEvents.FirstOrDefault(e => e.TimeUtc >= DateTime.UtcNow);
-        b.Append(FormattableString.Invariant($"Prossimo evento: {(next is null ? "nessuno in vista" : E($"{next.Currency} {next.Title} {next.TimeUtc:dd/MM HH:mm} UTC"))}\n"));
+        b.Append(FormattableString.Invariant($"Prossimo evento: {(next is null ? "nessuno in vista" : E(FormattableString.Invariant($"{next.Currency} {next.Title} {next.TimeUtc:dd/MM HH:mm} UTC")))}\n"));
         // A non-finite latency prints as a dash instead of milliseconds.
         b.Append(FormattableString.Invariant($"API {E(s.ApiState)} {(double.IsFinite(s.ApiLatencyMs) ? s.ApiLatencyMs.ToString("0", It) + " ms" : "—")} · {E(s.Counters)}\n"));
         if (!string.IsNullOrEmpty(s.Error))
