@@ -163,7 +163,7 @@ public static class AppPaths
         // on the /data volume.
         if (!string.IsNullOrWhiteSpace(dataOverride)
             || (InContainer
-                && string.IsNullOrEmpty(
+                && string.IsNullOrWhiteSpace(
                     Environment.GetEnvironmentVariable("SELVEDEX_CONFIG_DIR"))))
         {
             // Example: UseFolders("/srv/cfg", "/srv/data") gives dataRoot "/srv/data"; a container
