@@ -4,8 +4,8 @@
  * Initialize must run first: it sets the level, console and size settings, opens the file and
  * starts the writer loop. Reconfigure later changes only the level and rotation limits. Write
  * filters by level, stamps the record, queues it and hands a copy to the optional Sink on the
- * caller's thread. The writer keeps a running size count in _written, flushes on warnings or every
- * half second, and rotates at those flush points. FlushAsync and ShutdownAsync use the enqueued
+ * caller's thread. The writer keeps a running size count in _written, flushes on warnings, every
+ * half second or when the queue runs empty, and rotates at those flush points. FlushAsync and ShutdownAsync use the enqueued
  * and processed counters to wait for the backlog.
  */
 using System;
@@ -50,6 +50,9 @@ public static class Log
     /// </summary>
     private static readonly Channel<Entry> Queue = Channel.CreateUnbounded<Entry>(
         new UnboundedChannelOptions { SingleReader = true, SingleWriter = false });
+
+    /// <summary>Serialises use of _file between the writer loop, FlushAsync and Initialize.</summary>
+    private static readonly SemaphoreSlim FileLock = new(1, 1);
 
     /// <summary>
     /// Set by Initialize; the `??=` there keeps a second Initialize from adding a second reader to
@@ -115,7 +118,24 @@ public static class Log
 
         // Opens the file before starting the writer. If opening fails, _file stays null and
         // records go to the console only.
-        OpenFile();
+        FileLock.Wait();
+        try
+        {
+            try
+            {
+                _file?.Dispose();
+            }
+            catch (IOException)
+            {
+            }
+
+            _file = null;
+            OpenFile();
+        }
+        finally
+        {
+            FileLock.Release();
+        }
 
         // `??=` keeps repeated Initialize calls from starting a second loop.
         _writerTask ??= Task.Run(WriteLoopAsync);
@@ -411,14 +431,22 @@ public static class Log
 
         if (_file is not null)
         {
+            await FileLock.WaitAsync().ConfigureAwait(false);
             try
             {
-                // Flushed after the wait, because the writer flushes lower-level rows only in 500
-                // ms batches.
-                await _file.FlushAsync().ConfigureAwait(false);
+                // Flushed after the wait, because the writer flushes lower-level rows only in
+                // batches.
+                if (_file is not null)
+                {
+                    await _file.FlushAsync().ConfigureAwait(false);
+                }
             }
             catch (IOException)
             {
+            }
+            finally
+            {
+                FileLock.Release();
             }
         }
     }
@@ -438,6 +466,7 @@ public static class Log
         // read.
         await foreach (Entry entry in Queue.Reader.ReadAllAsync().ConfigureAwait(false))
         {
+            await FileLock.WaitAsync().ConfigureAwait(false);
             try
             {
                 if (_console)
@@ -453,8 +482,8 @@ public static class Log
                     // Windows adds 122.
                     _written += row.Length + Environment.NewLine.Length;
 
-                    // Individual flushes only for important levels; the rest in batches.
-                    if (entry.Level >= LogLevel.Warn || Stopwatch.GetElapsedTime(lastFlush) >= TimeSpan.FromMilliseconds(500))
+                    // Individual flushes only for important levels; the rest in batches or when the queue runs empty.
+                    if (entry.Level >= LogLevel.Warn || Stopwatch.GetElapsedTime(lastFlush) >= TimeSpan.FromMilliseconds(500) || !Queue.Reader.TryPeek(out _))
                     {
                         // Rotation is checked only at these flush points, after the batch has been
                         // written out.
@@ -479,6 +508,7 @@ public static class Log
             }
             finally
             {
+                FileLock.Release();
                 // Counted in finally, so FlushAsync's wait also ends for records that failed.
                 Interlocked.Increment(ref _processed);
             }
@@ -696,18 +726,26 @@ public static class Log
             _writerTask = null;
         }
 
-        if (_file is not null)
+        await FileLock.WaitAsync().ConfigureAwait(false);
+        try
         {
-            try
+            if (_file is not null)
             {
-                await _file.FlushAsync().ConfigureAwait(false);
-                await _file.DisposeAsync().ConfigureAwait(false);
-            }
-            catch (IOException)
-            {
-            }
+                try
+                {
+                    await _file.FlushAsync().ConfigureAwait(false);
+                    await _file.DisposeAsync().ConfigureAwait(false);
+                }
+                catch (IOException)
+                {
+                }
 
-            _file = null;
+                _file = null;
+            }
+        }
+        finally
+        {
+            FileLock.Release();
         }
 
         // The total is reported on stderr, and only when something was lost.
