@@ -1252,7 +1252,7 @@ public sealed partial class SettingsRuntime
             {
                 // A busy result refuses the restore with 409 before any file is touched. The null
                 // test guards the value returned by DiskActivity.
-                AccountActivity destination = DiskActivity(ExecutionMode.Demo);
+                AccountActivity destination = DiskActivity(Config.Run.Mode);
                 if (destination is not null && destination.Busy)
                 {
                     return new SecretActionResult(false,
