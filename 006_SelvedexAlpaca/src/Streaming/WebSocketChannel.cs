@@ -68,6 +68,7 @@ public abstract class WebSocketChannel : IAsyncDisposable
             return Task.CompletedTask;
         }
 
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // CancellationToken.None lets the task always start. RunAsync watches the linked token
         // itself.
