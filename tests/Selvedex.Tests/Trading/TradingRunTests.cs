@@ -150,10 +150,13 @@ public class TradingRunTests(TradingSession session) : IClassFixture<TradingSess
             Assert.Equal("basket", p.GetProperty("origin").GetString());
             Assert.NotEqual(string.Empty, p.GetProperty("exitReason").GetString());
         });
-        // The net of each leg is the stand-in's closed trade.
+        // The net of each leg is the stand-in's closed trade less its overnight fees (a rollover on the stand-in's clock).
         var trades = (await session.Stub.StateAsync()).GetProperty("trades").EnumerateArray().ToDictionary(t => t.GetProperty("positionId").GetInt64());
-        Assert.All(rows, p => Assert.Equal(trades[p.GetProperty("positionId").GetInt64()].GetProperty("netProfit").GetDouble(),
-                                           p.GetProperty("pnlNetUsd").GetDouble(), 2));
+        Assert.All(rows, p =>
+        {
+            var trade = trades[p.GetProperty("positionId").GetInt64()];
+            Assert.Equal(trade.GetProperty("netProfit").GetDouble() - trade.GetProperty("fees").GetDouble(), p.GetProperty("pnlNetUsd").GetDouble(), 2);
+        });
 
         var periods = await server.GetAsync("/api/history/periods");
         var today = periods.GetProperty("rows").EnumerateArray().First();
