@@ -10,7 +10,7 @@ public class TradingWebCommandTests
     public async Task Pause_close_resume_kill_with_and_without_foreign_positions_residue_and_reset_from_the_web_API()
     {
         await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300, FakeClock.ForEntries);
-        await using var server = await TradingServer.RunningAsync(stub);
+        await using var server = await TradingServer.RunningAsync(stub, strategy: TradingServer.HeldStrategy());
         var legs = await EnterAsync(stub, server);
 
         // Pause: no new entries, the open basket stays.
@@ -102,7 +102,7 @@ public class TradingTerminalCommandTests
     public async Task Status_close_kill_residue_reset_bonifica_and_stop_at_the_terminal()
     {
         await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300, FakeClock.ForEntries);
-        await using var server = await TradingServer.RunningAsync(stub);
+        await using var server = await TradingServer.RunningAsync(stub, strategy: TradingServer.HeldStrategy());
         var legs = await TradingWebCommandTests.EnterAsync(stub, server);
 
         int mark = server.Mark;

@@ -17,14 +17,8 @@ public class TradingRestartTests
         string root;
         HashSet<long> legs;
         long orphan;
-        // Only a far take-profit or z-stop exits (a larger risk keeps the legs over the broker's minimum): the basket
-        // stays open however long the restart takes on a busy machine.
-        var strategy = TradingServer.Strategy();
-        strategy["exitMode"] = "FixedPips";
-        strategy["tpPips"] = 400;
-        strategy["zStop"] = 40;
-        strategy["riskPerBasketPct"] = 2;
-        await using (var first = await TradingServer.StartAsync(stub, "--bonifica", strategy: strategy))
+        // The basket stays open however long the restart takes on a busy machine.
+        await using (var first = await TradingServer.StartAsync(stub, "--bonifica", strategy: TradingServer.HeldStrategy()))
         {
             root = first.Root;
             first.KeepFolders();
