@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using Selvedex.Bot.Configuration;
 using Selvedex.Bot.Engine;
 using Selvedex.Bot.Logging;
+using Selvedex.Core.Market;
 
 namespace Selvedex.Tests.Bot;
 
@@ -170,6 +171,30 @@ public sealed class BotJobsTests : IDisposable
                        .Single(e => e.GetProperty("event").GetString() == "fill" && e.GetProperty("side").GetString() == "sell");
         Assert.NotEqual(0, sold.GetProperty("realizedPnl").GetDouble());
         Assert.True((await supervisor.StopAsync()).Ok);
+    }
+
+    [Fact]
+    public async Task A_start_after_a_failed_run_releases_the_first_engine()
+    {
+        // The stand-in wants another secret, so each run fails and leaves its engine behind.
+        await using var stub = await AlpacaStubProcess.StartAsync(KeyId, "other-secret");
+        await using var supervisor = new BotSupervisor(ConfigLoader.Load(WriteConfig(stub, withKeys: true), out _));
+        for (int i = 0; i < 2; i++)
+        {
+            Assert.False((await supervisor.StartAsync()).Ok);
+            Assert.Equal(BotState.Faulted, supervisor.State);
+        }
+        string journal = Path.Combine(_root, "logs", "trades.jsonl");
+        if (OperatingSystem.IsLinux())
+            Assert.Single(new DirectoryInfo("/proc/self/fd").GetFileSystemInfos(), f => f.LinkTarget == journal);
+    }
+
+    [Fact]
+    public void A_record_after_the_journal_is_disposed_is_dropped()
+    {
+        var journal = new TradeJournal(Path.Combine(_root, "trades.jsonl"));
+        journal.Dispose();
+        journal.Record("fill", "AAPL", Side.Buy, 1, 100, "late fill");
     }
 
     [Fact]

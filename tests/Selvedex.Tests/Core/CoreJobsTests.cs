@@ -64,6 +64,10 @@ public sealed class CoreJobsTests : IDisposable
         Assert.Contains("per symbol:", text);
         Assert.Contains("TEST", text);
         Assert.Contains("signal exit", text);
+
+        // A Unix-microsecond time is out of range: its row is dropped, the millisecond row kept.
+        File.WriteAllText(path, "Date;Open;High;Low;Close\n1709510400000;1;1;1;1\n1709510400000000;1;1;1;1\n");
+        Assert.Single(CsvBarSource.Load(path));
     }
 
     [Fact]
@@ -159,6 +163,9 @@ public sealed class CoreJobsTests : IDisposable
         Assert.All(result.Trades, t => Assert.Equal("EURUSD/USDCHF", t.Basket));
         Assert.Equal(10_000 + result.PnlNet, result.FinalEquity, 6);
         Assert.InRange(result.Psr, 0, 1);
+        // From a week in: the first week's bars are passed over, the other two weeks run.
+        var late = BasketBacktest.Run(data, config, PresetName.Aggressive, new BasketBacktestSettings { StartingBalance = 10_000, From = start.AddDays(7) }, "t002");
+        Assert.Equal(10 * 96, late.Bars);
 
         BasketPreset preset = config.Effective(PresetName.Aggressive);
         var trial = new TrialRecord("t001", preset.Name, config.SignalMode, config.ExitMode, config.AveragingMode,

@@ -1,5 +1,6 @@
 using Selvedex.Core.Baskets;
 using Selvedex.Core.Baskets.Data;
+using Selvedex.Core.Baskets.History;
 using Selvedex.Core.Broker;
 
 namespace Selvedex.Tests.Core;
@@ -74,5 +75,16 @@ public class OrderTrackerTests
         await tracker.ResolveAsync(new PositionsOnlyBroker(Position(9, true, Sent)), Sent.AddSeconds(1), _ => false, CancellationToken.None);
         Assert.True(young.IsPending);
         Assert.Equal(0, young.PositionId);
+    }
+
+    [Fact]
+    public void TodaysSettledTotalCountsAPositionByItsLastDeal()
+    {
+        // The opening deal (net 0) is listed before the closing one (net 25); both carry the position id.
+        ClosedTrade Deal(double profit) => new(7, 1, true, 1000, 1.1, 1.125, Sent, Sent.AddHours(1), profit, 0);
+        var today = new RealizedToday();
+        today.Roll(Sent);
+        today.Apply([Deal(0), Deal(25)], _ => new PositionOwner("orfana-bot", "", "", ""));
+        Assert.Equal(25, today.Settled);
     }
 }

@@ -1,4 +1,5 @@
 using Selvedex.Core.Baskets;
+using Selvedex.Core.Risk;
 
 namespace Selvedex.Tests.Core;
 
@@ -46,5 +47,16 @@ public class SizingTests
         Assert.Equal(3.6, ok.CostPips, 9);
         Assert.False(Gate(4, 20).Passed);
         Assert.False(Gate(1, 5).Passed);
+    }
+
+    [Fact]
+    public void ADrawdownFromTheDaysPeakHaltsTrading()
+    {
+        // Up 5 %, then 3.3 % down from that peak while still 1.5 % up on the day: the default 3 % floor.
+        var risk = new RiskEngine(new RiskLimits());
+        risk.StartSession(100_000, new DateOnly(2026, 3, 2));
+        Assert.False(risk.UpdateEquity(105_000));
+        Assert.True(risk.UpdateEquity(101_500));
+        Assert.True(risk.IsHalted);
     }
 }
