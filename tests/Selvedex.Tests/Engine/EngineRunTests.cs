@@ -85,6 +85,22 @@ public class EngineRunTests
         Assert.Equal(2, next.Supervisor.Snapshot().Baskets.Single(r => r.Name == basket).OpenLegs);
     }
 
+    [Fact]
+    public void Entry_signatures_are_read_from_every_journal_rotated_since_the_month_then_the_current_one()
+    {
+        string dir = Directory.CreateTempSubdirectory("selvedex-ledger-").FullName;
+        string[] names = ["decisions_202512", "decisions_202601", "decisions_202601_02", "decisions_202602", "decisions"];
+        string[] days = ["2025-12-20", "2026-01-20", "2026-01-25", "2026-02-10", "2026-03-05"];
+        for (int i = 0; i < names.Length; i++)
+            File.WriteAllText(Path.Combine(dir, names[i] + ".jsonl"),
+                $$"""{"evento":"ingresso","ts":"{{days[i]}}T10:00:00Z","basket":"EURUSD/GBPUSD","buy_cross":true,"unitsA":1000,"unitsB":2000}""" + "\n");
+        using var ledger = new Ledger(dir);
+        var read = ledger.ReadEntrySignatures(new DateTime(2026, 1, 15, 0, 0, 0, DateTimeKind.Utc));
+        Directory.Delete(dir, true);
+        // Two legs per entry, January (both files), February, then the current file.
+        Assert.Equal(days[1..].SelectMany(d => new[] { d, d }), read.Select(s => s.TimeUtc.ToString("yyyy-MM-dd")));
+    }
+
     private static bool IsOpen(EngineHost host, string basket)
         => host.Supervisor.State == BotState.Running
            && host.Supervisor.Snapshot().Baskets.Any(r => r.Name == basket && r.IsOpen && r.State == "Open");

@@ -64,6 +64,21 @@ public class LearningJobsTests
     }
 
     [Fact]
+    public async Task A_change_listener_reading_the_status_from_another_thread_does_not_block_the_start()
+    {
+        var runner = new CycleRunner { Trainer = (_, _, _) => null! };
+        runner.Changed = () =>
+        {
+            var reader = new Thread(() => _ = runner.Status) { IsBackground = true };
+            reader.Start();
+            reader.Join();
+        };
+        var inputs = new CycleInputs("data", "knowledge", 0.5, false, "manuale", DateTime.UtcNow);
+        var start = Task.Run(() => runner.TryStart(inputs, CancellationToken.None, out _));
+        Assert.True(await start.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
     public async Task Weekly_schedule_starts_a_cycle_only_when_due()
     {
         // An engine built but not started, learning and the weekly cycle switched on in its strategy.

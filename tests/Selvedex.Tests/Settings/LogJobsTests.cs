@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using Selvedex.Engine.Configuration;
 using Selvedex.Engine.Logging;
 
 namespace Selvedex.Tests.Settings;
@@ -81,5 +82,25 @@ public class LogJobsTests
         for (int i = 0; i < 50 && !(File.Exists(current) && new FileInfo(current).Length >= Log.Header.Length); i++) await Task.Delay(100);
         Assert.StartsWith(Log.Header, File.ReadAllText(current));
         Assert.True(new FileInfo(current).Length < 100_000);
+    }
+
+    [Fact]
+    public async Task An_info_line_followed_by_silence_reaches_the_file_within_a_second()
+    {
+        string dir = Directory.CreateTempSubdirectory("selvedex-log-").FullName;
+        try
+        {
+            Log.Initialize(new LoggingOptions { Directory = dir });
+            Log.Info("riga prima del silenzio");
+            await Task.Delay(1000);
+            using var file = new FileStream(Log.FilePath!, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            Assert.Contains("riga prima del silenzio", new StreamReader(file).ReadToEnd());
+        }
+        finally
+        {
+            // The log of this test process goes back to no file and no console.
+            Log.Initialize(new LoggingOptions { File = "" });
+            Directory.Delete(dir, true);
+        }
     }
 }

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Selvedex.Core.Baskets;
+using Selvedex.Engine.Baskets;
 using Selvedex.Tests.Engine;
 
 namespace Selvedex.Tests.Settings;
@@ -97,6 +99,14 @@ public class SettingsJobsTests
         var start = (await server.PostAsync("/api/commands/start")).Body;
         Assert.False(start.GetProperty("ok").GetBoolean());
         Assert.True(start.GetProperty("needsPhrase").GetBoolean());
+
+        // Something still open on the real account: the restore (back to Demo) is refused, the mode stays Live.
+        string liveState = AccountStateFiles.PathFor(Path.Combine(folders.DataDir, "data"), ExecutionMode.Live);
+        byte[] liveBytes = File.ReadAllBytes(liveState);
+        File.WriteAllText(liveState, """{"mode":"Live","slots":[{"name":"EURUSD/USDCHF","state":"Open","position":{}}]}""");
+        Assert.Equal(HttpStatusCode.Conflict, (await server.PostAsync("/api/settings/restore")).Status);
+        Assert.Equal("Live", Read(folders.ConfigPath, "run.executionMode")!.GetValue<string>());
+        File.WriteAllBytes(liveState, liveBytes);
 
         // Restore: the factory configuration, the previous one kept as a backup.
         (status, var restored) = await server.PostAsync("/api/settings/restore");
