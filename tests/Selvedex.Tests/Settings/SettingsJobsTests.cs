@@ -102,11 +102,11 @@ public class SettingsJobsTests
 
         // Something still open on the real account: the restore (back to Demo) is refused, the mode stays Live.
         string liveState = AccountStateFiles.PathFor(Path.Combine(folders.DataDir, "data"), ExecutionMode.Live);
-        byte[] liveBytes = File.ReadAllBytes(liveState);
+        byte[]? liveBytes = File.Exists(liveState) ? File.ReadAllBytes(liveState) : null;
         File.WriteAllText(liveState, """{"mode":"Live","slots":[{"name":"EURUSD/USDCHF","state":"Open","position":{}}]}""");
         Assert.Equal(HttpStatusCode.Conflict, (await server.PostAsync("/api/settings/restore")).Status);
         Assert.Equal("Live", Read(folders.ConfigPath, "run.executionMode")!.GetValue<string>());
-        File.WriteAllBytes(liveState, liveBytes);
+        if (liveBytes is null) File.Delete(liveState); else File.WriteAllBytes(liveState, liveBytes);
 
         // Restore: the factory configuration, the previous one kept as a backup.
         (status, var restored) = await server.PostAsync("/api/settings/restore");
