@@ -28,7 +28,7 @@ public static class VolParitySizing
     /// <param name="riskPerBasketPct">Budget di rischio per basket, in percentuale (es. 0.25).</param>
     /// <param name="entryZ">Z-score di ingresso (segno incluso).</param>
     /// <param name="zStop">Soglia assoluta dello stop in unità di z.</param>
-    /// <param name="sigmaX">Deviazione standard del valore stazionario del cross (percentuale).</param>
+    /// <param name="sigmaX">Deviazione standard del valore stazionario del cross (lo spread in log), come frazione, non in percentuale.</param>
     /// <param name="atrPipsA">ATR di A in pip.</param>
     /// <param name="atrPipsB">ATR di B in pip.</param>
     /// <param name="pipValueUsdPerUnitA">Valore in USD di un pip per unità di A.</param>
@@ -132,7 +132,7 @@ public static class VolParitySizing
                 bound: "margin");
         }
 
-        // Rischio svolto per coppia di unità: deltaZ * sigmaX percentuali, ogni
+        // Rischio svolto per coppia di unità: deltaZ * sigmaX (frazione), ogni
         // unità di A vale atrPipsA * pipValueUsdPerUnitA USD di movimento avverso.
         double deviationUsd = deltaZ * sigmaX;
         // Example: Δz 1.0 and σ 0.5 give a deviation of 0.5, so 20 / 0.5 = 40.
