@@ -138,7 +138,7 @@ public sealed class BasketDecider
         // exceed their length, or the range slice throws.
         double rhoShort = BasketMath.Correlation(lra[^Ws..], lrb[^Ws..]);
 
-        // --- BasketSpread con b propagato dal cross ---
+        // --- BasketSpread con b propagato dal cross ---
         var logA = a.LogCloses(W);
         var logB0 = b.LogCloses(W);
         var spread = new double[W];
@@ -185,7 +185,7 @@ public sealed class BasketDecider
         // --- Trend index (diagnostico) sul cross ricostruito dai bar OHLC ---
         double trend = TrendOfCross(ctx, a, b);
 
-        // --- z dentro-barra per la soglia (K5-B): scala sigmaForecast/sigmaAverage30d,
+        // --- z dentro-barra per la soglia: scala sigmaForecast/sigmaAverage30d,
         // limiti [VolScaleMin, VolScaleMax]
         double zInEffective = EffectiveZIn(ctx);
 
@@ -311,7 +311,7 @@ public sealed class BasketDecider
 
     // ============================================================ z-soglia
 
-    /// <summary>Soglia effettiva per lo z dentro-barra (K5-B).</summary>
+    /// <summary>Soglia effettiva per lo z dentro-barra.</summary>
     public double EffectiveZIn(BasketContext ctx)
     {
         double zIn = _preset.ZIn;
@@ -450,7 +450,7 @@ public sealed class BasketDecider
             condShort = e.Z < 0;
         }
 
-        // S-03 direzionale: ρ_W ha segno opposto per PROD e RECIP; l'assoluta NON è permessa
+        // Direzionale: ρ_W ha segno opposto per PROD e RECIP; l'assoluta NON è permessa
         double expected = ctx.Cross.ExpectedCorrelationSign; // +1 PROD, −1 RECIP
         // Both magnitude and sign must match. Example: for a reciprocal cross (expected −1) with
         // RhoMin 0.70, ρ_W −0.85 passes, and +0.85 fails despite the same magnitude.
@@ -504,11 +504,11 @@ public sealed class BasketDecider
         if (room <= 0d)
             codes.Add("margin");
 
-        // ML (ML-01): soglia p_ML ≥ MlMinProbability; fuori finestra/ombra il p_ML non blocca.
+        // ML: soglia p_ML ≥ MlMinProbability; fuori finestra/ombra il p_ML non blocca.
         if (ctx.MlActive && double.IsFinite(ctx.PMl) && ctx.PMl < _cfg.MlMinProbability)
             codes.Add("ml_gate");
 
-        // --- Cost-gate (S-09; mediana 24 h per-leg) ---
+        // --- Cost-gate (mediana 24 h per-leg) ---
         double stopLossPips = double.IsFinite(e.SigmaX) && e.AtrPipsA > 0
             ? (_preset.ZStop - Math.Abs(e.Z)) * e.SigmaX / ctx.A.Instrument.Pip
             : 24.0;

@@ -9,7 +9,7 @@ using Selvedex.Core.Baskets;
 
 namespace Selvedex.Core.Baskets;
 
-// Flatten di un basket (G-C01, AD-082): porta a ZERO ESPOSIZIONE il perimetro del basket.
+// Flatten di un basket: porta a ZERO ESPOSIZIONE il perimetro del basket.
 
 public sealed record FlattenReport(
     IReadOnlyList<long> CancelledOrders,

@@ -20,8 +20,7 @@ using System.Text.Json;
 namespace Selvedex.Core.Baskets
 {
     /// <summary>
-    /// La configurazione della strategia multi-basket (FOR_CODEX_DEVELOPER.md §4, §16.1
-    /// D2 e §21 nuovo config/strategy.json). È l'unica fonte dei parametri per la
+    /// La configurazione della strategia multi-basket (config/strategy.json). È l'unica fonte dei parametri per la
     /// ricerca, il backtest e il bot. Le chiavi che iniziano con '_' sono documentazione.
     /// </summary>
     public sealed class BasketStrategyConfig
@@ -149,27 +148,27 @@ namespace Selvedex.Core.Baskets
 
         // ------------------------------------------------------------------ PRESET
 
-        /// <summary>Preset di aggressività attivo (§4.5, decisione D6); gli override sotto hanno la precedenza.</summary>
+        /// <summary>Preset di aggressività attivo; gli override sotto hanno la precedenza.</summary>
         public PresetName Preset { get; set; } = PresetName.Moderate;
 
         // ------------------------------------------------------------------ MODALITÀ
 
-        /// <summary>Modalità di segnale attiva (§3).</summary>
+        /// <summary>Modalità di segnale attiva.</summary>
         public SignalMode SignalMode { get; set; } = SignalMode.ZScoreSynthetic;
 
-        /// <summary>Modalità di uscita (§3).</summary>
+        /// <summary>Modalità di uscita.</summary>
         public ExitMode ExitMode { get; set; } = ExitMode.First;
 
-        /// <summary>Politica di mediatura; di fabbrica spenta (§3).</summary>
+        /// <summary>Politica di mediatura; di fabbrica spenta.</summary>
         public AveragingMode AveragingMode { get; set; } = AveragingMode.Off;
 
-        /// <summary>Take-profit in pip o in multipli di ATR (punto 1.6).</summary>
+        /// <summary>Take-profit in pip o in multipli di ATR.</summary>
         public TpMode TpMode { get; set; } = TpMode.Pips;
 
-        /// <summary>Coesistenza sugli stessi simboli incrociati (punto 1.3).</summary>
+        /// <summary>Coesistenza sugli stessi simboli incrociati.</summary>
         public SameCrossPolicy SameCrossPolicy { get; set; } = SameCrossPolicy.Exclusive;
 
-        /// <summary>Preferisci eseguire il cross diretto invece di due gambe sintetiche (punto 1.10).</summary>
+        /// <summary>Preferisci eseguire il cross diretto invece di due gambe sintetiche.</summary>
         public bool PreferDirectCross { get; set; } = false;
 
         /// <summary>Inverte il segnale; vale solo per la ricerca, il bot lo ignora.</summary>
@@ -280,13 +279,13 @@ namespace Selvedex.Core.Baskets
         /// <summary>Leva massima del basket sul nozionale complessivo.</summary>
         public double MaxEffectiveLeverage { get; set; } = 10.0;
 
-        /// <summary>Leva dichiarata a eToro per ogni gamba (DD-012: ordini con leva esplicita, 1, 2, 5, 10, 20, 30).</summary>
+        /// <summary>Leva dichiarata a eToro per ogni gamba (ordini con leva esplicita, 1, 2, 5, 10, 20, 30).</summary>
         public int OrderLeverage { get; set; } = 10;
 
-        /// <summary>Taglio minimo del fattore di scala su zIn (punto 1.4).</summary>
+        /// <summary>Taglio minimo del fattore di scala su zIn.</summary>
         public double VolScaleMin { get; set; } = 0.8;
 
-        /// <summary>Taglio massimo del fattore di scala su zIn (punto 1.4).</summary>
+        /// <summary>Taglio massimo del fattore di scala su zIn.</summary>
         public double VolScaleMax { get; set; } = 1.5;
 
         /// <summary>Finestra di giorni per la σ media del fattore di scala.</summary>
@@ -309,13 +308,13 @@ namespace Selvedex.Core.Baskets
         /// <summary>Scarto massimo di orologio consentito, in secondi.</summary>
         public int ClockSkewMaxSeconds { get; set; } = 5;
 
-        /// <summary>Recupero dopo inattività (§6).</summary>
+        /// <summary>Recupero dopo inattività.</summary>
         public RecoveryOptions Recovery { get; set; } = new();
 
-        /// <summary>Limiti di rischio/margine (§10, aggiunta 5.0).</summary>
+        /// <summary>Limiti di rischio/margine.</summary>
         public RiskOptions Risk { get; set; } = new();
 
-        /// <summary>Apprendimento opt-in: di fabbrica tutto spento (§9, decisione D7d).</summary>
+        /// <summary>Apprendimento opt-in: di fabbrica tutto spento.</summary>
         public LearningOptions Learning { get; set; } = new();
 
         // ------------------------------------------------------------------ OVERRIDE PRESET
@@ -521,7 +520,7 @@ namespace Selvedex.Core.Baskets
 
         /// <summary>
         /// Simboli forex di cui servono le quotazioni M15: le gambe di ogni basket e,
-        /// se richiesti, i cross sintetici diretti (Fase 7.0, punto 1.10) per permetterne
+        /// se richiesti, i cross sintetici diretti per permetterne
         /// lo scambio diretto in seguito.
         /// </summary>
         public List<string> Symbols(bool includeDirectCrosses)
@@ -558,7 +557,7 @@ namespace Selvedex.Core.Baskets
 
         // ------------------------------------------------------------------ VALIDAZIONE
 
-        /// <summary>Controlli di coerenza dei parametri (punto 1.0.1); il ricercatore e il bot non partono se violati.</summary>
+        /// <summary>Controlli di coerenza dei parametri; il ricercatore e il bot non partono se violati.</summary>
         public void Validate()
         {
             // Checks run in a fixed order and the first failure throws through Bad, so a file with

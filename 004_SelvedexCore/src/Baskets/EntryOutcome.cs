@@ -18,15 +18,15 @@ namespace Selvedex.Core.Baskets;
 public sealed record EntryOutcome(bool Ok, BasketPosition? Position, bool Unwound, string? Error,
     double SlippagePipsA, double SlippagePipsB, double LatencyMs)
 {
-    /// <summary>Which leg(s) are resting (entry outside the real-time band, docs/BESTEXEC_PLAN §3) as working broker
+    /// <summary>Which leg(s) are resting (entry outside the real-time band) as working broker
     /// orders awaiting fills — neither traded, no position, the band's sole place-then-fill exception.
     /// <see cref="PendingLeg.None"/> for every other outcome (placed, locally paper, or immediate rejection).</summary>
     public PendingLeg PendingLeg { get; init; } = PendingLeg.None;
     /// <summary>When <see cref="PendingLeg"/> is <see cref="PendingLeg.One"/>/<see cref="PendingLeg.Two"/>: only that one
-    /// leg rested while the other filled (docs/BESTEXEC_PLAN §6) — the optimal proportion when exactly one leg is AT
+    /// leg rested while the other filled — the optimal proportion when exactly one leg is AT
     /// risk. <c>Null</c> otherwise (nothing rested, or BOTH rested in <see cref="PendingLeg.Legs"/> mode).</summary>
     public PendingEntry? Pending { get; init; }
-    /// <summary>When <see cref="PendingLeg"/> is <see cref="PendingLeg.Legs"/> (docs/BESTEXEC_PLAN §6): leg A's own
+    /// <summary>When <see cref="PendingLeg"/> is <see cref="PendingLeg.Legs"/>: leg A's own
     /// resting order (its <see cref="TrackedOrder.Units"/> pick-off-risk-weighted proportion of its full size); the real
     /// job counts both <see cref="PendingOrder"/> and <see cref="Pending"/>.</summary>
     public TrackedOrder? PendingOrder { get; init; }

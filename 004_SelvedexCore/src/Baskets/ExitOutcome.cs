@@ -21,7 +21,7 @@ public sealed record ExitOutcome(bool Ok, double ExitPriceA, double ExitPriceB, 
     /// still in flight somewhere — a pending native close queued by the exit marker (<see cref="BasketContext.FinishExitAsync"/>
     /// folds the P&amp;L only when the queue event confirms the close; until then — delayed event, odd failure — the
     /// leg persists as <see cref="BasketLegState.CloseRequested"/> and reconciliation retires it once the server
-    /// confirms), OR the basket is a composite parent (docs/COMPOSITE_PLAN §4.1) whose real P&amp;L sits in the
+    /// confirms), OR the basket is a composite parent whose real P&amp;L sits in the
     /// children: <see cref="BasketContext.ExitAsync"/> cascaded every child's own exit and zeros its aggregate leg
     /// maps. The engine publishes a dedicated basket:closed-PnL on the <c>false</c> paths; <c>true</c> means a
     /// canonical hedged.closed already carries the figure. A <c>true</c> outcome can still be

@@ -13,7 +13,7 @@ using Selvedex.Core.Broker;
 
 namespace Selvedex.Core.Baskets;
 
-/// <summary>Traccia ordini degli esecutori (politica P4, ADR-F009 §6): "accettato" e "inviato &lt;&gt; fatto" sono
+/// <summary>Traccia ordini degli esecutori: "accettato" e "inviato &lt;&gt; fatto" sono
 /// domande distinte, e il libro si legge solo dalla fonte d'esito autenticata.</summary>
 public sealed class OrderTracker
 {
@@ -323,7 +323,7 @@ public sealed class OrderTracker
         return best;
     }
 
-    /// <summary>Cadenza di chiesta dello stato per ordine (ADR-F009 §6): 2 s nel primo minuto (il lookup copre già
+    /// <summary>Cadenza di chiesta dello stato per ordine: 2 s nel primo minuto (il lookup copre già
     /// il part-fill nell'istante), 10 s nei successivi, 60 s a ritroso — pendenti molti e lunghi non saturano il rate limit.</summary>
     static bool IsDue(TrackedOrder order, DateTime now)
     {

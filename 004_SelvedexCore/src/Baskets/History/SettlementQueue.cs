@@ -15,15 +15,15 @@ using Selvedex.Core.Broker;
 namespace Selvedex.Core.Baskets.History;
 
 /// <summary>Una settlement in attesa: la riga di esito + i <see cref="BasketLegSignal.PositionId"/> dei
-/// gambi aperti, così un matching per id eToro libera l'attesa al primo giro (ADR-0010).
+/// gambi aperti, così un matching per id eToro libera l'attesa al primo giro.
 /// <paramref name="Estimate"/> è il P&amp;L a prezzi di chiusura (baseline <see cref="double.NaN"/> per
-/// un gamba singola, ADR-0013): unica stima ammessa quando la chiusura veloce non è provata.</summary>
+/// un gamba singola): unica stima ammessa quando la chiusura veloce non è provata.</summary>
 public sealed record PendingSettlement(string Key, BasketOutcomeRow Row, long[] Ids,
     double Estimate, DateTime ClosedUtc, bool Learn, int VolContext, string Title, string Detail)
 {
-    /// <summary>Persistenza (ADR-0013): il `Text.Json.Serialization` non è dipendenza del Core;
-    /// `Write`/`Read` fissano la forma (id obbligatorio: gambo senza id non matcha, ADR-0004;
-    /// anno dentro la riga, ADR-0014 — niente campo a parte).</summary>
+    /// <summary>Persistenza: il `Text.Json.Serialization` non è dipendenza del Core;
+    /// `Write`/`Read` fissano la forma (id obbligatorio: gambo senza id non matcha;
+    /// anno dentro la riga — niente campo a parte).</summary>
     public void Write(Utf8JsonWriter w)
     {
         ArgumentNullException.ThrowIfNull(w);
@@ -85,7 +85,7 @@ public sealed record PendingSettlement(string Key, BasketOutcomeRow Row, long[] 
         }
         catch (Exception ex) when (ex is InvalidOperationException or FormatException)
         {
-            return null; // riga malformata → settlement scartata (ADR-0013)
+            return null; // riga malformata → settlement scartata
         }
     }
 
@@ -97,17 +97,17 @@ public sealed record PendingSettlement(string Key, BasketOutcomeRow Row, long[] 
 public sealed record SettledOutcome(PendingSettlement Pending, BasketOutcomeRow Row,
     double GrossUsd, double NetUsd, SettlementSource Source)
 {
-    /// <summary>Solo una settlement dal feed ufficiale è calibrabile (ADR-0010).</summary>
+    /// <summary>Solo una settlement dal feed ufficiale è calibrabile.</summary>
     public bool IsFinal => Source is not SettlementSource.Estimate;
 }
 
-/// <summary>Mossa delle settlements aperte (ADR-0010): l'esito arriva giri dopo la chiusura (il
+/// <summary>Mossa delle settlements aperte: l'esito arriva giri dopo la chiusura (il
 /// feed eToro mostra i campi P &amp; L solo alla chiusura confermata, generalmente fra 1 e 7 giri
 /// dal click). Registrare prima della risposta è soppressione cieca: la ricomposizione vede la
 /// posizione ancora in Opens e ri-decide, con la prudenza di giornata già salvata. La registrazione
 /// differita tiene sopprimente gambo+storico finché la coda non lo restituisce; il timeout (30
 /// min) è il paracadute. Nessun mutex: pura logica dell'automa (stato owned sotto l'exclusive
-/// gate, ADR-0001/0003) — l'orologio e la History sono parametri.</summary>
+/// gate) — l'orologio e la History sono parametri.</summary>
 public sealed class SettlementQueue
 {
     /// <summary>Limite di attesa: poi si scrive con la stima d'origine (riga l'aveva già).</summary>
@@ -127,14 +127,14 @@ public sealed class SettlementQueue
     /// <summary>Chiusura più vecchia fra le attese: ancora del checkpoint sulle posizioni
     /// chiuse. Una sola posizione ancora in attesa (esito non scritto) deve tenere la mossa
     /// al di là del <see cref="BasketSettlement.HistoryLookbackSteps"/> — altrimenti un crash del target
-    /// perde non solo l'esito ma anche la traccia del matching-o-stima (ADR-0010).</summary>
+    /// perde non solo l'esito ma anche la traccia del matching-o-stima.</summary>
     public DateTime? OldestClosedUtc => _items.Count == 0 ? null : _items.Min(s => s.ClosedUtc);
 
     /// <summary>Id già impegnato in attesa: barriera di dedup prima del placement.</summary>
     public bool Contains(long positionId) => _items.Any(s => s.Ids.Contains(positionId));
 
     /// <summary>Aggiunge una settlement; false se la chiave è già attesa (scrittura doppia di uno
-    /// stesso esito sarebbe doppio conteggio). Vuote = pura dedup-guard senza leg (ADR-0010).</summary>
+    /// stesso esito sarebbe doppio conteggio). Vuote = pura dedup-guard senza leg.</summary>
     public bool Add(PendingSettlement settlement)
     {
         ArgumentNullException.ThrowIfNull(settlement);
@@ -148,7 +148,7 @@ public sealed class SettlementQueue
     /// <summary>Svuota la coda.</summary>
     public void Clear() => _items.Clear();
 
-    /// <summary>Scarica le chiavi già scritte su disco (ADR-0011: l'ordine crash-sicuro
+    /// <summary>Scarica le chiavi già scritte su disco (l'ordine crash-sicuro
     /// scrive il disco prima); LEARN già incluso nelle chiavi scritte, niente doppio.</summary>
     public int RemoveWritten(IReadOnlySet<string> writtenKeys)
     {
@@ -219,7 +219,7 @@ public sealed class SettlementQueue
                 : TimeSpan.FromSeconds(30)
             : TimeSpan.FromMinutes(5);
 
-    /// <summary>Persistenza della coda dentro la stessa riconciliazione che case il giro (ADR-0013):
+    /// <summary>Persistenza della coda dentro la stessa riconciliazione che case il giro:
     /// il checkpoint di Snapshot lascia questi giri alla prossima passata, e senza coda durevole
     /// l'esito andrebbe perso senza il timeout. Il timeout resta il paracadute locale del 30
     /// minuti, ma non l'unico accredito realizzabile dopo un riavvio.</summary>
@@ -235,7 +235,7 @@ public sealed class SettlementQueue
 
     /// <summary>Carica la coda persistita, sostituendo in RAM ogni stato precedente. Prima del
     /// primo salvataggio non esiste proprietà: stato vuoto e ledger intatto, esplicitamente fuori
-    /// budget di correzione ADR-0013 fino al primo run con file.</summary>
+    /// budget di correzione fino al primo run con file.</summary>
     public int Load(JsonElement array)
     {
         // The list is cleared before the kind check. A missing or non-array value therefore leaves

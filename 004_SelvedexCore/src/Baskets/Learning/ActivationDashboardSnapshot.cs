@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Selvedex.Core.Baskets.Learning;
 
-/// <summary>Checklist NNG-0.8 §6 — tutti i criteri per attivare il filtro ML in convivenza.</summary>
+/// <summary>Checklist — tutti i criteri per attivare il filtro ML in convivenza.</summary>
 public sealed record ActivationChecklist(
     bool PassesWalkForward,
     bool PassesAdr0006,

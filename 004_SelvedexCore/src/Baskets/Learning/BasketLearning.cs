@@ -14,8 +14,7 @@ namespace Selvedex.Core.Baskets.Learning;
 
 /// <summary>
 /// Descrizione del dataset di apprendimento, pronta per la UI. Aggregazione
-/// <i>pura</i>: prende le righe già lette e restituisce numeri
-/// ([ADR-0006](../../../docs/adr/ADR-0006-apprendimento-online-sui-basket.md)).
+/// <i>pura</i>: prende le righe già lette e restituisce numeri.
 /// </summary>
 public static class DatasetStats
 {
@@ -26,8 +25,7 @@ public static class DatasetStats
     private const string UnknownKey = "—";
 
     /// <summary>
-    /// Riga chiusa in <i>Demo</i>? ([ADR-0006](../../../docs/adr/ADR-0006-apprendimento-online-sui-basket.md),
-    /// §Il dataset homelab).
+    /// Riga chiusa in <i>Demo</i>?
     /// </summary>
     public static bool IsDemo(string mode) =>
         mode is "Demo" or "DemoApprove" or "DemoAuto";
@@ -51,7 +49,7 @@ public static class DatasetStats
         // Sum, mean and quantiles therefore may cover fewer rows than LabelledRows.
         var pnl = training.Select(r => r.PnlNetUsd).Where(double.IsFinite).Order().ToArray();
         var (suspect, why) = LabelsSuspect(training);
-        const int target = 300; // ADR-0006
+        const int target = 300;
         // Labelled training rows over the target, capped at 1: 150 rows gives 0.5, and 450 gives
         // 1.
         double progress = Math.Min(1d, (double)n / target);
@@ -204,8 +202,7 @@ public static class DatasetStats
 }
 
 /// <summary>
-/// La checklist di attivazione ([ADR-0006](../../../docs/adr/ADR-0006-apprendimento-online-sui-basket.md),
-/// §Attivazione). Un fatto per riga, con la sua fonte.
+/// La checklist di attivazione. Un fatto per riga, con la sua fonte.
 /// </summary>
 public static class ActivationRules
 {
@@ -225,7 +222,7 @@ public static class ActivationRules
         // Evaluation of the last cycle. It is null when no cycle ran or the cycle carried none,
         // and then the evaluation-based items have no outcome.
         var ev = lastCycle?.Logistic;
-        const int target = 300; // ADR-0006
+        const int target = 300;
         // Prefers the evaluation's own row count, then the dataset's labelled rows, then 0. The
         // item's source text switches on whether the evaluation was present.
         int rows = ev?.Rows ?? dataset?.LabelledRows ?? 0;

@@ -1,6 +1,6 @@
 namespace Selvedex.Core.Baskets.Learning;
 
-/// <summary>Cifre di sintesi del dataset (sezione 6.3) + stato di attivazione (§5/§9.4).
+/// <summary>Cifre di sintesi del dataset + stato di attivazione.
 /// Caricato dalla vista Apprendimento: numeri e basta, nessuna logica trading.</summary>
 public sealed record DatasetSummary(
     DateTime ComputedUtc,

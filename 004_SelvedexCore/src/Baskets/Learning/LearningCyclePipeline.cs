@@ -17,17 +17,17 @@ namespace Selvedex.Core.Baskets.Learning;
 /// <param name="Model">Tag del modello ("logistic", "mlp", eventualmente varianti).</param>
 /// <param name="Rows">Righe del dataset considerate (prima del burn-in).</param>
 /// <param name="BurnIn">Righe scartate per leakage embargo (<see cref="HorizonCheck"/>).</param>
-/// <param name="Auc">AUC OOS eventualmente calibrata (isotonica, Lesson 14 §5.2.3/§6.4).</param>
+/// <param name="Auc">AUC OOS eventualmente calibrata (isotonica).</param>
 /// <param name="AucLow">Limite inferiore bootstrap al 95% dell'AUC OOS.</param>
 /// <param name="AucHigh">Limite superiore bootstrap al 95% dell'AUC OOS.</param>
 /// <param name="Brier">Brier score OOS.</param>
 /// <param name="LogLoss">LogLoss OOS.</param>
-/// <param name="Calibration">Bin di calibrazione isotonica holdout OOS (reliability-plot CSV, Lesson 14 §5.3.3).</param>
-/// <param name="PnlAllUsd">PnL totale di mercato sulla holdout OOS (Lesson 14 §3).</param>
-/// <param name="PnlFilteredUsd">PnL del sottoinsieme filtrato da <see cref="ActivationPolicy"/> (Lesson 15 §2.2.5 D3).</param>
+/// <param name="Calibration">Bin di calibrazione isotonica holdout OOS (reliability-plot CSV).</param>
+/// <param name="PnlAllUsd">PnL totale di mercato sulla holdout OOS.</param>
+/// <param name="PnlFilteredUsd">PnL del sottoinsieme filtrato da <see cref="ActivationPolicy"/>.</param>
 /// <param name="FilteredCount">Trade accettati dalla soglia (0 se il modello non passa mai la config).</param>
 /// <param name="SharpeAll">Sharpe per-trade su tutta la holdout OOS.</param>
-/// <param name="SharpeFiltered">Sharpe per-trade sul sottoinsieme filtrato (Lesson 15 §2.2.5 D3, §2.2.8 D4).</param>
+/// <param name="SharpeFiltered">Sharpe per-trade sul sottoinsieme filtrato.</param>
 /// <param name="DsrFiltered">DSR (Bailey-Lopez de Prado 2014) sul sottoinsieme filtrato.</param>
 /// <param name="PassesActivation">True iff il candidato soddisfa le soglie assolute di attivazione.</param>
 /// <param name="Motivazione">Spiegazione del verdetto di attivazione.</param>
@@ -92,7 +92,7 @@ public sealed record ModelEvaluation(
 
 /// <summary>
 /// Riepilogo di un ciclo di training persistito come singola riga JSON-lines di
-/// <c>cycles.jsonl</c> (Lesson 14 §4.2.4). Un record per ciclo visibile a dashboard via
+/// <c>cycles.jsonl</c>. Un record per ciclo visibile a dashboard via
 /// <c>GET /api/learning/status</c>.
 /// </summary>
 /// <param name="Version">Numero progressivo intero = numero di run gi&#224; completati nella cartella.</param>
@@ -118,7 +118,7 @@ public sealed record CycleSummary(
     bool ChallengerWins);
 
 /// <summary>
-/// Punto di test evolutivo del modello attivo, <c>(Utc, Auc*100)</c> (Lesson 14 §4.2.4)
+/// Punto di test evolutivo del modello attivo, <c>(Utc, Auc*100)</c>
 /// (serie nativa <see cref="DateTime"/> UTC, senza collasso in stringa arbitraria).
 /// </summary>
 public sealed record AucPoint(DateTime Utc, double Auc100);

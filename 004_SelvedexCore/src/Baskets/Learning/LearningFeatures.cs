@@ -14,14 +14,14 @@ namespace Selvedex.Core.Baskets.Learning;
 
 /// <summary>
 /// Il vettore di feature con cui la rete impara, e la sua lettura dalla riga di
-/// registro a ritroso (TMP §9.2.1-2 e §9.3.1-2). Non e' un lotto che si compra:
+/// registro a ritroso. Non e' un lotto che si compra:
 /// e' l'informazione con cui si decide se comprarlo.
 ///
 /// <para>
 /// L'unica definizione vive qui: <see cref="From"/> la riempie nella decisione
 /// e <see cref="FromLedgerLine"/> la rilegge al settlement (la riga `ingresso`).
 /// L'allenamento e l'inferenza leggono la stessa forma: niente derive tra
-/// l'addestramento e il runtime (TMP §9.2.1). Il vettore e' una colonna numerica
+/// l'addestramento e il runtime. Il vettore e' una colonna numerica
 /// dentro il record, sotto la chiave <see cref="VectorField"/>.
 /// </para>
 /// </summary>
@@ -79,7 +79,7 @@ public static class LearningFeatures
     }
 
     /// <summary>
-    /// Il vettore del cross al momento della decisione (TMP §9.2.1): il dato al
+    /// Il vettore del cross al momento della decisione: il dato al
     /// momento T, tutto dal contesto e dalla valutazione gia' eseguiti. <paramref name="buyCross"/>
     /// e' la direzione dello strumento sintetico.
     /// Le feature non disponibili prendono il valore neutro stabilito.
@@ -107,7 +107,7 @@ public static class LearningFeatures
     }
 
     /// <summary>
-    /// Una riga del registro riletta per l'allenamento (TMP §9.4.1): il basket_id su
+    /// Una riga del registro riletta per l'allenamento: il basket_id su
     /// cui risolvere l'etichetta, il ts per l'ordinamento, e il vettore della riga
     /// d'ingresso. Null quando la riga non e' d'ingresso o non ha un vettore.
     /// </summary>
@@ -122,7 +122,7 @@ public static class LearningFeatures
     }
 
     /// <summary>
-    /// Una riga <c>d'ingresso</c> riletta per l'allenamento (TMP §9.4.1): basket_id,
+    /// Una riga <c>d'ingresso</c> riletta per l'allenamento: basket_id,
     /// ts, vettore se presente e p_ML del momento (baseline). Null se non e' un
     /// ingresso. Una riga d'ingresso senza basket_id ha id vuoto.
     /// </summary>
@@ -176,7 +176,7 @@ public static class LearningFeatures
         return new EntryLine(id, ts, features, p);
     }
 
-    // Il fallback del vettore per campo (TMP §9.2.2): stessi neutri di From,
+    // Il fallback del vettore per campo: stessi neutri di From,
     // letti dai campi dell'evaluation.
     private static double[] FromEvaluationFields(JsonElement r)
     {
@@ -263,7 +263,7 @@ public static class LearningFeatures
         w.WriteEndArray();
     }
 
-    // Valore neutro per indice di feature (TMP: le feature mancanti vanno al
+    // Valore neutro per indice di feature (le feature mancanti vanno al
     // valore neutro, stabilito in fase in-sample).
     private static double Neutral(int index)
     {
@@ -309,7 +309,7 @@ public static class LearningFeatures
         r.TryGetProperty(name, out var el) && el.ValueKind == JsonValueKind.Number ? el.GetInt32() : int.MaxValue;
 }
 
-/// <summary>Una riga <c>d'ingresso</c> riletta per l'allenamento (TMP §9.4.1).</summary>
+/// <summary>Una riga <c>d'ingresso</c> riletta per l'allenamento.</summary>
 public sealed record EntryLine(string BasketId, DateTime Ts, double[]? Features, double PAtEntry);
 
 /// <summary>Una riga di valutazione riletta per l'allenamento, col vettore ricostruito dalla riga e le sigma prevista e media a 30 giorni.</summary>

@@ -12,7 +12,7 @@ namespace Selvedex.Core.Baskets.Learning;
 /// <summary>
 /// Trasformazione fra lo stato in memoria e le righe della pagina
 /// Impostazioni ▸ Strategia ▸ Scoring e apprendimento. <i>Funzione pura</i> dei
-/// propri argomenti — niente tempo, file, rete: ADR-0012 §La governance.
+/// propri argomenti — niente tempo, file, rete.
 /// </summary>
 public static class LearningRows
 {

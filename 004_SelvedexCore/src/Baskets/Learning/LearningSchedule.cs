@@ -8,10 +8,8 @@ using System.Linq;
 namespace Selvedex.Core.Baskets.Learning;
 
 /// <summary>
-/// Cadenza del ciclo walk-forward: domenica alle 10 UTC
-/// ([ADR-0011](../../../docs/adr/ADR-0011-ciclo-notturno-e-liveness.md)).
-/// <i>Funzione pura</i> dei propri argomenti — niente tempo, file, rete:
-/// [ADR-0012](../../../docs/adr/ADR-0012-azione-e-governance-nella-ui.md) §Architettura.
+/// Cadenza del ciclo walk-forward: domenica alle 10 UTC.
+/// <i>Funzione pura</i> dei propri argomenti — niente tempo, file, rete.
 /// </summary>
 public static class LearningSchedule
 {
@@ -50,7 +48,7 @@ public static class LearningSchedule
     public static bool IsDue(DateTime? lastCycleUtc, DateTime nowUtc) =>
         nowUtc >= NextDue(lastCycleUtc, nowUtc);
 
-    /// <summary>Scadenza, stato della pipeline e ultimo esito di <i>questo</i> bot ([ADR-0011](../../../docs/adr/ADR-0011-ciclo-notturno-e-liveness.md)).</summary>
+    /// <summary>Scadenza, stato della pipeline e ultimo esito di <i>questo</i> bot.</summary>
     /// <param name="lastCycleUtc"><i>Fine</i> dell'ultimo ciclo completato.</param>
     public static CycleSchedule Build(
         DateTime? lastCycleUtc,

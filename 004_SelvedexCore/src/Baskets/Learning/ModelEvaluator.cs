@@ -15,7 +15,7 @@ using Selvedex.Core.Statistics;
 
 namespace Selvedex.Core.Baskets.Learning;
 
-// Valutazione onesta di un modello candidato § Seconda fase §8.3.
+// Valutazione onesta di un modello candidato.
 //
 // Si misura il modello con la procedura purged walk-forward CON embargo cui poi
 // verrà sottoposto: se il numero con cui si giudica un modello viene gonfiato rispetto
@@ -210,10 +210,10 @@ public static class ModelEvaluator
         return net;
     }
 
-    // Il report di validazione di un modello, con il verdetto di attivazione §8.3.
+    // Il report di validazione di un modello, con il verdetto di attivazione.
     private static ModelReport Report(string name, IReadOnlyList<LabelledBasket> rows, double[] p, double pMin, int seed, int burnIn = BurnIn)
     {
-        // I burnIn basket iniziali non portano un OOS purgato (§8.3); li si esclude da
+        // I burnIn basket iniziali non portano un OOS purgato; li si esclude da
         // AUC e DSR come un warm-up. Il P&L conta solo le righe dell'intervallo OOS,
         // così challenger e champion si confrontano sulla stessa cardinalità di righe.
         int total = rows.Count;
@@ -246,7 +246,7 @@ public static class ModelEvaluator
         double dsr = gated.Count > 3
             ? Performance.DeflatedSharpe(sharpeChampion, gated.Count, Performance.Skewness(gated), Performance.Kurtosis(gated), trials: 3, trialVariance: dsrIntervention)
             : double.NaN;
-        // §8.3: AUC OOS ≥ 0,55 con intervallo che esclude 0,50, P&L battuto, DSR ≥ 0,95.
+        // AUC OOS ≥ 0,55 con intervallo che esclude 0,50, P&L battuto, DSR ≥ 0,95.
         bool calibration = total >= MinRowsForActivation && double.IsFinite(auc) && auc >= MinAuc && lo > 0.5
             && gated.Sum() > pnl.Sum() && dsr >= MinDsr;
         // Any NaN metric fails its comparison, so the negated tests below list it as a failure,
@@ -283,7 +283,7 @@ public static class ModelEvaluator
         return (aucs[(int)(0.025 * (aucs.Count - 1))], aucs[(int)(0.975 * (aucs.Count - 1))]);
     }
 
-    /// <summary>AUC sulla finestra mobile degli ultimi <paramref name="window"/> basket validati, per la verifica di degradazione §8.4.</summary>
+    /// <summary>AUC sulla finestra mobile degli ultimi <paramref name="window"/> basket validati, per la verifica di degradazione.</summary>
     public static double RollingAuc(IReadOnlyList<(double Score, int Label)> recent, int window = 100)
     {
         ArgumentNullException.ThrowIfNull(recent);
