@@ -6,7 +6,7 @@ namespace Selvedex.Core.Baskets.Learning;
 /// <summary>Checklist — tutti i criteri per attivare il filtro ML in convivenza.</summary>
 public sealed record ActivationChecklist(
     bool PassesWalkForward,
-    bool PassesAdr0006,
+    bool PassesDemoForward,
     bool OperatorEnabled,
     string? Motivazione,
     IReadOnlyList<ActivationItem> Items);

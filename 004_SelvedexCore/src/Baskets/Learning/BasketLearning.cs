@@ -283,7 +283,7 @@ public static class ActivationRules
 
         return new ActivationChecklist(
             PassesWalkForward: wouldActivate,
-            PassesAdr0006: forwardOk,
+            PassesDemoForward: forwardOk,
             OperatorEnabled: operatorEnabled,
             Motivazione: reason,
             Items: items);

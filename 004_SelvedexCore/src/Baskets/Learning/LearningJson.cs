@@ -217,7 +217,7 @@ public static class LearningJson
     {
         w.WriteStartObject("activation");
         w.WriteBoolean("passesWalkForward", a.PassesWalkForward);
-        w.WriteBoolean("passesAdr0006", a.PassesAdr0006);
+        w.WriteBoolean("passesAdr0006", a.PassesDemoForward);
         w.WriteBoolean("operatorEnabled", a.OperatorEnabled);
         w.WriteString("motivazione", a.Motivazione);
         w.WriteStartArray("items");
