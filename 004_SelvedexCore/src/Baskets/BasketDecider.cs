@@ -39,7 +39,7 @@ public sealed class BasketDecider
 
     /// <summary>
     /// 96 bars per day means one bar every 15 minutes over 24 hours. The holding-days conversion in
-    /// DecideEntry uses the same 96 as a literal.
+    /// DecideEntry divides by it.
     /// </summary>
     public const int BarsPerDay = 96;
 
@@ -523,7 +523,7 @@ public sealed class BasketDecider
             markupPipsB: ctx.MarkupPipsB,
             commissionPipsA: ctx.CommissionPipsA,
             overnightPipsPerDayPerLeg: overnight,
-            maxHoldingDays: _cfg.MaxHoldingBars / 96.0,
+            maxHoldingDays: (double)_cfg.MaxHoldingBars / BarsPerDay,
             tpPips: TpPips(e),
             stopDistancePips: stopLossPips,
             costMultiple: _cfg.CostMultiple,

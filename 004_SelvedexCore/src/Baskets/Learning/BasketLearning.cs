@@ -234,8 +234,8 @@ public static class ActivationRules
         {
             new("rows", "Basket etichettati", Int(rows), I($"≥ {target}"), rows >= target,
                 ev is null ? "dataset" : "ultimo ciclo"),
-            new("auc", "AUC walk-forward", Num(ev?.Auc, "0.000"), "≥ " + Dec(0.55, "0.00"),
-                ev is null || !double.IsFinite(ev.Auc) ? null : ev.Auc >= 0.55,
+            new("auc", "AUC walk-forward", Num(ev?.Auc, "0.000"), "≥ " + Dec(ModelEvaluator.MinAuc, "0.00"),
+                ev is null || !double.IsFinite(ev.Auc) ? null : ev.Auc >= ModelEvaluator.MinAuc,
                 "ultimo ciclo"),
             new("aucLow", "Estremo inferiore IC 95 %", Num(ev?.AucLow, "0.000"), "> 0,50",
                 ev is null || !double.IsFinite(ev.AucLow) ? null : ev.AucLow > 0.5,
@@ -245,8 +245,8 @@ public static class ActivationRules
                 "filtrato > totale",
                 ev is null || !double.IsFinite(ev.Auc) ? null : ev.PnlFilteredUsd > ev.PnlAllUsd,
                 "ultimo ciclo"),
-            new("dsr", "DSR del filtrato", Num(ev?.DsrFiltered, "0.00"), "≥ " + Dec(0.95, "0.00"),
-                ev is null || !double.IsFinite(ev.DsrFiltered) ? null : ev.DsrFiltered >= 0.95,
+            new("dsr", "DSR del filtrato", Num(ev?.DsrFiltered, "0.00"), "≥ " + Dec(ModelEvaluator.MinDsr, "0.00"),
+                ev is null || !double.IsFinite(ev.DsrFiltered) ? null : ev.DsrFiltered >= ModelEvaluator.MinDsr,
                 "ultimo ciclo"),
             new("demo300", "Chiusi in Demo", dataset is null ? "—" : Int(dataset.DemoClosed),
                 I($"≥ {target}"), dataset is null ? null : dataset.DemoClosed >= target,
@@ -257,8 +257,8 @@ public static class ActivationRules
                 forward is null ? "knowledge/forward_registry.csv assente" : "knowledge/forward_registry.csv"),
             new("operator", "learning.enabled", operatorEnabled ? "sì" : "no", "sì", operatorEnabled,
                 "Impostazioni ▸ Strategia (decide l'operatore)"),
-            new("rollingAuc", "AUC mobile 100 (guardia)", Num(rolling.Auc100, "0.000"), "≥ " + Dec(0.52, "0.00") + " mentre è attivo",
-                activeFlag && double.IsFinite(rolling.Auc100) ? rolling.Auc100 >= 0.52 : null,
+            new("rollingAuc", "AUC mobile 100 (guardia)", Num(rolling.Auc100, "0.000"), "≥ " + Dec(ModelEvaluator.DeactivationAuc, "0.00") + " mentre è attivo",
+                activeFlag && double.IsFinite(rolling.Auc100) ? rolling.Auc100 >= ModelEvaluator.DeactivationAuc : null,
                 "probabilità all'ingresso dei basket chiusi"),
         };
 

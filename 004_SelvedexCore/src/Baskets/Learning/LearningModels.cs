@@ -51,7 +51,7 @@ public sealed record LearningStatus(
         // Active wins over any last cycle. For example, a pMin of 0.6 renders as "0.60". The AUC
         // figure in this text is a fixed literal, not a parameter.
         if (active) {
-            return $"attivazione superata all'ultimo ciclo: gli ingressi con p_ML sotto {pMin.ToString("0.00", CultureInfo.InvariantCulture)} vengono rifiutati; torna in ombra se l'AUC mobile su 100 basket scende sotto {0.52.ToString("0.00", CultureInfo.InvariantCulture)}";
+            return $"attivazione superata all'ultimo ciclo: gli ingressi con p_ML sotto {pMin.ToString("0.00", CultureInfo.InvariantCulture)} vengono rifiutati; torna in ombra se l'AUC mobile su 100 basket scende sotto {ModelEvaluator.DeactivationAuc.ToString("0.00", CultureInfo.InvariantCulture)}";
         }
 
         // In shadow, a null lastCycle means no cycle has run yet. Otherwise the reason quotes the

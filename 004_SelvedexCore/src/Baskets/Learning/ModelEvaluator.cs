@@ -284,11 +284,11 @@ public static class ModelEvaluator
     }
 
     /// <summary>AUC sulla finestra mobile degli ultimi <paramref name="window"/> basket validati, per la verifica di degradazione.</summary>
-    public static double RollingAuc(IReadOnlyList<(double Score, int Label)> recent, int window = 100)
+    public static double RollingAuc(IReadOnlyList<(double Score, int Label)> recent, int window = RollingMetrics.Window)
     {
         ArgumentNullException.ThrowIfNull(recent);
         // Fewer than 20 pairs give NaN whatever the window.
-        if (recent.Count < 20) return double.NaN;
+        if (recent.Count < RollingMetrics.MinCount) return double.NaN;
         // With window 100, 250 pairs skip the first 150, and 50 pairs are all used.
         var slice = recent.Skip(Math.Max(0, recent.Count - window)).ToList();
         return Classification.Auc(slice.Select(t => t.Score).ToList(), slice.Select(t => t.Label).ToList());

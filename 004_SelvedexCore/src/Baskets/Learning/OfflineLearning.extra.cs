@@ -44,7 +44,7 @@ public sealed record LogisticWalkForward(ModelReport Report, OnlineLogistic Mode
 {
     /// <summary>Coppie <c>(P, label)</c> per calibrazione e soglia, ordinate per chiusura, con burn-in
     /// esplicito; le P non finite non entrano.</summary>
-    public IReadOnlyList<(double P, int Label, DateTime ClosedUtc, string BasketId)> EntryPairs(int burnIn = 30)
+    public IReadOnlyList<(double P, int Label, DateTime ClosedUtc, string BasketId)> EntryPairs(int burnIn = ModelEvaluator.BurnIn)
     {
         var pairs = new List<(double P, int Label, DateTime ClosedUtc, string BasketId)>();
         // A negative burnIn becomes zero, and the loop stops at the shorter list. The burn-in
