@@ -297,10 +297,10 @@ public sealed class BasketExecutor(IBroker broker, BasketStrategyConfig config, 
         CloseOutcome close = await CloseLegAsync(legA.PositionId, legA.InstrumentId,
             TrackClose(legA, ctx.Name, plan.BasketId, OrderLeg.Unwind, "leg_risk_unwind: " + why), ct).ConfigureAwait(false);
         // The text says whether leg A really closed, and adds the broker's error when it did not.
-        string defOut = why + "; gamba A " + (close.Closed ? "richiusa" : "NON richiusa: " + close.Error);
+        string error = why + "; gamba A " + (close.Closed ? "richiusa" : "NON richiusa: " + close.Error);
         // The third argument is true only when leg A was closed. A's entry slippage is still
         // reported, although no basket was opened.
-        return new EntryOutcome(false, null, close.Closed, defOut, SlipPips(ctx.A, legA.IsBuy, plan.QuoteA, legA.EntryPrice), 0, Environment.TickCount64 - t0)
+        return new EntryOutcome(false, null, close.Closed, error, SlipPips(ctx.A, legA.IsBuy, plan.QuoteA, legA.EntryPrice), 0, Environment.TickCount64 - t0)
         {
             UnwindClose = close,
             UnwoundLeg = legA,

@@ -89,18 +89,18 @@ public static class Pbo
                     winner = t;
                 }
             }
-            var belowMedian = 0;
+            var belowWinner = 0;
             for (var t = 0; t < trials; t++)
             {
                 if (oosSharpe[t] < oosSharpe[winner])
                 {
-                    belowMedian++;
+                    belowWinner++;
                 }
             }
             // Counts the trials with strictly lower out-of-sample Sharpe than the winner; adding
             // 0.5 and dividing by the trial count gives a relative rank. Example: 2 of 4 trials
             // below gives 0.625 and a logit of about 0.51, which is not a loss.
-            var lambda = (belowMedian + 0.5) / trials;
+            var lambda = (belowWinner + 0.5) / trials;
             // Clamping keeps the logit finite when the rank reaches 0 or 1.
             lambda = Math.Clamp(lambda, 1e-6, 1 - 1e-6);
             var logit = Math.Log(lambda / (1 - lambda));

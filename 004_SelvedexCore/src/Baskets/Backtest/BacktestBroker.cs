@@ -249,8 +249,8 @@ public sealed class BacktestBroker : IBroker, IAsyncDisposable
     }
     private double Unrealized(Position p)
     {
-        var close = PipMath.LegPnlUsd(p.Instrument.Symbol, p.IsBuy, p.Units, p.Open, Exit(p), MidOf);
-        return (double.IsNaN(close) ? 0 : close) - p.Fees;
+        var pnl = PipMath.LegPnlUsd(p.Instrument.Symbol, p.IsBuy, p.Units, p.Open, Exit(p), MidOf);
+        return (double.IsNaN(pnl) ? 0 : pnl) - p.Fees;
     }
     private double Margin(Position p)
     {

@@ -266,8 +266,8 @@ public static class BasketBacktest
         int openBaskets = slots.Count(o => o.Position != null);
         // Pip values and quote conversions that cannot be priced become 0 in the context instead
         // of NaN.
-        double usdPerLotA = PipMath.PipValueUsd(slot.A.Symbol, 1, broker.MidOf);
-        double usdPerLotB = PipMath.PipValueUsd(slot.B.Symbol, 1, broker.MidOf);
+        double pipValueUsdA = PipMath.PipValueUsd(slot.A.Symbol, 1, broker.MidOf);
+        double pipValueUsdB = PipMath.PipValueUsd(slot.B.Symbol, 1, broker.MidOf);
         double usdPerQuoteA = PipMath.QuoteToUsd(PipMath.QuoteCurrency(slot.A.Symbol), broker.MidOf) ?? double.NaN;
         double usdPerQuoteB = PipMath.QuoteToUsd(PipMath.QuoteCurrency(slot.B.Symbol), broker.MidOf) ?? double.NaN;
         return new BasketContext
@@ -278,8 +278,8 @@ public static class BasketBacktest
             LeverageA = BasketExecutor.ChooseLeverage(slot.A.Instrument, leverage),
             LeverageB = BasketExecutor.ChooseLeverage(slot.B.Instrument, leverage),
             IsBarClose = isBarClose,
-            PipValueUsdA = double.IsNaN(usdPerLotA) ? 0 : usdPerLotA,
-            PipValueUsdB = double.IsNaN(usdPerLotB) ? 0 : usdPerLotB,
+            PipValueUsdA = double.IsNaN(pipValueUsdA) ? 0 : pipValueUsdA,
+            PipValueUsdB = double.IsNaN(pipValueUsdB) ? 0 : pipValueUsdB,
             UsdPerQuoteA = double.IsNaN(usdPerQuoteA) ? 0 : usdPerQuoteA,
             UsdPerQuoteB = double.IsNaN(usdPerQuoteB) ? 0 : usdPerQuoteB,
             Mid = broker.MidOf, Position = slot.Position

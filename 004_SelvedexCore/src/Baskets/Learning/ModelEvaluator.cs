@@ -106,14 +106,14 @@ public static class ModelEvaluator
             ct.ThrowIfCancellationRequested();
             // With n = 100 and 5 folds, fold 1 tests indices 20 to 39.
             int lo = k * n / folds, hi = (k + 1) * n / folds;
-            DateTime leftovers = ordered[lo].OpenedUtc, rightovers = ordered[hi - 1].ClosedUtc;
+            DateTime testStart = ordered[lo].OpenedUtc, testEnd = ordered[hi - 1].ClosedUtc;
             var train = new List<int>();
             for (int i = 0; i < n; i++)
             {
                 if (i >= lo && i < hi) continue;
                 // A candidate is dropped when its own open-to-close span touches the test window
                 // widened by 24 hours on each side.
-                if (ordered[i].ClosedUtc >= leftovers - embargo && ordered[i].OpenedUtc <= rightovers + embargo) continue;
+                if (ordered[i].ClosedUtc >= testStart - embargo && ordered[i].OpenedUtc <= testEnd + embargo) continue;
                 train.Add(i);
             }
             // A fold left with fewer than 40 training rows is skipped, and its rows are missing
@@ -236,29 +236,29 @@ public static class ModelEvaluator
         double brier = Classification.Brier(pred, y);
         double ll = Classification.LogLoss(pred, y);
         var cal = Classification.Calibration(pred, y, 10);
-        double sharpeChallenger = Performance.Sharpe(pnl);
-        double sharpeChampion = Performance.Sharpe(gated);
+        double sharpeAll = Performance.Sharpe(pnl);
+        double sharpeFiltered = Performance.Sharpe(gated);
         // An admitted row with a P&L of exactly zero is not counted as a trade.
         int trades = gated.Count(v => v != 0);
         // DSR del P&L filtrato, con 3 prove e varianza fra le prove 0,05.
-        double dsrIntervention = 0.05;
+        double trialVariance = 0.05;
         // With 3 rows or fewer the DSR is NaN, which fails the dsr >= MinDsr test.
         double dsr = gated.Count > 3
-            ? Performance.DeflatedSharpe(sharpeChampion, gated.Count, Performance.Skewness(gated), Performance.Kurtosis(gated), trials: 3, trialVariance: dsrIntervention)
+            ? Performance.DeflatedSharpe(sharpeFiltered, gated.Count, Performance.Skewness(gated), Performance.Kurtosis(gated), trials: 3, trialVariance: trialVariance)
             : double.NaN;
         // AUC OOS ≥ 0,55 con intervallo che esclude 0,50, P&L battuto, DSR ≥ 0,95.
-        bool calibration = total >= MinRowsForActivation && double.IsFinite(auc) && auc >= MinAuc && lo > 0.5
+        bool passesActivation = total >= MinRowsForActivation && double.IsFinite(auc) && auc >= MinAuc && lo > 0.5
             && gated.Sum() > pnl.Sum() && dsr >= MinDsr;
         // Any NaN metric fails its comparison, so the negated tests below list it as a failure,
         // joined by semicolons. F prints numbers with a dot as the decimal separator.
-        string note = calibration ? $"tutte le condizioni di §8.3 soddisfatte su {total} basket"
+        string note = passesActivation ? $"tutte le condizioni di §8.3 soddisfatte su {total} basket"
             : string.Join("; ", new[] { total < MinRowsForActivation ? $"{total} basket su {MinRowsForActivation} richiesti" : null,
                 !(auc >= MinAuc) ? F($"AUC {auc:F3} sotto {MinAuc:F2}") : null,
                 !(lo > 0.5) ? F($"intervallo bootstrap dell'AUC [{lo:F3}; {hi:F3}] include 0,50") : null,
                 !(gated.Sum() > pnl.Sum()) ? F($"il filtro non migliora il P&L ({gated.Sum():F0} contro {pnl.Sum():F0} USD)") : null,
                 !(dsr >= MinDsr) ? F($"DSR {dsr:F2} sotto {MinDsr:F2}") : null }.Where(s => s != null)!);
         return new ModelReport(name, total, auc, lo, hi, brier, ll, cal, pnl.Sum(), gated.Sum(), trades,
-            sharpeChallenger, sharpeChampion, dsr, calibration, note);
+            sharpeAll, sharpeFiltered, dsr, passesActivation, note);
     }
     public static (double Lo, double Hi) BootstrapAuc(IReadOnlyList<double> scores, IReadOnlyList<int> labels, int resamples, int seed)
     {

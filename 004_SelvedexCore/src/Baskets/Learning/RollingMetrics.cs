@@ -44,13 +44,13 @@ public static class RollingMetrics
         ArgumentNullException.ThrowIfNull(recent);
         ArgumentNullException.ThrowIfNull(history);
         int count = recent.Count;
-        (double[] last50Probabilities, int[] last50Outcomes) = Tail(recent, Window);
+        (double[] last100Probabilities, int[] last100Outcomes) = Tail(recent, Window);
         (double[] last200Probabilities, int[] last200Outcomes) = Tail(recent, LongWindow);
         // The gate counts all entries, and both tails come from the same list, so 20 or more
         // entries give each tail at least 20. Example: 150 entries put 100 in the Window tail and
         // all 150 in the LongWindow tail.
-        double auc50 = count >= MinCount
-            ? Classification.Auc(last50Probabilities, last50Outcomes) : double.NaN;
+        double auc100 = count >= MinCount
+            ? Classification.Auc(last100Probabilities, last100Outcomes) : double.NaN;
         double auc200 = count >= MinCount
             ? Classification.Auc(last200Probabilities, last200Outcomes) : double.NaN;
         double low = double.NaN;
@@ -61,10 +61,10 @@ public static class RollingMetrics
         if (computed)
         {
             (low, high) = ModelEvaluator.BootstrapAuc(
-                last50Probabilities, last50Outcomes, LongWindow, seed);
+                last100Probabilities, last100Outcomes, LongWindow, seed);
         }
 
-        bool nonEmpty = last50Probabilities.Length > 0;
+        bool nonEmpty = last100Probabilities.Length > 0;
         (double[] last10Probabilities, int[] last10Outcomes) = Tail(recent, 10);
         // Tail with 10 as its length returns at most the last ten entries, so the arrays passed
         // after lastOutcomes10, and the 10 calibration bins, cover only those entries. An empty
@@ -72,14 +72,14 @@ public static class RollingMetrics
         return new RollingPerformance(
             count,
             "entry",
-            auc50,
+            auc100,
             auc200,
             low,
             high,
-            nonEmpty ? Classification.Brier(last50Probabilities, last50Outcomes) : double.NaN,
-            nonEmpty ? Classification.LogLoss(last50Probabilities, last50Outcomes) : double.NaN,
-            nonEmpty ? last50Outcomes.Average() : double.NaN,
-            nonEmpty ? last50Probabilities.Average() : double.NaN,
+            nonEmpty ? Classification.Brier(last100Probabilities, last100Outcomes) : double.NaN,
+            nonEmpty ? Classification.LogLoss(last100Probabilities, last100Outcomes) : double.NaN,
+            nonEmpty ? last100Outcomes.Average() : double.NaN,
+            nonEmpty ? last100Probabilities.Average() : double.NaN,
             lastOutcomes10,
             last10Probabilities,
             last10Outcomes,
