@@ -862,14 +862,12 @@ public sealed class BasketDecider
         // Lotto dell'aggiunta i = lotto della posizione × moltiplicatore^(i+1).
         int maxAdds = pos.MaxAdds >= 0 ? pos.MaxAdds : _preset.MaxAdds;
 
-        int effectiveGrid = _cfg.AveragingMode switch
+        int gridMaxAdds = _cfg.AveragingMode switch
         {
             AveragingMode.Off => 0,
             AveragingMode.AddOnce => Math.Min(1, maxAdds),
             _ => maxAdds
         };
-
-        int gridMaxAdds = effectiveGrid;
 
         // The step is measured in |z| from the last add, so only a further move away from zero
         // triggers. Example: LastAddZ 2.1, step 0.5, z −2.7 gives 0.6 ≥ 0.5. The add also needs

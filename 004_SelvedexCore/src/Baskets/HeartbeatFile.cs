@@ -58,9 +58,8 @@ public static class HeartbeatFile
             // with no offset is taken as UTC.
             if (!root.TryGetProperty("utc", out var utcEl)
                 || !DateTime.TryParse(utcEl.GetString(), CultureInfo.InvariantCulture,
-                                      DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var parsedUtc))
+                                      DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var utc))
                 return null;
-            var utc = parsedUtc;
             var runId = root.TryGetProperty("run_id", out var runEl) ? runEl.GetString() ?? string.Empty : string.Empty;
             var mode = root.TryGetProperty("mode", out var modeEl) ? modeEl.GetString() ?? string.Empty : string.Empty;
             // Missing counters default to 0 and missing strings to empty.

@@ -99,8 +99,7 @@ public static class HistoryBuilder
         foreach (var t in closed)
         {
             var symbol = symbolOf(t.InstrumentId);
-            var owner = origins.Classify(t.PositionId);
-            var (origin, basketId, basket, exitReason) = owner;
+            var (origin, basketId, basket, exitReason) = origins.Classify(t.PositionId);
             var pip = pipOf(symbol);
             // The pip distance is signed by direction: a buy gains when the close is above the
             // open, and a sell when it is below. For example, opening at 1.1000 and closing at
