@@ -3,10 +3,10 @@ using System.Collections.Generic;
 
 namespace Selvedex.Core.Baskets.Learning;
 
-/// <summary>Checklist NNG-0.8 §6 — tutti i criteri per attivare il filtro ML in convivenza.</summary>
+/// <summary>Checklist — tutti i criteri per attivare il filtro ML in convivenza.</summary>
 public sealed record ActivationChecklist(
     bool PassesWalkForward,
-    bool PassesAdr0006,
+    bool PassesDemoForward,
     bool OperatorEnabled,
     string? Motivazione,
     IReadOnlyList<ActivationItem> Items);
