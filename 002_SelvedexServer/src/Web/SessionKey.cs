@@ -12,7 +12,7 @@ using System.Security.Cryptography;
 namespace Selvedex.Server.Web;
 
 /// <summary>
-/// La chiave di sessione dell'interfaccia (ADR-025): 32 byte casuali in <c>session.key</c>, a
+/// La chiave di sessione dell'interfaccia: 32 byte casuali in <c>session.key</c>, a
 /// fianco di master.key e phrase.key — onesta rispetto a questi ("sigilla, non protegge da chi ha
 /// account locale").
 /// </summary>

@@ -85,7 +85,7 @@ internal static class SettingsApi
             })).ConfigureAwait(false);
         });
 
-        // i segreti (ADR-025): credenziali, token Telegram, sblocco, reset e ripristino — con la
+        // i segreti: credenziali, token Telegram, sblocco, reset e ripristino — con la
         // stessa mappa esito→HTTP dei documenti di configurazione (in sample, niente scritture)
         app.MapPost("/api/settings/keys", async http =>
         {

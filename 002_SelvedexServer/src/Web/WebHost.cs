@@ -22,7 +22,7 @@ using Microsoft.Extensions.Logging;
 namespace Selvedex.Server.Web;
 
 /// <summary>
-/// L'interfaccia web di Selvedex, in-process (#74): niente Python, niente bridge.
+/// L'interfaccia web di Selvedex, in-process: niente Python, niente bridge.
 /// ASP.NET Core integrato sullo stesso host del motore; il browser parla solo con
 /// Selvedex, mai con eToro.
 /// </summary>
@@ -42,7 +42,7 @@ public static class WebHost
     public const string ListenAllFlag = "--listen-all";
 
     /// <summary>
-    /// Il segnaposto della pagina di login dove va il messaggio di errore (#77).
+    /// Il segnaposto della pagina di login dove va il messaggio di errore.
     /// </summary>
     public const string LoginErrorPlaceholder = "<!--login-error-->";
 
@@ -60,7 +60,7 @@ public static class WebHost
     }
 
     /// <summary>
-    /// L'ascolto sulle interfacce vere (#83): ha una password <b>e</b> è in un
+    /// L'ascolto sulle interfacce vere: ha una password <b>e</b> è in un
     /// contenitore, oppure l'argomento esplicito. Senza password non sta mai sulla
     /// rete, in nessun caso.
     /// </summary>
@@ -69,7 +69,7 @@ public static class WebHost
 
     /// <summary>
     /// Il cookie di sessione: un HMAC derivato dalla password e dal segreto del
-    /// server (<see cref="SessionKey"/>), mai la password stessa (#68).
+    /// server (<see cref="SessionKey"/>), mai la password stessa.
     /// </summary>
     public static string SessionValue(ReadOnlySpan<byte> serverSecret, string password)
     {
@@ -191,7 +191,7 @@ public static class WebHost
     internal static bool IsPublic(string path) =>
         path == "/login" || path == "/logout" ||
         path == "/api/health" ||           // Docker healthcheck
-        path == "/icon.svg" || path == "/manifest.webmanifest" ||   // #88
+        path == "/icon.svg" || path == "/manifest.webmanifest" ||
         path.StartsWith("/css/", StringComparison.Ordinal) ||
         path.StartsWith("/img/", StringComparison.Ordinal);
 
@@ -261,12 +261,12 @@ public static class WebHost
         };
 
     /// <summary>
-    /// Il ritardo di ogni tentativo di login errato (#76).
+    /// Il ritardo di ogni tentativo di login errato.
     /// </summary>
     public static readonly TimeSpan FailedLoginDelay = TimeSpan.FromSeconds(1);
 
     /// <summary>
-    /// Il margine aggiunto a ogni attesa di <see cref="WaitOutAsync"/> (#51).
+    /// Il margine aggiunto a ogni attesa di <see cref="WaitOutAsync"/>.
     /// </summary>
     private static readonly TimeSpan TimerSlack = TimeSpan.FromMilliseconds(50);
 
@@ -285,7 +285,7 @@ public static class WebHost
         Task.Delay(wait + TimerSlack, ct);
 
     /// <summary>
-    /// 429 con l'attesa restante nell'intestazione <c>Retry-After</c> (#53).
+    /// 429 con l'attesa restante nell'intestazione <c>Retry-After</c>.
     /// Su /api/… il JSON dice già la stessa cosa, ma su una pagina si risponde
     /// con HTML: senza intestazione il browser non ha dove guardare.
     /// </summary>
@@ -311,7 +311,7 @@ public static class WebHost
     /// Le tutele che stanno <b>prima del cookie di sessione</b>:
     ///
     /// <para>
-    /// <b>DNS rebinding (#49)</b>. Senza password il server risponde solo a
+    /// <b>DNS rebinding</b>. Senza password il server risponde solo a
     /// richieste rivolte a localhost: un host diverso vuol dire che qualcuno
     /// sta passando per noi.
     /// </para>
@@ -322,7 +322,7 @@ public static class WebHost
     /// </para>
     ///
     /// <para>
-    /// Il tipo va verificato a parte (#52): l'API vuole application/json e
+    /// Il tipo va verificato a parte: l'API vuole application/json e
     /// nient'altro; la pagina di login resta su un modulo di form vero.
     /// </para>
     /// </summary>
@@ -370,7 +370,7 @@ public static class WebHost
 
     /// <summary>
     /// Perché una richiesta va rifiutata come proveniente da un'altra origine, o
-    /// <c>null</c> se non lo dichiara (#49). La regola si decide qui sui soli
+    /// <c>null</c> se non lo dichiara. La regola si decide qui sui soli
     /// header, senza montare Kestrel né un cookie di sessione.
     /// </summary>
     internal static string? FromElsewhere(HttpRequest request, bool checkFetchSite)
@@ -392,14 +392,14 @@ public static class WebHost
         return origin is { Length: > 0 } && !SameHost(origin, request) ? $"arriva da un'altra origine ({origin})" : null;
     }
 
-    // Conta solo il tipo, senza parametri come charset (#52).
+    // Conta solo il tipo, senza parametri come charset.
     private static bool IsJson(string? contentType) =>
         (contentType ?? string.Empty).Split(';')[0].Trim().Equals("application/json", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// L'host nell'URL di <c>origin</c> è quello con cui il browser ha raggiunto
     /// la pagina, e va riscontrato con l'host della richiesta o con
-    /// <c>X-Forwarded-Host</c> (#78).
+    /// <c>X-Forwarded-Host</c>.
     /// </summary>
     internal static bool SameHost(string origin, HttpRequest request)
     {
@@ -510,7 +510,7 @@ public static class WebHost
             await Text(http, Json.Result(false, "risorsa sconosciuta"), "application/json").ConfigureAwait(false);
     }
 
-    /// <summary>La pagina di login con il suo messaggio dentro il modulo, non fuori (#77).</summary>
+    /// <summary>La pagina di login con il suo messaggio dentro il modulo, non fuori.</summary>
     private static string LoginPageWithError(string message)
     {
         // The message is HTML-encoded before it goes into the page, so text in it cannot become
@@ -744,7 +744,7 @@ public static class WebHost
     // --- letture: posizioni, mercato, impianto, apprendimento -----------------
 
     /// <summary>
-    /// L'argomento del comando <c>kill</c> dal campo <c>foreign</c> (#84).
+    /// L'argomento del comando <c>kill</c> dal campo <c>foreign</c>.
     /// </summary>
     /// <returns>
     /// Vuoto se <c>foreign</c> manca (vale l'impostazione), altrimenti
@@ -781,7 +781,7 @@ public static class WebHost
         }
 
         // «idle» non nasconde un'eventuale posizione reale: se il motore non ha
-        // pubblicato nulla, la domanda va posta ad eToro (#75).
+        // pubblicato nulla, la domanda va posta ad eToro.
         var reading = await ctx.History.OpenPositionsAsync(http.RequestAborted).ConfigureAwait(false);
         await SectionCache.ServeAsync(http, sections.Get(
             $"positions|{reading.Source}|{reading.AsOfUtc.Ticks}",
@@ -821,7 +821,7 @@ public static class WebHost
     /// <summary>
     /// Il dettaglio di un basket, cercato per nome senza distinguere maiuscole
     /// e minuscole fra quelli del motore o, a motore fermo, fra quelli della
-    /// strategia (#59).
+    /// strategia.
     /// </summary>
     private static async Task BasketDetailAsync(HttpContext http, WebContext ctx, SectionCache sections)
     {
@@ -877,7 +877,7 @@ public static class WebHost
         // Only "all", in any case, asks for every feature. Any other value gives the top ones.
         var all = string.Equals(http.Request.Query["features"], "all", StringComparison.OrdinalIgnoreCase);
         var read = ctx.Read;
-        // L'ETag segue la versione della sezione e il timbro dell'apprendimento (#90).
+        // L'ETag segue la versione della sezione e il timbro dell'apprendimento.
         var marker = $"{ctx.Supervisor.Versions[Section.Learning]}.{read.LearningStamp(now)}.{(all ? "all" : "top")}";
         var etag = $"\"l-{marker}\"";
         // When the client already holds this ETag, a bodiless 304 goes back carrying the same ETag
@@ -900,7 +900,7 @@ public static class WebHost
 
     private static async Task<(IReadOnlyList<Core.Baskets.History.PositionRecord> Positions, IReadOnlyList<Core.Baskets.History.OrderRecord> Orders, string Problem)> LoadHistoryAsync(WebContext ctx, DateTime sinceUtc, CancellationToken ct)
     {
-        // In modalità dimostrativa le storie vengono dal campione (#82).
+        // In modalità dimostrativa le storie vengono dal campione.
         if (ctx.Read is SampleReadModel sample)
         {
             // Sample mode ignores sinceUtc and returns the sample's history with no problem text.
@@ -916,7 +916,7 @@ public static class WebHost
     private static (DateTime From, DateTime To) Range(HttpContext http)
     {
         // Senza date: gli ultimi novanta giorni, fino a domani, così il giorno
-        // corrente resta dentro (#62).
+        // corrente resta dentro.
         static DateTime? Parse(HttpContext http, string key) =>
             DateTime.TryParse(http.Request.Query[key], System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var d) ? d : null;
