@@ -251,12 +251,12 @@ internal static class SystemJson
         // When no log file path is set, the configured log directory is reported in its place.
         w.WriteString("logFile", file ?? ctx.Config.Logging.ResolveDirectory());
         // Nullable probe figures are passed on as they are, with zero decimals.
-        Json.Num(w, "freeBytes", disk.FreeBytes is { } free ? free : null, 0);
-        Json.Num(w, "totalBytes", disk.TotalBytes is { } total ? total : null, 0);
+        Json.Num(w, "freeBytes", disk.FreeBytes, 0);
+        Json.Num(w, "totalBytes", disk.TotalBytes, 0);
         w.WriteBoolean("writable", disk.Writable);
         // The probe time uses the culture-independent round-trip format.
         w.WriteString("checkedUtc", disk.CheckedUtc.ToString("O", CultureInfo.InvariantCulture));
-        Json.Num(w, "logBytes", logBytes is { } bytes ? bytes : null, 0);
+        Json.Num(w, "logBytes", logBytes, 0);
         w.WriteEndObject();
     }
 

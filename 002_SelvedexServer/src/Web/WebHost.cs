@@ -1142,8 +1142,7 @@ public static class WebHost
         {
             var form = await http.Request.ReadFormAsync(http.RequestAborted).ConfigureAwait(false);
             // Keys ignore case. A field sent more than once becomes its values joined with commas.
-            var map = form.ToDictionary(f => f.Key, f => f.Value.ToString(), StringComparer.OrdinalIgnoreCase);
-            return map;
+            return form.ToDictionary(f => f.Key, f => f.Value.ToString(), StringComparer.OrdinalIgnoreCase);
         }
         // Every other body is read as JSON into the same string map.
         return await Json.BodyAsync(http.Request.Body, http.RequestAborted).ConfigureAwait(false);
