@@ -251,7 +251,7 @@ public static class WebHost
             // pages get a 302 to the login page.
             if (path.StartsWith("/api/", StringComparison.Ordinal))
             {
-                http.Response.StatusCode = 401;
+                http.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 await Text(http, Json.Result(false, "accesso richiesto: password mancante o errata"), "application/json").ConfigureAwait(false);
             }
             else
@@ -294,7 +294,7 @@ public static class WebHost
         // Rounded up to whole seconds, minimum 1. 2.3 s gives 3, while 0.2 s, zero and negative
         // waits all give 1.
         var seconds = Math.Max(1, (int)Math.Ceiling(wait.TotalSeconds));
-        http.Response.StatusCode = 429;
+        http.Response.StatusCode = StatusCodes.Status429TooManyRequests;
         // Invariant culture keeps the header value as plain ASCII digits.
         http.Response.Headers.RetryAfter = seconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
         // Login passes "/login" here, so both a blocked form post and a blocked Bearer request on
@@ -475,7 +475,7 @@ public static class WebHost
             // Reached for a wrong password, an empty submission or a server without a password.
             // Each waits, then gets a 401 with the login page and the message inside the form.
             await WaitOutAsync(wait, http.RequestAborted).ConfigureAwait(false);
-            http.Response.StatusCode = 401;
+            http.Response.StatusCode = StatusCodes.Status401Unauthorized;
             await Text(http, LoginPageWithError(password.Length > 0 ? "Password errata." : "Questo server non ha una password: apri direttamente la pagina."), "text/html; charset=utf-8").ConfigureAwait(false);
         });
         // Logout needs no session, but as a POST it still passes RequestGuard's Origin check.
@@ -504,7 +504,7 @@ public static class WebHost
         // When no asset matches: API paths get a JSON 404, and page paths get a 404 with an empty
         // body.
         if (await StaticFiles.TryServeAsync(http).ConfigureAwait(false)) return;
-        http.Response.StatusCode = 404;
+        http.Response.StatusCode = StatusCodes.Status404NotFound;
         var path = http.Request.Path.Value ?? string.Empty;
         if (path.StartsWith("/api/", StringComparison.Ordinal))
             await Text(http, Json.Result(false, "risorsa sconosciuta"), "application/json").ConfigureAwait(false);
@@ -691,7 +691,7 @@ public static class WebHost
         catch (Exception exception)
         {
             // Any other exception answers 500 with its message in the JSON result.
-            http.Response.StatusCode = 500;
+            http.Response.StatusCode = StatusCodes.Status500InternalServerError;
             await Text(http, Json.Result(false, $"comando non riuscito: {exception.Message}"), "application/json").ConfigureAwait(false);
         }
     }
@@ -776,7 +776,7 @@ public static class WebHost
             // for up to 30 s.
             await SectionCache.ServeAsync(http, sections.Get(
                 $"positions|engine|{RuntimeHelpers.GetHashCode(v.Positions)}|{v.Positions.AsOfUtc.Ticks}|{state}",
-                TimeSpan.FromSeconds(30), () => SectionJson.Positions(v, now)), 200).ConfigureAwait(false);
+                TimeSpan.FromSeconds(30), () => SectionJson.Positions(v, now)), StatusCodes.Status200OK).ConfigureAwait(false);
             return;
         }
 
@@ -786,7 +786,7 @@ public static class WebHost
         await SectionCache.ServeAsync(http, sections.Get(
             $"positions|{reading.Source}|{reading.AsOfUtc.Ticks}",
             TimeSpan.FromSeconds(30),
-            () => SectionJson.Positions(reading, status.LastView, now)), 200).ConfigureAwait(false);
+            () => SectionJson.Positions(reading, status.LastView, now)), StatusCodes.Status200OK).ConfigureAwait(false);
     }
 
     private static async Task MarketAsync(HttpContext http, WebContext ctx, SectionCache sections)
@@ -815,7 +815,7 @@ public static class WebHost
                     ? v.Baskets.Select(b => new SectionJson.MarketBasket(b.Name, b.Currencies, b)).ToList()
                     : strategy.Baskets.Select(d => new SectionJson.MarketBasket(d.Name, Core.Baskets.SyntheticCross.Currencies(d.A, d.B), null)).ToList();
                 return SectionJson.Market(v, ctx.Read.Context(), thresholds, baskets, query, now);
-            }), 200).ConfigureAwait(false);
+            }), StatusCodes.Status200OK).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -835,7 +835,7 @@ public static class WebHost
             // "EURUSD/USDCHF" share one entry, which lasts 2 s.
             await SectionCache.ServeAsync(http, sections.Get(
                 $"detail|{basket.Name}", TimeSpan.FromSeconds(2),
-                () => SectionJson.BasketDetail(v, basket, now)), 200).ConfigureAwait(false);
+                () => SectionJson.BasketDetail(v, basket, now)), StatusCodes.Status200OK).ConfigureAwait(false);
             return;
         }
 
@@ -853,12 +853,12 @@ public static class WebHost
                         ? ContextFeatures.For(ctx.Read.Context(), synthetic.Exposure().Item1, synthetic.Exposure().Item2, synthetic.Common, now)
                         : Engine.Baskets.BasketContextFeatures.Unknown;
                     return SectionJson.IdleBasketDetail(definition, ThresholdsView.From(strategy), features, now);
-                }), 200).ConfigureAwait(false);
+                }), StatusCodes.Status200OK).ConfigureAwait(false);
             return;
         }
 
         // A missing name and an unknown name both answer 404, each with its own message.
-        http.Response.StatusCode = 404;
+        http.Response.StatusCode = StatusCodes.Status404NotFound;
         await Text(http, Json.Result(false, name.Length == 0
             ? "manca il nome del basket (?name=EURUSD/USDCHF)"
             : $"basket {name} sconosciuto"), "application/json").ConfigureAwait(false);
@@ -869,7 +869,7 @@ public static class WebHost
     /// </summary>
     private static Task SystemAsync(HttpContext http, WebContext ctx, SectionCache sections, DiskProbe disk, SnapshotHub hub) =>
         SectionCache.ServeAsync(http, sections.Get("system", TimeSpan.FromSeconds(2),
-            () => SystemJson.Build(ctx, disk, new SystemJson.WebCounters(hub.Subscribers, hub.FramesSent, hub.LastFrameBytes), DateTime.UtcNow)), 200);
+            () => SystemJson.Build(ctx, disk, new SystemJson.WebCounters(hub.Subscribers, hub.FramesSent, hub.LastFrameBytes), DateTime.UtcNow)), StatusCodes.Status200OK);
 
     private static async Task LearningAsync(HttpContext http, WebContext ctx, SectionCache sections)
     {
@@ -886,14 +886,14 @@ public static class WebHost
         {
             http.Response.Headers.ETag = etag;
             http.Response.Headers.CacheControl = "no-cache";
-            http.Response.StatusCode = 304;
+            http.Response.StatusCode = StatusCodes.Status304NotModified;
             return;
         }
         // The cache's own tag is discarded and the learning ETag goes out instead. Entries last up
         // to 5 minutes, but a new marker makes a new key anyway.
         var (body, _) = sections.Get($"learning|{marker}",
             TimeSpan.FromMinutes(5), () => Json.Bytes(w => Core.Baskets.Learning.LearningJson.WriteMembers(w, read.Learning(now), all)));
-        await SectionCache.ServeAsync(http, (body, etag), 200).ConfigureAwait(false);
+        await SectionCache.ServeAsync(http, (body, etag), StatusCodes.Status200OK).ConfigureAwait(false);
     }
 
     // --- le storie: ordini, posizioni e periodi -------------------------------
