@@ -567,12 +567,12 @@ public sealed class EtoroBroker : IBroker, IAsyncDisposable
             // open before the send.
             if (n.InstrumentId != request.InstrumentId || n.IsBuy != request.IsBuy || before.Contains(n.PositionId))
                 continue;
-            var skew = (n.OpenedUtc - sentUtc).TotalSeconds;
+            var gap = (n.OpenedUtc - sentUtc).TotalSeconds;
             // The strict comparison keeps the first position found when two have the same gap.
-            if (Math.Abs(skew) <= 90 && Math.Abs(skew) < best)
+            if (Math.Abs(gap) <= 90 && Math.Abs(gap) < best)
             {
                 match = n;
-                best = Math.Abs(skew);
+                best = Math.Abs(gap);
             }
         }
 
@@ -685,7 +685,7 @@ public sealed class EtoroBroker : IBroker, IAsyncDisposable
         // Statuses 3 and 5 count as filled, and 4 or 7 through 10 set the second flag; any other
         // value, 0 included, leaves both false.
         var filled = statusId is 3 or 5;
-        var open = statusId is 4 or >= 7 and <= 10;
+        var rejected = statusId is 4 or >= 7 and <= 10;
 
         var positionId = 0L;
         double openRate = 0, units = 0, fees = 0;
@@ -719,7 +719,7 @@ public sealed class EtoroBroker : IBroker, IAsyncDisposable
         // Units fall back to the requested amount only for a filled status with no execution
         // units: status 5 with no executions and requestedUnits 10 gives 10, while status 2 gives
         // 0. The status text falls back to the number.
-        return new OrderOutcome(filled, open, orderId, positionId, openRate, units > 0 ? units : filled ? requested : 0,
+        return new OrderOutcome(filled, rejected, orderId, positionId, openRate, units > 0 ? units : filled ? requested : 0,
                                 openedUtc == default ? DateTime.UtcNow : openedUtc, fees,
                                 statusName.Length > 0 ? statusName : statusId.ToString(CultureInfo.InvariantCulture), error)
         {
@@ -749,7 +749,7 @@ public sealed class EtoroBroker : IBroker, IAsyncDisposable
         // not read and stay 0.
         var units = Json.Double(root, "units");
         var filled = statusId is 3 or 5;
-        var open = statusId is 4 or >= 7 and <= 10;
+        var rejected = statusId is 4 or >= 7 and <= 10;
 
         var positionId = 0L;
         double openRate = 0, posUnits = 0;
@@ -784,7 +784,7 @@ public sealed class EtoroBroker : IBroker, IAsyncDisposable
             _ => statusId.ToString(CultureInfo.InvariantCulture),
         };
 
-        return new OrderOutcome(filled, open, Json.Long(root, "orderID", orderId), positionId, openRate,
+        return new OrderOutcome(filled, rejected, Json.Long(root, "orderID", orderId), positionId, openRate,
                                 posUnits > 0 ? posUnits : filled ? units : 0, openedUtc == default ? DateTime.UtcNow : openedUtc, 0, status, error)
         {
             RequestedUnits = units,
