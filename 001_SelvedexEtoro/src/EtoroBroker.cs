@@ -1068,27 +1068,27 @@ public sealed class EtoroBroker : IBroker, IAsyncDisposable
         /// <summary>
         /// Prefix inserted into paths that take demo as a path segment; empty on the real account.
         /// </summary>
-        private readonly string _d = demo ? "demo/" : string.Empty;
+        private readonly string _demoPrefix = demo ? "demo/" : string.Empty;
 
         public string Instruments => "api/v2/market-data/instruments";
         public string Rates => "api/v2/market-data/rates";
         public string Candles(long id, string interval, int count) => $"api/v1/market-data/instruments/{id}/history/candles/asc/{interval}/{count}";
-        public string Eligibility => "api/v2/trading/info/" + _d + "eligibility";
-        public string Costs => "api/v2/trading/info/" + _d + "costs";
+        public string Eligibility => "api/v2/trading/info/" + _demoPrefix + "eligibility";
+        public string Costs => "api/v2/trading/info/" + _demoPrefix + "costs";
         /// <summary>
         /// Some paths name real or demo explicitly instead of using the prefix, so both branches
         /// are spelled out.
         /// </summary>
         public string Pnl => demo ? "api/v1/trading/info/demo/pnl" : "api/v1/trading/info/real/pnl";
-        public string Orders => "api/v2/trading/execution/" + _d + "orders";
-        public string OrdersLookup => "api/v2/trading/info/" + _d + "orders:lookup";
+        public string Orders => "api/v2/trading/execution/" + _demoPrefix + "orders";
+        public string OrdersLookup => "api/v2/trading/info/" + _demoPrefix + "orders:lookup";
         /// <summary>Interrogazione per numero d'ordine (v1).</summary>
         public string OrderById(long orderId) => demo ? $"api/v1/trading/info/demo/orders/{orderId}" : $"api/v1/trading/info/real/orders/{orderId}";
-        public string CancelOrder(long orderId) => $"api/v2/trading/execution/{_d}orders/{orderId}";
-        public string ClosePosition(long positionId) => $"api/v1/trading/execution/{_d}market-close-orders/positions/{positionId}";
+        public string CancelOrder(long orderId) => $"api/v2/trading/execution/{_demoPrefix}orders/{orderId}";
+        public string ClosePosition(long positionId) => $"api/v1/trading/execution/{_demoPrefix}market-close-orders/positions/{positionId}";
         /// <summary>Esito di una chiusura.</summary>
         public string CloseOrderInfo(long orderId) => demo ? $"api/v1/trading/info/demo/close-orders/{orderId}" : $"api/v1/trading/info/real/close-orders/{orderId}";
-        public string Position(long positionId) => $"api/v2/trading/{_d}positions/{positionId}";
+        public string Position(long positionId) => $"api/v2/trading/{_demoPrefix}positions/{positionId}";
         public string History => demo ? "api/v1/trading/info/trade/demo/history" : "api/v1/trading/info/trade/history";
         public string Me => "api/v1/me";
     }
