@@ -123,11 +123,11 @@ public static class Program
 
         var bonifica = Has(args, "--bonifica");
         // Both numbers fall back to 0 when the flag is absent, has no following value or is not an
-        // integer; for example '--port 8080' gives commandPort 8080, while '--port abc' gives
+        // integer; for example '--port 8080' gives webPort 8080, while '--port abc' gives
         // WebHost.Port.
         var minutes = IntArg(args, "--minutes");
         var port = IntArg(args, "--port");
-        var commandPort = port > 0 ? port : WebHost.Port;
+        var webPort = port > 0 ? port : WebHost.Port;
 
         // I segreti a riposo stanno nella stessa cartella della configurazione.
         var secretsFolder = Path.GetDirectoryName(Path.GetFullPath(AppPaths.ConfigPath)) ?? AppPaths.ConfigDirectory;
@@ -265,8 +265,7 @@ public static class Program
             PasswordSource = passwordSetup.Source,
         };
 
-        // The trailing underscore keeps this name apart from the context feed above.
-        var context_ = new WebContext
+        var webContext = new WebContext
         {
             Config = config,
             Supervisor = supervisor,
@@ -294,7 +293,7 @@ public static class Program
         var listenAll = WebHost.ListensOnTheNetwork(passwordSetup.IsSet, AppPaths.InContainer, Has(args, "--listen-all"));
         // The listener opens to the network only when a password is set and either the process
         // runs in a container or --listen-all is given.
-        WebApplication webApp = WebHost.Build(context_, commandPort, passwordSetup.Value, listenAll);
+        WebApplication webApp = WebHost.Build(webContext, webPort, passwordSetup.Value, listenAll);
         try
         {
             // A failed start is caught only as IOException or InvalidOperationException and gives
@@ -304,16 +303,16 @@ public static class Program
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException)
         {
-            Log.Error($"il server web non parte sulla porta {commandPort}", ex);
+            Log.Error($"il server web non parte sulla porta {webPort}", ex);
             await CloseLogAndSampleFolderAsync().ConfigureAwait(false);
             return 6;
         }
 
         Log.Info(listenAll
-            ? $"interfaccia web in ascolto su http://localhost:{commandPort}/ (anche dalla rete, password da {passwordSetup.Source})"
+            ? $"interfaccia web in ascolto su http://localhost:{webPort}/ (anche dalla rete, password da {passwordSetup.Source})"
             : passwordSetup.IsSet
-                ? $"interfaccia web in ascolto su http://localhost:{commandPort}/ (solo localhost, password da {passwordSetup.Source}: fuori dal container la rete si apre solo con --listen-all)"
-                : $"interfaccia web in ascolto su http://localhost:{commandPort}/ (solo localhost: senza SELVEDEX_PASSWORD il server non ascolta fuori dal computer e non chiede la password)");
+                ? $"interfaccia web in ascolto su http://localhost:{webPort}/ (solo localhost, password da {passwordSetup.Source}: fuori dal container la rete si apre solo con --listen-all)"
+                : $"interfaccia web in ascolto su http://localhost:{webPort}/ (solo localhost: senza SELVEDEX_PASSWORD il server non ascolta fuori dal computer e non chiede la password)");
 
         Console.CancelKeyPress += (_, e) =>
         {
