@@ -90,14 +90,14 @@ public static class WebHost
         // The SHA-256 of the concatenation becomes the HMAC key. The same secret and password
         // always give the same cookie, and changing either one invalidates every cookie already
         // issued.
-        var password32 = SHA256.HashData(input);  // valore intermedio e segreto
+        var hmacKey = SHA256.HashData(input);  // valore intermedio e segreto
         // HMAC-SHA256 of the constant "session" under that key. This 32-byte tag is all the cookie
         // carries.
-        var value = HMACSHA256.HashData(password32, "session"u8);
+        var value = HMACSHA256.HashData(hmacKey, "session"u8);
         // I valori da cui il cookie si deriva non devono restare nella memoria del server.
         CryptographicOperations.ZeroMemory(input);
         CryptographicOperations.ZeroMemory(utf8);
-        CryptographicOperations.ZeroMemory(password32);
+        CryptographicOperations.ZeroMemory(hmacKey);
         // 32 bytes in unpadded Base64Url give a 43-character string that needs no escaping in a
         // cookie.
         return Base64Url.EncodeToString(value);
@@ -209,7 +209,7 @@ public static class WebHost
             }
             // Reaching here means a password is set, so session holds the derived value. An empty
             // cookie is rejected before the constant-time comparison.
-            if (http.Request.Cookies.TryGetValue(CookieName, out var cookie) && cookie.Length > 0 && Constant(cookie, session))
+            if (http.Request.Cookies.TryGetValue(CookieName, out var cookie) && cookie.Length > 0 && ConstantTimeEquals(cookie, session))
             {
                 await next(http).ConfigureAwait(false);
                 return;
@@ -228,7 +228,7 @@ public static class WebHost
                 // The client key comes from the remote IP, and the token comparison is handed to
                 // AuthBackoff as a callback. The verdict and the wait come back from the backoff.
                 var verdict = backoff.Check(AuthBackoff.ClientKey(http.Connection.RemoteIpAddress),
-                    () => Constant(bearer, password), out var bearerWait);
+                    () => ConstantTimeEquals(bearer, password), out var bearerWait);
                 if (verdict == AuthVerdict.Ok)
                 {
                     await next(http).ConfigureAwait(false);
@@ -434,7 +434,7 @@ public static class WebHost
     /// Hashing both sides to 32 bytes gives FixedTimeEquals equal lengths. The comparison time then
     /// depends neither on the length of the guess nor on where it first differs.
     /// </summary>
-    private static bool Constant(string a, string b)
+    private static bool ConstantTimeEquals(string a, string b)
     {
         var ab = SHA256.HashData(Encoding.UTF8.GetBytes(a));
         var bb = SHA256.HashData(Encoding.UTF8.GetBytes(b));
@@ -457,7 +457,7 @@ public static class WebHost
             var wait = FailedLoginDelay;
             if (password.Length > 0 && given.Length > 0)
             {
-                var verdict = backoff.Check(AuthBackoff.ClientKey(http.Connection.RemoteIpAddress), () => Constant(given, password), out wait);
+                var verdict = backoff.Check(AuthBackoff.ClientKey(http.Connection.RemoteIpAddress), () => ConstantTimeEquals(given, password), out wait);
                 if (verdict == AuthVerdict.Ok)
                 {
                     // SameSite Strict: le richieste da un altro sito non portano il cookie.
