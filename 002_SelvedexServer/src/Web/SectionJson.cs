@@ -133,7 +133,7 @@ internal static class SectionJson
                 // Gets the USD factor for the symbol's quote currency from PipMath, resolving
                 // prices through the mid lookup. It is NaN when the symbol is not six letters or
                 // no factor is returned.
-                var side = symbol.Length == 6 ? PipMath.QuoteToUsd(PipMath.QuoteCurrency(symbol), mid) ?? double.NaN : double.NaN;
+                var quoteToUsd = symbol.Length == 6 ? PipMath.QuoteToUsd(PipMath.QuoteCurrency(symbol), mid) ?? double.NaN : double.NaN;
                 w.WriteStartObject();
                 w.WriteNumber("positionId", p.PositionId);
                 w.WriteString("symbol", symbol);
@@ -160,7 +160,7 @@ internal static class SectionJson
                 // Exposure is units times current rate times the quote-currency factor. For
                 // example, 10,000 units at 1.1000 with a factor of 1 give 11,000.00. Either input
                 // being NaN leaves the field empty.
-                Json.Num(w, "exposureUsd", double.IsFinite(current) && double.IsFinite(side) ? p.Units * current * side : double.NaN, 2);
+                Json.Num(w, "exposureUsd", double.IsFinite(current) && double.IsFinite(quoteToUsd) ? p.Units * current * quoteToUsd : double.NaN, 2);
                 Json.Num(w, "unrealizedPnl", p.UnrealizedPnl, 2);
                 w.WriteNumber("fees", Math.Round(p.Fees, 2));
                 w.WriteString("origin", origin);
