@@ -389,13 +389,13 @@ internal sealed class TickWriter
         static double Ratio(double spread, double median)
             => double.IsFinite(spread) && double.IsFinite(median) && median > 0 ? spread / median : double.NaN;
 
-        var a = Ratio(b.Evaluation.SpreadPipsA, b.SpreadMedianA);
-        var c = Ratio(b.Evaluation.SpreadPipsB, b.SpreadMedianB);
+        var ratioA = Ratio(b.Evaluation.SpreadPipsA, b.SpreadMedianA);
+        var ratioB = Ratio(b.Evaluation.SpreadPipsB, b.SpreadMedianB);
         // With only A finite, for example 1.2 against a NaN B, the result is 1.2. With 1.2 and 1.5
         // it is 1.5, and with both NaN it is NaN.
-        if (!double.IsFinite(a) || !double.IsFinite(c))
-            return double.IsFinite(a) ? a : c;
-        return Math.Max(a, c);
+        if (!double.IsFinite(ratioA) || !double.IsFinite(ratioB))
+            return double.IsFinite(ratioA) ? ratioA : ratioB;
+        return Math.Max(ratioA, ratioB);
     }
 
     private static void WriteIdleBasket(
