@@ -58,14 +58,14 @@ public sealed record AlpacaPortfolioHistory(
     public static AlpacaPortfolioHistory FromJson(JsonElement e)
     {
         long[] timestamps = ReadLongs(e, "timestamp");
-        double[] doubles = ReadDoubles(e, "equity");
+        double[] equity = ReadDoubles(e, "equity");
         double[] profitLoss = ReadDoubles(e, "profit_loss");
 
         // A missing base_value reads as 0, which makes both TotalProfitLoss and TotalProfitLossPct
         // report 0 instead of dividing by zero.
         return new AlpacaPortfolioHistory(
             TimestampsUnix: timestamps,
-            Equity: doubles,
+            Equity: equity,
             ProfitLoss: profitLoss,
             BaseValue: Internal.JsonRead.Double(e, "base_value", 0d),
             Timeframe: Internal.JsonRead.StringOrEmpty(e, "timeframe"));
