@@ -22,7 +22,7 @@ using Microsoft.Extensions.Logging;
 namespace Selvedex.Server.Web;
 
 /// <summary>
-/// L'interfaccia web di Selvedex, in-process (#74): niente Python, niente bridge.
+/// L'interfaccia web di Selvedex, in-process: niente Python, niente bridge.
 /// ASP.NET Core integrato sullo stesso host del motore; il browser parla solo con
 /// Selvedex, mai con eToro.
 /// </summary>
@@ -42,7 +42,7 @@ public static class WebHost
     public const string ListenAllFlag = "--listen-all";
 
     /// <summary>
-    /// Il segnaposto della pagina di login dove va il messaggio di errore (#77).
+    /// Il segnaposto della pagina di login dove va il messaggio di errore.
     /// </summary>
     public const string LoginErrorPlaceholder = "<!--login-error-->";
 
@@ -60,7 +60,7 @@ public static class WebHost
     }
 
     /// <summary>
-    /// L'ascolto sulle interfacce vere (#83): ha una password <b>e</b> è in un
+    /// L'ascolto sulle interfacce vere: ha una password <b>e</b> è in un
     /// contenitore, oppure l'argomento esplicito. Senza password non sta mai sulla
     /// rete, in nessun caso.
     /// </summary>
@@ -69,7 +69,7 @@ public static class WebHost
 
     /// <summary>
     /// Il cookie di sessione: un HMAC derivato dalla password e dal segreto del
-    /// server (<see cref="SessionKey"/>), mai la password stessa (#68).
+    /// server (<see cref="SessionKey"/>), mai la password stessa.
     /// </summary>
     public static string SessionValue(ReadOnlySpan<byte> serverSecret, string password)
     {
@@ -90,14 +90,14 @@ public static class WebHost
         // The SHA-256 of the concatenation becomes the HMAC key. The same secret and password
         // always give the same cookie, and changing either one invalidates every cookie already
         // issued.
-        var password32 = SHA256.HashData(input);  // valore intermedio e segreto
+        var hmacKey = SHA256.HashData(input);  // valore intermedio e segreto
         // HMAC-SHA256 of the constant "session" under that key. This 32-byte tag is all the cookie
         // carries.
-        var value = HMACSHA256.HashData(password32, "session"u8);
+        var value = HMACSHA256.HashData(hmacKey, "session"u8);
         // I valori da cui il cookie si deriva non devono restare nella memoria del server.
         CryptographicOperations.ZeroMemory(input);
         CryptographicOperations.ZeroMemory(utf8);
-        CryptographicOperations.ZeroMemory(password32);
+        CryptographicOperations.ZeroMemory(hmacKey);
         // 32 bytes in unpadded Base64Url give a 43-character string that needs no escaping in a
         // cookie.
         return Base64Url.EncodeToString(value);
@@ -191,7 +191,7 @@ public static class WebHost
     internal static bool IsPublic(string path) =>
         path == "/login" || path == "/logout" ||
         path == "/api/health" ||           // Docker healthcheck
-        path == "/icon.svg" || path == "/manifest.webmanifest" ||   // #88
+        path == "/icon.svg" || path == "/manifest.webmanifest" ||
         path.StartsWith("/css/", StringComparison.Ordinal) ||
         path.StartsWith("/img/", StringComparison.Ordinal);
 
@@ -209,7 +209,7 @@ public static class WebHost
             }
             // Reaching here means a password is set, so session holds the derived value. An empty
             // cookie is rejected before the constant-time comparison.
-            if (http.Request.Cookies.TryGetValue(CookieName, out var cookie) && cookie.Length > 0 && Constant(cookie, session))
+            if (http.Request.Cookies.TryGetValue(CookieName, out var cookie) && cookie.Length > 0 && ConstantTimeEquals(cookie, session))
             {
                 await next(http).ConfigureAwait(false);
                 return;
@@ -228,7 +228,7 @@ public static class WebHost
                 // The client key comes from the remote IP, and the token comparison is handed to
                 // AuthBackoff as a callback. The verdict and the wait come back from the backoff.
                 var verdict = backoff.Check(AuthBackoff.ClientKey(http.Connection.RemoteIpAddress),
-                    () => Constant(bearer, password), out var bearerWait);
+                    () => ConstantTimeEquals(bearer, password), out var bearerWait);
                 if (verdict == AuthVerdict.Ok)
                 {
                     await next(http).ConfigureAwait(false);
@@ -251,7 +251,7 @@ public static class WebHost
             // pages get a 302 to the login page.
             if (path.StartsWith("/api/", StringComparison.Ordinal))
             {
-                http.Response.StatusCode = 401;
+                http.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 await Text(http, Json.Result(false, "accesso richiesto: password mancante o errata"), "application/json").ConfigureAwait(false);
             }
             else
@@ -261,12 +261,12 @@ public static class WebHost
         };
 
     /// <summary>
-    /// Il ritardo di ogni tentativo di login errato (#76).
+    /// Il ritardo di ogni tentativo di login errato.
     /// </summary>
     public static readonly TimeSpan FailedLoginDelay = TimeSpan.FromSeconds(1);
 
     /// <summary>
-    /// Il margine aggiunto a ogni attesa di <see cref="WaitOutAsync"/> (#51).
+    /// Il margine aggiunto a ogni attesa di <see cref="WaitOutAsync"/>.
     /// </summary>
     private static readonly TimeSpan TimerSlack = TimeSpan.FromMilliseconds(50);
 
@@ -285,7 +285,7 @@ public static class WebHost
         Task.Delay(wait + TimerSlack, ct);
 
     /// <summary>
-    /// 429 con l'attesa restante nell'intestazione <c>Retry-After</c> (#53).
+    /// 429 con l'attesa restante nell'intestazione <c>Retry-After</c>.
     /// Su /api/… il JSON dice già la stessa cosa, ma su una pagina si risponde
     /// con HTML: senza intestazione il browser non ha dove guardare.
     /// </summary>
@@ -294,7 +294,7 @@ public static class WebHost
         // Rounded up to whole seconds, minimum 1. 2.3 s gives 3, while 0.2 s, zero and negative
         // waits all give 1.
         var seconds = Math.Max(1, (int)Math.Ceiling(wait.TotalSeconds));
-        http.Response.StatusCode = 429;
+        http.Response.StatusCode = StatusCodes.Status429TooManyRequests;
         // Invariant culture keeps the header value as plain ASCII digits.
         http.Response.Headers.RetryAfter = seconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
         // Login passes "/login" here, so both a blocked form post and a blocked Bearer request on
@@ -311,7 +311,7 @@ public static class WebHost
     /// Le tutele che stanno <b>prima del cookie di sessione</b>:
     ///
     /// <para>
-    /// <b>DNS rebinding (#49)</b>. Senza password il server risponde solo a
+    /// <b>DNS rebinding</b>. Senza password il server risponde solo a
     /// richieste rivolte a localhost: un host diverso vuol dire che qualcuno
     /// sta passando per noi.
     /// </para>
@@ -322,7 +322,7 @@ public static class WebHost
     /// </para>
     ///
     /// <para>
-    /// Il tipo va verificato a parte (#52): l'API vuole application/json e
+    /// Il tipo va verificato a parte: l'API vuole application/json e
     /// nient'altro; la pagina di login resta su un modulo di form vero.
     /// </para>
     /// </summary>
@@ -370,7 +370,7 @@ public static class WebHost
 
     /// <summary>
     /// Perché una richiesta va rifiutata come proveniente da un'altra origine, o
-    /// <c>null</c> se non lo dichiara (#49). La regola si decide qui sui soli
+    /// <c>null</c> se non lo dichiara. La regola si decide qui sui soli
     /// header, senza montare Kestrel né un cookie di sessione.
     /// </summary>
     internal static string? FromElsewhere(HttpRequest request, bool checkFetchSite)
@@ -392,14 +392,14 @@ public static class WebHost
         return origin is { Length: > 0 } && !SameHost(origin, request) ? $"arriva da un'altra origine ({origin})" : null;
     }
 
-    // Conta solo il tipo, senza parametri come charset (#52).
+    // Conta solo il tipo, senza parametri come charset.
     private static bool IsJson(string? contentType) =>
         (contentType ?? string.Empty).Split(';')[0].Trim().Equals("application/json", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// L'host nell'URL di <c>origin</c> è quello con cui il browser ha raggiunto
     /// la pagina, e va riscontrato con l'host della richiesta o con
-    /// <c>X-Forwarded-Host</c> (#78).
+    /// <c>X-Forwarded-Host</c>.
     /// </summary>
     internal static bool SameHost(string origin, HttpRequest request)
     {
@@ -434,7 +434,7 @@ public static class WebHost
     /// Hashing both sides to 32 bytes gives FixedTimeEquals equal lengths. The comparison time then
     /// depends neither on the length of the guess nor on where it first differs.
     /// </summary>
-    private static bool Constant(string a, string b)
+    private static bool ConstantTimeEquals(string a, string b)
     {
         var ab = SHA256.HashData(Encoding.UTF8.GetBytes(a));
         var bb = SHA256.HashData(Encoding.UTF8.GetBytes(b));
@@ -457,7 +457,7 @@ public static class WebHost
             var wait = FailedLoginDelay;
             if (password.Length > 0 && given.Length > 0)
             {
-                var verdict = backoff.Check(AuthBackoff.ClientKey(http.Connection.RemoteIpAddress), () => Constant(given, password), out wait);
+                var verdict = backoff.Check(AuthBackoff.ClientKey(http.Connection.RemoteIpAddress), () => ConstantTimeEquals(given, password), out wait);
                 if (verdict == AuthVerdict.Ok)
                 {
                     // SameSite Strict: le richieste da un altro sito non portano il cookie.
@@ -475,7 +475,7 @@ public static class WebHost
             // Reached for a wrong password, an empty submission or a server without a password.
             // Each waits, then gets a 401 with the login page and the message inside the form.
             await WaitOutAsync(wait, http.RequestAborted).ConfigureAwait(false);
-            http.Response.StatusCode = 401;
+            http.Response.StatusCode = StatusCodes.Status401Unauthorized;
             await Text(http, LoginPageWithError(password.Length > 0 ? "Password errata." : "Questo server non ha una password: apri direttamente la pagina."), "text/html; charset=utf-8").ConfigureAwait(false);
         });
         // Logout needs no session, but as a POST it still passes RequestGuard's Origin check.
@@ -504,13 +504,13 @@ public static class WebHost
         // When no asset matches: API paths get a JSON 404, and page paths get a 404 with an empty
         // body.
         if (await StaticFiles.TryServeAsync(http).ConfigureAwait(false)) return;
-        http.Response.StatusCode = 404;
+        http.Response.StatusCode = StatusCodes.Status404NotFound;
         var path = http.Request.Path.Value ?? string.Empty;
         if (path.StartsWith("/api/", StringComparison.Ordinal))
             await Text(http, Json.Result(false, "risorsa sconosciuta"), "application/json").ConfigureAwait(false);
     }
 
-    /// <summary>La pagina di login con il suo messaggio dentro il modulo, non fuori (#77).</summary>
+    /// <summary>La pagina di login con il suo messaggio dentro il modulo, non fuori.</summary>
     private static string LoginPageWithError(string message)
     {
         // The message is HTML-encoded before it goes into the page, so text in it cannot become
@@ -691,7 +691,7 @@ public static class WebHost
         catch (Exception exception)
         {
             // Any other exception answers 500 with its message in the JSON result.
-            http.Response.StatusCode = 500;
+            http.Response.StatusCode = StatusCodes.Status500InternalServerError;
             await Text(http, Json.Result(false, $"comando non riuscito: {exception.Message}"), "application/json").ConfigureAwait(false);
         }
     }
@@ -744,7 +744,7 @@ public static class WebHost
     // --- letture: posizioni, mercato, impianto, apprendimento -----------------
 
     /// <summary>
-    /// L'argomento del comando <c>kill</c> dal campo <c>foreign</c> (#84).
+    /// L'argomento del comando <c>kill</c> dal campo <c>foreign</c>.
     /// </summary>
     /// <returns>
     /// Vuoto se <c>foreign</c> manca (vale l'impostazione), altrimenti
@@ -776,17 +776,17 @@ public static class WebHost
             // for up to 30 s.
             await SectionCache.ServeAsync(http, sections.Get(
                 $"positions|engine|{RuntimeHelpers.GetHashCode(v.Positions)}|{v.Positions.AsOfUtc.Ticks}|{state}",
-                TimeSpan.FromSeconds(30), () => SectionJson.Positions(v, now)), 200).ConfigureAwait(false);
+                TimeSpan.FromSeconds(30), () => SectionJson.Positions(v, now)), StatusCodes.Status200OK).ConfigureAwait(false);
             return;
         }
 
         // «idle» non nasconde un'eventuale posizione reale: se il motore non ha
-        // pubblicato nulla, la domanda va posta ad eToro (#75).
+        // pubblicato nulla, la domanda va posta ad eToro.
         var reading = await ctx.History.OpenPositionsAsync(http.RequestAborted).ConfigureAwait(false);
         await SectionCache.ServeAsync(http, sections.Get(
             $"positions|{reading.Source}|{reading.AsOfUtc.Ticks}",
             TimeSpan.FromSeconds(30),
-            () => SectionJson.Positions(reading, status.LastView, now)), 200).ConfigureAwait(false);
+            () => SectionJson.Positions(reading, status.LastView, now)), StatusCodes.Status200OK).ConfigureAwait(false);
     }
 
     private static async Task MarketAsync(HttpContext http, WebContext ctx, SectionCache sections)
@@ -815,13 +815,13 @@ public static class WebHost
                     ? v.Baskets.Select(b => new SectionJson.MarketBasket(b.Name, b.Currencies, b)).ToList()
                     : strategy.Baskets.Select(d => new SectionJson.MarketBasket(d.Name, Core.Baskets.SyntheticCross.Currencies(d.A, d.B), null)).ToList();
                 return SectionJson.Market(v, ctx.Read.Context(), thresholds, baskets, query, now);
-            }), 200).ConfigureAwait(false);
+            }), StatusCodes.Status200OK).ConfigureAwait(false);
     }
 
     /// <summary>
     /// Il dettaglio di un basket, cercato per nome senza distinguere maiuscole
     /// e minuscole fra quelli del motore o, a motore fermo, fra quelli della
-    /// strategia (#59).
+    /// strategia.
     /// </summary>
     private static async Task BasketDetailAsync(HttpContext http, WebContext ctx, SectionCache sections)
     {
@@ -835,7 +835,7 @@ public static class WebHost
             // "EURUSD/USDCHF" share one entry, which lasts 2 s.
             await SectionCache.ServeAsync(http, sections.Get(
                 $"detail|{basket.Name}", TimeSpan.FromSeconds(2),
-                () => SectionJson.BasketDetail(v, basket, now)), 200).ConfigureAwait(false);
+                () => SectionJson.BasketDetail(v, basket, now)), StatusCodes.Status200OK).ConfigureAwait(false);
             return;
         }
 
@@ -853,12 +853,12 @@ public static class WebHost
                         ? ContextFeatures.For(ctx.Read.Context(), synthetic.Exposure().Item1, synthetic.Exposure().Item2, synthetic.Common, now)
                         : Engine.Baskets.BasketContextFeatures.Unknown;
                     return SectionJson.IdleBasketDetail(definition, ThresholdsView.From(strategy), features, now);
-                }), 200).ConfigureAwait(false);
+                }), StatusCodes.Status200OK).ConfigureAwait(false);
             return;
         }
 
         // A missing name and an unknown name both answer 404, each with its own message.
-        http.Response.StatusCode = 404;
+        http.Response.StatusCode = StatusCodes.Status404NotFound;
         await Text(http, Json.Result(false, name.Length == 0
             ? "manca il nome del basket (?name=EURUSD/USDCHF)"
             : $"basket {name} sconosciuto"), "application/json").ConfigureAwait(false);
@@ -869,7 +869,7 @@ public static class WebHost
     /// </summary>
     private static Task SystemAsync(HttpContext http, WebContext ctx, SectionCache sections, DiskProbe disk, SnapshotHub hub) =>
         SectionCache.ServeAsync(http, sections.Get("system", TimeSpan.FromSeconds(2),
-            () => SystemJson.Build(ctx, disk, new SystemJson.WebCounters(hub.Subscribers, hub.FramesSent, hub.LastFrameBytes), DateTime.UtcNow)), 200);
+            () => SystemJson.Build(ctx, disk, new SystemJson.WebCounters(hub.Subscribers, hub.FramesSent, hub.LastFrameBytes), DateTime.UtcNow)), StatusCodes.Status200OK);
 
     private static async Task LearningAsync(HttpContext http, WebContext ctx, SectionCache sections)
     {
@@ -877,7 +877,7 @@ public static class WebHost
         // Only "all", in any case, asks for every feature. Any other value gives the top ones.
         var all = string.Equals(http.Request.Query["features"], "all", StringComparison.OrdinalIgnoreCase);
         var read = ctx.Read;
-        // L'ETag segue la versione della sezione e il timbro dell'apprendimento (#90).
+        // L'ETag segue la versione della sezione e il timbro dell'apprendimento.
         var marker = $"{ctx.Supervisor.Versions[Section.Learning]}.{read.LearningStamp(now)}.{(all ? "all" : "top")}";
         var etag = $"\"l-{marker}\"";
         // When the client already holds this ETag, a bodiless 304 goes back carrying the same ETag
@@ -886,21 +886,21 @@ public static class WebHost
         {
             http.Response.Headers.ETag = etag;
             http.Response.Headers.CacheControl = "no-cache";
-            http.Response.StatusCode = 304;
+            http.Response.StatusCode = StatusCodes.Status304NotModified;
             return;
         }
         // The cache's own tag is discarded and the learning ETag goes out instead. Entries last up
         // to 5 minutes, but a new marker makes a new key anyway.
         var (body, _) = sections.Get($"learning|{marker}",
             TimeSpan.FromMinutes(5), () => Json.Bytes(w => Core.Baskets.Learning.LearningJson.WriteMembers(w, read.Learning(now), all)));
-        await SectionCache.ServeAsync(http, (body, etag), 200).ConfigureAwait(false);
+        await SectionCache.ServeAsync(http, (body, etag), StatusCodes.Status200OK).ConfigureAwait(false);
     }
 
     // --- le storie: ordini, posizioni e periodi -------------------------------
 
     private static async Task<(IReadOnlyList<Core.Baskets.History.PositionRecord> Positions, IReadOnlyList<Core.Baskets.History.OrderRecord> Orders, string Problem)> LoadHistoryAsync(WebContext ctx, DateTime sinceUtc, CancellationToken ct)
     {
-        // In modalità dimostrativa le storie vengono dal campione (#82).
+        // In modalità dimostrativa le storie vengono dal campione.
         if (ctx.Read is SampleReadModel sample)
         {
             // Sample mode ignores sinceUtc and returns the sample's history with no problem text.
@@ -916,7 +916,7 @@ public static class WebHost
     private static (DateTime From, DateTime To) Range(HttpContext http)
     {
         // Senza date: gli ultimi novanta giorni, fino a domani, così il giorno
-        // corrente resta dentro (#62).
+        // corrente resta dentro.
         static DateTime? Parse(HttpContext http, string key) =>
             DateTime.TryParse(http.Request.Query[key], System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var d) ? d : null;
@@ -1142,8 +1142,7 @@ public static class WebHost
         {
             var form = await http.Request.ReadFormAsync(http.RequestAborted).ConfigureAwait(false);
             // Keys ignore case. A field sent more than once becomes its values joined with commas.
-            var map = form.ToDictionary(f => f.Key, f => f.Value.ToString(), StringComparer.OrdinalIgnoreCase);
-            return map;
+            return form.ToDictionary(f => f.Key, f => f.Value.ToString(), StringComparer.OrdinalIgnoreCase);
         }
         // Every other body is read as JSON into the same string map.
         return await Json.BodyAsync(http.Request.Body, http.RequestAborted).ConfigureAwait(false);
