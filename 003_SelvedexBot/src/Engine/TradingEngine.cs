@@ -75,7 +75,7 @@ public sealed class TradingEngine : IAsyncDisposable
         _assetClass = config.Engine.ResolvedAssetClass;
         // Whole minutes per bar, never below one, so a sub-minute timeframe still divides cleanly
         // in the warm-up sizing and the bucket arithmetic. A 15-minute frame gives 900 / 60 = 15.
-        _minutesPerBar = Math.Max(1, (int)config.Engine.ResolvedTimeFrame.Seconds() / 60);
+        _minutesPerBar = Math.Max(1, config.Engine.ResolvedTimeFrame.Seconds() / 60);
         _symbols = config.EnabledSymbols.Select(s => s.Symbol.Trim()).ToArray();
 
         _trading = new AlpacaTradingClient(config.Alpaca);
