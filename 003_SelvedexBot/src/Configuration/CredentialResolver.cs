@@ -26,8 +26,7 @@ public static class CredentialResolver
 
         // Only the slot matching the configured paper/live mode is read; keys saved for the other
         // mode are ignored.
-        var stored = CredentialStore.Load(config.Alpaca.Paper);
-        if (stored is { } saved)
+        if (CredentialStore.Load(config.Alpaca.Paper) is { } saved)
         {
             // Saved keys overwrite whatever the config file supplied, and the origin is updated to
             // match.

@@ -105,8 +105,7 @@ public sealed class LatencyHistogram
             {
                 // Report the bucket's upper bound; the open-ended last bucket falls back on the
                 // last finite bound rather than reporting "infinity".
-                long bound = BoundsMicros[i] == long.MaxValue ? BoundsMicros[^2] : BoundsMicros[i];
-                return bound;
+                return BoundsMicros[i] == long.MaxValue ? BoundsMicros[^2] : BoundsMicros[i];
             }
         }
 

@@ -31,8 +31,7 @@ public partial class LoginWindow : Window
 
 		// Only the key id is prefilled; the secret box is left empty so stored secrets never
 		// appear in the form.
-		var stored = Configuration.CredentialStore.Load(paper);
-		if (stored is { } existing)
+		if (Configuration.CredentialStore.Load(paper) is { } existing)
 		{
 			KeyBox.Text = existing.KeyId;
 			ShowStatus("Sono già salvate delle chiavi (" + Configuration.CredentialStore.Mask(existing.KeyId) + "). Inseriscine di nuove per sostituirle.", warning: false);
