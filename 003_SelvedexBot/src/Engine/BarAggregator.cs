@@ -17,7 +17,7 @@ public sealed class BarAggregator
 
     private Bar _current;
     private long _bucket;
-    private bool _has;
+    private bool _hasCurrent;
 
     public BarAggregator(int minutesPerBar)
     {
@@ -44,11 +44,11 @@ public sealed class BarAggregator
         // Bucket index from absolute ticks: with 5-minute bars, 09:31 and 09:34 share a bucket and
         // 09:35 starts the next.
         long b = minuteBar.TimeUtc.Ticks / _bucketTicks;
-        if (!_has)
+        if (!_hasCurrent)
         {
             _current = minuteBar;
             _bucket = b;
-            _has = true;
+            _hasCurrent = true;
             closed = default;
             return false;
         }
@@ -74,7 +74,7 @@ public sealed class BarAggregator
     public void Reset()
     {
         // Any partial bucket is dropped and never returned.
-        _has = false;
+        _hasCurrent = false;
         _bucket = -1;
         _current = default;
     }

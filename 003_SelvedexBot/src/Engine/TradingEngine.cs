@@ -233,12 +233,12 @@ public sealed class TradingEngine : IAsyncDisposable
         var tradingDays = (int)Math.Ceiling(want / Math.Max(1.0, barsPerDay));
         // Extra calendar days cover weekends and holidays when equities do not trade; crypto
         // trades every day and needs less. The 3 days above become 8 calendar days back.
-        var wanted = tradingDays + (_assetClass == AssetClass.Crypto ? 2 : 5);   // weekend padding
+        var calendarDays = tradingDays + (_assetClass == AssetClass.Crypto ? 2 : 5);   // weekend padding
 
         var end = DateTime.UtcNow;
         // At least two days back, so even a tiny warm-up request reaches across the previous
         // session.
-        var start = end.AddDays(-Math.Max(2, wanted));
+        var start = end.AddDays(-Math.Max(2, calendarDays));
         var stopwatch = Stopwatch.GetTimestamp();
 
         Dictionary<string, List<Bar>> history;
