@@ -123,8 +123,8 @@ public sealed class SparkChart : FrameworkElement
         // Tone of the line: green if the last value is not lower, pink if lower.
         var up = values[^1] >= values[0];
         var tone = up
-            ? Color.FromRgb(46, 230, 168)
-            : Color.FromRgb(255, 90, 122);
+            ? Palette.Up.Color
+            : Palette.Down.Color;
 
         // Area + line geometry.
         var line = new StreamGeometry();
