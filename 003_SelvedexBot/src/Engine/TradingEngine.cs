@@ -75,7 +75,7 @@ public sealed class TradingEngine : IAsyncDisposable
         _assetClass = config.Engine.ResolvedAssetClass;
         // Whole minutes per bar, never below one, so a sub-minute timeframe still divides cleanly
         // in the warm-up sizing and the bucket arithmetic. A 15-minute frame gives 900 / 60 = 15.
-        _minutesPerBar = Math.Max(1, (int)config.Engine.ResolvedTimeFrame.Seconds() / 60);
+        _minutesPerBar = Math.Max(1, config.Engine.ResolvedTimeFrame.Seconds() / 60);
         _symbols = config.EnabledSymbols.Select(s => s.Symbol.Trim()).ToArray();
 
         _trading = new AlpacaTradingClient(config.Alpaca);
@@ -233,12 +233,12 @@ public sealed class TradingEngine : IAsyncDisposable
         var tradingDays = (int)Math.Ceiling(want / Math.Max(1.0, barsPerDay));
         // Extra calendar days cover weekends and holidays when equities do not trade; crypto
         // trades every day and needs less. The 3 days above become 8 calendar days back.
-        var wanted = tradingDays + (_assetClass == AssetClass.Crypto ? 2 : 5);   // weekend padding
+        var calendarDays = tradingDays + (_assetClass == AssetClass.Crypto ? 2 : 5);   // weekend padding
 
         var end = DateTime.UtcNow;
         // At least two days back, so even a tiny warm-up request reaches across the previous
         // session.
-        var start = end.AddDays(-Math.Max(2, wanted));
+        var start = end.AddDays(-Math.Max(2, calendarDays));
         var stopwatch = Stopwatch.GetTimestamp();
 
         Dictionary<string, List<Bar>> history;
