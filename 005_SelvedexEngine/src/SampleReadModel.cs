@@ -1,5 +1,5 @@
 /*
- * A synthetic implementation of the read-only contract IBotReadModel (IBotReadModel.2.cs) that
+ * A synthetic implementation of the read-only contract IBotReadModel (IBotReadModel.cs) that
  * answers it from generated sample data. SampleReadModel fixes
  * an epoch when it is constructed. It then hands that epoch, the current time and the active
  * strategy to the SampleData generators. The view is cached per whole second and the history tails
