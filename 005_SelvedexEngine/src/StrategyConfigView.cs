@@ -11,7 +11,7 @@ namespace Selvedex.Engine;
 /// <summary>
 /// Soglie effettive del preset (solo lettura) — rispecchiano i campi matematici
 /// di <c>BasketStrategyConfig</c> per attribuire una data decisione. Niente parametri
-/// operatore (D-9).
+/// operatore.
 /// </summary>
 public sealed record ThresholdsView(
     PresetName Preset,

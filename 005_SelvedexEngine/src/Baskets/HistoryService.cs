@@ -79,7 +79,7 @@ public sealed class HistoryService : IAsyncDisposable
     internal Func<IBroker>? Venue { get; init; }
 
     /// <summary>
-    /// The positions open on eToro right now, attributed against the ledger (ADR-0005 §8). Cached for
+    /// The positions open on eToro right now, attributed against the ledger. Cached for
     /// the same window as the closed trades so the two reads travel together.
     /// </summary>
     public async Task<OpenPositionsReading> OpenPositionsAsync(CancellationToken ct)
@@ -232,7 +232,7 @@ public sealed class HistoryService : IAsyncDisposable
                 _broker = Venue();
             if (_broker is null)
             {
-                // Chiavi per account (ADR-0009 §4 / 6.1.16): la Cronologia vuole il conto su cui
+                // Chiavi per account: la Cronologia vuole il conto su cui
                 // operano i basket, demo o reale, non quello scelto in schermata.
                 var demo = !ExecutionModeExtensions.IsLive(_config.Run.Mode);
                 var keys = _keys?.Invoke(demo);
@@ -289,7 +289,7 @@ public sealed class HistoryService : IAsyncDisposable
     public List<BasketOutcomeRow> ReadBaskets()
         => Baskets.Ledger.ReadBasketsCorrected(LedgerDirectory);
 
-    /// <summary>Deposits and withdrawals across the decision ledgers (ADR-0009 §6.1).</summary>
+    /// <summary>Deposits and withdrawals across the decision ledgers.</summary>
     public List<CashMovementRecord> ReadCashMovements()
     {
         var result = new List<CashMovementRecord>();
