@@ -274,7 +274,7 @@ public sealed record BotSnapshot
     /// snapshotted UNDER the engine lock in <see cref="BotInstance.Snapshot"/> (currency copied out
     /// of <see cref="BotSettings"/> there) and assembled, currency-free, in
     /// <c>BotSnapshotBuilder.Build</c> — the web client never reads the engine's settings object in a
-    /// render path. USD-only accounts get this unchanged (§5.2) from day one, not just post-flip.</summary>
+    /// render path. USD-only accounts get this unchanged from day one, not just post-flip.</summary>
     public IReadOnlyList<FxRate> FxRates { get; init; } = [];
 
     // --- events & contexts ---

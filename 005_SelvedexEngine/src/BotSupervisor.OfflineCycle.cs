@@ -14,7 +14,7 @@ using Selvedex.Engine.Logging;
 public sealed partial class BotSupervisor
 {
     /// <summary>
-    /// Avvia il ciclo di apprendimento a motore fermo (docs/SPEC_BASKETS_TRAINING.md §8.13):
+    /// Avvia il ciclo di apprendimento a motore fermo:
     /// lucchetto della cartella dati, ingressi congelati, passata in background. Da chiamare
     /// dentro il lifecycle, a motore staccato.
     /// </summary>

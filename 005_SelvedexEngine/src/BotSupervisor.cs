@@ -106,8 +106,7 @@ public sealed partial class BotSupervisor : IAsyncDisposable
 
     // Il ciclo di apprendimento a motore fermo corre qui invece che nell'interfaccia:
     // l'interfaccia può smontarsi mentre il processo resta acceso, e il ciclo (alcuni minuti,
-    // scrive pesi e ledger) non chiede permesso a nessuno
-    // (docs/SPEC_BASKETS_TRAINING.md §8.13, requisito 1.1).
+    // scrive pesi e ledger) non chiede permesso a nessuno.
     private bool _maintenanceActive;
     /// <summary>
     /// The offline cycle's task; DisposeAsync waits on it for up to 10 s, and
@@ -124,7 +123,7 @@ public sealed partial class BotSupervisor : IAsyncDisposable
     {
         _config = config ?? throw new ArgumentNullException(nameof(config));
         // Il supervisor è il proprietario unico dei contatori: i codici di stato
-        // (docs/SPEC_UI.md §11) devono poter puntare al suo, non a quello interno del motore.
+        // devono poter puntare al suo, non a quello interno del motore.
         Versions = versions ?? new SectionVersions();
         // The notifier and the shared counters are captured by the default factory, so every
         // engine it builds bumps the supervisor's sections rather than its own.
@@ -319,8 +318,7 @@ public sealed partial class BotSupervisor : IAsyncDisposable
             if (_state is BotState.Running or BotState.Starting) return new CommandResult(false, "il bot è già in esecuzione");
             if (_state == BotState.Stopping) return new CommandResult(false, "l'esecuzione precedente si sta ancora fermando");
             // Il ciclo a motore fermo fissa configurazione e memoria per la sua corsa: partire
-            // mentre è in corso lascerebbe il motore a leggere quel che lui sta scrivendo
-            // (requisito 1.2 di docs/SPEC_BASKETS_TRAINING.md §8.13).
+            // mentre è in corso lascerebbe il motore a leggere quel che lui sta scrivendo.
             if (_maintenanceActive) return Refused("ciclo di apprendimento a motore fermo in corso: AVVIA è bloccato finché non finisce (di solito pochi secondi)");
             _state = BotState.Starting;
             _error = null;
@@ -602,7 +600,7 @@ public sealed partial class BotSupervisor : IAsyncDisposable
         {
             // Il broker è lento o il corpo gira piano: il comando resta in coda e il motore
             // lo prende da sé, ma l'esito reale non torna qui — l'interfaccia lo segue nel
-            // diario (docs/SPEC_UI.md §4.2 «caricamento e lavorazione in corso»).
+            // diario.
             Log.Warn($"comando {command.Kind} senza risposta entro 120 s: resta in coda, il motore lo esegue appena è libero");
             // The "timeout" code lets callers such as PrepareAccountSwitchAsync tell this case
             // apart from an uncoded failure.
@@ -628,8 +626,8 @@ public sealed partial class BotSupervisor : IAsyncDisposable
         => ExecuteAsync(new EngineCommand(EngineCommandKind.Close, basket, "chiusura manuale"), ct);
 
     /// <summary>
-    /// Chiede al motore in marcia la tregua per il cambio account (docs/SPEC_UI.md,
-    /// Impostazioni): a motore spento non c'è scritta da garantire, il salvataggio
+    /// Chiede al motore in marcia la tregua per il cambio account
+    /// (Impostazioni): a motore spento non c'è scritta da garantire, il salvataggio
     /// torna subito (null); se il comando non è stato possibile (motore in avvio o in arresto,
     /// timeout, comando non riconosciuto) dice il perché e il chiamante sceglie se fermarsi
     /// comunque.
@@ -723,15 +721,15 @@ public sealed partial class BotSupervisor : IAsyncDisposable
             : _engine?.CriticalCommand;
 
     /// <summary>
-    /// Ciclo di apprendimento a motore fermo (docs/SPEC_BASKETS_TRAINING.md §8.13) comandabile
+    /// Ciclo di apprendimento a motore fermo comandabile
     /// senza interfaccia. Il comando segue il motore se acceso e parte subito a motore spento;
     /// rifiutato se un altro ciclo è in corso o il motore si sta avviando o fermando.
     /// </summary>
     public async Task<CommandResult> RunLearningCycleAsync(CancellationToken ct = default)
     {
-        // Il supervisor possiede i codici e il diario unico (docs\SPEC_UI.md §11): la
+        // Il supervisor possiede i codici e il diario unico: la
         // strada dell'interfaccia, quella del pannello terminale e quella del servizio
-        // passano di qui (docs\SPEC_BASKETS_TRAINING.md §8.13).
+        // passano di qui.
         IEngine? engine;
         BotState state;
         bool busy;

@@ -9,7 +9,7 @@ using System.Text;
 namespace Selvedex.Engine.Baskets;
 
 /// <summary>
-/// Escritura atómica de ficheros (spec §7): escribir a un fichero temporal del mismo
+/// Escritura atómica de ficheros: escribir a un fichero temporal del mismo
 /// directorio y renombrar; un <c>Move</c> con sobrescritura sobre NTFS y ext4 dentro
 /// del mismo directorio es atómico.
 /// </summary>

@@ -91,7 +91,7 @@ public sealed record LearningStateData
     /// </summary>
     public string? LastReport { get; init; } = string.Empty;
     /// <summary>
-    /// Instante UTC de la última reparación de etiquetas en disco (spec §6 punto 5).
+    /// Instante UTC de la última reparación de etiquetas en disco.
     /// Las propuestas anteriores a él se marcan como basadas en datos sospechosos.
     /// </summary>
     public DateTime? LabelsFixedUtc { get; init; }

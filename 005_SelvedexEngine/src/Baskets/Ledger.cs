@@ -20,12 +20,12 @@ namespace Selvedex.Engine.Baskets;
 
 /// <summary>
 /// I due giornali append-only del basket engine, sotto data/baskets/ – e
-/// nient'altro: vive nel motore (parte 19.4) per tenere Core agnostica su
+/// nient'altro: vive nel motore per tenere Core agnostica su
 /// cartelle ed eventi del runtime. I registri di mercato e i candidati stanno
 /// in Selvedex.Core.Baskets.History; qui restano tenuta dei file, scambio col
 /// motore e i migratori del formato.
 ///
-/// Due giornali (parte 9.1 del documento): decisions.jsonl (ingressi, modifiche,
+/// Due giornali: decisions.jsonl (ingressi, modifiche,
 /// uscite, note) in JSONL, e baskets.csv (un riepilogo per basket chiuso) in
 /// CSV. Una riga per chiamata, mai riscrittura.
 /// </summary>
@@ -66,7 +66,7 @@ public sealed partial class Ledger : IDisposable
     /// <summary>Il giornale CSV dei basket chiusi.</summary>
     public string BasketsPath => Path.Combine(_directory, "baskets.csv");
 
-    /// <summary>Il giornale JSONL degli ordini inviati e dei fill (parte 20.4).</summary>
+    /// <summary>Il giornale JSONL degli ordini inviati e dei fill.</summary>
     public string OrdersPath => Path.Combine(_directory, "orders.jsonl");
     /// <summary>
     /// Accoda un ordine o un fill. Se il file non è scrivibile la riga viene
@@ -296,7 +296,7 @@ public sealed partial class Ledger : IDisposable
 
     /// <summary>
     /// PnL realizzato dallo storico eToro: nota di correzione in decisions.jsonl,
-    /// applicata in lettura ai basket (parte 10.6b/10.6c).
+    /// applicata in lettura ai basket.
     /// </summary>
     public void PnlCorrection(string runId, BasketOutcomeRow row, double gross,
         double net, bool verified, IReadOnlyCollection<long> ids, string motivazione)
@@ -312,7 +312,7 @@ public sealed partial class Ledger : IDisposable
             w.WriteString("basket", row.Basket);
             w.WriteString("exit_reason", row.ExitReason);
             // Il valore registrato e, se verificati, quelli corretti: la
-            // correzione non tocca mai il CSV (parte 10.6c).
+            // correzione non tocca mai il CSV.
             MoneyOrNull(w, "pnl_net_registrato", row.PnlNetUsd);
             // Corrected values are written only when the caller marks them verified and net is
             // finite. For example, verified with net = -3.5 gives label 0; net = 0 also gives
@@ -342,7 +342,7 @@ public sealed partial class Ledger : IDisposable
         });
     }
 
-    /// <summary>Segna una feature come inaffidabile fino a un istante (parte 12.6.2).</summary>
+    /// <summary>Segna una feature come inaffidabile fino a un istante.</summary>
     public void FeatureUnreliable(string runId, string feature, int index, DateTime untilUtc, string motivazione)
         => Note(runId, "correzione", string.Empty, motivazione, w =>
         {
@@ -389,7 +389,7 @@ public sealed partial class Ledger : IDisposable
     public List<BasketOutcomeRow> ReadBasketsCorrected() => ReadBasketsCorrected(_directory);
 
     /// <summary>
-    /// I basket con il PnL realizzato dallo storico (parte 10.6b/10.6c) applicato
+    /// I basket con il PnL realizzato dallo storico applicato
     /// in lettura: la correzione è in decisions, baskets.csv non viene riscritto.
     /// </summary>
     public static List<BasketOutcomeRow> ReadBasketsCorrected(string directory) =>
@@ -409,7 +409,7 @@ public sealed partial class Ledger : IDisposable
     }
 
     /// <summary>
-    /// Istante dell'ultima correzione di una feature (parte 12.6.2), o
+    /// Istante dell'ultima correzione di una feature, o
     /// DateTime.MinValue se non è mai stata segnata: riletto dai giornali.
     /// </summary>
     public DateTime ReadFeatureMaskUntil(string feature) => ReadFeatureMaskUntil(_directory, feature);
@@ -431,7 +431,7 @@ public sealed partial class Ledger : IDisposable
         return until;
     }
 
-    /// <summary>Una correzione di quel tipo è già presente nei giornali (parte 12.6d).</summary>
+    /// <summary>Una correzione di quel tipo è già presente nei giornali.</summary>
     public bool HasCorrectionOfKind(string kind) =>
         DecisionLines(_directory, kind)
             .Any(line => LedgerMarkers.IsCorrectionOfKind(line, kind));
@@ -459,8 +459,8 @@ public sealed partial class Ledger : IDisposable
     }
 
     /// <summary>
-    /// Le note di gamba rimasta sola: orfana chiusa (parte 16.1.2) e
-    /// leg_risk_unwind (parte 16.1.3), lette da tutti i giornali di decisione.
+    /// Le note di gamba rimasta sola: orfana chiusa e
+    /// leg_risk_unwind, lette da tutti i giornali di decisione.
     /// </summary>
     public List<LoneLegNote> ReadLoneLegNotes()
     {
@@ -688,7 +688,7 @@ public sealed partial class Ledger : IDisposable
         new UTF8Encoding(false)) { AutoFlush = false };
 
     /// <summary>
-    /// La riga JSONL di una decisione: nomi fissi per ogni campo (parte 12.6).
+    /// La riga JSONL di una decisione: nomi fissi per ogni campo.
     /// </summary>
     public static string Serialize(string runId, string mode, string preset, string configHash,
         BasketContext ctx, BasketDecision d, string evento, string basketId, string? extra)
