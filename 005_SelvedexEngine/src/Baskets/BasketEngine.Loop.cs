@@ -22,7 +22,7 @@ public sealed partial class BasketEngine : IEngine
         using PeriodicTimer timer = new(TimeSpan.FromSeconds(1));
         // The reconcile interval is fixed at 20 seconds, unlike the poll and status intervals,
         // which come from configuration.
-        TimeSpan reconcileInterval = TimeSpan.FromSeconds(20);
+        TimeSpan reconcileInterval = TimeSpan.FromSeconds(ReconcileSeconds);
         // Volatile write so other threads reading the flag see that the loop has started.
         Volatile.Write(ref _loopStarted, true);
         try

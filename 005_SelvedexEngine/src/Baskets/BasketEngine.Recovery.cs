@@ -209,13 +209,13 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
             var fromApi = 0;
             try
             {
-                var candles = await _broker.GetCandlesAsync(series.Instrument.Id, TimeSpan.FromMinutes(15), 1000, ct)
+                var candles = await _broker.GetCandlesAsync(series.Instrument.Id, BarInterval, 1000, ct)
                     .ConfigureAwait(false);
                 // Integer division gives the index of the 15-minute bucket. At 10:07 the current
                 // bucket starts at 10:00, so the still-forming 10:00 candle is dropped and the
                 // 09:45 one is kept.
-                var nowBucket = DateTime.UtcNow.Ticks / TimeSpan.FromMinutes(15).Ticks;
-                var closed = candles.Where(c => c.TimeUtc.Ticks / TimeSpan.FromMinutes(15).Ticks < nowBucket).ToList();
+                var nowBucket = DateTime.UtcNow.Ticks / BarInterval.Ticks;
+                var closed = candles.Where(c => c.TimeUtc.Ticks / BarInterval.Ticks < nowBucket).ToList();
                 foreach (var bar in closed)
                 {
                     // fromApi counts only the candles that Append accepts.

@@ -585,7 +585,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
         public void AddRecent(RecentDecision decision)
         {
             Recent.Enqueue(decision);
-            while (Recent.Count > 20) Recent.Dequeue();
+            while (Recent.Count > RecentCapacity) Recent.Dequeue();
         }
 
         /// <summary>Id delle posizioni delle gambe di questo slot: posizione e pending.</summary>

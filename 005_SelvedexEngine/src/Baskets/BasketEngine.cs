@@ -337,7 +337,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
                 bool conversionOnly = _conversionOnly.Contains(symbol);
                 // Every series uses a 15-minute interval. Conversion-only symbols hold 500 entries
                 // and traded symbols hold 6000.
-                var series = new SymbolSeries(instrument, TimeSpan.FromMinutes(15), conversionOnly ? 500 : 6000);
+                var series = new SymbolSeries(instrument, BarInterval, conversionOnly ? 500 : 6000);
                 _series[symbol] = series;
                 _seriesById[instrument.Id] = series;
                 Log.Info($"[{symbol}] id {instrument.Id}: {(conversionOnly ? "solo per la conversione della valuta" : instrument.Notes)}");
@@ -384,7 +384,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
         static SymbolSeries MissingSeries(string symbol)
             => new(new Instrument(0, symbol, symbol, "Forex", PipMath.Pip(symbol), PipMath.Digits(symbol),
                     0, 0, 0, [1], false, false, 0, 0, "mancante"),
-                TimeSpan.FromMinutes(15), 500);
+                BarInterval, 500);
     }
 
     /// <summary>
