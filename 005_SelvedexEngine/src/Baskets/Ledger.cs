@@ -882,7 +882,7 @@ public sealed partial class Ledger : IDisposable
                 if (file.Length > entry.Offset)
                 {
                     byte[] rest = ReadAt(file, entry.Offset,
-                        (int)Math.Min((long)int.MaxValue, file.Length - entry.Offset));
+                        (int)Math.Min(int.MaxValue, file.Length - entry.Offset));
                     // Everything after the last newline is a line still being written and is left
                     // for the next scan. For example, "a\nb" gives end = 1, and only "a" is
                     // parsed.
