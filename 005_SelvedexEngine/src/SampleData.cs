@@ -1067,7 +1067,7 @@ public static class SampleData
             // Baskets without ML features get an empty explanation. Otherwise the shadow model
             // scores the same vector that produced the basket's probability.
             var features = b.MlFeatures is { } raw ? core.Logistic.Score(raw.ToArray()) : ScoreExplanation.None;
-            var volumn = ThompsonBandit.VolatilityContext(b.Vol.ForecastSigma, core.VolHistory);
+            var volContext = ThompsonBandit.VolatilityContext(b.Vol.ForecastSigma, core.VolHistory);
             // A basket is reported as disabled only when it is disabled, flat, and has no position
             // or pending order. Every other case reports its actual state.
             var state = b.Enabled || b.Position is not null || b.Pending is not null || b.State != BasketState.Idle ? b.State.ToString() : "Disabled";
@@ -1077,7 +1077,7 @@ public static class SampleData
                 : b.Pending is { } pending ? pending.DecidedUtc
                 : barClose;
             scores.Add(LearningRows.Basket(b.Name, b.Cross, b.Enabled, state, b.PMl, decidedAt, LearningRows.KindOf(b.IsOpen || b.Pending is not null), threshold,
-                features, LearningRows.Vol(b.Vol, volumn, strategy.VolScaleMin, strategy.VolScaleMax)));
+                features, LearningRows.Vol(b.Vol, volContext, strategy.VolScaleMin, strategy.VolScaleMax)));
         }
 
         var status = new LearningStatus(LearningStatus.ModeOf(enabled, false), enabled, weekly, strategy.Learning.Challenger, false, false,

@@ -264,7 +264,7 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
             .Where(id => id > 0).Distinct().ToArray();
         // The ids still unrecorded go into the row note through PositionMap.Mark and into the
         // settlement.
-        var unknowing = Unrecorded(positionIds);
+        var unrecorded = Unrecorded(positionIds);
         // The exit z comes from the decision when there is one, otherwise from the slot's last
         // evaluation.
         var row = new BasketOutcomeRow(slot.PositionBasketId, _runId, slot.Name, ModeLabel, EntryPresetOf(p),
@@ -272,18 +272,18 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
             grossPnl, x.RealizedPnlUsd, x.PipsTotal, p.EntryCostPips, entryCost,
             x.SlippagePipsA + x.SlippagePipsB, p.Adds, p.BarsHeld, reasonCode, p.EquityAtEntry,
             slot.PMl,
-            $"{reason} | ingresso: {p.EntryMotivazione} | " + PositionMap.Mark(unknowing));
+            $"{reason} | ingresso: {p.EntryMotivazione} | " + PositionMap.Mark(unrecorded));
         var settled = x.PipsTotal.ToString("+0.0;-0.0", CultureInfo.InvariantCulture) + " pip, "
             + p.BarsHeld + " barre, motivo " + reasonCode + "\n" + reason;
         // VolContextAtClose runs here on every close. It adds the forecast to the volatility
         // history even when the close is later skipped as already recorded.
-        var settlement = new PendingSettlement(PnlCorrectionRecord.KeyOf(row), row, unknowing,
+        var settlement = new PendingSettlement(PnlCorrectionRecord.KeyOf(row), row, unrecorded,
             x.RealizedPnlUsd, x.ClosedUtc, Learn: true, VolContextAtClose(slot),
             "Basket chiuso: " + slot.Name, settled);
 
         // Skipping needs at least one positive id. A close with no ids never counts as already
         // recorded and goes to the switch instead.
-        if (positionIds.Length > 0 && unknowing.Length == 0)
+        if (positionIds.Length > 0 && unrecorded.Length == 0)
         {
             // Tutte le posizioni della chiusura sono già registrate: nessuna riga nuova.
             Log.Warn($"[{slot.Name}] {slot.PositionBasketId}: le posizioni {string.Join(", ", positionIds)} "

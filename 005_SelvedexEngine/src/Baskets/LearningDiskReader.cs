@@ -554,7 +554,7 @@ public static class LearningDiskReader
         }
         // Only the logistic model can be broken down, so this is false just when the champion is
         // "mlp16" and an MLP is loaded.
-        var dissected = read.State.Champion != "mlp16" || read.Mlp is null;
+        var explainable = read.State.Champion != "mlp16" || read.Mlp is null;
         // A row with a basket id belongs to an open position, so the probability saved at entry
         // wins over the bar's.
         if (line.BasketId.Length > 0)
@@ -569,7 +569,7 @@ public static class LearningDiskReader
             // If the saved breakdown does not reproduce the entry probability, the current
             // logistic model is tried on the saved features, and used only when it does. The
             // probability shown stays the entry one either way.
-            if (dissected && !its.Explains(entry.PAtEntry))
+            if (explainable && !its.Explains(entry.PAtEntry))
             {
                 var now = read.Logistic.Score(entry.Features);
                 if (now is not null && now.Explains(entry.PAtEntry))
@@ -582,7 +582,7 @@ public static class LearningDiskReader
         }
         // Without an open basket, the current logistic model explains the bar's features, except
         // when the MLP is champion, which gets no explanation.
-        var expl = dissected ? read.Logistic.Score(line.Features) : ScoreExplanation.None;
+        var expl = explainable ? read.Logistic.Score(line.Features) : ScoreExplanation.None;
         // The logged probability stays when the explanation matches it or has no finite P; only a
         // finite, different P replaces it below.
         if (expl.Explains(line.PMl) || !double.IsFinite(expl.P))

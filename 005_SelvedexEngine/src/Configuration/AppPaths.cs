@@ -152,7 +152,7 @@ public static class AppPaths
         ConfigWarnings = warnings;
 
         // A data folder given through UseFolders comes first, then SELVEDEX_DATA_DIR.
-        var dataFromCommandLine = _chosen is { } cemented ? cemented.Data : null;
+        var dataFromCommandLine = _chosen is { } chosen ? chosen.Data : null;
 
         // A blank SELVEDEX_DATA_DIR counts as absent in the test below, which uses
         // IsNullOrWhiteSpace rather than a null check.
