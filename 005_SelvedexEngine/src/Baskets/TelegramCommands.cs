@@ -135,7 +135,7 @@ public static class TelegramReports
     /// <summary>
     /// Invariant culture keeps "." as the decimal separator whatever the host culture is.
     /// </summary>
-    private static readonly CultureInfo It = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     /// <summary>The hourly line: account, open baskets, anomalies, next event.</summary>
     public static string Hourly(BotSnapshot s, string notifierStatus)
@@ -188,7 +188,7 @@ public static class TelegramReports
         var next = s.Context?.NextEvents.FirstOrDefault(e => e.TimeUtc >= DateTime.UtcNow);
         b.Append(FormattableString.Invariant($"Prossimo evento: {(next is null ? "nessuno in vista" : E(FormattableString.Invariant($"{next.Currency} {next.Title} {next.TimeUtc:dd/MM HH:mm} UTC")))}\n"));
         // A non-finite latency prints as a dash instead of milliseconds.
-        b.Append(FormattableString.Invariant($"API {E(s.ApiState)} {(double.IsFinite(s.ApiLatencyMs) ? s.ApiLatencyMs.ToString("0", It) + " ms" : "—")} · {E(s.Counters)}\n"));
+        b.Append(FormattableString.Invariant($"API {E(s.ApiState)} {(double.IsFinite(s.ApiLatencyMs) ? s.ApiLatencyMs.ToString("0", Invariant) + " ms" : "—")} · {E(s.Counters)}\n"));
         if (!string.IsNullOrEmpty(s.Error))
         {
             b.Append(FormattableString.Invariant($"Ultimo errore: {E(s.Error)}\n"));
@@ -285,11 +285,11 @@ public static class TelegramReports
 
     private static string E(string s) => TelegramNotifier.Escape(s);
     private static string Signed(double v) => double.IsFinite(v)
-        ? v.ToString("+0.00;-0.00;0.00", It)
+        ? v.ToString("+0.00;-0.00;0.00", Invariant)
         : "—";
 
     private static string Pct(double v) => double.IsFinite(v)
-        ? v.ToString("P2", It)
+        ? v.ToString("P2", Invariant)
         : "—";
 
     /// <summary>
