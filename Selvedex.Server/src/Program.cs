@@ -26,8 +26,8 @@ namespace Selvedex.Server;
 /// lo stato, la fonte di contesto, un file JSON di configurazione modificabile, log su console/file/telegram e
 /// i comandi da terminale.
 /// <code>
-///   dotnet run --project 002_SelvedexServer               # motore + interfaccia su http://localhost:8080/
-///   dotnet run --project 002_SelvedexServer -- --health   # esce 0 se il server locale è vivo, 1 se è spento
+///   dotnet run --project Selvedex.Server               # motore + interfaccia su http://localhost:8080/
+///   dotnet run --project Selvedex.Server -- --health   # esce 0 se il server locale è vivo, 1 se è spento
 /// </code>
 /// </summary>
 public static class Program
