@@ -150,6 +150,7 @@ public sealed class TradeUpdateStream : WebSocketChannel
         else
         {
             Log($"[{Name}] authorization refused: {status}");
+            Reject("authorization " + status);
         }
     }
 

@@ -1,5 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Selvedex.Alpaca;
+using Selvedex.Alpaca.Streaming;
 using Selvedex.Bot.Configuration;
 using Selvedex.Bot.Engine;
 using Selvedex.Bot.Logging;
@@ -187,6 +189,15 @@ public sealed class BotJobsTests : IDisposable
         string journal = Path.Combine(_root, "logs", "trades.jsonl");
         if (OperatingSystem.IsLinux())
             Assert.Single(new DirectoryInfo("/proc/self/fd").GetFileSystemInfos(), f => f.LinkTarget == journal);
+    }
+
+    [Fact]
+    public async Task A_refused_trade_updates_login_is_a_rejection()
+    {
+        await using var stub = await AlpacaStubProcess.StartAsync(KeyId, Secret);
+        await using var stream = new TradeUpdateStream(new AlpacaOptions { KeyId = KeyId, SecretKey = "other-secret", TradingBaseUrlOverride = stub.BaseUrl });
+        await stream.StartAsync(CancellationToken.None);
+        Assert.True(await WaitAsync(() => stream.RejectionReason is not null), stream.State.ToString());
     }
 
     [Fact]
