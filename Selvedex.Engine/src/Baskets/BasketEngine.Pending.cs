@@ -232,6 +232,7 @@ public sealed partial class BasketEngine
             if (!slot.A.HasQuote || !slot.B.HasQuote)
             {
                 Log.Warn($"[{slot.Name}] gamba B risolta ma senza quotazioni: riprovo al prossimo ciclo");
+                // The registry keeps the answer; ResolvePendingOrdersAsync hands it back with quotes.
                 return;
             }
             // The Pending plan is not cleared here; ApplyEntryOutcome receives a null decision and

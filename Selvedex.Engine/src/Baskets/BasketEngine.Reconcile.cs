@@ -134,6 +134,10 @@ public sealed partial class BasketEngine
         foreach (var slot in _slots)
             foreach (var id in slot.LegPositionIds())
                 basketLegs[id] = slot.Name;
+        // A filled hedge whose late answer waits for quotes belongs to the basket waiting for it.
+        foreach (var order in _tracker.All)
+            if (order.PositionId > 0 && _slots.Any(s => s.State == BasketState.PendingB && s.Pending?.ClientRefB == order.ClientRef))
+                basketLegs[order.PositionId] = order.Basket;
         foreach (var order in _tracker.Pending)
         {
             // Pending orders may only match positions that no slot already claims, so one position

@@ -87,6 +87,24 @@ public sealed partial class BasketEngine : IEngine, IAsyncDisposable
 			_lastPruneUtc = now;
 			_tracker.Prune(now);
 		}
+		// A late leg answer that found no quotes (none are read before the first poll) is handled
+		// again, from the registry that settled it, once both quotes are in.
+		foreach (var slot in _slots.Where(s => s.Pending is not null && s.State.IsPending() && s.A.HasQuote && s.B.HasQuote).ToList())
+		{
+			var legA = slot.State == BasketState.PendingA;
+			var clientRef = legA ? slot.Pending!.ClientRefA : slot.Pending!.ClientRefB;
+			if (_tracker.All.FirstOrDefault(o => o.ClientRef == clientRef) is not { IsPending: false } late)
+				continue;
+			try
+			{
+				await (legA ? HandleLegAResolvedAsync(slot, slot.Pending, late.ToOutcome(), ct)
+					: HandleLegBResolvedAsync(slot, slot.Pending, late.ToOutcome(), ct)).ConfigureAwait(false);
+			}
+			catch (Exception exception) when (exception is not OperationCanceledException)
+			{
+				Log.Error($"registro ordini: gestione dell'esito di {late.Describe()} fallita", exception);
+			}
+		}
 		if (_tracker.PendingCount == 0)
 			return;
 		List<(TrackedOrder Order, OrderOutcome outcome)> settled;

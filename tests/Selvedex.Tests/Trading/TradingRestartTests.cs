@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Selvedex.Tests.Engine;
 
 namespace Selvedex.Tests.Trading;
@@ -6,7 +7,7 @@ namespace Selvedex.Tests.Trading;
 /// <summary>
 /// The program stopped and started again over the same folders: the state saved by one run is loaded by the next,
 /// which keeps the open basket; <c>--bonifica</c> at the console offers the bot's orphan; with
-/// <c>run.closeOnShutdown</c> the shutdown closes the basket.
+/// <c>run.closeOnShutdown</c> the shutdown closes the basket; a basket left waiting on its hedge is completed.
 /// </summary>
 public class TradingRestartTests
 {
@@ -17,16 +18,9 @@ public class TradingRestartTests
         string root;
         HashSet<long> legs;
         long orphan;
-        // The basket stays open however long the restart takes on a busy machine.
-        await using (var first = await TradingServer.StartAsync(stub, "--bonifica", strategy: TradingServer.HeldStrategy()))
+        await using (var first = await FirstRunAsync(stub, "--bonifica"))
         {
             root = first.Root;
-            first.KeepFolders();
-            await first.SaveKeysAsync();
-            // The next start is an automatic one.
-            var saved = await first.PostAsync("/api/settings", new Dictionary<string, string> { ["run.autostart"] = "true" });
-            Assert.True(saved.GetProperty("ok").GetBoolean(), saved.ToString());
-            await first.StartEngineAsync();
             legs = await TradingWebCommandTests.EnterAsync(stub, first);
             var eurusd = await TradingReconcileTests.LegAsync(first, "EURUSD");
             orphan = await stub.OpenOutsideAsync("EURUSD", eurusd.IsBuy, units: 1000, leverage: 10);
@@ -70,5 +64,67 @@ public class TradingRestartTests
         {
             try { Directory.Delete(root, recursive: true); } catch (IOException) { }
         }
+    }
+
+    [Fact]
+    public async Task A_restart_waiting_on_a_hedge_the_registry_settled_completes_the_basket()
+    {
+        await using var stub = await EtoroStubProcess.StartAsync(timeScale: 300, FakeClock.ForEntries);
+        string root;
+        HashSet<long> legs;
+        await using (var first = await FirstRunAsync(stub))
+        {
+            root = first.Root;
+            legs = await TradingWebCommandTests.EnterAsync(stub, first);
+            first.Type("stop");
+            Assert.Equal(0, await first.WaitExitAsync());
+        }
+
+        // The state a stop leaves when it comes after the hedge was sent and before its answer was applied: the
+        // basket waits on leg B, whose order the registry holds as filled.
+        string path = Path.Combine(root, "data", "data", "state", "baskets_state.demo.json");
+        var state = JsonNode.Parse(File.ReadAllText(path))!;
+        var slot = state["slots"]!.AsArray().Select(s => s!.AsObject()).Single(s => (string?)s["name"] == TradingServer.Basket);
+        var position = slot["position"]!.AsObject();
+        double Num(string key) => position[key]?.GetValue<double>() ?? 0;
+        slot.Remove("position");
+        slot["state"] = "PendingB";
+        slot["pending"] = new JsonObject
+        {
+            ["basketId"] = (string?)position["basketId"], ["buyCross"] = (bool?)position["buyCross"], ["entryZ"] = Num("entryZ"),
+            ["unitsA"] = position["a"]!["units"]!.DeepClone(), ["unitsB"] = position["b"]!["units"]!.DeepClone(),
+            ["tpPips"] = Num("tpPips"), ["maxLossUsd"] = Num("maxLossUsd"), ["entryCostPips"] = Num("entryCostPips"),
+            ["equityAtEntry"] = Num("equityAtEntry"), ["motivazione"] = "", ["decidedUtc"] = (string?)position["openedUtc"],
+            ["clientRefA"] = (string?)position["a"]!["clientRef"], ["clientRefB"] = (string?)position["b"]!["clientRef"],
+            ["legA"] = position["a"]!.DeepClone(),
+        };
+        File.WriteAllText(path, state.ToJsonString());
+
+        try
+        {
+            await using var next = await TradingServer.StartAsync(stub, root: root);
+            await next.WaitOpenAsync();
+            Assert.Equal(legs, await next.LegsAsync());
+            Assert.Superset(legs, await stub.PositionIdsAsync());
+        }
+        finally
+        {
+            try { Directory.Delete(root, recursive: true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>
+    /// A first run that keeps its folders, with the engine started and set to start by itself next time; its basket
+    /// stays open however long the restart takes on a busy machine.
+    /// </summary>
+    private static async Task<TradingServer> FirstRunAsync(EtoroStubProcess stub, string args = "")
+    {
+        var first = await TradingServer.StartAsync(stub, args, strategy: TradingServer.HeldStrategy());
+        first.KeepFolders();
+        await first.SaveKeysAsync();
+        var saved = await first.PostAsync("/api/settings", new Dictionary<string, string> { ["run.autostart"] = "true" });
+        Assert.True(saved.GetProperty("ok").GetBoolean(), saved.ToString());
+        await first.StartEngineAsync();
+        return first;
     }
 }
