@@ -142,7 +142,7 @@ public sealed partial class BasketEngine
         {
             // Pending orders may only match positions that no slot already claims, so one position
             // is never given to two baskets.
-            var match = OrderTracker.Match(order, positions, id => !basketLegs.ContainsKey(id));
+            var match = OrderTracker.Match(order, positions, id => basketLegs.ContainsKey(id));
             if (match is not null)
                 basketLegs[match.PositionId] = order.Basket;
         }
