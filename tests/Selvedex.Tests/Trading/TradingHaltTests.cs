@@ -105,6 +105,8 @@ public class TradingDailyLossTests
         strategy["equityStopPct"] = 50;
         var (server, foreign) = await Halts.StartWithForeignAsync(stub, strategy, units: 20000);
         await using var _ = server;
+        // Paused until the limit latches, so the walk alone opens no basket before it.
+        Assert.True((await server.CommandAsync("pause")).GetProperty("ok").GetBoolean());
 
         await stub.DriftAsync("GBPUSD", -1);
         for (var end = DateTime.UtcNow.AddSeconds(20); (await stub.StateAsync()).GetProperty("equity").GetDouble() > 9920;)
@@ -114,6 +116,7 @@ public class TradingDailyLossTests
         }
         await stub.DriftAsync("GBPUSD", 0);
         var snapshot = await server.WaitSnapshotAsync(s => s.GetProperty("dailyLossLatched").GetBoolean(), "daily loss latched", 30);
+        Assert.True((await server.CommandAsync("resume")).GetProperty("ok").GetBoolean());
         // Then the loss is won back: the limit stays latched.
         await stub.DriftAsync("GBPUSD", 1);
         for (var end = DateTime.UtcNow.AddSeconds(20); (await stub.StateAsync()).GetProperty("equity").GetDouble() < 9990;)
